@@ -102,7 +102,7 @@ namespace ValraVik.Core {
                         // the path flag is set exactly on a finished path or on column 3 of a
                         // finished large pond.
                         FarmRules.Require(cell.BuildingId == b.Id && cell.Land == Land.Clear && cell.Crop == null && cell.Plan == null &&
-                            cell.Resource == null && cell.GroundLogs == 0 && cell.Soil == Ground.Untilled && !cell.Weeds && cell.WeedTimer == 0 &&
+                            cell.Resource == null && cell.GroundLogs == 0 && cell.Soil == Soil.Untilled && !cell.Weeds && cell.WeedTimer == 0 &&
                             (b.Type == "fence_gate" ? under == null || cell.Path : cell.Path == (
                                 (b.Type == "path" || (b.Type == "pond_large" && dx == 3)) && b.Stage == BuildingStage.Done)), "Invalid building cell.");
                     }

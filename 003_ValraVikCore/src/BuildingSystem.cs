@@ -104,7 +104,7 @@ return true;
 public bool NeedsClaim(string type,int x,int y,int rotation=0){
 var rule=Rules.Building(type);
 if(rule is null)return false;
-for(int row=y;row<y+rule.Height(rotation);row++)for(int column=x;column<x+rule.Width(rotation);column++)if(State.InBounds(column,row)&&State.Cells[row*State.Width+column].Land==Land.Locked)return true;
+for(int row=y;row<y+rule.Height(rotation);row++)for(int column=x;column<x+rule.Width(rotation);column++)if(State.InBounds(column,row)&&State.Cells[row*State.Width+column].Land==Land.Wild)return true;
 return false;
 }
 public bool CanAfford(string type){
@@ -301,7 +301,7 @@ var r=Rules.Building(b.Type);
 b.Progress+=seconds;
 // Once a stage completes, Progress resets to zero, so seconds beyond the stage's need are dropped.
 if(b.Progress+1e-8<r.Stages[(int)b.Stage].WorkSeconds)return false;
-b.Progress=0;b.Stage=(int)b.Stage+1>=r.Stages.Count?BuildingStage.Done:BuildingStage.Active;
+b.Progress=0;b.Stage=(int)b.Stage+1>=r.Stages.Count?BuildingStage.Done:BuildingStage.Build1;
 // Path cells speed up walking only once the path is finished.
 if(b.Stage==BuildingStage.Done&&b.Type=="path"){foreach(int cell in Cells(b))State.Cells[cell].Path=true;sim.RefreshNavigationSpeeds();}
 if(b.Stage==BuildingStage.Done&&b.Type=="hut")sim.HutFinished(b);
@@ -320,7 +320,7 @@ internal void RecordWalk(HelperState h,Vec2 before,Vec2 target){
 int column=(int)Math.Floor(h.Position.X+.5),row=(int)Math.Floor(h.Position.Y+.5);
 // A walk is counted only when the helper enters a new in-bounds cell.
 if(column==(int)Math.Floor(before.X+.5)&&row==(int)Math.Floor(before.Y+.5)||!State.InBounds(column,row))return;
-bool routine=Vec2.Distance(target,Rules.Places.House.ToVec2())<.01f||Vec2.Distance(target,Rules.Places.Storage.ToVec2())<.01f||h.Task is{Type:TaskType.Husband or TaskType.Plant or TaskType.Water or TaskType.Harvest};
+bool routine=Vec2.Distance(target,Rules.Places.House.ToVec2())<.01f||Vec2.Distance(target,Rules.Places.Storage.ToVec2())<.01f||h.Task is{Type:TaskType.Plow or TaskType.Plant or TaskType.Water or TaskType.Harvest};
 // The count saturates at int.MaxValue instead of wrapping.
 var cell=State.Cells[row*State.Width+column];if(routine&&cell.WalkCount<int.MaxValue)cell.WalkCount++;
 }

@@ -130,21 +130,21 @@ public static class FarmAnimals{
  public static bool AnyWork(FarmState s,FarmRules r)=>r.AnimalsEnabled&&(s.Animals.Any(a=>a.Loose||a.ProductReady||(a.Queued&&s.Buildings.Any(b=>Finished(b,"ahumadero"))))||s.Buildings.Any(b=>b.Feed*2<r.Animals.FeederCapacity&&s.Animals.Any(a=>a.PenId==b.Id)&&HasFeed(s,r,b)));
  internal static void Restore(FarmState s,HelperState h){if(h.Ranch==null)return;h.Phase=h.Ranch.Phase;h.PhaseTimer=h.Ranch.Timer;var animal=s.Animals.Find(a=>a.Id==h.Ranch.AnimalId);
   // Phases that read animal.Species need the chore's animal to exist.
-  h.Activity=h.Phase switch{HelperPhase.ToFeedStore=>Activity.Walk,HelperPhase.ToPenFeeder=>Activity.Carry,HelperPhase.Feeding=>Activity.Feed,HelperPhase.ToProduct=>Activity.Walk,HelperPhase.Collecting=>ProductActivity(animal.Species),HelperPhase.ToAnimal=>Activity.Walk,HelperPhase.Leading=>IsBird(animal.Species)?Activity.RanchCarryBird:Activity.RanchCarryPig,HelperPhase.ToGate=>h.Ranch.Feed.Count>0?Activity.Carry:Activity.Walk,HelperPhase.EnterGate=>h.Ranch.RoundUp?IsBird(animal.Species)?Activity.RanchCarryBird:Activity.RanchCarryPig:h.Ranch.Feed.Count>0?Activity.Carry:Activity.Walk,HelperPhase.ToExitGate=>h.Ranch.ResumePhase==HelperPhase.Leading?IsBird(animal.Species)?Activity.RanchCarryBird:Activity.RanchCarryPig:Activity.Walk,HelperPhase.ExitGate=>h.Ranch.ResumePhase==HelperPhase.Leading?IsBird(animal.Species)?Activity.RanchCarryBird:Activity.RanchCarryPig:Activity.Walk,HelperPhase.LeadClearGate=>IsBird(animal.Species)?Activity.RanchCarryBird:Activity.RanchCarryPig,HelperPhase.ToLooseAnimal=>Activity.Walk,HelperPhase.RoundUpToGate=>IsBird(animal.Species)?Activity.RanchCarryBird:Activity.RanchCarryPig,HelperPhase.RoundUpInside=>IsBird(animal.Species)?Activity.RanchCarryBird:Activity.RanchCarryPig,HelperPhase.LeavingAhumadero=>ProductCarry(h),_=>Activity.Idle};
+  h.Activity=h.Phase switch{HelperPhase.ToFeedStore=>Activity.Walk,HelperPhase.ToPenFeeder=>Activity.Carry,HelperPhase.Feeding=>Activity.Feed,HelperPhase.ToProduct=>Activity.Walk,HelperPhase.Collecting=>ProductActivity(animal.Species),HelperPhase.ToAnimal=>Activity.Walk,HelperPhase.Leading=>IsBird(animal.Species)?Activity.CarryHen:Activity.Lead,HelperPhase.ToGate=>h.Ranch.Feed.Count>0?Activity.Carry:Activity.Walk,HelperPhase.EnterGate=>h.Ranch.RoundUp?IsBird(animal.Species)?Activity.CarryHen:Activity.Lead:h.Ranch.Feed.Count>0?Activity.Carry:Activity.Walk,HelperPhase.ToExitGate=>h.Ranch.ResumePhase==HelperPhase.Leading?IsBird(animal.Species)?Activity.CarryHen:Activity.Lead:Activity.Walk,HelperPhase.ExitGate=>h.Ranch.ResumePhase==HelperPhase.Leading?IsBird(animal.Species)?Activity.CarryHen:Activity.Lead:Activity.Walk,HelperPhase.LeadClearGate=>IsBird(animal.Species)?Activity.CarryHen:Activity.Lead,HelperPhase.ToLooseAnimal=>Activity.Walk,HelperPhase.RoundUpToGate=>IsBird(animal.Species)?Activity.CarryHen:Activity.Lead,HelperPhase.RoundUpInside=>IsBird(animal.Species)?Activity.CarryHen:Activity.Lead,HelperPhase.LeavingAhumadero=>ProductCarry(h),_=>Activity.Idle};
  }
  /// <summary>
  /// Pork fat and milk are carried as jars. Everything else is carried as meat.
  /// </summary>
  internal static Activity ProductCarry(HelperState h)=>h.Carrying?.CropId=="pork_fat"||h.Carrying?.CropId=="milk"?Activity.CarryJar:Activity.CarryMeat;
- static bool Vector(Vec2 v)=>FarmRules.Finite(v.X)&&FarmRules.Finite(v.Y);
+ internal static bool Vector(Vec2 v)=>FarmRules.Finite(v.X)&&FarmRules.Finite(v.Y);
  internal static void Validate(FarmState s,FarmRules r){
   FarmRules.Require(s.Animals!=null&&s.NextAnimalId>0&&s.Animals.All(a=>a!=null)&&s.Animals.Select(a=>a.Id).Distinct().Count()==s.Animals.Count,"Invalid animals.");
   foreach(var a in s.Animals){var species=r.Animals.Find(a.Species);var pen=s.Buildings.Find(b=>b.Id==a.PenId);
    // Facing must be a unit vector. Day fields cannot be later than today. Only adults may be
    // queued or have a product ready.
    FarmRules.Require(species!=null&&a.Species==species.Id&&Finished(pen,species.Pen)&&a.Id>0&&a.Id<s.NextAnimalId&&FarmRules.Finite(a.Born)&&a.Born>=0&&a.Born<=s.SimTime&&FarmRules.Finite(a.Hunger)&&a.Hunger>=0&&a.Hunger<=100&&Vector(a.Position)&&Vector(a.Facing)&&Math.Abs(a.Facing.Length()-1)<.001&&Vector(a.Target)&&Enum.IsDefined(typeof(AnimalActivity),a.Activity)&&FarmRules.Finite(a.ActivityUntil)&&a.ActivityUntil>=0&&a.LastProductDay>=0&&a.LastProductDay<=FarmClock.At(s.SimTime,r).DayIndex&&a.LastBreedDay>=0&&a.LastBreedDay<=FarmClock.At(s.SimTime,r).DayIndex&&(a.Carer==-1||s.Helpers.Concat(s.Colonies.SelectMany(c=>c.Cats)).Any(h=>h.Id==a.Carer))&&!(a.Queued&&!a.Adult)&&!(a.ProductReady&&species.Daily==null)&&!(a.ProductReady&&!a.Adult),"Invalid animal state.");
-   // Depends on enum order: every activity from Lifted onward counts as held.
-   bool held=a.Activity>=AnimalActivity.Lifted;
+   // Depends on enum order: every activity from Led onward counts as held.
+   bool held=a.Activity>=AnimalActivity.Led;
    var leaving=a.EscapePhase>0&&a.EscapePhase<=3&&Math.Abs(a.Position.X-GatePoint(pen).X)<.001f&&a.Position.Y>=GatePoint(pen).Y&&a.Position.Y<=pen.Origin.Y;
    FarmRules.Require(a.EscapePhase>=0&&a.EscapePhase<=3&&a.CropCell>=-1&&a.CropCell<s.Cells.Count&&a.LastCropVisit>=-1&&a.LastCropVisit<s.Cells.Count&&a.LastCropMessageDay>=-1&&a.WanderPath!=null&&a.WanderPath.Count<=4096&&a.WanderPath.All(p=>OnLand(s,p)),"Invalid loose animal route.");
    // Loose animals must be on land. Held ones must be reserved by a feed-site or round-up chore.
@@ -166,7 +166,7 @@ public static class FarmAnimals{
    bool placing=r2.AnimalId==-1&&r2.SiteId==-1&&!r2.RoundUp;
    bool product=r2.AnimalId>0&&r2.SiteId==-1&&!r2.RoundUp;
    bool feed=r2.SiteId>0;
-   bool phaseOk=escort||roundUp||(placing&&r2.Phase>=HelperPhase.ToFeedStore&&r2.Phase<=HelperPhase.Feeding)||(product&&(r2.Phase==HelperPhase.ToProduct||r2.Phase==HelperPhase.Collecting))||(feed&&r2.Phase>=HelperPhase.ToAhumadero&&r2.Phase<=HelperPhase.LeavingAhumadero);
+   bool phaseOk=escort||roundUp||(placing&&r2.Phase>=HelperPhase.ToFeedStore&&r2.Phase<=HelperPhase.Feeding)||(product&&(r2.Phase==HelperPhase.ToProduct||r2.Phase==HelperPhase.Collecting))||(feed&&r2.Phase>=HelperPhase.ToAnimal&&r2.Phase<=HelperPhase.LeavingAhumadero);
    // Only pen-feeding chores may carry feed. A carried item is allowed only while leaving the
    // ahumadero or on a completed product escort.
    FarmRules.Require(species!=null&&amp.Stage==BuildingStage.Done&&phaseOk&&FarmRules.Finite(r2.Timer)&&r2.Timer>=0&&r2.Feed!=null&&r2.Feed.All(p=>species.Eats(r,p.Key)&&p.Value>0)&&r2.Feed.Values.Sum(v=>(long)v)<=r.Animals.FeedPerTrip&&(placing||r2.Feed.Count==0)&&(r2.Feed.Count==0||r2.Phase!=HelperPhase.ToFeedStore)&&r2.Trail!=null&&r2.Trail.Count<=4096&&r2.Trail.All(Vector)&&(h.Carrying==null||r2.Phase==HelperPhase.LeavingAhumadero||product&&r2.Completed&&escort),"Invalid ranch chore.");

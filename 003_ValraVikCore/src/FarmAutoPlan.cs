@@ -36,7 +36,7 @@ namespace ValraVik.Core
             if (plot == null) return ChooseCore(farm, rules, index, scan);
             return plot.Seed;
         }
-        internal static string ChooseCore(FarmState farm, FarmRules rules, int index, Totals scan)
+        internal static string ChooseCore(FarmState farm, FarmRules rules, int index, Totals scan = null)
         {
             Totals totals = scan ?? TotalsFor(farm, rules);
             bool[] ok = totals.Supplied;
@@ -124,7 +124,7 @@ namespace ValraVik.Core
             foreach (HelperState helper in farm.Helpers)
             {
                 HelperTask task = helper.Task;
-                if (task == null || task.Type != TaskType.Seed && task.Type != TaskType.Plant) continue;
+                if (task == null || task.Type != TaskType.Plant && task.Type != TaskType.Plant) continue;
                 // A helper's seed or plant task reserves its cell only when the cell has no plan
                 // and is still plannable. An unknown crop id leaves the reservation at -1.
                 if (task.CellIndex >= 0 && task.CellIndex < reserved.Length && farm.Cells[task.CellIndex].Plan == null && reserved[task.CellIndex] < 0 && Plannable(farm.Cells[task.CellIndex]))
@@ -214,7 +214,7 @@ namespace ValraVik.Core
             {
                 List<int> more = new List<int>();
                 for (int y = 0; y < rules.Grid.Height; y++) for (int x = 0; x < rules.Grid.Width; x++)
-                    if (state.Cells[y * rules.Grid.Width + x].Land == Land.Forest && (state.IsFarmable(x - 1, y) || state.IsFarmable(x + 1, y) || state.IsFarmable(x, y - 1) || state.IsFarmable(x, y + 1))) more.Add(y * rules.Grid.Width + x);
+                    if (state.Cells[y * rules.Grid.Width + x].Land == Land.Wild && (state.IsFarmable(x - 1, y) || state.IsFarmable(x + 1, y) || state.IsFarmable(x, y - 1) || state.IsFarmable(x, y + 1))) more.Add(y * rules.Grid.Width + x);
                 more.Sort(nearer);
                 foreach (int index in more)
                 {

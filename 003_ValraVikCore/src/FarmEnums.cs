@@ -7,7 +7,7 @@ namespace ValraVik.Core {
 /// members shifts stored meanings.
 /// </summary>
 public enum Activity { Idle, Walk, Run, Plow, Plant, Water, Harvest, Carry, Drop, Eat, Sleep, Clear, Weed, Lifted, Dropped, Fell, Quarry, CarryLog, Hammer, Cook, CarryPot, EatTable, Fight, KoFall, Ko, Paint, Feed, CollectEggs, Milk, CarryHen, Lead, CarryMeat, CarryJar, Shear, Pounce, Shoo, Point }
-public enum AnimalActivity { Idle, Walk, Eat, Sleep, Led, Carried, Goodbye, Inside }
+public enum AnimalActivity { Idle, Walk, Eat, Sleep, Graze, Peck, Led, Carried, Goodbye, Inside }
 public enum AvatarOrderKind { Clear, Weed, Plow, Plant, Water, Harvest, GoTo, VisitCat, Claim, Uproot, Fell, RemoveStump, Quarry, Build, Paint, Cook, FillFeeder, RoundUp, Demolish, CollectLogs, RemovePlot, RemovePath, PlantTree, RemoveField }
 public enum BuildingStage { Build0, Build1, Done }
 /// <summary>
@@ -20,7 +20,7 @@ public enum BuildingStage { Build0, Build1, Done }
 /// explicit values with gaps, so the numbers stay fixed when members are added or removed.
 /// </summary>
 [JsonConverter(typeof(StringEnumConverter))] public enum CatJob { None = 0, Farmer = 1, Woodcutter = 4, Carrier = 5, Builder = 6, Cook = 7, Rancher = 8 }
-[JsonConverter(typeof(StringEnumConverter))] public enum CatTrait { Lazy, Diligent, Glutton, Playful, Grumpy, Social, Curious, Clumsy }
+[JsonConverter(typeof(StringEnumConverter))] public enum CatTrait { Lazy, Diligent, Glutton, Playful, Grumpy, Social, Curious, Clumsy, None }
 /// <summary>
 /// Trade is the only kind validation allows on a second leg.
 /// </summary>

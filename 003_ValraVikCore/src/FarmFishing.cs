@@ -52,7 +52,7 @@ namespace ValraVik.Core
                         continue;
                     CellState cell = s.Cells[z * s.Width + x];
                     // Only paths and fence gates may cover a standing spot.
-                    if (cell.Land != Land.Water && cell.Resource == null)
+                    if (cell.Land != Land.Wild && cell.Resource == null)
                     {
                         // A cell owned by this pond is allowed; a cell whose building cannot be
                         // found is skipped like any other cover.

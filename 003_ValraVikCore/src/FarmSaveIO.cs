@@ -181,7 +181,7 @@ namespace ValraVik.Core
                 }
                 if (version < 5)
                 {
-                    root["workMode"] = (int)WorkMode.Arcade;
+                    root["workMode"] = (int)WorkMode.Normal;
                     root["saveVersion"] = 5;
                 }
                 if (version < 6)
@@ -511,17 +511,17 @@ namespace ValraVik.Core
                     // load CarryingCrop.
                     helper.Activity = helper.Carrying == null ? Activity.Idle
                         : helper.Carrying.CropId == "wood"
-                            ? Activity.CarryingWood : Activity.CarryingCrop;
+                            ? Activity.CarryLog : Activity.Carry;
                     helper.IdleTimer = helper.PhaseTimer = 0;
                     FarmAnimals.Restore(state, helper);
                     // A fishing helper overrides the phase and activity just reset, depending on
                     // whether it is already at its spot.
                     if (helper.Fishing != null)
                     {
-                        helper.Phase = helper.Fishing.AtSpot ? HelperPhase.FishWaiting
-                            : HelperPhase.FishWalking;
+                        helper.Phase = helper.Fishing.AtSpot ? HelperPhase.Fishing
+                            : HelperPhase.ToFishing;
                         helper.Activity = helper.Fishing.AtSpot ? Activity.Idle
-                            : Activity.Walking;
+                            : Activity.Walk;
                     }
                 }
                 // Queued events are not carried across a load.
@@ -654,7 +654,7 @@ namespace ValraVik.Core
                 stat.Delivered = Math.Max(0, stat.Delivered);
                 // Carried loads, and for wood also logs on the ground, count as harvested but not
                 // stored.
-                var uncounted = FarmCarry.Carried(s, item.Id, clearUse: true) +
+                var uncounted = FarmCarry.Carried(s, item.Id, plainOnly: true) +
                     (item.Id == "wood"
                         ? s.Cells.Sum(c => (long)c.GroundLogs) : 0);
                 var items = s.Inventory[item.Id] + stat.Eaten + stat.Sold +
@@ -903,54 +903,22 @@ namespace ValraVik.Core
                     (o.Kind != AvatarOrderKind.Plant ||
                      s.UnlockedCrops.Contains(o.CropId ?? ""))),
                 "Invalid avatar orders.");
-            // Each zone lists 1 to 256 distinct cells. Kinds without a target must leave CropId,
-            // BuildingId and TreeId null.
+            // Each zone lists 1 to 256 distinct cells. As CreateZone enforces, a Sow zone names an
+            // unlocked crop and the other kinds leave CropId null.
             FarmRules.Require(s.NextZoneId > 0 && s.Zones != null &&
                 s.Zones.Count <= r.Zones.MaxActive &&
                 s.Zones.Select(z => z.Id).Distinct().Count() == s.Zones.Count &&
-                s.Zones.All(z => Enum.IsDefined(typeof(ZoneCommand), z.Command) &&
-                    Enum.IsDefined(typeof(TaskKind), z.Kind) &&
-                    (z.Kind != TaskKind.Plant || s.UnlockedCrops.Contains(z.CropId ?? "")) &&
-                    (z.Kind != TaskKind.Build || r.Building(z.BuildingId ?? "") != null) &&
-                    (z.Kind != TaskKind.BuildPath || PathShape.PathsFor(r) != null) &&
-                    (z.Kind != TaskKind.BuildFence || FarmFence.For(r) != null) &&
-                    (z.Kind != TaskKind.PlantPlot || FarmLots.Plan(s, r, s.FocusLot) != null) &&
-                    (z.Kind != TaskKind.PlantTrees || r.Tree(z.TreeId ?? "") != null) &&
-                    (z.Kind != TaskKind.RaiseMounds || PathShape.PathsFor(r) != null) &&
+                s.Zones.All(z => Enum.IsDefined(typeof(ZoneKind), z.Kind) &&
+                    (z.Kind == ZoneKind.Sow ? s.UnlockedCrops.Contains(z.CropId ?? "") : z.CropId == null) &&
                     z.Cells != null && z.Cells.Count > 0 && z.Cells.Count <= 256 &&
                     z.Cells.All(i => i >= 0 && i < s.Cells.Count) &&
-                    z.Cells.Distinct().Count() == z.Cells.Count &&
-                    (z.Kind != TaskKind.Plant && z.Kind != TaskKind.Build &&
-                    z.Kind != TaskKind.PlantTrees && z.Kind != TaskKind.PlantPlot &&
-                    z.Kind != TaskKind.BuildPath &&
-                    z.Kind != TaskKind.BuildFence &&
-                    z.Kind != TaskKind.RaiseMounds
-                        ? z.CropId == null && z.BuildingId == null &&
-                          z.TreeId == null
-                        : (z.Kind != TaskKind.PlantTrees || z.Cells.All(i =>
-                            (s.Cells[i].Land == Land.Clear || s.Cells[i].Land == Land.Built) &&
-                            FarmPlotIndex.LotOfCell(s, r, i) == z.LotId &&
-                            s.Cells[i].Resource == null && s.Cells[i].Crop == null)) &&
-                        (z.Kind != TaskKind.PlantPlot || z.Cells.All(i =>
-                            (s.Cells[i].Land == Land.Clear || s.Cells[i].Land == Land.Built) &&
-                            FarmPlotIndex.LotOfCell(s, r, i) == z.LotId &&
-                            s.Cells[i].Resource == null && s.Cells[i].Crop == null)) &&
-                        (z.Kind != TaskKind.BuildPath || z.Cells.All(i =>
-                            (s.Cells[i].Land == Land.Clear || s.Cells[i].Path) &&
-                            (PathShape.PathsFor(r) == null ||
-                             PathShape.Allowed(r, PathShape.X(s, i), PathShape.Y(s, i))) &&
-                            s.Cells[i].Resource == null && s.Cells[i].Crop == null)) &&
-                        (z.Kind != TaskKind.BuildFence || FarmFence.ZoneValid(s, r, z)) &&
-                        (z.Kind != TaskKind.RaiseMounds || z.Cells.All(i =>
-                            s.Cells[i].Land == Land.Clear && r.CropZoneAt(
-                                PathShape.X(s, i), PathShape.Y(s, i)) != null &&
-                            s.Cells[i].Resource == null && s.Cells[i].Crop == null)))),
+                    z.Cells.Distinct().Count() == z.Cells.Count),
                 "Invalid zones.");
             FarmHouse.Validate(s, r);
             foreach (var item in r.AllItems)
             {
                 var stat = s.Stats[item.Id];
-                var uncounted = FarmCarry.Carried(s, item.Id, clearUse: true) +
+                var uncounted = FarmCarry.Carried(s, item.Id, plainOnly: true) +
                     (item.Id == "wood"
                         ? s.Cells.Sum(c => (long)c.GroundLogs) : 0);
                 // This is the same formula ReconcileStats applies. The decimal cast makes the sum

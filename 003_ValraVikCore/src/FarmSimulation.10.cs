@@ -218,7 +218,7 @@ namespace ValraVik.Core {
                             return;
                         }
                         // Any order kind not listed here becomes a Harvest task.
-                        TaskType type = order.Kind == AvatarOrderKind.Fell ? TaskType.Fell : order.Kind == AvatarOrderKind.RemoveStump ? TaskType.RemoveStump : order.Kind == AvatarOrderKind.Quarry ? TaskType.Quarry : order.Kind == AvatarOrderKind.Remove ? TaskType.Clear : order.Kind == AvatarOrderKind.Weed ? TaskType.Weed : order.Kind == AvatarOrderKind.Plow ? TaskType.Plow : order.Kind == AvatarOrderKind.Plant ? TaskType.Plant : order.Kind == AvatarOrderKind.Water ? TaskType.Water : order.Kind == AvatarOrderKind.Uproot ? TaskType.Uproot : order.Kind == AvatarOrderKind.CollectLogs ? TaskType.CollectLog : order.Kind == AvatarOrderKind.RemovePlot ? TaskType.RemovePlot : order.Kind == AvatarOrderKind.RemovePath ? TaskType.RemovePath : order.Kind == AvatarOrderKind.PlantTree ? TaskType.PlantTree : TaskType.Harvest;
+                        TaskType type = order.Kind == AvatarOrderKind.Fell ? TaskType.Fell : order.Kind == AvatarOrderKind.RemoveStump ? TaskType.RemoveStump : order.Kind == AvatarOrderKind.Quarry ? TaskType.Quarry : order.Kind == AvatarOrderKind.Clear ? TaskType.Clear : order.Kind == AvatarOrderKind.Weed ? TaskType.Weed : order.Kind == AvatarOrderKind.Plow ? TaskType.Plow : order.Kind == AvatarOrderKind.Plant ? TaskType.Plant : order.Kind == AvatarOrderKind.Water ? TaskType.Water : order.Kind == AvatarOrderKind.Uproot ? TaskType.Uproot : order.Kind == AvatarOrderKind.CollectLogs ? TaskType.CollectLog : order.Kind == AvatarOrderKind.RemovePlot ? TaskType.RemovePlot : order.Kind == AvatarOrderKind.RemovePath ? TaskType.RemovePath : order.Kind == AvatarOrderKind.PlantTree ? TaskType.PlantTree : TaskType.Harvest;
                         // PlantTree stores the tree seed's id, Clear always yields hay, and
                         // Water/Harvest take the crop on the cell or, failing that, the fruit of
                         // the tree there.
@@ -231,7 +231,7 @@ namespace ValraVik.Core {
                         return;
                     }
                     // A null decision leaves the helper Free; it retries on a later tick.
-                    HelperTask task = BrainDecide(h, dt, allowSleep: true);
+                    HelperTask task = BrainDecide(h, dt, allowIdleLife: true);
                     if (task == null) {
                         return;
                     }
@@ -255,7 +255,7 @@ namespace ValraVik.Core {
                     // abandoned so the queue advances, and any other task is only released.
                     if (!ValidTask(h)) {
                         if (h.Ordered) {
-                            FinishOrder(h, abandoned: true);
+                            FinishOrder(h, impossible: true);
                         } else {
                             ReleaseTask(h);
                         }
@@ -281,7 +281,7 @@ namespace ValraVik.Core {
                     // action.
                     if (!ValidTask(h)) {
                         if (h.Ordered) {
-                            FinishOrder(h, abandoned: true);
+                            FinishOrder(h, impossible: true);
                         } else {
                             ReleaseTask(h);
                         }
@@ -363,7 +363,7 @@ namespace ValraVik.Core {
                     // nothing is chosen and the phase is still Free, the helper goes back to
                     // waiting. A phase set by BrainDecide is kept.
                     h.Phase = HelperPhase.Free;
-                    HelperTask shelterTask = BrainDecide(h, dt, allowSleep: false);
+                    HelperTask shelterTask = BrainDecide(h, dt, allowIdleLife: false);
                     if (shelterTask != null) {
                         h.Task = shelterTask;
                         h.InsideHome = false;

@@ -556,8 +556,8 @@ namespace ValraVik.Core
             for (int yy = -1; yy <= 1; yy++)
                 for (int xx = -1; xx <= 1; xx++)
                     if (State.InBounds(column + xx, row + yy) &&
-                        State.Cells[(row + yy) * State.Width + column + xx].Land != Land.None &&
-                        cell.Land == Land.None) return true;
+                        State.Cells[(row + yy) * State.Width + column + xx].Land != Land.Wild &&
+                        cell.Land == Land.Wild) return true;
             return false;
         }
 
@@ -583,7 +583,7 @@ namespace ValraVik.Core
                     {
                         var cell = State.Cells[i];
                         var p = FarmWildlife.Position(State, i);
-                        if (cell.Land == Land.None || !Walkable(p.X, p.Y)) continue;
+                        if (cell.Land == Land.Wild || !Walkable(p.X, p.Y)) continue;
                         // Reservoir sampling in one pass: the k-th eligible cell replaces the pick
                         // with chance 1/k, so every eligible cell ends with the same odds. With
                         // three candidates, each has a 1/3 chance.
@@ -755,7 +755,7 @@ namespace ValraVik.Core
             if (crow) FarmWildlife.Startle(State);
             else FarmWildlife.TakeBug(State, task.BugCell);
             ReleaseTask(h); Face(h, target);
-            WildlifeReaction(h, crow ? Activity.CrowHiss : Activity.EatBug);
+            WildlifeReaction(h, crow ? Activity.Shoo : Activity.Pounce);
             return true;
         }
 
@@ -793,14 +793,6 @@ namespace ValraVik.Core
                 FarmWildlife.Reveal(State, Rules, task.CellIndex, false, false, plantedBefore);
         }
 
-        /// <summary>
-        /// Done counts finished cells out of the zone's total cell count.
-        /// </summary>
-        public readonly struct ZoneProgress
-        {
-            public readonly ZoneOrder Zone; public readonly int Done, Total;
-            public ZoneProgress(ZoneOrder zone, int done, int total) { Zone = zone; Done = done; Total = total; }
-        }
         public System.Collections.Generic.IEnumerable<ZoneProgress> ActiveZones()
         {
             foreach (var zone in State.Zones) yield return new ZoneProgress(zone, DoneCount(zone), zone.Cells.Count);

@@ -23,7 +23,7 @@ namespace ValraVik.Core
                     if (a.LastCropMessageDay != Clock.DayIndex)
                     {
                         a.LastCropMessageDay = Clock.DayIndex;
-                        Emit("animal-ate-crop", FarmText.Format("message.animal_ate_crop", AnimalName(a), FarmText.Item(cropId)), item: cropId);
+                        Emit("animal-ate-crop", FarmText.Format("message.animal_ate_crop", AnimalName(a), FarmText.Item(cropId)), cropId: cropId);
                     }
                 }
                 // After a bite the animal falls through and can move on in the same tick.
@@ -112,13 +112,13 @@ namespace ValraVik.Core
             return Vec2.Distance(h.Position, target) < 0.001f;
         }
         private static void LeadActivity(HelperState h, AnimalState a)
-        { h.Activity = FarmAnimals.IsBird(a.Species) ? Activity.Herd : Activity.Lead; }
+        { h.Activity = FarmAnimals.IsBird(a.Species) ? Activity.CarryHen : Activity.Lead; }
         // Unless the cat forgets, the gate shuts behind it; a forgotten gate is reported once a day.
         private void CloseRanchGate(HelperState h, BuildingState pen)
         {
             if (!pen.GateOpen) return;
-            // A cat without a drive is treated as Play.
-            if (!FarmAnimals.ForgetsGate(Rules.Animals, h.Brain.Drive ?? CatDrive.Play, h.Id, pen.Id, (long)(State.SimTime / 4))) { pen.GateOpen = false; return; }
+            // A cat without a drive is treated as Normal.
+            if (!FarmAnimals.ForgetsGate(Rules.Animals, h.Brain.Drive ?? CatDrive.Normal, h.Id, pen.Id, (long)(State.SimTime / 4))) { pen.GateOpen = false; return; }
             // The message is sent at most once per pen per day.
             if (pen.LastGateMessageDay == Clock.DayIndex) return;
             pen.LastGateMessageDay = Clock.DayIndex;
@@ -130,8 +130,8 @@ namespace ValraVik.Core
         {
             RanchChore ranch = h.Ranch;
             // True only while a cat leads an animal out through the exit legs; this relies on
-            // ExitGate..ReturnGate12 being contiguous in the HelperPhase order.
-            bool through = ranch.ResumePhase == HelperPhase.Leading && ranch.Phase >= HelperPhase.ExitGate && ranch.Phase <= HelperPhase.ReturnGate12;
+            // ExitGate..CloseGate being contiguous in the HelperPhase order.
+            bool through = ranch.ResumePhase == HelperPhase.Leading && ranch.Phase >= HelperPhase.ExitGate && ranch.Phase <= HelperPhase.CloseGate;
             switch (ranch.Phase)
             {
                 case HelperPhase.ToGate:
@@ -281,9 +281,9 @@ namespace ValraVik.Core
             foreach (HelperState helper in State.Helpers)
                 if (helper.Ranch != null && helper.Ranch.AnimalId > 0
                     && (helper.Ranch.Phase == HelperPhase.Collecting
-                        || (helper.Ranch.Phase >= HelperPhase.CheckCoop && helper.Ranch.Phase <= HelperPhase.ReturnFeed)
+                        || (helper.Ranch.Phase >= HelperPhase.Leading && helper.Ranch.Phase <= HelperPhase.LeavingAhumadero)
                         || (helper.Ranch.RoundUp && !helper.Ranch.Completed && helper.Ranch.Phase != HelperPhase.ToLooseAnimal)
-                        || (helper.Ranch.ResumePhase == HelperPhase.Leading && helper.Ranch.Phase >= HelperPhase.ExitGate && helper.Ranch.Phase <= HelperPhase.ReturnGate12)))
+                        || (helper.Ranch.ResumePhase == HelperPhase.Leading && helper.Ranch.Phase >= HelperPhase.ExitGate && helper.Ranch.Phase <= HelperPhase.CloseGate)))
                     ranchHeld.Add(helper.Ranch.AnimalId);
             sleepPlaces.Clear();
             if (Clock.IsNight)
@@ -375,7 +375,7 @@ namespace ValraVik.Core
                     // Every animal in the pen is reset, young ones included.
                     foreach (var parent in inside) parent.LastBreedDay = today;
                     SpawnAnimal(species, pen);
-                    Emit("animal-born", FarmText.Get("message.animal_born"), item: species.Young, count: 1);
+                    Emit("animal-born", FarmText.Get("message.animal_born"), cropId: species.Young, count: 1);
                     AnimalMemory("firstYoung");
                 }
             }

@@ -130,10 +130,10 @@ namespace ValraVik.Core
                     h.Activity = animal.Species == "cow" ? Activity.Milk : Activity.Carry;
                     break;
                 case HelperPhase.ToAnimal:
-                    if (MoveInPen(h, animal.Position, dt)) { LeaveRanchGate(h, HelperPhase.Leading); FollowAnimal(h, animal); h.Activity = FarmAnimals.IsBird(animal.Species) ? Activity.CarryBird : Activity.Lead; }
+                    if (MoveInPen(h, animal.Position, dt)) { LeaveRanchGate(h, HelperPhase.Leading); FollowAnimal(h, animal); h.Activity = FarmAnimals.IsBird(animal.Species) ? Activity.CarryHen : Activity.Lead; }
                     break;
                 case HelperPhase.Leading:
-                    h.Activity = FarmAnimals.IsBird(animal.Species) ? Activity.CarryBird : Activity.Lead;
+                    h.Activity = FarmAnimals.IsBird(animal.Species) ? Activity.CarryHen : Activity.Lead;
                     bool arrived = Move(h, FarmAnimals.GoodbyeSpot(Rules, site), dt);
                     FollowAnimal(h, animal);
                     // Birds snap to the helper, and the animal then walks to the smokehouse entry
@@ -559,7 +559,7 @@ namespace ValraVik.Core
             // Only clear cells with no path or building qualify.
             if (c.Land != Land.Clear || c.Path || c.BuildingId != null) return false;
             if (c.ZoneId >= 0)
-            { var z = ZoneById(c.ZoneId); if (z != null && z.Kind == ZoneCommandKind.Field) return true; }
+            { var z = ZoneById(c.ZoneId); if (z != null && z.Kind == ZoneKind.Sow) return true; }
             var plot = FarmPlotIndex.At(State, cellIndex);
             if (plot != null && !plot.Retiring) return true;
             return FieldLot(cellIndex) >= 0;

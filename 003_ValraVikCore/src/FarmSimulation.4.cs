@@ -66,7 +66,7 @@ public sealed partial class FarmSimulation
 		if (cell.ZoneId >= 0)
 		{
 			ZoneOrder zone = ZoneById(cell.ZoneId);
-			if (zone != null && zone.Kind == ZoneKind.Field)
+			if (zone != null && zone.Kind == ZoneKind.Sow)
 			{
 				zoneId = zone.Id;
 				for (int yy = zone.Y; yy < zone.Y + zone.H; yy++)

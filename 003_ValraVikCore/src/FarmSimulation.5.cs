@@ -174,7 +174,7 @@ namespace ValraVik.Core
                 h.CarePartner = injured.Id;
                 injured.CarePartner = h.Id;
                 h.Phase = injured.Phase = HelperPhase.Caring;
-                h.Activity = injured.Activity = Activity.Care;
+                h.Activity = injured.Activity = Activity.Idle;
                 h.Reaction = "care";
                 injured.Reaction = "cared-for";
             }
@@ -766,7 +766,7 @@ namespace ValraVik.Core
             FarmMarket.Validate(state, rules);
             var merchant = state.Merchant;
             if (merchant == null) { return; }
-            FarmRules.Require(Enum.IsDefined(typeof(MerchantPhase), merchant.Phase) && merchant.VisitDay >= 0 && Finite(merchant.Position) && Finite(merchant.Entry) && Finite(merchant.Parked), "Invalid merchant visit.");
+            FarmRules.Require(Enum.IsDefined(typeof(MerchantPhase), merchant.Phase) && merchant.VisitDay >= 0 && FarmAnimals.Vector(merchant.Position) && FarmAnimals.Vector(merchant.Entry) && FarmAnimals.Vector(merchant.Parked), "Invalid merchant visit.");
         }
         public bool MigrationEnabled
         {

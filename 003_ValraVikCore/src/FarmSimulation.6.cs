@@ -220,7 +220,7 @@ namespace ValraVik.Core
                 // and holds ground logs or a tree of stage 1 or more. The nearest one wins, and
                 // ground logs are carried rather than a tree felled.
                 if (c.ClaimedBy >= 0 || c.BuildingId != null || c.Path ||
-                    (c.Land != Land.Claimed && c.Land != Land.Meadow) ||
+                    (c.Land != Land.Claimed && c.Land != Land.Clear) ||
                     (c.GroundLogs <= 0 && (c.Resource?.Kind != ResourceKind.Tree ||
                         c.Resource.Stage < 1))) continue;
                 var d = Vec2.Distance(h.Position, CellPosition(i));
@@ -231,8 +231,8 @@ namespace ValraVik.Core
             var cell = State.Cells[best];
             h.Task = new HelperTask
             {
-                Type = cell.GroundLogs > 0 ? TaskType.CarryGroundLog :
-                    TaskType.FellTree,
+                Type = cell.GroundLogs > 0 ? TaskType.CollectLog :
+                    TaskType.Fell,
                 CellIndex = best,
                 CropId = "wood",
                 MigrationWood = true
@@ -572,7 +572,7 @@ namespace ValraVik.Core
                     State.Helpers.Count(i => i.Phase == HelperPhase.Free)
                     >= Rules.Cooking.BanquetMinDiners &&
                     BrainSkills.Tier(Rules, h.Brain, CatJob.Cook) >= 3 &&
-                    Rules.Cooking.Recipes.Where(r => r.Station == CaretakerRules.Table)
+                    Rules.Cooking.Recipes.Where(r => r.Station == null)
                         .Sum(r => State.Inventory[r.Id]) >= Rules.Cooking.BanquetPortions)
                 {
                     // LastBanquetDay allows one banquet per day across all tables.

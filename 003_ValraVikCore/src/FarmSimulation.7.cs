@@ -241,7 +241,7 @@ namespace ValraVik.Core
             for (int i = 0; i < State.Cells.Count; i++)
             {
                 ResourceState r = State.Cells[i].Resource;
-                if (r == null || r.Kind != ResourceKind.Plant || r.Stage < 1) continue;
+                if (r == null || r.Kind != ResourceKind.Tree || r.Stage < 1) continue;
                 Vec2 point = CellPosition(i) + new Vec2(0, -0.8f / Rules.Grid.CellSize);
                 float d = Vec2.Distance(cat.Position, point);
                 // Only plant spots are checked for walkability.

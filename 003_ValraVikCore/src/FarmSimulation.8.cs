@@ -87,7 +87,7 @@ namespace ValraVik.Core {
                 // home, and a carried item with no destination is sent back to storage.
                 helper.Path = null;
                 if (helper.Arriving) { BeginLeg(helper, HelperPhase.ToHouse, HomeFor(helper), false); continue; }
-                if (helper.Carrying != null && helper.Carrying.DestinationBuildingId == null && helper.Phase == HelperPhase.WalkToHouse) BeginStorage(helper);
+                if (helper.Carrying != null && helper.Carrying.DestinationBuildingId == null && helper.Phase == HelperPhase.ToHouse) BeginStorage(helper);
             }
         }
 
@@ -217,7 +217,7 @@ namespace ValraVik.Core {
                 int beforePetals = State.Inventory["petals"];
                 if (FarmPetals.Tick(State, Rules, helper, dt)) Emit("first-petals", FarmText.Get("message.first_petals"));
                 int petals = State.Inventory["petals"] - beforePetals;
-                if (petals > 0) Emit("petals-dropped", null, helper.Id, extra: petals);
+                if (petals > 0) Emit("petals-dropped", null, helper.Id, count: petals);
                 UpdateHelper(helper, dt);
             }
             updatingHelpers = false;
@@ -247,7 +247,7 @@ namespace ValraVik.Core {
         public int LandPrice => FarmLand.Price(State, Rules);
         public bool BuyParcel() {
             if (!FarmLand.Buy(State, Rules, out int index)) return false;
-            RecordCare(); Emit("claim", FarmText.Format("message.claim", index), extra: index);
+            RecordCare(); Emit("claim", FarmText.Format("message.claim", index), count: index);
             return true;
         }
         internal void ClearForBuilding(int index) {
@@ -258,7 +258,7 @@ namespace ValraVik.Core {
         public bool ClaimLand(int x, int y) {
             if (!State.InBounds(x, y) || Rules.InBorder(x, y)) return false;
             CellState cell = State.Cells[y * Rules.Grid.Width + x];
-            if (cell.Land != Land.Unclaimed) return false;
+            if (cell.Land != Land.Wild) return false;
             // ClaimedCount rises only on the Unclaimed to Claimed change, so repeat calls can't
             // double count.
             cell.Land = Land.Claimed; State.ClaimedCount++;
@@ -334,7 +334,7 @@ namespace ValraVik.Core {
             bool allowed;
             switch (kind) {
                 case AvatarOrderKind.Claim:
-                    allowed = cell.Land == Land.Unclaimed && FarmLand.CanBuy(State, Rules)
+                    allowed = cell.Land == Land.Wild && FarmLand.CanBuy(State, Rules)
                         && !Rules.InBorder(cellIndex % Rules.Grid.Width, cellIndex / Rules.Grid.Width)
                         && !State.AvatarOrders.Exists(o => o.Kind == AvatarOrderKind.Claim);
                     break;

@@ -309,7 +309,7 @@ namespace ValraVik.Core
             if (cropId == null)
                 return null;
             // Plowing comes before planting; the plan's crop is carried along.
-            if (cell.Soil == Soil.Unplowed)
+            if (cell.Soil == Soil.Untilled)
                 return BrainCandidate(TaskType.Plow, index, cropId);
             return CanSupplySeed(cropId, true) ? BrainCandidate(TaskType.Plant, index, cropId) : null;
         }
@@ -490,7 +490,7 @@ namespace ValraVik.Core
                 case TaskType.Weed:
                     return cell.Weeds && cell.Crop == null;
                 case TaskType.Plow:
-                    return !cell.Weeds && cell.Crop == null && cell.Soil == Soil.Unplowed && ValidPlan(h, cell);
+                    return !cell.Weeds && cell.Crop == null && cell.Soil == Soil.Untilled && ValidPlan(h, cell);
                 case TaskType.Plant:
                     return !cell.Weeds && cell.Crop == null && cell.Soil == Soil.Tilled &&
                            ValidPlan(h, cell) && CanSupplySeed(task.CropId, !h.Ordered);
@@ -557,7 +557,7 @@ namespace ValraVik.Core
             h.Activity = Activity.Idle;
         }
 
-        private void BeginLeg(HelperState h, HelperPhase phase, Vec2 target, bool allowRun)
+        private void BeginLeg(HelperState h, HelperPhase phase, Vec2 target, bool allowRun = true)
         {
             h.BedTrip = false;
             if (h.Path != null)
@@ -569,7 +569,7 @@ namespace ValraVik.Core
             h.Running = allowRun && Vec2.Distance(h.Position, target) > Rules.Helper.RunDistance;
             Face(h, target);
             // Carrying anything overrides the walk and run animations.
-            h.Activity = h.Carrying != null ? (h.Carrying.CropId == "wood" ? Activity.CarryWood : Activity.Carry) :
+            h.Activity = h.Carrying != null ? (h.Carrying.CropId == "wood" ? Activity.CarryLog : Activity.Carry) :
                          h.Running ? Activity.Run : Activity.Walk;
         }
 

@@ -93,7 +93,7 @@ public sealed partial class FarmSimulation
                     case ZoneKind.Sow when c.Land == Land.Wild: unclaimed.Add(i); continue;
                     case ZoneKind.Plow when c.Path || c.BuildingId.HasValue || c.Resource != null || c.Crop != null: continue;
                     case ZoneKind.Plow when c.Land == Land.Clear && FarmLand.Owned(State, Rules, i):
-                        if (c.Soil == Soil.Grassy) cells.Add(i); continue; // already tilled: nothing to do
+                        if (c.Soil == Soil.Untilled) cells.Add(i); continue; // already tilled: nothing to do
                     case ZoneKind.Plow when c.Land == Land.Clear: landDropped = true; continue; // not owned yet
                     case ZoneKind.Plow when c.Land == Land.Claimed && FarmLand.Owned(State, Rules, i): cells.Add(i); continue;
                     case ZoneKind.Plow when c.Land == Land.Wild: unclaimed.Add(i); continue;
@@ -194,7 +194,7 @@ public sealed partial class FarmSimulation
     {
         CellState c = State.Cells[index];
         if (c.Land == Land.Clear && !c.Path && !c.Weeds && c.Crop == null && c.Resource == null &&
-            !c.BuildingId.HasValue && c.Soil == Soil.Grassy && c.ClaimedBy == -1 && FarmLand.Owned(State, Rules, index))
+            !c.BuildingId.HasValue && c.Soil == Soil.Untilled && c.ClaimedBy == -1 && FarmLand.Owned(State, Rules, index))
         {
             // Cells targeted by an avatar order are left to that order.
             foreach (var order in State.AvatarOrders) if (order.CellIndex == index) return null;

@@ -94,7 +94,7 @@ namespace ValraVik.Core
             cat.Phase = HelperPhase.Reaction;
             cat.PhaseTimer = seconds;
             // Only "nap-on-job" and "sulk" show as napping. "sulk-away" stays Idle.
-            cat.Activity = reaction == "nap-on-job" || reaction == "sulk" ? Activity.Nap : Activity.Idle;
+            cat.Activity = reaction == "nap-on-job" || reaction == "sulk" ? Activity.Sleep : Activity.Idle;
         }
 
         private HelperTask BrainDecide(HelperState cat, double dt, bool allowIdleLife = true)
@@ -608,7 +608,7 @@ namespace ValraVik.Core
                     }
                 }
             }
-            cat.IdleReason = cat.Brain.Job == default ? HelperIdleReason.NoJob : HelperIdleReason.NoWork;
+            cat.IdleReason = cat.Brain.Job == default ? HelperIdleReason.NoWork : HelperIdleReason.NoWork;
             return null;
         }
 

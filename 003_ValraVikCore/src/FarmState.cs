@@ -209,7 +209,7 @@ public sealed class FarmState
                 state.Cells.Add(new CellState
                 {
                     Land = rules.IsBuilt(x, y) ? Land.Claimed : startPatch ? Land.Clear : Land.Wild,
-                    Soil = small == null && plot.Contains(x, y) ? Soil.Tilled : Soil.Natural,
+                    Soil = small == null && plot.Contains(x, y) ? Soil.Tilled : Soil.Untilled,
                     Weeds = small != null && plot.Contains(x, y),
                     WeedTimer = small != null && plot.Contains(x, y) ? rules.Weeds.Seconds : 0,
                     Plan = small != null && plot.Contains(x, y) ? rules.Start.Crops[0] : null,

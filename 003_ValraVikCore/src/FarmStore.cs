@@ -282,8 +282,8 @@ public static class ForestStartLayout {
     public static void PlaceSmallStart(FarmState state, FarmRules rules, SmallStartRules small) {
         // One ResourceState is shared by all four cells of a 2x2 quarry. Each cell is Owned if
         // inside the parcel and Forest otherwise.
-        foreach (StartQuarry q in small.Quarries) { int anchor = q.Y * state.Width + q.X; var res = new ResourceState { Kind = ResourceKind.Quarry, Type = "quarry", Stage = 2, Anchor = anchor }; for (int dy = 0; dy < 2; dy++) for (int dx = 0; dx < 2; dx++) { CellState c = state.Cells[anchor + dy * state.Width + dx]; c.Land = small.Parcel.Contains(q.X + dx, q.Y + dy) ? Land.Owned : Land.Forest; c.Resource = res; c.Soil = Soil.Untilled; } }
-        foreach (StartTree t in small.Trees) { CellState c = state.Cells[t.Y * state.Width + t.X]; c.Land = small.Parcel.Contains(t.X, t.Y) ? Land.Owned : Land.Forest; c.Soil = Soil.Untilled; c.Resource = new ResourceState { Kind = ResourceKind.Tree, Type = t.Type, Stage = t.Stage }; }
+        foreach (StartQuarry q in small.Quarries) { int anchor = q.Y * state.Width + q.X; var res = new ResourceState { Kind = ResourceKind.Quarry, Type = "quarry", Stage = 2, Anchor = anchor }; for (int dy = 0; dy < 2; dy++) for (int dx = 0; dx < 2; dx++) { CellState c = state.Cells[anchor + dy * state.Width + dx]; c.Land = small.Parcel.Contains(q.X + dx, q.Y + dy) ? Land.Clear : Land.Wild; c.Resource = res; c.Soil = Soil.Untilled; } }
+        foreach (StartTree t in small.Trees) { CellState c = state.Cells[t.Y * state.Width + t.X]; c.Land = small.Parcel.Contains(t.X, t.Y) ? Land.Clear : Land.Wild; c.Soil = Soil.Untilled; c.Resource = new ResourceState { Kind = ResourceKind.Tree, Type = t.Type, Stage = t.Stage }; }
         // Land changed above, so the claimed count is recounted.
         state.ClaimedCount = state.CountClaimed(rules);
     }
@@ -293,7 +293,7 @@ public static class ForestStartLayout {
         // block fits.
         for (int y = 0; y < state.Height - 1; y += 2) for (int x = 0; x < state.Width - 1; x += 2) {
             bool available = true;
-            for (int dy = 0; dy < 2; dy++) for (int dx = 0; dx < 2; dx++) if (state.Cells[(y + dy) * state.Width + x + dx].Land != Land.Forest || !AwayFromClearing(rules, x + dx, y + dy)) available = false;
+            for (int dy = 0; dy < 2; dy++) for (int dx = 0; dx < 2; dx++) if (state.Cells[(y + dy) * state.Width + x + dx].Land != Land.Wild || !AwayFromClearing(rules, x + dx, y + dy)) available = false;
             if (available) anchors.Add(y * state.Width + x);
         }
         uint random = Hash((uint)state.AppearanceSeed + 7919U);
@@ -329,7 +329,7 @@ public static class ForestStartLayout {
         int parity = (int)random & 1;
         for (int index = 0; index < state.Cells.Count; index++) {
             CellState cell = state.Cells[index]; int x = index % state.Width, y = index / state.Width;
-            if (cell.Land != Land.Forest || cell.Resource != null || state.SmallStart && !AwayFromClearing(rules, x, y)) continue;
+            if (cell.Land != Land.Wild || cell.Resource != null || state.SmallStart && !AwayFromClearing(rules, x, y)) continue;
             uint pair = CellSeed(state.AppearanceSeed, index), occupant = Hash(pair + 1U) % 100U, stage = Hash(pair + 2U) % 100U; int distance = ClearingDistance(rules, x, y);
             bool place;
             // Beyond 20 cells, trees fill 60% of cells freely. Closer in, only cells on a checker

@@ -89,7 +89,7 @@ public sealed class SimpleBuildingPlanner : IBuildingPlanner
             CellState cell = s.Cells[i];
             int x = i % s.Width, y = i / s.Width;
             if (cell.WalkCount > need
-                && cell.Soil == SoilKind.Dirt
+                && cell.Soil == Soil.Untilled
                 && !r.Start.Plot.Contains(x, y)
                 && buildings.BrainCanPlace("path", x, y, 0))
             {
@@ -108,7 +108,7 @@ public sealed class SimpleBuildingPlanner : IBuildingPlanner
     // The closest spot within reach of `point` where the plan fits
     // outside the start plot.
     internal static bool PlaceNear(
-        BuildingSystem buildings, string type, Vec2 point, int rotation)
+        BuildingSystem buildings, string type, Vec2 point, int rotation = 0)
     {
         FarmState s = buildings.State;
         FarmRules r = buildings.Rules;
