@@ -122,7 +122,7 @@ namespace ValraVik.Character
                     c.OutfitFit = new Vector2(width, c.Id == "slim" ? 1.05f : 1);
                     foreach (CatFacing f in Enum.GetValues(typeof(CatFacing)))
                     {
-                        var right = f == CatFacing.Right;
+                        var right = f == CatFacing.Side;
                         c.Shapes.Add(new CatShapeFacing
                         {
                             Facing = f,
@@ -153,7 +153,7 @@ namespace ValraVik.Character
                     var width = c.Id == "wide" ? 1.16f : c.Id == "small" ? .82f : 1; var scale = c.Id == "small" ? .84f : 1;
                     foreach (CatFacing f in Enum.GetValues(typeof(CatFacing)))
                     {
-                        var right = f == CatFacing.Right;
+                        var right = f == CatFacing.Side;
                         c.Shapes.Add(new CatShapeFacing
                         {
                             Facing = f,

@@ -205,7 +205,7 @@ namespace ValraVik.Character
                             Scale = pair.Key == "outfit" && !matchingOutfit ? body.OutfitFit : Vector2.one,
                             Tint = art.Layer == "ink" || string.IsNullOrEmpty(art.Channel) ? Color.white : art.Channel == "fixed" ? art.FixedTint : GetColor(art.Channel, (appearance.Colors != null && appearance.Colors.TryGetValue(art.Channel ?? "", out var c) ? c : defaults.Colors.TryGetValue(art.Channel ?? "", out var d) ? d : null)),
                             Order = (rule != null ? rule.order : 0) * 100 + SlotOffset(pair.Key) + (art.Layer == "ink" ? 20 : art.Layer == "detail" ? 10 : 0),
-                            Hidden = rule != null ? rule.hidden : facing == CatFacing.Left && (art.Socket == "eyes" || art.Socket == "mouth" || art.Socket == "face")
+                            Hidden = rule != null ? rule.hidden : facing == CatFacing.Side && (art.Socket == "eyes" || art.Socket == "mouth" || art.Socket == "face")
                         });
                     }
                 }

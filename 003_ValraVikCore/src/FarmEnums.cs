@@ -6,7 +6,7 @@ namespace ValraVik.Core {
 /// without a converter, Json.NET writes enums like this as numbers, so inserting or reordering
 /// members shifts stored meanings.
 /// </summary>
-public enum Activity { Idle, Walk, Run, Plow, Plant, Water, Harvest, Carry, Drop, Eat, Sleep, Clear, Weed, Lifted, Dropped, Fell, Quarry, CarryLog, Hammer, Cook, CarryPot, EatTable, Fight, KoFall, Ko, Paint, Feed, CollectEggs, Milk, CarryHen, Lead, CarryMeat, CarryJar, Shear, Pounce, Shoo, Point }
+public enum Activity { Idle, Walk, Run, Plow, Plant, Water, Harvest, Carry, Drop, Eat, Sleep, Clear, Weed, Lifted, Dropped, Fell, Quarry, CarryLog, Hammer, Cook, CarryPot, EatTable, Fight, KoFall, Ko, Paint, Feed, CollectEggs, Milk, CarryHen, Lead, CarryMeat, CarryJar, Shear, Pounce, Shoo, Point, MigrateHide }
 public enum AnimalActivity { Idle, Walk, Eat, Sleep, Graze, Peck, Led, Carried, Goodbye, Inside }
 public enum AvatarOrderKind { Clear, Weed, Plow, Plant, Water, Harvest, GoTo, VisitCat, Claim, Uproot, Fell, RemoveStump, Quarry, Build, Paint, Cook, FillFeeder, RoundUp, Demolish, CollectLogs, RemovePlot, RemovePath, PlantTree, RemoveField }
 public enum BuildingStage { Build0, Build1, Done }

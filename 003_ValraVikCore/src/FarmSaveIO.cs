@@ -805,7 +805,7 @@ namespace ValraVik.Core
                     var resource = cell.Resource;
                     // Only trees may reach stage -1, and then with no hits. Pine, oak and
                     // wildcherry are accepted even without a tree rule.
-                    FarmRules.Require((cell.Land == Land.Built ||
+                    FarmRules.Require((cell.Land == Land.Built || cell.Land == Land.Wild ||
                              cell.Land == Land.Claimed || cell.Land == Land.Clear) &&
                             Enum.IsDefined(typeof(ResourceKind), resource.Kind) &&
                             resource.Stage <= 2 &&

@@ -280,10 +280,10 @@ public static class ForestStartLayout {
     /// </summary>
     public static int ClearingDistance(FarmRules rules, int x, int y) { ClearedPatch p = rules.Start.Clearing; int dx = x < p.X ? p.X - x : x >= p.X + p.W ? x - (p.X + p.W - 1) : 0, dy = y < p.Y ? p.Y - y : y >= p.Y + p.H ? y - (p.Y + p.H - 1) : 0; return Math.Max(dx, dy); }
     public static void PlaceSmallStart(FarmState state, FarmRules rules, SmallStartRules small) {
-        // One ResourceState is shared by all four cells of a 2x2 quarry. Each cell is Owned if
-        // inside the parcel and Forest otherwise.
-        foreach (StartQuarry q in small.Quarries) { int anchor = q.Y * state.Width + q.X; var res = new ResourceState { Kind = ResourceKind.Quarry, Type = "quarry", Stage = 2, Anchor = anchor }; for (int dy = 0; dy < 2; dy++) for (int dx = 0; dx < 2; dx++) { CellState c = state.Cells[anchor + dy * state.Width + dx]; c.Land = small.Parcel.Contains(q.X + dx, q.Y + dy) ? Land.Clear : Land.Wild; c.Resource = res; c.Soil = Soil.Untilled; } }
-        foreach (StartTree t in small.Trees) { CellState c = state.Cells[t.Y * state.Width + t.X]; c.Land = small.Parcel.Contains(t.X, t.Y) ? Land.Clear : Land.Wild; c.Soil = Soil.Untilled; c.Resource = new ResourceState { Kind = ResourceKind.Tree, Type = t.Type, Stage = t.Stage }; }
+        // One ResourceState is shared by all four cells of a 2x2 quarry. Each cell is Claimed if
+        // inside the parcel and Wild otherwise.
+        foreach (StartQuarry q in small.Quarries) { int anchor = q.Y * state.Width + q.X; var res = new ResourceState { Kind = ResourceKind.Quarry, Type = "quarry", Stage = 2, Anchor = anchor }; for (int dy = 0; dy < 2; dy++) for (int dx = 0; dx < 2; dx++) { CellState c = state.Cells[anchor + dy * state.Width + dx]; c.Land = small.Parcel.Contains(q.X + dx, q.Y + dy) ? Land.Claimed : Land.Wild; c.Resource = res; c.Soil = Soil.Untilled; } }
+        foreach (StartTree t in small.Trees) { CellState c = state.Cells[t.Y * state.Width + t.X]; c.Land = small.Parcel.Contains(t.X, t.Y) ? Land.Claimed : Land.Wild; c.Soil = Soil.Untilled; c.Resource = new ResourceState { Kind = ResourceKind.Tree, Type = t.Type, Stage = t.Stage }; }
         // Land changed above, so the claimed count is recounted.
         state.ClaimedCount = state.CountClaimed(rules);
     }

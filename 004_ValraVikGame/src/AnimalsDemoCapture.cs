@@ -108,12 +108,12 @@ namespace ValraVik.Game
                 // The first matching phase wins. Thresholds wait a moment into each phase; for
                 // example, a GoodbyeSeconds of 1 gives min(.8, .5) = .5, so the shot still falls
                 // inside the phase.
-                string pass = demo.Rancher.Ranch?.Phase == HelperPhase.Provision && (demo.Rancher.Ranch?.Timer ?? 0) >= .3 ? "rancher_feeding"
-                    : demo.Rancher.Ranch?.Phase == HelperPhase.Stock && (demo.Rancher.Ranch?.Timer ?? 0) >= .3
-                        && demo.Rancher.Activity == Activity.Collecting ? "collecting_eggs"
-                    : demo.Rancher.Ranch?.Phase == HelperPhase.Lead && (demo.Rancher.Ranch?.Timer ?? 0) >= .3 ? "leading_pig"
-                    : demo.Rancher.Ranch?.Phase == HelperPhase.Goodbye && (demo.Rancher.Ranch?.Timer ?? 0) >= Math.Min(.8, r.Animals.GoodbyeSeconds * .5) ? "goodbye"
-                    : demo.Rancher.Ranch?.Phase == HelperPhase.Inside && (demo.Rancher.Ranch?.Timer ?? 0) >= Math.Min(.6, r.Animals.InsideSeconds * .5) ? "smoke"
+                string pass = demo.Rancher.Ranch?.Phase == HelperPhase.Feeding && (demo.Rancher.Ranch?.Timer ?? 0) >= .3 ? "rancher_feeding"
+                    : demo.Rancher.Ranch?.Phase == HelperPhase.Collecting && (demo.Rancher.Ranch?.Timer ?? 0) >= .3
+                        && demo.Rancher.Activity == Activity.CollectEggs ? "collecting_eggs"
+                    : demo.Rancher.Ranch?.Phase == HelperPhase.Leading && (demo.Rancher.Ranch?.Timer ?? 0) >= .3 ? "leading_pig"
+                    : demo.Rancher.Ranch?.Phase == HelperPhase.AtAhumadero && (demo.Rancher.Ranch?.Timer ?? 0) >= Math.Min(.8, r.Animals.GoodbyeSeconds * .5) ? "goodbye"
+                    : demo.Rancher.Ranch?.Phase == HelperPhase.InsideAhumadero && (demo.Rancher.Ranch?.Timer ?? 0) >= Math.Min(.6, r.Animals.InsideSeconds * .5) ? "smoke"
                     : demo.Rancher.Carrying?.CropId == "pork_fat" ? "leaving_with_bacon" : null;
                 if (pass is not null && !shots.Contains(pass))
                 {
@@ -122,14 +122,14 @@ namespace ValraVik.Game
 
                 HelperState rancher = demo.Escaped is null ? null
                     : s.Helpers.FirstOrDefault(h => h.Ranch?.RoundUp == true && h.Ranch.AnimalId == demo.Escaped.Id
-                        && h.Ranch.Phase != HelperPhase.Penned);
+                        && h.Ranch.Phase != HelperPhase.RoundUpInside);
                 // Rounded gives gate_closed. A live round-up helper with the pig loose gives
                 // round_up. Otherwise a loose pig that is foraging gives pig_eating, a loose pig
                 // gives pig_loose, and anything else gives gate_open.
                 string shot = demo.GateSequence
                     ? !demo.Rounded
                         ? (rancher is null || !demo.Escaped.Loose
-                            ? demo.Escaped?.Activity == AnimalActivity.Foraging && demo.Escaped.Loose ? "pig_eating"
+                            ? demo.Escaped?.Activity == AnimalActivity.Eat && demo.Escaped.Loose ? "pig_eating"
                                 : demo.Escaped?.Loose == true ? "pig_loose" : "gate_open"
                             : "round_up")
                         : "gate_closed"
@@ -151,7 +151,7 @@ namespace ValraVik.Game
 
                 FarmClock clock = sim.Clock;
                 // The count check is needed because All is true on an empty list.
-                if (clock.IsNight && s.Animals.Count > 0 && s.Animals.All(a => a.Activity == AnimalActivity.Home))
+                if (clock.IsNight && s.Animals.Count > 0 && s.Animals.All(a => a.Activity == AnimalActivity.Sleep))
                 {
                     yield return Shot("pens_night");
                     BuildingState[] pens = s.Buildings.Where(p => r.Animals.ForPen(p.Type) != null).ToArray();

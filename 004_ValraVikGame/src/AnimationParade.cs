@@ -11,15 +11,15 @@ namespace ValraVik.Game
     public sealed class AnimationParade : MonoBehaviour
     {
         private static readonly Page[] Pages = {
-            new("Andar", new Act("idle", "Quieto · frente", CatFacing.Forward), new Act("idle", "Quieto · perfil", CatFacing.Side), new Act("idle", "Quieto · espalda", CatFacing.Back), new Act("walk", "Caminar · frente", CatFacing.Forward), new Act("walk", "Caminar · perfil", CatFacing.Side), new Act("walk", "Caminar · espalda", CatFacing.Back), new Act("run", "Correr · perfil", CatFacing.Side), new Act("run", "Correr · frente", CatFacing.Forward)),
+            new("Andar", new Act("idle", "Quieto · frente", CatFacing.Front), new Act("idle", "Quieto · perfil", CatFacing.Side), new Act("idle", "Quieto · espalda", CatFacing.Back), new Act("walk", "Caminar · frente", CatFacing.Front), new Act("walk", "Caminar · perfil", CatFacing.Side), new Act("walk", "Caminar · espalda", CatFacing.Back), new Act("run", "Correr · perfil", CatFacing.Side), new Act("run", "Correr · frente", CatFacing.Front)),
             new("En el campo", new Act("plow", "Arar", CatFacing.Side), new Act("plant", "Sembrar", CatFacing.Side), new Act("water", "Regar", CatFacing.Side), new Act("weed", "Quitar maleza", CatFacing.Side), new Act("clear", "Desbrozar", CatFacing.Side), new Act("harvest_pull", "Arrancar", CatFacing.Side, product: "carrot"), new Act("harvest_pick", "Recoger", CatFacing.Side, product: "lettuce"), new Act("harvest_lift", "Levantar", CatFacing.Side, product: "pumpkin"), new Act("harvest_reach", "Alcanzar", CatFacing.Side, product: "apple")),
             new("Cosechas", PageKind.Harvests, new Act("harvest_pull", "Zanahoria", CatFacing.Side, product: "carrot"), new Act("harvest_pick", "Lechuga", CatFacing.Side, product: "lettuce"), new Act("harvest_lift", "Calabaza", CatFacing.Side, product: "pumpkin"), new Act("harvest_reach", "Manzana", CatFacing.Side, product: "apple")),
-            new("Bosque, cantera y obras", new Act("chop", "Talar", CatFacing.Side), new Act("quarry", "Picar piedra", CatFacing.Side), new Act("hammer", "Construir", CatFacing.Side), new Act("carry_log", "Cargar tronco · perfil", CatFacing.Side), new Act("carry_log", "Cargar tronco · frente", CatFacing.Forward), new Act("carry_log", "Cargar tronco · espalda", CatFacing.Back)),
-            new("Llevar la cosecha", new Act("carry", "Cargar · perfil", CatFacing.Side), new Act("carry", "Cargar · frente", CatFacing.Forward), new Act("carry", "Cargar · espalda", CatFacing.Back), new Act("run", "Correr · espalda", CatFacing.Back)),
-            new("Momentos", new Act("eat", "Comer", CatFacing.Forward), new Act("sleep", "Dormir", CatFacing.Forward), new Act("wave", "Saludar", CatFacing.Forward), new Act("trip", "Tropezar", CatFacing.Side), new Act("lifted", "Levantado (pánico)", CatFacing.Forward), new Act("dropped", "Soltado", CatFacing.Forward)),
-            new("Uniformes por oficio", new Act("walk", "Granjero", CatFacing.Forward, CatJob.Farmer), new Act("walk", "Leñador", CatFacing.Forward, CatJob.Lumberjack), new Act("walk", "Constructor", CatFacing.Forward, CatJob.Builder), new Act("walk", "Cargador", CatFacing.Forward, CatJob.Porter), new Act("walk", "Cocinero", CatFacing.Forward, CatJob.Cook), new Act("idle", "Capataz (sin uniforme)", CatFacing.Forward)),
-            new("Nuevas animaciones", new Act("eat_table", "Comer en la mesa · frente", CatFacing.Forward), new Act("eat_table", "Comer en la mesa · espalda", CatFacing.Back), new Act("bristle", "Erizarse · frente", CatFacing.Forward), new Act("bristle", "Erizarse · perfil", CatFacing.Side), new Act("ko", "K.O.", CatFacing.Forward), new Act("ko_fall", "Caer K.O.", CatFacing.Side), new Act("merchant_walk", "Mercader camina", CatFacing.Side), new Act("merchant_sell", "Mercader vende", CatFacing.Forward)),
-            new("La cocina", new Act("cook", "Cocinar", CatFacing.Side, CatJob.Cook), new Act("carry_pot", "Llevar la olla · perfil", CatFacing.Side, CatJob.Cook), new Act("carry_pot", "Llevar la olla · frente", CatFacing.Forward, CatJob.Cook), new Act("carry_pot", "Llevar la olla · espalda", CatFacing.Back, CatJob.Cook), new Act("eat_table", "Comer en la mesa", CatFacing.Forward), new Act("eat", "Comer guiso en casa", CatFacing.Forward)),
+            new("Bosque, cantera y obras", new Act("chop", "Talar", CatFacing.Side), new Act("quarry", "Picar piedra", CatFacing.Side), new Act("hammer", "Construir", CatFacing.Side), new Act("carry_log", "Cargar tronco · perfil", CatFacing.Side), new Act("carry_log", "Cargar tronco · frente", CatFacing.Front), new Act("carry_log", "Cargar tronco · espalda", CatFacing.Back)),
+            new("Llevar la cosecha", new Act("carry", "Cargar · perfil", CatFacing.Side), new Act("carry", "Cargar · frente", CatFacing.Front), new Act("carry", "Cargar · espalda", CatFacing.Back), new Act("run", "Correr · espalda", CatFacing.Back)),
+            new("Momentos", new Act("eat", "Comer", CatFacing.Front), new Act("sleep", "Dormir", CatFacing.Front), new Act("wave", "Saludar", CatFacing.Front), new Act("trip", "Tropezar", CatFacing.Side), new Act("lifted", "Levantado (pánico)", CatFacing.Front), new Act("dropped", "Soltado", CatFacing.Front)),
+            new("Uniformes por oficio", new Act("walk", "Granjero", CatFacing.Front, CatJob.Farmer), new Act("walk", "Leñador", CatFacing.Front, CatJob.Woodcutter), new Act("walk", "Constructor", CatFacing.Front, CatJob.Builder), new Act("walk", "Cargador", CatFacing.Front, CatJob.Carrier), new Act("walk", "Cocinero", CatFacing.Front, CatJob.Cook), new Act("idle", "Capataz (sin uniforme)", CatFacing.Front)),
+            new("Nuevas animaciones", new Act("eat_table", "Comer en la mesa · frente", CatFacing.Front), new Act("eat_table", "Comer en la mesa · espalda", CatFacing.Back), new Act("bristle", "Erizarse · frente", CatFacing.Front), new Act("bristle", "Erizarse · perfil", CatFacing.Side), new Act("ko", "K.O.", CatFacing.Front), new Act("ko_fall", "Caer K.O.", CatFacing.Side), new Act("merchant_walk", "Mercader camina", CatFacing.Side), new Act("merchant_sell", "Mercader vende", CatFacing.Front)),
+            new("La cocina", new Act("cook", "Cocinar", CatFacing.Side, CatJob.Cook), new Act("carry_pot", "Llevar la olla · perfil", CatFacing.Side, CatJob.Cook), new Act("carry_pot", "Llevar la olla · frente", CatFacing.Front, CatJob.Cook), new Act("carry_pot", "Llevar la olla · espalda", CatFacing.Back, CatJob.Cook), new Act("eat_table", "Comer en la mesa", CatFacing.Front), new Act("eat", "Comer guiso en casa", CatFacing.Front)),
             new("Peleas", PageKind.Clouds),
             new("Emociones", PageKind.Emotes),
             new("Casa y chozas", PageKind.Homes),
@@ -72,7 +72,7 @@ namespace ValraVik.Game
         {
             PageKind.Cats or PageKind.Harvests => System.Linq.Enumerable.Any(candidate.Acts, a => HasClip(a.Action, a.Facing)),
             PageKind.Clouds => System.Linq.Enumerable.Any(new[] { 2, 3, 5 }, count => props?.Effect(PaintedEffect.CloudFor(count)) != null),
-            PageKind.Emotes => HasClip("idle", CatFacing.Forward) && System.Linq.Enumerable.Any((EmoteId[])Enum.GetValues(typeof(EmoteId)), e => PaintedPropLibrary.LoadEmote(e) != null),
+            PageKind.Emotes => HasClip("idle", CatFacing.Front) && System.Linq.Enumerable.Any((EmoteId[])Enum.GetValues(typeof(EmoteId)), e => PaintedPropLibrary.LoadEmote(e) != null),
             _ => System.Linq.Enumerable.Any(System.Linq.Enumerable.Range(candidate.Kind == PageKind.Homes ? 0 : 6, candidate.Kind == PageKind.Homes ? 6 : BuildingKeys.Length - 6), i => props?.Building(BuildingKeys[i], BuildingStates[i]) != null)
         };
 
@@ -94,7 +94,7 @@ namespace ValraVik.Game
             // n is the item's 1-based slot on the page, and n * 0.37 % 1 staggers neighbours (n =
             // 1, 2, 3 gives 0.37, 0.74, 0.11). Harvest motions take 0 instead, so they start
             // together with their HarvestTime clock, which begins at zero.
-            item.Cat = PaintedCatView.Create(item.Root, CatHeight, PaintedHarvest.IsClip(act.Action) ? 0f : n * 0.37f % 1f, act.Job == CatJob.Idle ? 0 : n, 11 + n * 7, ValraVik.Character.CatAppearance.Default());
+            item.Cat = PaintedCatView.Create(item.Root, CatHeight, PaintedHarvest.IsClip(act.Action) ? 0f : n * 0.37f % 1f, act.Job == CatJob.None ? 0 : n, 11 + n * 7, ValraVik.Character.CatAppearance.Default());
             // Extra height leaves room for the emote bubble above the cat.
             item.Width = CatHeight; item.Height = CatHeight * (emote != null ? 1.65f : 1.2f);
             if (emote != null) { item.Bubble = CatEmoteBubble.Create(item.Root, CatHeight); item.Bubble.Show(emote, true); }
@@ -131,7 +131,7 @@ namespace ValraVik.Game
                 case PageKind.Emotes:
                     // EmoteLabels is indexed by the enum's integer value, so its order must follow
                     // EmoteId. An emote value past the last label throws here.
-                    foreach (EmoteId emote in Enum.GetValues(typeof(EmoteId))) if (PaintedPropLibrary.LoadEmote(emote) != null) AddCat(new Act("idle", EmoteLabels[(int)emote], CatFacing.Forward), emote);
+                    foreach (EmoteId emote in Enum.GetValues(typeof(EmoteId))) if (PaintedPropLibrary.LoadEmote(emote) != null) AddCat(new Act("idle", EmoteLabels[(int)emote], CatFacing.Front), emote);
                     break;
                 default:
                     int first = current.Kind == PageKind.Homes ? 0 : 6, count2 = current.Kind == PageKind.Homes ? 6 : BuildingKeys.Length;
@@ -272,7 +272,7 @@ namespace ValraVik.Game
         /// The default Job of Idle means no uniform; AddCat then passes 0 instead of the slot
         /// number.
         /// </summary>
-        private readonly struct Act { public readonly string Action, Label, Product; public readonly CatFacing Facing; public readonly CatJob Job; public Act(string a, string l, CatFacing f, CatJob j = CatJob.Idle, string product = null) { Action = a; Label = l; Facing = f; Job = j; Product = product; } }
+        private readonly struct Act { public readonly string Action, Label, Product; public readonly CatFacing Facing; public readonly CatJob Job; public Act(string a, string l, CatFacing f, CatJob j = CatJob.None, string product = null) { Action = a; Label = l; Facing = f; Job = j; Product = product; } }
         private sealed class Item { public Transform Root; public string Label, Key, State; public Act Act; public PaintedCatView Cat; public CatEmoteBubble Bubble; public PaintedCard Card; public PaintedBuildingView Living; public float Width, Height; public double HarvestTime; public readonly Dictionary<string, int> Stock = new(); public readonly List<string> Goods = new(); }
         private readonly struct Page { public readonly string Title; public readonly Act[] Acts; public readonly PageKind Kind; public Page(string title, params Act[] acts) { Title = title; Acts = acts; Kind = PageKind.Cats; } public Page(string title, PageKind kind, params Act[] acts) { Title = title; Acts = acts; Kind = kind; } }
     }

@@ -36,7 +36,7 @@ namespace ValraVik.Game
         public bool IsBlueprint(int cell)
         {
             var b = game.Simulation.Buildings.At(cell);
-            return b != null && b.Stage != BuildingStage.Structure;
+            return b != null && b.Stage != BuildingStage.Done;
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace ValraVik.Game
                 wood = delivered;
                 this.stone = stone;
                 heading.text = FarmText.Format("build.title", FarmText.Get(BuildingTool.NameKey(b.Type)),
-                    FarmText.Get(b.Stage == BuildingStage.Blueprint ? "build.blueprint" : "build.structure"));
+                    FarmText.Get(b.Stage == BuildingStage.Build0 ? "build.blueprint" : "build.structure"));
                 progress.text = FarmText.Format("build.progress", percent);
                 var missing = "";
                 foreach (var item in rules.Costs)
@@ -131,7 +131,7 @@ namespace ValraVik.Game
                 }
                 else
                 {
-                    s.OrderAvatar(anchor, AvatarOrderKind.BuildBlueprint, null);
+                    s.OrderAvatar(anchor, AvatarOrderKind.Build, null);
                 }
                 close();
             }
@@ -173,7 +173,7 @@ namespace ValraVik.Game
             var pending = s.PendingPlotOrder(anchor) != null;
             var confirmEnabled = pending || s.State.AvatarOrders.Count < 12;
             // Only an unbuilt blueprint that is not a fence segment can be moved.
-            var movable = b.Stage == BuildingStage.Blueprint && !FarmFence.Segment(b.Type);
+            var movable = b.Stage == BuildingStage.Build0 && !FarmFence.Segment(b.Type);
             var tips = new[] {
                 pending ? "common.cancel_order" : "build.build_here",
                 "build.move_blueprint",
@@ -242,7 +242,7 @@ namespace ValraVik.Game
                 }
                 else
                 {
-                    s.OrderAvatar(anchor, AvatarOrderKind.BuildBlueprint, null);
+                    s.OrderAvatar(anchor, AvatarOrderKind.Build, null);
                 }
                 close();
             }

@@ -105,7 +105,7 @@ namespace ValraVik.Game
             {
                 return null;
             }
-            PaintedPropLibrary.SpriteEntry painted = library.Building(BuildingView.PaintedKey(id), IconState(id));
+            PaintedBuildingState painted = library.Building(BuildingView.PaintedKey(id), IconState(id));
             // Null means no painted picture, and callers then fall back to the sign icon.
             return painted == null || painted.Sprite == null ? null : painted.Sprite.texture;
         }
@@ -339,7 +339,7 @@ namespace ValraVik.Game
             BuildingState building = game.Simulation.Buildings.At(z * game.Simulation.State.Width + x);
             // Foundations are never cancelled from here. Cancel is only reached once both checks
             // pass.
-            return building != null && building.Stage != BuildingStage.Foundation
+            return building != null && building.Stage != BuildingStage.Build1
                 && game.Simulation.Buildings.Cancel(building.Id);
         }
 

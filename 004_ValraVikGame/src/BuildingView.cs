@@ -96,7 +96,7 @@ namespace ValraVik.Game
             bool two = type == "hut" || type == "quarry_shed";
             // Campfire parts depend only on the lit state. Only hut and quarry_shed have a build1
             // model; every other type shows build0 for that stage.
-            return prefix + (stage == BuildingStage.Complete ? "_done" : stage == BuildingStage.Build1 && two ? "_build1" : "_build0");
+            return prefix + (stage == BuildingStage.Done ? "_done" : stage == BuildingStage.Build1 && two ? "_build1" : "_build0");
         }
         public static bool IsLit(BuildingState b, FarmState state, FarmRules rules) { return BuildingSystem.IsCampfireLit(b, state, rules); }
         public static string PaintedKey(string type)
@@ -117,7 +117,7 @@ namespace ValraVik.Game
                 var pondView = PondView.Create(pondRoot.transform, rules, b);
                 return new Site { Root = pondRoot, Pond = pondView, Painted = pondView.Ground };
             }
-            EnvironmentModel model = b.Type == "hut" ? EnvironmentModel.Cabin : b.Type == "campfire" ? EnvironmentModel.Campfire : b.Type == "quarry_shed" ? EnvironmentModel.Watchtower : EnvironmentModel.Homestead;
+            EnvironmentModel model = b.Type == "hut" ? EnvironmentModel.Cabin : b.Type == "campfire" ? EnvironmentModel.Campfire : b.Type == "quarry_shed" ? EnvironmentModel.Quarry : EnvironmentModel.Hut;
             // Painted-only types never spawn a model, so they always use the fallback and stay
             // non-imported.
             bool painted = b.Type == "path" || b.Type == "table" || FarmAnimals.Building(b.Type) || FarmFence.Segment(b.Type);
@@ -289,13 +289,13 @@ namespace ValraVik.Game
         public PaintedBuildingView Home(int id)
         {
             // Returns a view only for a complete site whose card is showing.
-            return sites.TryGetValue(id, out var site) && site.Stage == BuildingStage.Complete && site.Painted != null && site.Painted.gameObject.activeSelf ? site.Living : null;
+            return sites.TryGetValue(id, out var site) && site.Stage == BuildingStage.Done && site.Painted != null && site.Painted.gameObject.activeSelf ? site.Living : null;
         }
         public int PickAnimalPlace(Ray ray)
         {
             if (!rules.AnimalsEnabled || state == null) return -1;
             // Returns a row-major cell index, y * width + x, or -1 if there is none.
-            foreach (var b in state.Buildings) if (FarmAnimals.Building(b.Type) && b.Stage == BuildingStage.Complete && sites.TryGetValue(b.Id, out var site) && site.Root.activeSelf && site.Painted != null && site.Painted.gameObject.activeSelf && FarmView.HitCard(site.Painted, ray)) return (int)b.Origin.Y * rules.Grid.Width + (int)b.Origin.X;
+            foreach (var b in state.Buildings) if (FarmAnimals.Building(b.Type) && b.Stage == BuildingStage.Done && sites.TryGetValue(b.Id, out var site) && site.Root.activeSelf && site.Painted != null && site.Painted.gameObject.activeSelf && FarmView.HitCard(site.Painted, ray)) return (int)b.Origin.Y * rules.Grid.Width + (int)b.Origin.X;
             return -1;
         }
         public void CollectCardCandidates(Camera camera, List<PickCandidate> result)
@@ -341,13 +341,13 @@ namespace ValraVik.Game
                 // building moved and rebuild the site.
                 if (!sites.TryGetValue(b.Id, out Site s)) { sites.Add(b.Id, s = Create(b)); s.Origin = b.Origin; s.Rotation = b.Rotation; bounds = true; }
                 // Sites off visible islands are hidden. Finished paths are hidden as well.
-                s.Root.SetActive(islands.Visible(s.Root.transform.localPosition) && (b.Type != "path" || b.Stage != BuildingStage.Complete));
+                s.Root.SetActive(islands.Visible(s.Root.transform.localPosition) && (b.Type != "path" || b.Stage != BuildingStage.Done));
                 // Ponds handle their own display and skip the rest of this pass.
                 if (s.Pond != null) { s.Pond.Show(); continue; }
                 bool lit = IsLit(b, state, rules); bool winter = season == Season.Winter;
                 // While a painted campfire view exists, it owns the fire state. Its Lit value
                 // replaces the rules result for the rest of this pass.
-                if (s.Living != null && b.Type == "campfire") { bool cooking=false; foreach (var h in state.Helpers) if (h.Phase==HelperPhase.Cook&&h.CookSite==b.Id){cooking=true;break;} s.Living.SetCooking(cooking); s.Living.ShowState(b.Stage==BuildingStage.Complete?"unlit":"build"); s.Living.TickCampfire(lit,dt); lit=s.Living.Lit; }
+                if (s.Living != null && b.Type == "campfire") { bool cooking=false; foreach (var h in state.Helpers) if (h.Phase==HelperPhase.Cooking&&h.CookSite==b.Id){cooking=true;break;} s.Living.SetCooking(cooking); s.Living.ShowState(b.Stage==BuildingStage.Done?"unlit":"build"); s.Living.TickCampfire(lit,dt); lit=s.Living.Lit; }
                 // Site.Stage starts at -1, so the first refresh always runs this block. After
                 // that, parts are toggled only when the stage, the lit state or the season
                 // changes.
@@ -361,14 +361,14 @@ namespace ValraVik.Game
                         // are switched. Every other part keeps its own active state.
                         if (name.EndsWith("_build0", StringComparison.Ordinal) || name.EndsWith("_build1", StringComparison.Ordinal) || name.EndsWith("_done", StringComparison.Ordinal) || name == "campfire_unlit" || name == "campfire_lit")
                             s.Parts[i].gameObject.SetActive(name == part);
-                        if (name == "snow") s.Parts[i].gameObject.SetActive(winter && b.Stage == BuildingStage.Complete);
+                        if (name == "snow") s.Parts[i].gameObject.SetActive(winter && b.Stage == BuildingStage.Done);
                     }
                     s.Stage = b.Stage; s.Lit = lit; s.Winter = winter;
                 }
                 // The blueprint tint shows only before anything has been delivered. A single item
                 // with a count above zero switches the site to real materials, for example cabin
                 // logs 1/6.
-                bool tinted = b.Stage != BuildingStage.Complete; foreach (var item in b.Delivered) if (item.Value>0) tinted = false;
+                bool tinted = b.Stage != BuildingStage.Done; foreach (var item in b.Delivered) if (item.Value>0) tinted = false;
                 // ShowDug runs only for tinted sites, so the turned-earth sprite is created lazily
                 // on the first refresh that needs it.
                 bool showDug = tinted && ShowDug(s, b);
@@ -380,11 +380,11 @@ namespace ValraVik.Game
                     string visual = FarmProducers.Station(b.Type) ? FarmProducers.VisualState(state, b) : FarmAnimals.Building(b.Type) ? AnimalPresentation.BuildingState(b, state) : b.Type == "table" ? "empty" : PaintedPropRules.BuildingState(b.Type, b.Stage, lit, tinted, b.Rotation, b.CompostOrganics, b.CompostGrade, b.HoneyWildflower + b.HoneyTree + b.HoneyPlain);
                     // A finished, untinted campfire always asks for "unlit". The living view draws
                     // the fire on top of it.
-                    if (s.Living != null && b.Type == "campfire" && b.Stage == BuildingStage.Complete && !tinted) visual = "unlit";
+                    if (s.Living != null && b.Type == "campfire" && b.Stage == BuildingStage.Done && !tinted) visual = "unlit";
                     var image = images.Building(PaintedKey(b), visual);
                     // If an animal building has no state-specific image, it falls back to the
                     // plain type key with done/build0.
-                    if (image == null && FarmAnimals.Building(b.Type)) image = images.Building(b.Type, b.Stage == BuildingStage.Complete ? "done" : "build0");
+                    if (image == null && FarmAnimals.Building(b.Type)) image = images.Building(b.Type, b.Stage == BuildingStage.Done ? "done" : "build0");
                     // The model, painted card and contact shadow are mutually exclusive with the
                     // dug ground. With an image the card replaces the model.
                     s.Model.SetActive(image == null && !showDug);
@@ -410,8 +410,8 @@ namespace ValraVik.Game
                 }
                 s.Animal?.Refresh(state,timer);
                 if(s.Smoke!=null){bool on=s.Root.activeSelf&&FarmProducers.Running(state,b);s.Smoke.SetVisible(on);if(on&&Camera.main!=null)s.Smoke.Draw(Camera.main,timer);}
-                if(s.Spray!=null){bool on=s.Root.activeSelf&&b.Stage==BuildingStage.Complete&&SprinklerSpray.Active(timer,b.Id,weather,season,phase);s.Spray.SetVisible(on);if(on&&Camera.main!=null)s.Spray.Draw(Camera.main,timer);}
-                if(s.Bees!=null){bool on=s.Root.activeSelf&&b.Stage==BuildingStage.Complete;s.Bees.SetVisible(on);if(on&&Camera.main!=null)s.Bees.Draw(Camera.main,b,timer);}
+                if(s.Spray!=null){bool on=s.Root.activeSelf&&b.Stage==BuildingStage.Done&&SprinklerSpray.Active(timer,b.Id,weather,season,phase);s.Spray.SetVisible(on);if(on&&Camera.main!=null)s.Spray.Draw(Camera.main,timer);}
+                if(s.Bees!=null){bool on=s.Root.activeSelf&&b.Stage==BuildingStage.Done;s.Bees.SetVisible(on);if(on&&Camera.main!=null)s.Bees.Draw(Camera.main,b,timer);}
                 // Sites without cards show their model unless dug ground replaces it.
                 if (s.Painted == null) s.Model.SetActive(!showDug);
                 // DirtyMaterials starts true, so the first refresh always assigns materials. After
@@ -430,7 +430,7 @@ namespace ValraVik.Game
             if (state == null) return;
             foreach (var b in state.Buildings)
             {
-                if (b.Stage == BuildingStage.Complete || !sites.ContainsKey(b.Id) || !sites[b.Id].Root.activeSelf) continue;
+                if (b.Stage == BuildingStage.Done || !sites.ContainsKey(b.Id) || !sites[b.Id].Root.activeSelf) continue;
                 var point = camera.WorldToScreenPoint(sites[b.Id].Root.transform.position + Vector3.up * (b.Type == "hut" ? 1.9f : .7f));
                 // Points behind the camera have z at or below zero and get no chips.
                 if (point.z <= 0) continue;

@@ -116,11 +116,11 @@ namespace ValraVik.Game
             switch (job)
             {
                 case CatJob.Farmer: return "#6FA35A";
-                case CatJob.Sawyer: return "#A0522D";
-                case CatJob.Heater: return "#4F86C6";
-                case CatJob.Forester: return "#E8C547";
-                case CatJob.Ranger: return "#F2EEE6";
-                case CatJob.Guardian: return "#C0392B";
+                case CatJob.Woodcutter: return "#A0522D";
+                case CatJob.Cook: return "#4F86C6";
+                case CatJob.Carrier: return "#E8C547";
+                case CatJob.Rancher: return "#F2EEE6";
+                case CatJob.Builder: return "#C0392B";
                 default: return "#FFFFFF";
             }
         }
@@ -132,7 +132,7 @@ namespace ValraVik.Game
             {
                 // Hidden when accessories are off, when there is no brain, or when the cat is
                 // idle.
-                uniform.enabled = FarmUiSettings.Accessories && brain != null && brain.Job != CatJob.Idle;
+                uniform.enabled = FarmUiSettings.Accessories && brain != null && brain.Job != CatJob.None;
             }
 
             if (brain == null)

@@ -68,7 +68,7 @@ public static class CatEmotes
             "check-crops" => EmoteId.Idea, "sulk" or "sad-goodbye" or "feel" => EmoteId.Sulk, "trip" or "overtime" => EmoteId.Nervous, _ => null,
         };
         // A sleeping cat never shows Tired.
-        return activity == Activity.Sleeping && emote == EmoteId.Tired ? null : emote;
+        return activity == Activity.Sleep && emote == EmoteId.Tired ? null : emote;
     }
 
     /// <summary>The most pressing need as an emote: hurt first, then hunger, tiredness, wetness, mood, company and fun.</summary>

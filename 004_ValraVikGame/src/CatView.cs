@@ -1,7 +1,6 @@
 using UnityEngine;
 using ValraVik.Core;
 using ValraVik.Character;
-using ValraVik.Character.Data;
 
 namespace ValraVik.Game
 {
@@ -260,7 +259,7 @@ namespace ValraVik.Game
         }
 
         static bool Working(HelperState helper) =>
-            helper.Activity == Activity.Paint || helper.Activity == Activity.Hammer || helper.Activity == Activity.Chop ||
+            helper.Activity == Activity.Paint || helper.Activity == Activity.Hammer || helper.Activity == Activity.Fell ||
             helper.Activity == Activity.Quarry || helper.Activity == Activity.Clear || helper.Activity == Activity.Weed ||
             helper.Activity == Activity.Plow || helper.Activity == Activity.Plant || helper.Activity == Activity.Water ||
             helper.Activity == Activity.Harvest;
@@ -306,7 +305,7 @@ namespace ValraVik.Game
             }
 
             // A resting cat steps a little in front of its spot, unless that lands inside a model.
-            if (helper.Phase == HelperPhase.Rest || helper.Phase == HelperPhase.Flop) {
+            if (helper.Phase == HelperPhase.Rest || helper.Phase == HelperPhase.OutsideRest) {
                 Vector3 spot = GridPresentation.AtHeight(rules.Grid.ToWorld(helper.Position), 0f);
                 // The forward step of 0.6 is in world units and is not scaled.
                 Vector3 front = spot + new Vector3((id % 3 - 1) * 0.3f * SizeScale, 0, -0.6f);
@@ -396,7 +395,7 @@ namespace ValraVik.Game
                 transform.position = doorPoint + Vector3.back * (0.18f * (1 - interior.Progress));
             else if (InsideHome) transform.position = doorPoint;
             else if (rules.AnimalsEnabled && wasInAhumadero
-                  && helper.Phase == HelperPhase.SlaughterIndoors)
+                  && helper.Phase == HelperPhase.InsideAhumadero)
                 // While the cat stays in the smokehouse it is held on its target without easing.
                 transform.position = Target(helper);
             else transform.position = Vector3.Lerp(transform.position, wantsInside ? doorPoint : Target(helper),
@@ -453,7 +452,7 @@ namespace ValraVik.Game
             // Working cats face along the row they work; painting, crop-patch jobs and everything else
             // follow the facing vector. The direction is then taken relative to the camera's yaw.
             bool working = Working(helper);
-            Vector3 screen = working && helper.Activity != Activity.Paint && helper.Task?.Type != TaskType.CropPatch
+            Vector3 screen = working && helper.Activity != Activity.Paint && helper.Task?.Type != TaskType.PlantTree
                 ? Vector3.right
                 : new Vector3(helper.Facing.X, 0, helper.Facing.Y);
             // Walking through a doorway faces straight in or straight out.
@@ -535,7 +534,7 @@ namespace ValraVik.Game
             {
                 case Activity.Hammer: case Activity.Paint: rig.SetProp("hammer", null); break;
                 case Activity.CarryLog: rig.SetProp("log", null); break;
-                case Activity.Chop: rig.SetProp("axe", null); break;
+                case Activity.Fell: rig.SetProp("axe", null); break;
                 case Activity.Quarry: rig.SetProp("pickaxe", null); break;
                 // The carried thing is visibly what the cat lifted: a log for wood, a stone, or a
                 // crop tinted in its own colour.
@@ -562,13 +561,13 @@ namespace ValraVik.Game
                 && carriedId != null && PaintedPropLibrary.Current?.Good(carriedId) != null)
                 painterAction = "carry_goods";
             painted?.SetPile(helper);
-            if (painterOnly == null && helper.Activity == Activity.Plant && helper.Task?.Type == TaskType.RetrieveCompost)
+            if (painterOnly == null && helper.Activity == Activity.Plant && helper.Task?.Type == TaskType.CollectCompost)
                 painterAction = "fertilise";
             if (painterOnly == null && helper.Activity == Activity.Harvest
-                && helper.Task?.Type == TaskType.GatherHoney)
+                && helper.Task?.Type == TaskType.CollectHoney)
                 painterAction = "honey";
             if (painterOnly == null && helper.Activity == Activity.Cook
-                && helper.Task?.Type == TaskType.Cook
+                && helper.Task?.Type == TaskType.RunStation
                 && rules.Cooking.Dish(helper.Task.CropId)?.Station == "press")
                 painterAction = "crank";
             // Tier 1 when the cat has no brain or no job.
@@ -604,7 +603,7 @@ namespace ValraVik.Game
             if (audioActivity != activity) { fallbackAudioTime = 0; audioImpact = default; audioActivity = activity; }
             // These fixed lengths apply only when no rig clip was found.
             double fallbackDuration = audioClip != null ? audioClip.length
-                : (activity == Activity.Quarry ? 1d : (activity == Activity.Chop ? 0.9 : 0.8));
+                : (activity == Activity.Quarry ? 1d : (activity == Activity.Fell ? 0.9 : 0.8));
             double clipDuration = fallbackDuration, time = fallbackAudioTime, impactAt = clipDuration * 0.52;
             var paintedClip = painted != null ? painted.PlaybackClip : null;
             if (paintedClip != null)

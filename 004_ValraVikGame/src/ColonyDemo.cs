@@ -160,7 +160,7 @@ namespace ValraVik.Game
             if (game == null || game.Simulation == null || game.CameraRig == null || cats.Count < 2) return;
             // Phase timers run on game-scaled time. Draw divides by the same factor to get
             // real-time animation deltas back.
-            float speed = Mathf.Clamp(game.Speed, 1, 8);
+            float speed = Mathf.Clamp((float)game.Speed, 1, 8);
             float dt = Time.deltaTime * speed;
             t += dt;
             // Phases: 0 waits, then spawns the cats; 1 walks to storage; 2 walks to the rim; 3

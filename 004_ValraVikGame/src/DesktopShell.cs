@@ -33,6 +33,8 @@ public enum ShellEventKind
     DisplayChanged,
     Click,
     Cursor,
+    ShellIdle,
+    Activate,
 }
 
 public enum WallpaperState

@@ -43,8 +43,8 @@ namespace ValraVik.Game
                 // -1, and the grass flag short-circuits before weeds is indexed.
                 var inside = x >= 0 && z >= 0 && x < grid.Width && z < grid.Height;
                 var cell = inside ? z * grid.Width + x : -1;
-                var grass = !inside || land[cell] == Land.Empty;
-                var soil = inside && land[cell] == Land.Soil;
+                var grass = !inside || land[cell] == Land.Wild;
+                var soil = inside && land[cell] == Land.Clear;
                 if (!grass && !soil && !weeds[cell]) continue;
                 var random = new Random(seed * 7919 + x * 104729 + z * 13007);
                 // Next(2) yields 0 or 1. That gives three or four tall and medium clumps, two or
@@ -88,7 +88,7 @@ namespace ValraVik.Game
                         if (tier < 2 && InClearing(clearings, point,
                                 tier == 0 ? TallClearing : MediumClearing)) continue;
                         cards.Add(new GrassCardInstance(new Vector2Int(x, z),
-                            new Vector3(point.x, 0.012f, point.y), height, yaw, inForest && tier == 2 ? GrassTier.Star : (GrassTier)tier, cross));
+                            new Vector3(point.x, 0.012f, point.y), height, yaw, inForest && tier == 2 ? GrassTier.Undergrowth : (GrassTier)tier, cross));
                     }
                 }
             }
@@ -156,7 +156,7 @@ namespace ValraVik.Game
                 var inside = x >= 0 && z >= 0 && x < grid.Width && z < grid.Height;
                 // Flowers go only on empty, non-forest grid cells; off-grid cells inside the
                 // outline count as lawn.
-                if (inside && land[z * grid.Width + x] != Land.Empty) continue;
+                if (inside && land[z * grid.Width + x] != Land.Wild) continue;
                 if (inside && forest != null && forest[z * grid.Width + x]) continue;
                 var origin = GridPresentation.OnPlane(grid.ToWorld(x, z));
                 if (!IslandBuilder.Contains(outline, origin)) continue;
@@ -192,7 +192,7 @@ namespace ValraVik.Game
                     if (season != Season.Spring) {
                         surface = roll < 0.45 ? EnvironmentSurface.FlowerWhite
                                 : roll < 0.8 ? EnvironmentSurface.FlowerYellow
-                                : EnvironmentSurface.FlowerPink;
+                                : EnvironmentSurface.FlowerOrange;
                         height = 0.22f + size * 0.14f;
                     }
                     // The card is built, consuming its yaw draw, before the season filter, so

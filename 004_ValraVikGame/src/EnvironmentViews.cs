@@ -24,6 +24,22 @@ public enum EnvironmentSurface
 
 public enum SoilPlotKind { Wild, Cleared, Tilled, Built, Forest, Path }
 
+/// <summary>
+/// One surface's texture, tints and card flag; Season is set only on the seasonal copies.
+/// </summary>
+public sealed class EnvironmentMaterialDefinition
+{
+    public readonly EnvironmentSurface Surface;
+    public readonly string ResourcePath, Tint, TintB;
+    public readonly bool Card;
+    public readonly Season? Season;
+
+    public EnvironmentMaterialDefinition(EnvironmentSurface surface, string resourcePath, string tint, string secondary, bool card, Season? season = null)
+    {
+        Surface = surface; ResourcePath = resourcePath; Tint = tint; TintB = secondary; Card = card; Season = season;
+    }
+}
+
 public enum GrassTier { Tall, Medium, Low, Undergrowth }
 
 /// <summary>
@@ -61,9 +77,9 @@ public sealed class SoilPlots
     /// Precedence: a path wins over a resource, a resource over farm land, and untilled farm land
     /// reads as Cleared.
     /// </summary>
-    public static SoilPlotKind KindOf(CellState cell) => cell.Path ? SoilPlotKind.Path : cell.Resource is not null ? SoilPlotKind.Forest : cell.Land == Land.Farm && cell.Soil != Soil.Untilled ? SoilPlotKind.Tilled : cell.Land == Land.Farm ? SoilPlotKind.Cleared : cell.Land == Land.Built ? SoilPlotKind.Built : SoilPlotKind.Wild;
+    public static SoilPlotKind KindOf(CellState cell) => cell.Path ? SoilPlotKind.Path : cell.Resource is not null ? SoilPlotKind.Forest : cell.Land == Land.Clear && cell.Soil != Soil.Untilled ? SoilPlotKind.Tilled : cell.Land == Land.Clear ? SoilPlotKind.Cleared : cell.Land == Land.Built ? SoilPlotKind.Built : SoilPlotKind.Wild;
     /// <summary>The forest start keeps unchanged woodland continuous, while player-made plots remain custom.</summary>
-    public static SoilPlotKind KindFor(FarmState state, CellState cell) => !state.ForestStart ? KindOf(cell) : cell.Land is Land.Wild or Land.Forest ? SoilPlotKind.Forest : !cell.Path && cell.Soil == Soil.Untilled && cell.Land is Land.Farm or Land.Built ? SoilPlotKind.Forest : KindOf(cell);
+    public static SoilPlotKind KindFor(FarmState state, CellState cell) => !state.ForestStart ? KindOf(cell) : cell.Land is Land.Wild or Land.Claimed ? SoilPlotKind.Forest : !cell.Path && cell.Soil == Soil.Untilled && cell.Land is Land.Clear or Land.Built ? SoilPlotKind.Forest : KindOf(cell);
     public void Refresh(FarmState state)
     {
         var visualChanged = !initialized || seed != state.AppearanceSeed;
@@ -92,11 +108,11 @@ public sealed class SoilPlots
     /// Edges 0 to 3 step -x, +x, -z, +z; a step off the grid counts as wild.
     /// </summary>
     public static bool WildEdge(GridRules grid, Land[] land, int x, int z, int edge)
-    { x += edge == 0 ? -1 : edge == 1 ? 1 : 0; z += edge == 2 ? -1 : edge == 3 ? 1 : 0; return x < 0 || z < 0 || x >= grid.Width || z >= grid.Height || land[z * grid.Width + x] == Land.Wild || land[z * grid.Width + x] == Land.Forest; }
+    { x += edge == 0 ? -1 : edge == 1 ? 1 : 0; z += edge == 2 ? -1 : edge == 3 ? 1 : 0; return x < 0 || z < 0 || x >= grid.Width || z >= grid.Height || land[z * grid.Width + x] == Land.Wild || land[z * grid.Width + x] == Land.Claimed; }
     public static List<PlotEdgeTuft> EdgeTufts(GridRules grid, Land[] land, Vector2[] outline, int seed)
     {
         var tufts = new List<PlotEdgeTuft>();
-        for (var y = 0; y < grid.Height; y++) for (var x = 0; x < grid.Width; x++) if (land[y * grid.Width + x] == Land.Farm) for (var edge = 0; edge < 4; edge++) {
+        for (var y = 0; y < grid.Height; y++) for (var x = 0; x < grid.Width; x++) if (land[y * grid.Width + x] == Land.Clear) for (var edge = 0; edge < 4; edge++) {
             if (!WildEdge(grid, land, x, y, edge)) continue;
             // A fresh generator per cell edge keeps each tuft set fixed for a seed, whatever other
             // cells hold.

@@ -59,15 +59,15 @@ namespace ValraVik.Game
                 seconds = 0;
                 // Entering Trapped shows a sulk bubble. Any other new activity passes null
                 // instead.
-                emote.Show(activity == AnimalActivity.Trapped ? EmoteId.Sulk : (EmoteId?)null,
-                    activity == AnimalActivity.Trapped);
+                emote.Show(activity == AnimalActivity.Carried ? EmoteId.Sulk : (EmoteId?)null,
+                    activity == AnimalActivity.Carried);
             }
             // Speed is clamped at zero, so a negative speed freezes the animation rather than
             // running it backwards.
             seconds += dt * Mathf.Max(0f, speed);
             var facing = PaintedAnimalLibrary.Facing(animal.Facing, camera != null ? camera.transform.eulerAngles.y : 0f);
             string clip = PaintedAnimalLibrary.ClipFor(activity);
-            string resolvedFacing = activity == AnimalActivity.Trapped ? "front" : facing.Side;
+            string resolvedFacing = activity == AnimalActivity.Carried ? "front" : facing.Facing;
             // The clip is resolved again only when species, age, motion or facing changes. A null
             // result stays cached until one of these changes.
             if (selectedSpecies != animal.Species || selectedAdult != animal.Adult ||
@@ -85,23 +85,23 @@ namespace ValraVik.Game
             {
                 // Trapped clips never loop, whatever the asset says.
                 int index = PaintedCatPlayback.FrameIndex(seconds, asset.Fps, asset.Frames,
-                    activity != AnimalActivity.Trapped && asset.Loop);
+                    activity != AnimalActivity.Carried && asset.Loop);
                 card.ShowReference(asset.Sprites[index], 1);
                 // Only side-facing sprites get mirrored.
-                card.Renderer.flipX = asset.Facing == "side" && facing.Mirrored && activity != AnimalActivity.Trapped;
+                card.Renderer.flipX = asset.Facing == "side" && facing.Mirrored && activity != AnimalActivity.Carried;
             }
 
             needTimer += dt;
             // The timer resets even when the animal is fed, so the next check waits a full
             // interval.
             if (needTimer >= CatEmotes.NeedInterval(animal.Id) && !emote.Visible &&
-                activity != AnimalActivity.Trapped)
+                activity != AnimalActivity.Carried)
             {
                 needTimer = 0;
                 if (animal.Hunger < rules.Animals.FedAbove)
                     emote.Show(EmoteId.Hungry);
             }
-            emote.Tick(dt, !visible || activity == AnimalActivity.Scattered);
+            emote.Tick(dt, !visible || activity == AnimalActivity.Sleep);
         }
     }
 }

@@ -201,7 +201,7 @@ namespace ValraVik.Game
         public static string FeederState(int feed, int capacity) { return feed <= 0 ? "empty" : feed * 2L >= capacity ? "done" : "half"; }
         public static string FeederKey(string pen) { return pen == "coop" || pen == "duck_house" || pen == "quail_hutch" ? "feeder_grain"
             : pen == "sty" ? "feeder_veg" : "feeder_hay"; }
-        public static string AhumaderoState(HelperPhase phase) { return phase == HelperPhase.RanchOpenLeft ? "open_left" : phase == HelperPhase.RanchOpenRight ? "open_right" : "done"; }
+        public static string AhumaderoState(HelperPhase phase) { return phase == HelperPhase.AtAhumadero ? "open_left" : phase == HelperPhase.LeavingAhumadero ? "open_right" : "done"; }
         public static string BuildingState(BuildingState b, FarmState s)
         {
             if (b.Stage != BuildingStage.Done) return "build0";
@@ -221,7 +221,7 @@ namespace ValraVik.Game
             }
             return "done";
         }
-        public static bool Smoking(BuildingState b, FarmState s) { return b.Type == "ahumadero" && b.Stage == BuildingStage.Done && s.Helpers.Any(h => h.Ranch?.SiteId == b.Id && h.Ranch.Phase == HelperPhase.RanchSmoke); }
+        public static bool Smoking(BuildingState b, FarmState s) { return b.Type == "ahumadero" && b.Stage == BuildingStage.Done && s.Helpers.Any(h => h.Ranch?.SiteId == b.Id && h.Ranch.Phase == HelperPhase.InsideAhumadero); }
         public static AnimalState[] Rows(FarmState s, FarmRules r, BuildingState pen)
         {
             if (!r.AnimalsEnabled || pen == null || pen.Stage != BuildingStage.Done || r.Animals.ForPen(pen.Type) == null) return Array.Empty<AnimalState>();
@@ -260,7 +260,7 @@ namespace ValraVik.Game
             // happens.
             sim.Rules.Animals.EscapeChance = 0;
             foreach (CatDrive drive in Enum.GetValues(typeof(CatDrive))) sim.Rules.Animals.ForgetGate[drive] = 0;
-            sim.Buildings.Planner = null; sim.State.MigrationActive = false; sim.State.WeatherOverride = WeatherKind.Sun;
+            sim.Buildings.Planner = null; sim.State.MigrationActive = false; sim.State.WeatherOverride = WeatherKind.Clear;
             sim.State.WorkSchedule.StartHour = sim.State.WorkSchedule.EndHour = 0; sim.State.Coins += 10000;
             sim.AutoDeliverObjectives = false;
             string[] food = { "wheat", "hay", "carrot" };
@@ -290,7 +290,7 @@ namespace ValraVik.Game
             }
             Rancher = sim.State.Helpers.FirstOrDefault(h => h.Id != 0) ?? sim.Helper(0);
             // MaxValue stops the brain from ever reviewing the job or making a new decision.
-            Rancher.Brain.Job = CatJob.Ranching; Rancher.Brain.NextJobReview = Rancher.Brain.NextDecision = double.MaxValue;
+            Rancher.Brain.Job = CatJob.Rancher; Rancher.Brain.NextJobReview = Rancher.Brain.NextDecision = double.MaxValue;
             Rancher.Position = sim.Rules.Places.Storage.ToVec2() + new Vec2(0, -2);
         }
         private void Grant(string id, int amount) { sim.State.Inventory[id] += amount; sim.State.Stats[id].Harvested += amount; sim.State.Stats[id].Stored += amount; }
@@ -306,12 +306,12 @@ namespace ValraVik.Game
                 // The free area reaches three rows below the pen, which covers the carrot row at
                 // Origin.Y - 2 planted later.
                 bool open = true; for (int yy = y - 3; yy <= y + rules.Height(0); yy++) for (int xx = x - 1; xx <= x + rules.Width(0); xx++)
-                { var c = sim.State.Cells[yy * sim.State.Width + xx]; if (c.Land == Land.Road || c.BuildingId != null || c.Path || c.Resource != null || c.ClaimedBy != -1) open = false; }
+                { var c = sim.State.Cells[yy * sim.State.Width + xx]; if (c.Land == Land.Built || c.BuildingId != null || c.Path || c.Resource != null || c.ClaimedBy != -1) open = false; }
                 if (!open) continue;
                 // Only a one-cell ring around the pen is claimed and cleared. ClaimedCount grows
                 // only for cells that were unclaimed.
                 for (int yy = y - 1; yy <= y + rules.Height(0); yy++) for (int xx = x - 1; xx <= x + rules.Width(0); xx++)
-                { var c = sim.State.Cells[yy * sim.State.Width + xx]; if (c.Land == Land.Unclaimed) sim.State.ClaimedCount++; c.Land = Land.Claimed; c.Crop = null; c.Plan = null; c.Weeds = false; c.WeedTimer = 0; c.GroundLogs = 0; c.Soil = Soil.Dry; }
+                { var c = sim.State.Cells[yy * sim.State.Width + xx]; if (c.Land == Land.Wild) sim.State.ClaimedCount++; c.Land = Land.Claimed; c.Crop = null; c.Plan = null; c.Weeds = false; c.WeedTimer = 0; c.GroundLogs = 0; c.Soil = Soil.Untilled; }
                 // A rejected blueprint moves on to the next candidate.
                 var b = sim.Buildings.PlaceBlueprint(type, x, y, 0, false); if (b == null) continue;
                 // Costs are recorded as delivered and counted in stats, and the stage is set to
@@ -340,7 +340,7 @@ namespace ValraVik.Game
                 for (int x = (int)Sty.Origin.X; x < Sty.Origin.X + sim.Rules.Building(Sty.Type).Width(0); x++)
                 {
                     int index = ((int)Sty.Origin.Y - 2) * sim.State.Width + x; var c = sim.State.Cells[index];
-                    if (c.Land == Land.Unclaimed) sim.State.ClaimedCount++; c.Land = Land.Claimed; c.Resource = null; c.Weeds = false;
+                    if (c.Land == Land.Wild) sim.State.ClaimedCount++; c.Land = Land.Claimed; c.Resource = null; c.Weeds = false;
                     // The row two cells below the sty is filled with ready carrots claimed by the
                     // rancher. The claim is released once the pig has eaten.
                     c.Soil = Soil.Tilled; c.Plan = "carrot"; c.Crop = new CropState { CropId = "carrot", Stage = sim.Rules.Crop("carrot").Stages, Ready = true, ReadySince = sim.State.SimTime }; c.ClaimedBy = Rancher.Id;
@@ -351,19 +351,19 @@ namespace ValraVik.Game
             if (chaos && !ate)
             {
                 // The rancher is held parked for as long as the pig has not eaten.
-                Rancher.Phase = HelperPhase.Park; Rancher.PhaseTimer = 1000; Rancher.Activity = Activity.Idle; Rancher.Reaction = null;
+                Rancher.Phase = HelperPhase.Rest; Rancher.PhaseTimer = 1000; Rancher.Activity = Activity.Idle; Rancher.Reaction = null;
                 if (escaped.Loose) sim.Rules.Animals.EscapeChance = 0;
                 else if (sim.State.SimTime - chaosStarted >= 1 && escaped.EscapePhase == 0) { escaped.EscapePhase = 1; escaped.Target = FarmAnimals.GateInside(Sty); }
                 // A crop message from the pig counts as eating.
                 ate = escaped.LastCropMessageDay >= 0; if (!ate) return;
                 for (int x = (int)Sty.Origin.X; x < Sty.Origin.X + sim.Rules.Building(Sty.Type).Width(0); x++) sim.State.Cells[((int)Sty.Origin.Y - 2) * sim.State.Width + x].ClaimedBy = -1;
-                Rancher.Phase = HelperPhase.Idle;
+                Rancher.Phase = HelperPhase.Free;
             }
             // This is recomputed on each call, so it follows the gate state once the pig is back
             // in.
             if (ate && !escaped.Loose && Rancher.Ranch == null) rounded = !Sty.GateOpen;
             // A new ranch run starts whenever the rancher is fully idle.
-            if (Rancher.Ranch == null && Rancher.Task == null && Rancher.Carrying == null && Rancher.Phase == HelperPhase.Idle) sim.BeginRanch(Rancher);
+            if (Rancher.Ranch == null && Rancher.Task == null && Rancher.Carrying == null && Rancher.Phase == HelperPhase.Free) sim.BeginRanch(Rancher);
         }
     }
 }

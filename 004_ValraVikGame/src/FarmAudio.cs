@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using ValraVik.Core;
+using Random = System.Random;
 
 namespace ValraVik.Game
 {
@@ -99,15 +101,15 @@ namespace ValraVik.Game
         {
             switch (activity)
             {
-                case Activity.Dig:
+                case Activity.Plow:
                 case Activity.Water:
-                case Activity.Badger:
+                case Activity.Plant:
                     return "sfx.dig";
-                case Activity.Chop:
+                case Activity.Fell:
                     return "sfx.chop";
-                case Activity.Mine:
+                case Activity.Quarry:
                     return "sfx.pickaxe";
-                case Activity.Machine:
+                case Activity.Hammer:
                     return "sfx.hammer";
                 default:
                     return null;

@@ -135,7 +135,7 @@ namespace ValraVik.Game
                 if (plants != null)
                 {
                     crop = PaintedPlantCard.Create(root, "Village crop", plants.Material, null,
-                        c.Id * 31 + plots.Count, castShadow: false);
+                        c.Id * 31 + plots.Count, tree: false);
                     crop.transform.localPosition = spot;
                 }
                 plots.Add(crop);
@@ -248,7 +248,7 @@ namespace ValraVik.Game
                 if (cat.Inside || cat.View == null) continue;
                 // Billboards the cat toward the camera.
                 cat.Root.rotation = camera.transform.rotation;
-                cat.View.Show(cat.Action, cat.Facing, cat.Left, dt, speed, CatJob.Owner, cat.Product);
+                cat.View.Show(cat.Action, cat.Facing, cat.Left, dt, speed, CatJob.None, cat.Product);
                 cat.View.SetFeet(cat.Root.position);
             }
         }

@@ -26,11 +26,11 @@ namespace ValraVik.Game
         {
             switch (tool)
             {
-                case FarmTool.Axe: return "fell";
-                case FarmTool.Sickle: return "weed";
-                case FarmTool.Hoe: return "plow";
-                case FarmTool.Seeds: return "sow";
-                case FarmTool.Hammer: return "build";
+                case FarmTool.Fell: return "fell";
+                case FarmTool.Weed: return "weed";
+                case FarmTool.Plow: return "plow";
+                case FarmTool.Sow: return "sow";
+                case FarmTool.Build: return "build";
                 default: return "hand";
             }
         }

@@ -93,7 +93,7 @@ namespace ValraVik.Game
 
         public string CapturePath(FarmViewMode view)
         {
-            var suffix = view == FarmViewMode.Island ? "_game.png" : "_desktop.png";
+            var suffix = view == FarmViewMode.Game ? "_game.png" : "_desktop.png";
             // Named by whole sim seconds, padded to five digits: SimTime 42.99999999 gives
             // frame_00043.
             return Path.Combine(output, "frame_" + ((long)Math.Floor(sim.State.SimTime + Epsilon))

@@ -348,7 +348,7 @@ namespace ValraVik.Game
             { var mouse = Mouse.current; if (mouse?.leftButton.wasPressedThisFrame == true || mouse?.rightButton.wasPressedThisFrame == true || Keyboard.current?.anyKey.wasPressedThisFrame == true) Simulation.RecordCare(); Input.Update(Mathf.Min(dt, 0.5f)); }
             var mouseButton = Mouse.current?.leftButton;
             // With a panel or pause open, the cursor shows Inspect whatever tool is selected.
-            pointer.Update(Hud.Panels.IsOpen || Pause.IsOpen ? FarmTool.Inspect : Input.Tool, View == FarmViewMode.Game && Application.isFocused && !IsShowcase && !IsDemo && Wallpaper?.IsOn != true, mouseButton?.isPressed == true, mouseButton?.wasPressedThisFrame == true, Time.unscaledTime);
+            pointer.Update(Hud.Panels.IsOpen || Pause.IsOpen ? FarmTool.None : Input.Tool, View == FarmViewMode.Game && Application.isFocused && !IsShowcase && !IsDemo && Wallpaper?.IsOn != true, mouseButton?.isPressed == true, mouseButton?.wasPressedThisFrame == true, Time.unscaledTime);
             FarmPerf.End(0);
             OpenCapturePanel();
             wind.Advance(dt);
@@ -713,7 +713,7 @@ namespace ValraVik.Game
             if (!open) return;
             Hud.Panels.Close();
             Input.EndGesture();
-            Input.Tool = FarmTool.Inspect;
+            Input.Tool = FarmTool.None;
         }
         public void TogglePause() => SetPause(!Pause.IsOpen);
 

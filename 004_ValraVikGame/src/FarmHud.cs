@@ -39,7 +39,7 @@ namespace ValraVik.Game
         /// </summary>
         public static readonly string[] ToolKeys = { "tool.hand", "tool.fell", "tool.plow", "tool.build", "tool.sow", "tool.weeds" };
         public static readonly string[] ToolTips = { "tool.hand.tip", "tool.fell.tip", "tool.plow.tip", "tool.build.tip", "tool.sow.tip", "tool.weeds.tip" };
-        static readonly ValraVik.Core.FarmTool[] SlotTools = { FarmTool.Hand, FarmTool.Fell, FarmTool.Plow, FarmTool.Build, FarmTool.Sow, FarmTool.Weeds };
+        static readonly ValraVik.Core.FarmTool[] SlotTools = { FarmTool.None, FarmTool.Fell, FarmTool.Plow, FarmTool.Build, FarmTool.Sow, FarmTool.Weed };
         static readonly string[] ToolIcons = { "Icons/tool_hand", "Icons/tool_fell", "Icons/tool_plow", "Icons/tool_build", "Icons/seed_packet", "Icons/tool_weeds" };
         static readonly string[] TabKeys = { "menu.settings", "menu.economy", "mode.title" };
         static readonly string[] TabIcons = { "Icons/menu_settings", "Icons/menu_economy", "Icons/mode_normal" };
@@ -114,7 +114,7 @@ namespace ValraVik.Game
         {
             // SamplePaint orders keep their colour token in CropId. ':' becomes '_' for the
             // resource path, so "roof:terracotta" becomes "V02/Hud/paint_roof_terracotta".
-            return order.Kind == AvatarOrderKind.SamplePaint ? PaintTexture(order.CropId) : OrderTexture(order.Kind);
+            return order.Kind == AvatarOrderKind.Paint ? PaintTexture(order.CropId) : OrderTexture(order.Kind);
         }
 
         public static FarmTool ToolAt(int index) { return SlotTools[index]; }
@@ -564,8 +564,8 @@ namespace ValraVik.Game
         internal void DrawPortrait(Rect inside, int helperId)
         {
             PaintedCatLibrary library = PaintedCatLibrary.LoadRuntime();
-            PaintedCatClip clip = library?.Resolve("idle", CatFacing.Up);
-            if (clip?.Sprites == null || clip.View != CatFacing.Up || clip.Anchors == null)
+            PaintedCatClip clip = library?.Resolve("idle", CatFacing.Front);
+            if (clip?.Sprites == null || clip.View != CatFacing.Front || clip.Anchors == null)
             {
                 Ui.Icon(inside, Ui.Texture("Portraits/foreman"));
                 return;
@@ -595,7 +595,7 @@ namespace ValraVik.Game
         // The same head crop as a flat single-colour silhouette.
         internal void DrawPortraitSilhouette(Rect inside, Color color)
         {
-            PaintedCatClip clip = PaintedCatLibrary.LoadRuntime()?.Resolve("idle", CatFacing.Up);
+            PaintedCatClip clip = PaintedCatLibrary.LoadRuntime()?.Resolve("idle", CatFacing.Front);
             if (clip?.Sprites == null || clip.Anchors == null) return;
             Sprite sprite = clip.Sprites[0];
             Texture2D atlas = sprite.texture;
@@ -1130,7 +1130,7 @@ namespace ValraVik.Game
             float captionY = ok.yMax + 6f + slotPiece.H * .5f;
             Rect checkbox = new Rect(captionLeft, captionY - slotPiece.H * .5f, slotPiece.W, slotPiece.H);
             // Toggling only stores the choice. It takes effect when OK dismisses the Mini.
-            if (word.Button(checkbox, checkbox)) miniNeverAgain = !miniNeverAgain;
+            if (word.Button(checkbox, checkbox, null)) miniNeverAgain = !miniNeverAgain;
             MockupCanvas.Draw(checkbox, word.Texture(miniNeverAgain ? "checkbox_checked" : "checkbox_empty"));
             word.Text(new MockupText { Cx = captionStyle.Cx, Cy = captionY, Left = checkbox.xMax + 14f, MaxWidth = captionStyle.MaxWidth,
                 Align = "left", Color = captionStyle.Color, Shadow = captionStyle.Shadow, Size = captionSize }, caption);
@@ -2167,7 +2167,7 @@ namespace ValraVik.Game
             // still moves the camera.
             MaybeRefocusCamera(guide);
             // Only the garden-bed step makes its cells glow.
-            game.FarmView.SetTutorialGlow(guide != null && guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Step5 ? guide.Cells : null);
+            game.FarmView.SetTutorialGlow(guide != null && guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Beds ? guide.Cells : null);
             if (FirstPenNoteOpen) DrawFirstPenNote();
             // The first-pen note does not depend on the step guide and is drawn even while another
             // modal is open.
@@ -2239,7 +2239,7 @@ namespace ValraVik.Game
             // Info steps have no checklist and advance on this button. The Finish step labels it
             // done, the others next.
             if (guide.IsInfo && InfoButton(c, panel,
-                "tutorial.v3." + (guide.CurrentStep == ValraVik.Core.FarmTutorial.Step.Finish ? "done" : "next")))
+                "tutorial.v3." + (guide.CurrentStep == ValraVik.Core.FarmTutorial.Step.Farewell ? "done" : "next")))
             {
                 FarmTutorial.Continue(game.Simulation);
             }
@@ -2361,6 +2361,11 @@ namespace ValraVik.Game
                 c.Texture("pointer"));
         }
 
+        // A HUD-space point over a tutorial surface: the step panel while it shows, or the
+        // first-pen note.
+        bool TutorialContains(Vector2 p) =>
+            (StepOpen && !AnyOtherModalOpen && StepBubbleRect().Contains(p)) || (FirstPenNoteOpen && TutorialNote.Contains(p));
+
         // The step panel's rect in HUD space, or the fallback note.
         Rect StepBubbleRect()
         {
@@ -2386,11 +2391,11 @@ namespace ValraVik.Game
         void DrawTutorialArrow(ValraVik.Core.TutorialGuide guide)
         {
             if (game.View != FarmViewMode.Game) return;
-            if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.LandSwitch || guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.ToolbarSeeds)
+            if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.DesktopButton || guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.SeedCard)
             {
-                Rect button = guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.ToolbarSeeds
+                Rect button = guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.SeedCard
                     ? (UseMockup ? HudLayout.Piece("seed_card").Rect : SeedSelector) : (UseMockup ? MockupViewButton : ViewButton);
-                bool down = guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.ToolbarSeeds;
+                bool down = guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.SeedCard;
                 // The seeds arrow points down from just above the seed card. The land-switch arrow
                 // points up from just below the view button. Both keep 4 units of clearance.
                 TutorialArrow(new Vector2(button.center.x, down ? button.yMin - 4 : button.yMax + 4), down);
@@ -2410,11 +2415,11 @@ namespace ValraVik.Game
             // index 45 is cell (5, 2).
             var storage = game.Simulation.Rules.Places.Storage.ToVec2();
             // The guide's declared garden bed.
-            if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Step5 && guide.Cells?.Count > 0)
+            if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Beds && guide.Cells?.Count > 0)
                 return game.FarmView.CellPoint(guide.Cells[0] % state.Width + .5f, guide.Cells[0] / state.Width + .5f, .25f);
-            if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Gate)
+            if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Storage)
                 return game.FarmView.CellPoint(storage.X, storage.Y, .6f);
-            if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Sign)
+            if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.HiringSign)
                 return HiringSignView.RootPoint(game.Simulation.Rules.Grid, game.Simulation.Rules.Places.House) + Vector3.up;
             // The first campfire on the farm.
             if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Campfire)
@@ -2434,10 +2439,10 @@ namespace ValraVik.Game
                 bool match;
                 // Crops match on any soil cell at Stage 2. Trees match only on their anchor cell
                 // (Anchor == i), so a tree covering several cells counts once.
-                if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.CommandBubble)
-                    match = cell.Land == ValraVik.Core.Land.Soil && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Crop && cell.Resource.Stage == 2;
+                if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.RockPile)
+                    match = cell.Land == ValraVik.Core.Land.Clear && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Quarry && cell.Resource.Stage == 2;
                 else if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Tree)
-                    match = cell.Land == ValraVik.Core.Land.Soil && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Tree && cell.Resource.Anchor == i;
+                    match = cell.Land == ValraVik.Core.Land.Clear && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Tree && cell.Resource.Anchor == i;
                 else
                     match = false;
                 if (!match) continue;
@@ -2450,7 +2455,7 @@ namespace ValraVik.Game
             int x0 = best % state.Width, y0 = best / state.Width;
             // The command-bubble target is the cell's (x0, y0) point, while a tree target is the
             // cell centre. Each uses its own height.
-            return guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.CommandBubble ? game.FarmView.CellPoint(x0, y0, .55f) : game.FarmView.CellPoint(x0 + .5f, y0 + .5f, .45f);
+            return guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.RockPile ? game.FarmView.CellPoint(x0, y0, .55f) : game.FarmView.CellPoint(x0 + .5f, y0 + .5f, .45f);
         }
 
         void TutorialArrow(Vector2 tip, bool pointsDown)
@@ -2520,7 +2525,7 @@ namespace ValraVik.Game
                 FarmText.Get(guide.HintKey), 20, FarmUiSkin.Ink, TextAnchor.UpperLeft, true, 1);
             Rect button = new Rect(r.xMax - 196, r.yMax - 62, 170, 46);
             if (guide.IsInfo && Ui.Action(button, Ui.Content(FarmText.Get(
-                step == ValraVik.Core.FarmTutorial.Step.Finish ? "tutorial.v3.done"
+                step == ValraVik.Core.FarmTutorial.Step.Farewell ? "tutorial.v3.done"
                 : step == ValraVik.Core.FarmTutorial.Step.Welcome ? "tutorial.v3.start" : "tutorial.v3.next")), true, false))
                 FarmTutorial.Continue(sim);
             if (step == ValraVik.Core.FarmTutorial.Step.Welcome

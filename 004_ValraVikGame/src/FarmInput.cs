@@ -60,8 +60,8 @@ namespace ValraVik.Game
         }
 
         public static bool IsZoneTool(FarmTool t) =>
-            t == FarmTool.ZoneFarming || t == FarmTool.ZoneOrchard || t == FarmTool.ZoneMeadow
-            || t == FarmTool.ZoneClear || t == FarmTool.ZoneWater;
+            t == FarmTool.Plow || t == FarmTool.Sow || t == FarmTool.Harvest
+            || t == FarmTool.Weed || t == FarmTool.Fell;
 
         /// <summary>Two corners of a zone being dragged, or null; the view draws them while it lasts.</summary>
         public (Vector2Int, Vector2Int)? ZoneDrag
@@ -147,7 +147,7 @@ namespace ValraVik.Game
                     game.Hud.DebugVisible = !game.Hud.DebugVisible;
                 return;
             }
-            if (kb != null && Application.isFocused && game.View == FarmViewMode.Farm && kb.jKey.wasPressedThisFrame)
+            if (kb != null && Application.isFocused && game.View == FarmViewMode.Game && kb.jKey.wasPressedThisFrame)
             {
                 if (game.Hud.Panels.IsAlbum) game.Hud.Panels.Close();
                 else game.Hud.Panels.OpenAlbum();
@@ -161,7 +161,7 @@ namespace ValraVik.Game
             {
                 // Farm-view keys. Desktop-view owns its own keyboard; while it is shown the hidden
                 // farm must not also act on the same keystroke.
-                if (game.View == FarmViewMode.Farm && Application.isFocused)
+                if (game.View == FarmViewMode.Game && Application.isFocused)
                 {
                     // Q / E cycle the crop the next seed wears.
                     if (kb.qKey.wasPressedThisFrame) CycleSeed(-1);
@@ -173,7 +173,7 @@ namespace ValraVik.Game
                     // R is shared: it rotates the shape in Build and toggles furrows under the
                     // water and orchard zone tools.
                     if (Tool == FarmTool.Build && kb.rKey.wasPressedThisFrame) Buildings.Rotate();
-                    else if ((Tool == FarmTool.ZoneWater || Tool == FarmTool.ZoneOrchard) && kb.rKey.wasPressedThisFrame)
+                    else if ((Tool == FarmTool.Fell || Tool == FarmTool.Sow) && kb.rKey.wasPressedThisFrame)
                         game.Simulation.ToggleFurrows();
                     if (kb.digit5Key.wasPressedThisFrame) Tool = KeyTools[4];
                     if (kb.digit6Key.wasPressedThisFrame) Tool = KeyTools[5];
@@ -183,7 +183,7 @@ namespace ValraVik.Game
                 if (kb.vKey.wasPressedThisFrame) game.ToggleView();
                 // keyboardControl is zero only when no IMGUI text field has focus, so typing a T
                 // into a field does not toggle the land view.
-                if (game.View == FarmViewMode.Farm && Application.isFocused && GUIUtility.keyboardControl == 0 && kb.tKey.wasPressedThisFrame)
+                if (game.View == FarmViewMode.Game && Application.isFocused && GUIUtility.keyboardControl == 0 && kb.tKey.wasPressedThisFrame)
                     ToggleLandView();
                 if (FarmRelease.DeveloperKeys && kb.lKey.wasPressedThisFrame) Labels = !Labels;
                 // One keystroke: the overlay and the screen's own diagnostics. F1 never opens or
@@ -208,7 +208,7 @@ namespace ValraVik.Game
                 // Cleared only once the button is up and its release frame has passed. The release
                 // frame still returns below, so the swallowed press never yields a click.
                 if (!mouse.leftButton.isPressed && !mouse.leftButton.wasReleasedThisFrame) SuppressMenuClick = false;
-                if (mouse.leftButton.wasPressedThisFrame && Application.isFocused && game.View == FarmViewMode.Farm
+                if (mouse.leftButton.wasPressedThisFrame && Application.isFocused && game.View == FarmViewMode.Game
                     && game.Hud.DismissOutsideMenus(mouse.position.ReadValue()))
                 {
                     SuppressMenuClick = true;
@@ -239,7 +239,7 @@ namespace ValraVik.Game
             // The placement preview shows only in the farm view with the window focused, outside
             // demo mode, off the HUD and while no cat is carried.
             Buildings.Preview(cursor, Tool == FarmTool.Build
-                && game.View == FarmViewMode.Farm && !game.IsDemo
+                && game.View == FarmViewMode.Game && !game.IsDemo
                 && Application.isFocused && !overHud && liftedCat < 0);
 
             // Outside the farm view, in demo mode or when the window is unfocused, any carried cat
@@ -325,26 +325,26 @@ namespace ValraVik.Game
                 {
                     game.Hud.PlotMenu.OpenZoneSign(zx, zy);
                 }
-                else if (!overHud && Tool == FarmTool.Select && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
+                else if (!overHud && Tool == FarmTool.None && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
                          && game.FarmView.PickFight(game.CameraRig.Camera, cursor))
                 {
                     game.Simulation.SeparateFight();
                 }
-                else if (!overHud && Tool == FarmTool.Select && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
+                else if (!overHud && Tool == FarmTool.None && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
                          && game.FarmView.PickMerchant(game.CameraRig.Camera, cursor))
                     game.Hud.Panels.OpenMerchant();
-                else if (!overHud && Tool == FarmTool.Select && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
+                else if (!overHud && Tool == FarmTool.None && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
                          && game.FarmView.PickHiring(game.CameraRig.Camera, cursor))
                 {
                     game.Simulation.SetHiring(!game.Simulation.State.Hiring);
                     game.Hud.RequestMini("hiring");
                 }
                 // A still click on a placed building opens its menu.
-                else if (!overHud && Tool == FarmTool.Select && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
+                else if (!overHud && Tool == FarmTool.None && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
                          && game.FarmView.PickPlace(game.CameraRig.Camera, cursor) is int place && place >= 0)
                     game.Hud.PlotMenu.Open(place);
                 // Still on a colony marker: open the same panel the Colonies button lists.
-                else if (!overHud && Tool == FarmTool.Select && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
+                else if (!overHud && Tool == FarmTool.None && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
                     && game.CameraRig.GroundPoint(cursor, out var markerGround)
                     && (game.FarmView.Migration?.PickColony(game.Simulation.State, markerGround) ?? -1) is int marked && marked >= 0)
                 {
@@ -357,7 +357,7 @@ namespace ValraVik.Game
                 }
                 // A still click on the ground opens the plot menu for the card under the cursor,
                 // or else for the cell itself.
-                else if (Tool == FarmTool.Select && !overHud && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
+                else if (Tool == FarmTool.None && !overHud && (cursor - pressPosition).sqrMagnitude <= GestureRadiusSquared
                     && game.CameraRig.GroundPoint(cursor, out var groundPoint)
                     && GridPresentation.Ground(groundPoint) is var flat
                     && game.Simulation.Rules.Grid.ToCell(flat) is var c
@@ -370,7 +370,7 @@ namespace ValraVik.Game
                     // spends the ordinary refusal and opens nothing.
                     if (kb != null && (kb.leftShiftKey.isPressed || kb.rightShiftKey.isPressed))
                     {
-                        if (!game.Simulation.OrderAvatar(cell, AvatarOrderKind.CollectWood, SelectedCrop))
+                        if (!game.Simulation.OrderAvatar(cell, AvatarOrderKind.CollectLogs, SelectedCrop))
                             Reject();
                     }
                     else
@@ -391,7 +391,7 @@ namespace ValraVik.Game
             // Drag painting needs a non-Select tool, no cat under the press, the button still held
             // and the cursor off the HUD. Moving onto the HUD therefore clears the zone anchor,
             // and that drag's release creates nothing.
-            if (!leftGesture || pressedCat >= 0 || Tool == FarmTool.Select || !mouse.leftButton.isPressed || overHud)
+            if (!leftGesture || pressedCat >= 0 || Tool == FarmTool.None || !mouse.leftButton.isPressed || overHud)
             {
                 lastCell = null;
                 zoneAnchor = null;
@@ -425,7 +425,7 @@ namespace ValraVik.Game
             // Cancel last build order / remove a plan; while the Build tool has a selected shape it
             // voids that selection first, and only a further right click lets go of the tool itself.
             // Right click never opens a menu.
-            if (Tool == FarmTool.Select) { game.Simulation.CancelLastOrder(); return; }
+            if (Tool == FarmTool.None) { game.Simulation.CancelLastOrder(); return; }
             if (Tool == FarmTool.Build)
             {
                 // Cancel at the cursor comes first; only when it removes nothing does the
@@ -433,7 +433,7 @@ namespace ValraVik.Game
                 if (Buildings.Cancel(cursor)) return;
                 if (Buildings.Selected != null) { Buildings.BeginSelection(); return; }
             }
-            Tool = FarmTool.Select;
+            Tool = FarmTool.None;
         }
 
         /// <summary>Turns the finished drag into a zone for the active tool. A drag that stays on one
@@ -448,7 +448,7 @@ namespace ValraVik.Game
             // below.
             var b = lastCell ?? a;
             // The orchard tool with a tree seed plants trees over the rectangle instead of making a zone.
-            if (Tool == FarmTool.ZoneOrchard && game.Simulation.TreeSeedOf(SelectedCrop) != null)
+            if (Tool == FarmTool.Sow && game.Simulation.TreeSeedOf(SelectedCrop) != null)
             {
                 var (x, y, w, h) = FarmZonesInput.Rect(a, b);
                 // Tree planting takes this path even for a single cell, and only zero trees
@@ -465,7 +465,7 @@ namespace ValraVik.Game
             var kind = FarmZonesInput.KindFor(Tool, game.Simulation.State, rx, ry, rw, rh);
             // Only the orchard tool passes a crop to the zone; CreateZone returning null is the
             // refusal.
-            if (game.Simulation.CreateZone(kind, Tool == FarmTool.ZoneOrchard ? SelectedCrop : null, rx, ry, rw, rh) == null) Reject();
+            if (game.Simulation.CreateZone(kind, Tool == FarmTool.Sow ? SelectedCrop : null, rx, ry, rw, rh) == null) Reject();
         }
 
         private void Drop(Vector2 cursor)
@@ -494,7 +494,7 @@ namespace ValraVik.Game
         }
 
         // The tools on the number keys 1 to 6, in order.
-        public static readonly FarmTool[] KeyTools = { FarmTool.Select, FarmTool.Build, FarmTool.ZoneFarming, FarmTool.ZoneClear, FarmTool.ZoneWater, FarmTool.ZoneOrchard };
+        public static readonly FarmTool[] KeyTools = { FarmTool.None, FarmTool.Build, FarmTool.Plow, FarmTool.Weed, FarmTool.Fell, FarmTool.Sow };
 
         /// <summary>
         /// Read once per process. The flag must match exactly, case included.

@@ -46,11 +46,11 @@ public sealed class FarmMigrationView
         {
             while (slots.Count <= i) slots.Add(null);
             if (slots[i] != null ||
-                (state.Islets[i].State == IsletStatus.NotFound &&
+                (state.Islets[i].State == IsletStatus.Free &&
                  !state.Bridges.Exists(b => b.Islet == i))) continue;
             var islet = state.Islets[i];
             // Far islets are mirrored the same way as West ones.
-            var west = islet.Side is IsletSide.West or IsletSide.Far;
+            var west = islet.Side is IsletSide.West or IsletSide.NorthWest;
             var info = islands.BuildIslet(rules.Migration.IsletWidth, rules.Migration.IsletHeight,
                 GridPresentation.AtHeight(rules.Grid.ToWorld(islet.Rim), 0), (float)rules.Migration.Gap,
                 islet.Seed, west);

@@ -56,7 +56,7 @@ internal sealed class FarmNavigationReview
             front[i] = new Vec2(pen.X, pen.MinY - 1.2f);
             back[i] = new Vec2(pen.X, pen.MinY + pen.H - 0.5f);
             cats[i].Position = front[i]; cats[i].Task = null; cats[i].InsideHome = false;
-            cats[i].Phase = HelperPhase.Outside; cats[i].Activity = Activity.Walk;
+            cats[i].Phase = HelperPhase.BrainWalk; cats[i].Activity = Activity.Walk;
             cats[i].Running = false;
             FarmCarry.StoreAll(sim.State, cats[i], false);
             // Bounds span both pens with a margin of 2 to 3 cells, from the ground up to height 2.

@@ -548,11 +548,11 @@ namespace ValraVik.Game
                 canvas.Text(new MockupText { Cx = 1435, Cy = 379, Size = 25, Color = "#2E1005", MaxWidth = 620 },
                     FarmPanelModel.Beds(Sim));
 
-            var clock = brain.BodyClock switch { CatBodyClock.Early => "early", CatBodyClock.NightOwl => "night", _ => "day" };
-            var drive = brain.Drive switch { CatDrive.Lazy => "lazy", CatDrive.Eager => "eager", _ => "normal" };
+            var clock = brain.BodyClock switch { CatBodyClock.EarlyBird => "early", CatBodyClock.NightOwl => "night", _ => "day" };
+            var drive = brain.Drive switch { CatDrive.Lazy => "lazy", CatDrive.Proactive => "eager", _ => "normal" };
             // Clumsy wins over any other trait; otherwise the first trait, or FruitLover when
             // there are none. Every trait but Clumsy shows the heart icon.
-            var trait = brain.Has(CatTrait.Clumsy) ? CatTrait.Clumsy : brain.Traits != null && brain.Traits.Length > 0 ? brain.Traits[0] : CatTrait.FruitLover;
+            var trait = brain.Has(CatTrait.Clumsy) ? CatTrait.Clumsy : brain.Traits != null && brain.Traits.Length > 0 ? brain.Traits[0] : CatTrait.Glutton;
             var icons = new[] { "clock_" + clock, "drive_" + drive, trait == CatTrait.Clumsy ? "trait_clumsy" : "heart" };
             var keys = new[] { clock == "early" ? "early_bird" : clock == "night" ? "night_owl" : "day_cat", drive, trait.ToString().ToLowerInvariant() };
             for (int i = 0; i < 3; i++)
@@ -582,7 +582,7 @@ namespace ValraVik.Game
             Icon("CatCard/" + activityIcon, MockupLayout.RectOf(L.ActivityIcon));
 
             // Log carrying has its own key, unlike the lowercased activity names.
-            var activityKey = h.Activity == Activity.CarryingLog ? "activity.carry_log" : "activity." + active;
+            var activityKey = h.Activity == Activity.CarryLog ? "activity.carry_log" : "activity." + active;
             var status = FarmPanelModel.StatusKey(Sim, h);
             // A status message, when there is one, replaces the "now doing" line.
             canvas.Text("activity", status != null ? FarmText.Get(status)
@@ -689,7 +689,7 @@ namespace ValraVik.Game
             {
                 var group = L.Groups[g];
                 var cats = Sim.State.Helpers.Where(c =>
-                    (int)(c.Brain.BodyClock ?? CatBodyClock.Day) == g).ToArray();
+                    (int)(c.Brain.BodyClock ?? CatBodyClock.DayCat) == g).ToArray();
                 canvas.TextAt("group", FarmText.Get("schedule.group." + group.Clock) + " " + cats.Length,
                     group.Left, group.Cy);
                 for (int i = 0; i < Math.Min(cats.Length, group.Heads.Length); i++)
@@ -713,7 +713,7 @@ namespace ValraVik.Game
 
             foreach (var item in L.Intensity)
             {
-                var mode = item.Mode == "relax" ? WorkMode.Relax : item.Mode == "push" ? WorkMode.Push : WorkMode.Normal;
+                var mode = item.Mode == "relax" ? WorkMode.Relax : item.Mode == "push" ? WorkMode.Exploit : WorkMode.Normal;
                 if (Sim.State.WorkMode == mode)
                     Native(L.IntensityRing.Texture, item.Cx + L.IntensityRing.Dx, item.Cy + L.IntensityRing.Dy);
                 var hit = Centre(item.Cx, item.Cy, L.IntensityHit * 2, L.IntensityHit * 2);
@@ -1001,6 +1001,64 @@ namespace ValraVik.Game
             if (Event.current.type == EventType.Repaint && stickerMaterial != null)
                 Graphics.DrawTexture(r, texture, new Rect(0f, 0f, 1f, 1f), 0, 0, 0, 0,
                     UnityEngine.Color.white, stickerMaterial);
+        }
+
+        // ---------------------------------------------------------------- album
+
+        /// The album: a tab for each achievement category and one for the critters, then the open
+        /// spread of stickers, twelve to a spread.
+        void DrawAlbum()
+        {
+            for (int t = 0; t < AlbumTabs.Length; t++)
+            {
+                var tab = L.Tabs[t];
+                var r = Centre(tab.Cx, tab.Cy, tab.R * 2, tab.R * 2);
+                if (AlbumTabs[t] == category)
+                {
+                    var ring = canvas.Texture(L.TabSelected.Texture);
+                    if (ring != null) MockupCanvas.Draw(new Rect(tab.Cx + L.TabSelected.OffsetX, tab.Cy + L.TabSelected.OffsetY, ring.width, ring.height), ring);
+                }
+                if (tab.Icon != null) MockupCanvas.Draw(MockupLayout.RectOf(tab.Icon), hud.Ui.Texture(AlbumTabIcon));
+                if (canvas.Button(r, r, null) && AlbumTabs[t] != category)
+                {
+                    FarmAudio.SwitchTab();
+                    category = AlbumTabs[t];
+                    albumPage = 0;
+                }
+            }
+            if (category == "critters") { DrawCritterPage(); return; }
+            int count = Sim.Rules.Achievements.Count(a => a.Category == category);
+            int spreads = Math.Max(1, (count + L.PerPage - 1) / L.PerPage);
+            albumPage = Mathf.Clamp(albumPage, 0, spreads - 1);
+            var was = GUI.enabled;
+            GUI.enabled = was && albumPage > 0;
+            if (canvas.Button("prev")) albumPage--;
+            GUI.enabled = was && albumPage + 1 < spreads;
+            if (canvas.Button("next")) albumPage++;
+            GUI.enabled = was;
+            var save = Sim.State.Achievements;
+            var spread = FarmAchievements.Spread(Sim.Rules, category, albumPage, L.PerPage);
+            for (int i = 0; i < spread.Length; i++)
+            {
+                var rule = spread[i];
+                var slot = L.Slots[i];
+                var r = Centre(slot.Cx, slot.Cy, slot.R * 2, slot.R * 2);
+                bool earned = save.Earned.TryGetValue(rule.Id, out var date);
+                // A concealed achievement shows nothing of itself, as a critter not yet seen.
+                if (FarmAchievements.Concealed(rule, save))
+                {
+                    Image(L.Hidden, r);
+                    canvas.TextAt("name", "???", slot.Cx, slot.NameCy, L.Colors.Hidden);
+                    continue;
+                }
+                Sticker(rule.Id, r, !earned);
+                canvas.TextAt("name", FarmText.Get("achievement." + rule.Id), slot.Cx, slot.NameCy,
+                    earned ? L.Colors.Earned : L.Colors.Missing);
+                if (earned) canvas.TextAt("date", date.ToString(), slot.Cx, slot.DateCy);
+            }
+            for (int i = 0; i < 2; i++)
+                canvas.TextAt("page", (albumPage * 2 + i + 1).ToString(),
+                    L.PageNumbers[i][0], L.PageNumbers[i][1]);
         }
 
         void DrawCritterPage()

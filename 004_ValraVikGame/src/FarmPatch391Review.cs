@@ -26,7 +26,7 @@ namespace ValraVik.Game
             state.Tutorial = new Core.TutorialState { Finished = true };
             state.FirstPenNotePending = false;
             state.FirstPenNoteShown = true;
-            state.WeatherOverride = Core.WeatherKind.Sun;
+            state.WeatherOverride = Core.WeatherKind.Clear;
             sim.AutoDeliverObjectives = false;
             // Captured after the savegame is normalized but before any scenario changes stock, so
             // the birds and merchant logs report only what the scenario itself added.
@@ -60,7 +60,7 @@ namespace ValraVik.Game
                 // Row-major cell index two rows below the house's MinY, in the door column. With
                 // Width 40, MinY 10 and X 12 this is 8 × 40 + 12 = 332.
                 int entry = (rules.Places.House.MinY - 2) * state.Width + door;
-                state.Crow = new Core.CrowState { Cell = entry, Phase = Core.CrowPhase.Land, Stay = 0.6, Seed = "carrot" };
+                state.Crow = new Core.CrowState { Cell = entry, Phase = Core.CrowPhase.Landed, Stay = 0.6, Seed = "carrot" };
                 state.CritterSpots.Clear();
                 state.CritterSpots.Add(new Core.CritterSpot { Id = "robin", Cell = entry + 1, Seed = "carrot", Age = 1.5 });
             }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using ValraVik.Character;
-using ValraVik.Character.Data;
 using ValraVik.Core;
 
 namespace ValraVik.Game

@@ -354,7 +354,7 @@ namespace ValraVik.Game
             preview.transform.localScale = Vector3.one * (stand.Height / 100f);
             // Facing 3 is the side clip mirrored. Unscaled time keeps the idle running when
             // timeScale is 0.
-            preview.Show("idle", Facing(facing), facing == 3, Time.unscaledDeltaTime, 1f);
+            preview.Show("idle", Facing(facing), facing == 3, Time.unscaledDeltaTime, 1f, Core.CatJob.None);
         }
 
         IEnumerator Start()

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization.Json;
 using ValraVik.Character;
-using ValraVik.Character.Data;
 using ValraVik.Core;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -996,7 +996,7 @@ namespace ValraVik.Game
                         environment.Get(EnvironmentSurface.ForestFloor, season));
                     view.Soil.SetPropertyBlock(soilProperties);
                 }
-                SetActive(view.Stakes, ref view.StakesOn, visibleCell && cell.Land == Land.Wearable);
+                SetActive(view.Stakes, ref view.StakesOn, visibleCell && cell.Land == Land.Claimed);
                 if (repaint)
                 {
                     view.Soil.sharedMaterial = environment.Get(painted.Value, season);
@@ -1139,7 +1139,7 @@ namespace ValraVik.Game
                 // A cat entering a building stays active even where the island hides its cell.
                 view.gameObject.SetActive(!DirectorHidden.Contains(helperState.Id) && (!rules.AnimalsEnabled || !helperState.InsideAhumadero)
                     && helperState.Activity != Activity.MigrateHide
-                    && (helperState.Task?.Type == TaskType.EnterBuilding
+                    && (helperState.Task?.Type == TaskType.DeliverBuilding
                         || islands.Visible(GridPresentation.AtHeight(rules.Grid.ToWorld(helperState.Position), 0f))));
                 // Home 0 always means the cabin.
                 PaintedBuildingView home = helperState.Home == 0 ? cabinLiving : Buildings.Home(helperState.Home);
@@ -1242,7 +1242,7 @@ namespace ValraVik.Game
             PaintedCropLibrary library = PaintedCropLibrary.LoadRuntime();
             // Weeds show only on native land, and only when the painted library holds weed images.
             // In every other case the tufts are released.
-            if (!cell.Weeds || cell.Land != Land.Native || library?.HasWeeds != true)
+            if (!cell.Weeds || cell.Land != Land.Clear || library?.HasWeeds != true)
             {
                 if (view.Weeds != null)
                 {

@@ -17,10 +17,10 @@ namespace ValraVik.Game
         public static ValraVik.Core.ZoneKind KindFor(ValraVik.Core.FarmTool tool,
             ValraVik.Core.FarmState state, int x, int y, int w, int h)
         {
-            if (tool == ValraVik.Core.FarmTool.DesignatePath) return ValraVik.Core.ZoneKind.Path;
-            if (tool == ValraVik.Core.FarmTool.DesignateIrrigation) return ValraVik.Core.ZoneKind.Irrigation;
-            if (tool == ValraVik.Core.FarmTool.DesignateStockpile) return ValraVik.Core.ZoneKind.Stockpile;
-            if (tool == ValraVik.Core.FarmTool.Clear) return ValraVik.Core.ZoneKind.Clear;
+            if (tool == ValraVik.Core.FarmTool.Plow) return ValraVik.Core.ZoneKind.Plow;
+            if (tool == ValraVik.Core.FarmTool.Sow) return ValraVik.Core.ZoneKind.Sow;
+            if (tool == ValraVik.Core.FarmTool.Harvest) return ValraVik.Core.ZoneKind.Harvest;
+            if (tool == ValraVik.Core.FarmTool.Weed) return ValraVik.Core.ZoneKind.ClearWeed;
             // Only in-bounds cells holding a resource are counted. A tie, including an area with
             // no resources, gives HarvestWood.
             int trees = 0, rocks = 0;
@@ -29,9 +29,9 @@ namespace ValraVik.Game
                     if (state.InBounds(cx, cy) && state.Cells[cy * state.Width + cx].Resource is { } resource)
                     {
                         if (resource.Kind == ValraVik.Core.ResourceKind.Tree) trees++;
-                        if (resource.Kind == ValraVik.Core.ResourceKind.Rock) rocks++;
+                        if (resource.Kind == ValraVik.Core.ResourceKind.Quarry) rocks++;
                     }
-            return rocks > trees ? ValraVik.Core.ZoneKind.HarvestForage : ValraVik.Core.ZoneKind.HarvestWood;
+            return rocks > trees ? ValraVik.Core.ZoneKind.Quarry : ValraVik.Core.ZoneKind.Fell;
         }
     }
 }

@@ -94,7 +94,7 @@ public sealed class ForestTreeView {
 		// the cell corner. The index is row-major: x = index % Width, y = index / Width.
 		Position = GridPresentation.AtHeight(grid.ToWorld(index % grid.Width + (resource.Anchor.HasValue ? .5f : 0f), index / grid.Width + (resource.Anchor.HasValue ? .5f : 0f)), 0f);
 		// Any type not named here, including unknown ones, gets the palm model.
-		var model = quarry ? EnvironmentModel.Stones : type == "pine" ? EnvironmentModel.Pine : type == "oak" ? EnvironmentModel.Oak : type == "apple" ? EnvironmentModel.Apple : type == "cherry" ? EnvironmentModel.Cherry : type == "orange" ? EnvironmentModel.Orange : EnvironmentModel.Palm;
+		var model = quarry ? EnvironmentModel.Stonepile : type == "pine" ? EnvironmentModel.Pine : type == "oak" ? EnvironmentModel.Oak : type == "apple" ? EnvironmentModel.AppleTree : type == "cherry" ? EnvironmentModel.CherryTree : type == "orange" ? EnvironmentModel.OrangeTree : EnvironmentModel.Tree;
 		Root = models.Spawn(model, parent) ?? Fallback(parent, colors, materials);
 		Root.transform.localPosition = Position;
 		// For a non-negative hash the yaw spans -15..15 degrees, e.g. cell 40 gives 40 % 31 - 15 =
@@ -183,7 +183,7 @@ public sealed class ForestTreeView {
 			var height = part < 0 ? .18f : part == 0 ? .65f : part == 1 ? 1.35f : 2.25f;
 			colors.Primitive(child.name + "_trunk", PrimitiveType.Cylinder, child.transform, Vector3.up * height * .35f, new Vector3(.12f, height * .35f, .12f), "#A98C70").GetComponent<Renderer>().sharedMaterial = environment.Get(EnvironmentSurface.Bark);
 			if (part >= 0) {
-				colors.Primitive(child.name + "_leaves", PrimitiveType.Sphere, child.transform, Vector3.up * height * .72f, new Vector3(height * .62f, height * .65f, height * .62f), "#7E9C62").GetComponent<Renderer>().sharedMaterial = environment.Get(type == "pine" ? EnvironmentSurface.PineFoliage : EnvironmentSurface.BroadFoliage);
+				colors.Primitive(child.name + "_leaves", PrimitiveType.Sphere, child.transform, Vector3.up * height * .72f, new Vector3(height * .62f, height * .65f, height * .62f), "#7E9C62").GetComponent<Renderer>().sharedMaterial = environment.Get(type == "pine" ? EnvironmentSurface.PineNeedles : EnvironmentSurface.Foliage);
 				colors.Primitive(child.name + "_snow", PrimitiveType.Sphere, child.transform, Vector3.up * height, new Vector3(height * .55f, .12f, height * .55f), "#F2F5F8").GetComponent<Renderer>().sharedMaterial = environment.Get(EnvironmentSurface.Snow);
 				if (type == "wildcherry") {
 					colors.Primitive(child.name + "_blossom", PrimitiveType.Sphere, child.transform, new Vector3(.15f, height * .85f, -.15f), Vector3.one * height * .3f, "#F2B8CC");

@@ -244,11 +244,11 @@ namespace ValraVik.Game
             for (int i = 0; i < land.Length; i++)
             {
                 CellState cell = state.Cells[i];
-                bool forestCell = state.ForestStart && (cell.Land == Land.Cleared || cell.Land == Land.Developed);
+                bool forestCell = state.ForestStart && (cell.Land == Land.Wild || cell.Land == Land.Claimed);
                 // Both sides compare "is Cleared", so only a change into or out of Cleared moves
                 // the frame and the developed set. A change between any two non-Cleared kinds
                 // reaches only the grass check below.
-                if (land[i] == Land.Cleared != (cell.Land == Land.Cleared))
+                if (land[i] == Land.Wild != (cell.Land == Land.Wild))
                 {
                     frameCellsChanged = true;
                     developedChanged = true;
@@ -280,7 +280,7 @@ namespace ValraVik.Game
                 FarmPerf.BeginSub(8);
                 developed.Clear();
                 for (int i = 0; i < land.Length; i++)
-                    if (land[i] != Land.Cleared) developed.Add(new Vector2Int(i % grid.Width, i / grid.Width));
+                    if (land[i] != Land.Wild) developed.Add(new Vector2Int(i % grid.Width, i / grid.Width));
                 desktop?.Dispose();
                 desktop = Build("Desktop island", developed, 1.5f);
                 // One-cell grace ring over the static base bounds only; dynamic frames
@@ -879,8 +879,8 @@ namespace ValraVik.Game
             root.transform.SetParent(island.Root.transform, false);
             foreach (SoilBandStoneInstance instance in SoilBandStones.Build(island.Geometry.Outline, seed))
             {
-                // Relies on the stone models following Stone01 in order within the enum.
-                EnvironmentModel model = EnvironmentModel.Stone01 + instance.Variant;
+                // Relies on the stone models following RockA in order within the enum.
+                EnvironmentModel model = EnvironmentModel.RockA + instance.Variant;
                 GameObject stone = models.Spawn(model, root.transform);
                 // A stone whose model is unavailable is skipped.
                 if (stone == null) continue;
@@ -905,7 +905,7 @@ namespace ValraVik.Game
             root.transform.SetParent(island.Root.transform, false);
             foreach (UndersideStoneInstance instance in UndersideDetails.Stones(island.Geometry, seed))
             {
-                EnvironmentModel model = EnvironmentModel.Stone01 + instance.Variant;
+                EnvironmentModel model = EnvironmentModel.RockA + instance.Variant;
                 GameObject stone = models.Spawn(model, root.transform);
                 if (stone == null) continue;
                 Quaternion rotation = Quaternion.Euler(instance.Euler);

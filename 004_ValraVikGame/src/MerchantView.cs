@@ -63,7 +63,7 @@ namespace ValraVik.Game
 
             cats = PaintedCatLibrary.LoadRuntime();
             walk = cats?.Clips.FirstOrDefault(c => c.Clip == "merchant_walk" &&
-                c.View == CatFacing.Left && !c.Overall);
+                c.View == CatFacing.Side && !c.Overall);
             sell = cats?.Clips.FirstOrDefault(c => c.Clip == "merchant_sell" &&
                 c.View == CatFacing.Back && !c.Overall);
             // The cat card exists only when both clips have every frame. Refresh relies on this

@@ -38,8 +38,8 @@ namespace ValraVik.Game
                     rules.Places.Storage.Y - 2f);
                 helper.Discontent = rules.Migration.GroupDays;
                 helper.Brain.Wellbeing = 20;
-                helper.Brain.BodyClock = CatBodyClock.GetVerySleepy;
-                helper.Brain.Drive = CatDrive.Rest;
+                helper.Brain.BodyClock = CatBodyClock.NightOwl;
+                helper.Brain.Drive = CatDrive.Lazy;
                 // Comparing Ids sets each pair's friendship once.
                 foreach (var other in group.Where(h => h.Id > helper.Id))
                 {
@@ -134,7 +134,7 @@ namespace ValraVik.Game
             var state = sim.State;
             var rules = sim.Rules.Migration;
             var visit = state.ColonyJourneys.Find(j =>
-                j.Colony == village.Id && j.Kind == ColonyJourneyKind.Visit);
+                j.Colony == village.Id && j.Kind == ColonyJourneyKind.Trade);
             if (!traded && visit != null)
             {
                 traded = true;

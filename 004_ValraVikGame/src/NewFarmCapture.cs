@@ -196,7 +196,7 @@ namespace ValraVik.Game
                 {
                     // Re-applied on every pose in case the simulation moved the helper during the
                     // previous wait. PhaseTimer 600 holds the phase across the shot.
-                    catHelper.Phase = HelperPhase.InsideHouse;
+                    catHelper.Phase = HelperPhase.Rest;
                     catHelper.Reaction = null;
                     catHelper.PhaseTimer = 600;
                     catHelper.Activity = Activity.Idle;
@@ -205,7 +205,7 @@ namespace ValraVik.Game
                     catHelper.Facing = new Vec2(0, -1);
                     yield return Shot("house_cat_" + name, 0.8f);
                 }
-                catHelper.Phase = HelperPhase.Idle;
+                catHelper.Phase = HelperPhase.Free;
                 catHelper.PhaseTimer = 0;
             }
             BuildingState quarry = null;
@@ -220,7 +220,7 @@ namespace ValraVik.Game
                     var claimed = new List<int>();
                     for (var y = oy - 1; y <= oy + 1; y++)
                         for (var x = ox - 1; x <= ox + 1; x++)
-                            if (s.InBounds(x, y) && s.Cells[y * s.Width + x].Land == Land.Unowned)
+                            if (s.InBounds(x, y) && s.Cells[y * s.Width + x].Land == Land.Wild)
                             {
                                 s.Cells[y * s.Width + x].Land = Land.Claimed;
                                 claimed.Add(y * s.Width + x);
@@ -232,7 +232,7 @@ namespace ValraVik.Game
                     }
                     else
                         foreach (var c in claimed)
-                            s.Cells[c].Land = Land.Unowned;
+                            s.Cells[c].Land = Land.Wild;
                 }
             if (quarry != null && catHelper != null)
             {
@@ -242,12 +242,12 @@ namespace ValraVik.Game
                     s.Stats[cost.Key].Harvested += cost.Value;
                     s.Stats[cost.Key].Stored += cost.Value;
                 }
-                quarry.Stage = BuildingStage.Built;
+                quarry.Stage = BuildingStage.Done;
                 var quarryAnchor = sim.Buildings.Anchor(quarry);
                 game.CameraRig.FocusOn(GridPresentation.AtHeight(startGrid.ToWorld(quarry.Origin.X, quarry.Origin.Y), 0));
-                catHelper.Task = new HelperTask { CellIndex = quarryAnchor, Type = TaskType.Work };
-                catHelper.Phase = HelperPhase.WorkingTask;
-                catHelper.Activity = Activity.WorkHammer;
+                catHelper.Task = new HelperTask { CellIndex = quarryAnchor, Type = TaskType.Quarry };
+                catHelper.Phase = HelperPhase.Action;
+                catHelper.Activity = Activity.Hammer;
                 catHelper.PhaseTimer = -600;
                 catHelper.Position = quarry.Origin;
                 catHelper.Ordered = true;
@@ -261,7 +261,7 @@ namespace ValraVik.Game
                 catHelper.Task = null;
                 catHelper.Ordered = false;
                 s.Cells[quarryAnchor].ClaimedBy = -1;
-                catHelper.Phase = HelperPhase.Idle;
+                catHelper.Phase = HelperPhase.Free;
                 catHelper.Activity = Activity.Idle;
                 catHelper.PhaseTimer = 0;
             }
@@ -297,12 +297,12 @@ namespace ValraVik.Game
                 if (!s.InBounds(x, y))
                     continue;
                 var cell = y * s.Width + x;
-                if (s.Cells[cell].Land == Land.Unowned && s.Cells[cell].Resource == null)
+                if (s.Cells[cell].Land == Land.Wild && s.Cells[cell].Resource == null)
                 {
                     sim.GetPlotActions(cell, actions);
                     // Only the first action is checked; the cell qualifies when it is an enabled
                     // BuyLand.
-                    if (actions.Count > 0 && actions[0].Kind == AvatarOrderKind.BuyLand && actions[0].Enabled)
+                    if (actions.Count > 0 && actions[0].Kind == AvatarOrderKind.Claim && actions[0].Enabled)
                         wildCell = cell;
                 }
             }
@@ -314,13 +314,13 @@ namespace ValraVik.Game
                 game.Hud.PlotMenu.Close();
             }
             s.Coins = heldCoins;
-            game.Input.Tool = FarmTool.Water;
+            game.Input.Tool = FarmTool.Sow;
             yield return Shot("tool_hint", 0.4f);
 
             game.Input.Tool = FarmTool.Build;
             game.Input.Buildings.Select("hut");
             yield return Shot("land_build", 0.8f);
-            game.Input.Tool = FarmTool.Interact;
+            game.Input.Tool = FarmTool.None;
             BuildingState fire = null;
             s.Inventory["wood"] += 2;
             s.Stats["wood"].Harvested += 2;
@@ -335,7 +335,7 @@ namespace ValraVik.Game
                     var claimed = new List<int>();
                     for (var y = oy; y < oy + 2; y++)
                         for (var x = ox; x < ox + 2; x++)
-                            if (s.InBounds(x, y) && s.Cells[y * s.Width + x].Land == Land.Unowned)
+                            if (s.InBounds(x, y) && s.Cells[y * s.Width + x].Land == Land.Wild)
                             {
                                 s.Cells[y * s.Width + x].Land = Land.Claimed;
                                 claimed.Add(y * s.Width + x);
@@ -347,7 +347,7 @@ namespace ValraVik.Game
                     }
                     else
                         foreach (var c in claimed)
-                            s.Cells[c].Land = Land.Unowned;
+                            s.Cells[c].Land = Land.Wild;
                 }
             Debug.Log("[NewFarmCapture] campfire blueprint " +
                       (fire == null ? "not placed" : fire.Origin.X + "," + fire.Origin.Y));
@@ -361,16 +361,16 @@ namespace ValraVik.Game
                     s.Stats[cost.Key].Harvested += cost.Value;
                     s.Stats[cost.Key].Stored += cost.Value;
                 }
-                fire.Stage = BuildingStage.Built;
+                fire.Stage = BuildingStage.Done;
                 s.Inventory["carrot"] += 12;
                 s.Stats["carrot"].Harvested += 12;
                 s.Stats["carrot"].Stored += 12;
-                sim.OrderAvatar(sim.Buildings.Anchor(fire), AvatarOrderKind.ToFire, null);
+                sim.OrderAvatar(sim.Buildings.Anchor(fire), AvatarOrderKind.Cook, null);
                 var cook = sim.Helper(0);
                 var cookSeconds = 0f;
                 // Waits frame by frame, in real time, up to 40 s or until helper 0 starts
                 // Socializing.
-                while (cookSeconds < 40 && cook.Phase != HelperPhase.Socializing)
+                while (cookSeconds < 40 && cook.Phase != HelperPhase.Cooking)
                 {
                     yield return null;
                     cookSeconds += Time.unscaledDeltaTime;
@@ -399,7 +399,7 @@ namespace ValraVik.Game
                         var claimed = new List<int>();
                         for (var y = oy; y < oy + 2; y++)
                         for (var x = ox; x < ox + 3; x++)
-                            if (s.InBounds(x, y) && s.Cells[y * s.Width + x].Land == Land.Unowned)
+                            if (s.InBounds(x, y) && s.Cells[y * s.Width + x].Land == Land.Wild)
                             {
                                 s.Cells[y * s.Width + x].Land = Land.Claimed;
                                 claimed.Add(y * s.Width + x);
@@ -411,7 +411,7 @@ namespace ValraVik.Game
                         }
                         else
                             foreach (var c in claimed)
-                                s.Cells[c].Land = Land.Unowned;
+                                s.Cells[c].Land = Land.Wild;
                     }
                 }
                 Debug.Log("[NewFarmCapture] table " +
@@ -424,7 +424,7 @@ namespace ValraVik.Game
                         s.Stats[cost.Key].Harvested += cost.Value;
                         s.Stats[cost.Key].Stored += cost.Value;
                     }
-                    table.Stage = BuildingStage.Built;
+                    table.Stage = BuildingStage.Done;
                     s.Stats["stew"].Harvested += 8;
                     s.Stats["stew"].Stored += 8;
                     FarmKitchen.ServePlates(sim.Rules, table, "stew", 8);
@@ -436,7 +436,7 @@ namespace ValraVik.Game
                         var seat = i == 0 ? 1 : 6;
                         if (eater == null)
                             continue;
-                        eater.Phase = HelperPhase.TableSeat;
+                        eater.Phase = HelperPhase.EatTable;
                         eater.Activity = Activity.Eat;
                         eater.SeatTable = table.Id;
                         eater.Seat = seat;
@@ -489,7 +489,7 @@ namespace ValraVik.Game
                             // against the three-by-two window used for the unturned table.
                             for (var y = oy; y < oy + 3; y++)
                             for (var x = ox; x < ox + 2; x++)
-                                if (s.InBounds(x, y) && s.Cells[y * s.Width + x].Land == Land.Unowned)
+                                if (s.InBounds(x, y) && s.Cells[y * s.Width + x].Land == Land.Wild)
                                 {
                                     s.Cells[y * s.Width + x].Land = Land.Claimed;
                                     turnCells.Add(y * s.Width + x);
@@ -501,7 +501,7 @@ namespace ValraVik.Game
                             }
                             else
                                 foreach (var c in turnCells)
-                                    s.Cells[c].Land = Land.Unowned;
+                                    s.Cells[c].Land = Land.Wild;
                         }
                     if (turnX >= 0)
                     {
@@ -517,7 +517,7 @@ namespace ValraVik.Game
                         {
                             s.Cells[c].BuildingId = table.Id;
                             // The turned footprint becomes Parcel land.
-                            s.Cells[c].Land = Land.Parcel;
+                            s.Cells[c].Land = Land.Clear;
                         }
                         FarmKitchen.ServePlates(sim.Rules, table, "stew", 2);
                         for (var i = 0; i < 2; i++)
@@ -545,7 +545,7 @@ namespace ValraVik.Game
                         var eater = sim.Helper(i);
                         if (eater != null)
                         {
-                            eater.Phase = HelperPhase.Idle;
+                            eater.Phase = HelperPhase.Free;
                             eater.Activity = Activity.Idle;
                             eater.SeatTable = eater.Seat = -1;
                         }
@@ -639,7 +639,7 @@ namespace ValraVik.Game
                             for (var dx = 0; dx < 3 && on; dx++)
                             {
                                 var cell = s.Cells[(topY + dy) * mapWidth + leftX + dx];
-                                on = cell.Land == Land.Parcel && cell.BuildingId == null
+                                on = cell.Land == Land.Clear && cell.BuildingId == null
                                     && cell.Resource == null && cell.Crop == null && !cell.Weeds
                                     && cell.Plan == null && !cell.Path;
                             }
@@ -657,7 +657,7 @@ namespace ValraVik.Game
                     for (var dy = 0; dy < 3; dy++)
                         for (var dx = 0; dx < 3; dx++)
                             s.OwnedCells.Add((patchY + dy) * mapWidth + patchX + dx);
-                    sowZone = sim.CreateZone(ZoneKind.Plant, "carrot", patchX, patchY, 3, 3);
+                    sowZone = sim.CreateZone(ZoneKind.Sow, "carrot", patchX, patchY, 3, 3);
                     // A 3×3 patch's centre lies one cell in from its corner.
                     zoneCorner = zoneRow = patchX + 1;
                     zoneCornerY = zoneRowY = patchY + 1;
@@ -718,7 +718,7 @@ namespace ValraVik.Game
                     game.CameraRig.Showcase(game.CameraRig.Yaw, zoneZoom);
                     // Shifted one cell right, so it overlaps the sow zone on W−1 columns.
                     // CreateZone returns null when it refuses.
-                    var overlapZone = sim.CreateZone(ZoneKind.Pets, null, sowZone.X + 1, sowZone.Y, sowZone.W, sowZone.H);
+                    var overlapZone = sim.CreateZone(ZoneKind.Harvest, null, sowZone.X + 1, sowZone.Y, sowZone.W, sowZone.H);
                     if (overlapZone != null)
                     {
                         game.CameraRig.FocusOn(GridPresentation.AtHeight(grid.ToWorld(sowZone.X + 2, sowZone.Y + 1), 0));
@@ -759,7 +759,7 @@ namespace ValraVik.Game
                                 var claimed = new List<int>();
                                 for (var y = oy; y < oy + 2; y++)
                                     for (var x = ox; x < ox + 2; x++)
-                                        if (s.Cells[y * s.Width + x].Land == Land.Unowned)
+                                        if (s.Cells[y * s.Width + x].Land == Land.Wild)
                                         {
                                             s.Cells[y * s.Width + x].Land = Land.Claimed;
                                             claimed.Add(y * s.Width + x);
@@ -771,7 +771,7 @@ namespace ValraVik.Game
                                 }
                                 else
                                     foreach (var c in claimed)
-                                        s.Cells[c].Land = Land.Unowned;
+                                        s.Cells[c].Land = Land.Wild;
                             }
                 if (hut != null)
                 {
@@ -781,7 +781,7 @@ namespace ValraVik.Game
                         s.Stats[cost.Key].Harvested += cost.Value;
                         s.Stats[cost.Key].Stored += cost.Value;
                     }
-                    hut.Stage = BuildingStage.Built;
+                    hut.Stage = BuildingStage.Done;
                 }
             }
             catch (Exception e)
@@ -875,7 +875,7 @@ namespace ValraVik.Game
                         if (!s.InBounds(x, y))
                             continue;
                         var cell = s.Cells[y * s.Width + x];
-                        if (cell.Land == Land.Unowned)
+                        if (cell.Land == Land.Wild)
                             cell.Land = Land.Claimed;
                         var resource = cell.Resource;
                         if (resource != null)
@@ -893,7 +893,7 @@ namespace ValraVik.Game
                             else
                                 cell.Resource = null;
                         }
-                        cell.Land = Land.Parcel;
+                        cell.Land = Land.Clear;
                         cell.Path = false;
                         cell.Fallow = true;
                         cell.Plan = null;
@@ -1001,8 +1001,8 @@ namespace ValraVik.Game
                         angler.Activity = Activity.Idle;
                         angler.Position = anglerSpot.Stand;
                         angler.Facing = anglerSpot.Facing;
-                        crosser.Phase = HelperPhase.Idle;
-                        crosser.Activity = Activity.Sit;
+                        crosser.Phase = HelperPhase.Free;
+                        crosser.Activity = Activity.Idle;
                         crosser.Running = false;
                         crosser.Position = new Vec2(pondX + 3f, pondY + 1f);
                         crosser.Facing = new Vec2(0, 1);
@@ -1043,7 +1043,7 @@ namespace ValraVik.Game
                 for (var i = 0; i < System.Math.Min(3, beds.Count); i++)
                 {
                     var cell = s.Cells[beds[i]];
-                    cell.Land = Land.Parcel;
+                    cell.Land = Land.Clear;
                     cell.Path = false;
                     cell.Resource = null;
                     cell.BuildingId = null;
@@ -1059,12 +1059,12 @@ namespace ValraVik.Game
             }, 0.35f);
             yield return Shot("crow_chase", 0.5f, () =>
             {
-                StageWildlife(Activity.ShooCrow);
-                s.Crow = new CrowState { Cell = wildlifeBed, Phase = CrowPhase.Chased, PhaseAge = -600, Stay = 30 };
+                StageWildlife(Activity.Shoo);
+                s.Crow = new CrowState { Cell = wildlifeBed, Phase = CrowPhase.Startle, PhaseAge = -600, Stay = 30 };
             }, 0.35f);
             yield return Shot("critter_point", 0.5f, () =>
             {
-                StageWildlife(Activity.PointAtCritter);
+                StageWildlife(Activity.Point);
                 sim.Helper(0).Facing = new Vec2(0, -1);
                 s.CritterSpots.Add(new CritterSpot { Id = "ladybug", Cell = wildlifeBed, Noticed = true });
             }, 0.35f);
@@ -1076,7 +1076,7 @@ namespace ValraVik.Game
                 for (var i = 0; i < System.Math.Min(4, beds.Count); i++)
                 {
                     var cell = s.Cells[beds[i]];
-                    cell.Land = Land.Parcel;
+                    cell.Land = Land.Clear;
                     cell.Path = false;
                     cell.Resource = null;
                     cell.BuildingId = null;
@@ -1213,8 +1213,8 @@ namespace ValraVik.Game
                 angler.Activity = Activity.Idle;
                 angler.Position = anglerSpot.Stand;
                 angler.Facing = anglerSpot.Facing;
-                crosser.Phase = HelperPhase.Idle;
-                crosser.Activity = Activity.Sit;
+                crosser.Phase = HelperPhase.Free;
+                crosser.Activity = Activity.Idle;
                 crosser.Running = false;
                 crosser.Position = new Vec2(pondX + 3f, pondY + 1f);
                 crosser.Facing = new Vec2(0, 1);
@@ -1231,7 +1231,7 @@ namespace ValraVik.Game
                 s.Wildlife.Bugs.Clear();
                 s.Crow = null;
                 var flowerCell = s.Cells[wildlifeBed];
-                flowerCell.Land = Land.Parcel;
+                flowerCell.Land = Land.Clear;
                 flowerCell.Resource = null;
                 flowerCell.BuildingId = null;
                 flowerCell.Path = false;
@@ -1249,7 +1249,7 @@ namespace ValraVik.Game
                 watcher.SocialPartner = watcher.CarePartner = -1;
                 watcher.Position = wildlifePoint + new Vec2(-.8f, -.3f);
                 watcher.Facing = new Vec2(1, 0);
-                watcher.Phase = HelperPhase.Idle;
+                watcher.Phase = HelperPhase.Free;
                 watcher.Activity = activity;
                 watcher.WildlifePause = 600;
                 // Non-idle poses get the "sit-watch" reaction. NextDecision is pushed 600 sim
@@ -1273,7 +1273,7 @@ namespace ValraVik.Game
                         var taken = new List<int>();
                         for (var py = lotY; py < lotY + footprint.H; py++)
                             for (var px = lotX; px < lotX + footprint.W; px++)
-                                if (s.InBounds(px, py) && s.Cells[py * s.Width + px].Land == Land.Unowned)
+                                if (s.InBounds(px, py) && s.Cells[py * s.Width + px].Land == Land.Wild)
                                 {
                                     s.Cells[py * s.Width + px].Land = Land.Claimed;
                                     taken.Add(py * s.Width + px);
@@ -1288,14 +1288,14 @@ namespace ValraVik.Game
                                 s.Stats[cost.Key].Harvested += cost.Value;
                                 s.Stats[cost.Key].Stored += cost.Value;
                             }
-                            building.Stage = BuildingStage.Built;
+                            building.Stage = BuildingStage.Done;
                             // Beehives get the bee setup once built.
                             if (type.StartsWith("beehive", StringComparison.Ordinal))
                                 ValraVik.Core.FarmBees.Built(s, sim.Rules, building);
                             return building;
                         }
                         foreach (var taken1 in taken)
-                            s.Cells[taken1].Land = Land.Unowned;
+                            s.Cells[taken1].Land = Land.Wild;
                     }
                 return null;
             }

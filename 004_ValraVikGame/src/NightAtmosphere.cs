@@ -69,7 +69,7 @@ public sealed class NightAtmosphere : IDisposable {
                 var index = (int)(ForestStartLayout.CellSeed(state.AppearanceSeed, i) % (uint)state.Cells.Count);
                 // From the seeded start, probe forward for the first tree or home cell. If none
                 // exists, the seeded cell is kept.
-                for (var offset = 0; offset < state.Cells.Count; offset++) { var candidate = (index + offset) % state.Cells.Count; var resource = state.Cells[candidate].Resource; if (resource != null && resource.Kind == ResourceKind.Tree || state.Cells[candidate].Land == LandKind.EarthHome) { index = candidate; break; } }
+                for (var offset = 0; offset < state.Cells.Count; offset++) { var candidate = (index + offset) % state.Cells.Count; var resource = state.Cells[candidate].Resource; if (resource != null && resource.Kind == ResourceKind.Tree || state.Cells[candidate].Land == Land.Built) { index = candidate; break; } }
                 anchors[i] = GridPresentation.AtHeight(grid.ToWorld((index % state.Width) + .35f, (index / state.Width) - .35f), .3f);
             }
             placed = true;

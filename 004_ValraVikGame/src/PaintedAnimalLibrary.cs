@@ -60,10 +60,10 @@ public sealed class PaintedAnimalLibrary {
         return null;
     }
     public static string ClipFor(AnimalActivity activity) => activity switch {
-        AnimalActivity.Walk or AnimalActivity.Follow => "walk",
+        AnimalActivity.Walk or AnimalActivity.Led => "walk",
         AnimalActivity.Eat => "eat",
         AnimalActivity.Sleep => "sleep",
-        AnimalActivity.Leaving => "goodbye",
+        AnimalActivity.Goodbye => "goodbye",
         _ => "idle"
     };
     public static (string Facing, bool Mirrored) Facing(Vec2 direction, double cameraYaw = 0) {
@@ -74,7 +74,7 @@ public sealed class PaintedAnimalLibrary {
         // when pointing left, and ties go to front or back. At yaw 90, (1,0) becomes "back".
         return Math.Abs(screenX) > Math.Abs(screenDepth) ? ("side", screenX < 0) : (screenDepth > 0 ? "back" : "front", false);
     }
-    public static bool Visible(bool enabled, AnimalActivity activity) => enabled && activity != AnimalActivity.Hunger && activity != AnimalActivity.Missing;
+    public static bool Visible(bool enabled, AnimalActivity activity) => enabled && activity != AnimalActivity.Inside && activity != AnimalActivity.Inside;
     public static PaintedAnimalLibrary LoadRuntime() {
         // Loading is tried once, and a failure stays cached as null until Reset.
         if (attempted) return runtime;

@@ -13,6 +13,26 @@ namespace ValraVik.Game
 
         static int ByDepth(PickCandidate a, PickCandidate b) => a.Depth.CompareTo(b.Depth);
 
+        /// <summary>
+        /// The nearest candidate whose rectangle holds the point and whose art is opaque enough
+        /// there; the list is sorted by depth on the way.
+        /// </summary>
+        public static bool TryPick(
+            System.Collections.Generic.List<PickCandidate> candidates, Vector2 screen, out PickCandidate best)
+        {
+            candidates.Sort(ByDepth);
+            foreach (var candidate in candidates)
+            {
+                Rect r = candidate.ScreenRect;
+                if (!r.Contains(screen) || r.width <= 0 || r.height <= 0) continue;
+                if (candidate.Alpha != null && candidate.Alpha.Sample((screen.x - r.x) / r.width, (screen.y - r.y) / r.height) < AlphaThreshold) continue;
+                best = candidate;
+                return true;
+            }
+            best = default;
+            return false;
+        }
+
         // Camera-facing screen rectangle of a world box (cheap broad
         // phase). z > 0 = in front of the camera.
         public static bool TryScreenRect(

@@ -487,10 +487,10 @@ namespace ValraVik.Game
             // A foreman tier without its own piece shares the herder's.
             for (int tier = 1; tier <= 3; tier++)
             {
-                if (!hats.ContainsKey((CatJob.Foreman, tier))
-                    && hats.TryGetValue((CatJob.Herder, tier), out var shared))
+                if (!hats.ContainsKey((CatJob.None, tier))
+                    && hats.TryGetValue((CatJob.Rancher, tier), out var shared))
                 {
-                    hats[(CatJob.Foreman, tier)] = shared;
+                    hats[(CatJob.None, tier)] = shared;
                 }
             }
 

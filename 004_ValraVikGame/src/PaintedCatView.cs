@@ -278,7 +278,7 @@ namespace ValraVik.Game
             view.accessoryProperties.SetVector(EyeId, new Vector4(0, 1, 0, 0));
             view.SetColors(PaintedCatPalette.ForCat(seed, helperId == 0, appearance));
             // Draws an idle frame at once so the body has a sprite before the first update.
-            view.Show("idle", Character.CatFacing.WalkLeft, false, 0, 1, Core.CatJob.None);
+            view.Show("idle", Character.CatFacing.Side, false, 0, 1, Core.CatJob.None);
             return view;
         }
         // Each cat has its own material shift – one texture, unlimited distinct cats
@@ -312,7 +312,7 @@ namespace ValraVik.Game
             var frame = frameOverride.HasValue ? Mathf.Clamp(frameOverride.Value, 0, clip.Frames - 1) : PaintedCatPlayback.FrameIndex(time, clip.Fps, clip.Frames, clip.Loop);
             PlaybackTime = time; PlaybackClip = clip;
             // Only right-facing art is flipped to face left.
-            var mirror = left && clip.View == Character.CatFacing.WalkRight;
+            var mirror = left && clip.View == Character.CatFacing.Side;
             body.sprite = clip.Sprites[frame]; body.flipX = mirror;
             if (silhouette!=null) { silhouette.sprite=body.sprite; silhouette.flipX=mirror; silhouette.enabled=body.enabled&&SilhouetteShown; }
             // The limp dips up to .025 down during the first half of each animation second. It
@@ -328,7 +328,7 @@ namespace ValraVik.Game
                 // Without anchors the bandage falls back to x 0 and y .85.
                 var x = anchors != null ? (anchors[2] - clip.PivotX * clip.CellWidth) / clip.PixelsPerUnit : 0;
                 var y = anchors != null ? (anchors[1] - clip.PivotY * clip.CellHeight) / clip.PixelsPerUnit : .85f;
-                x += clip.View == Character.CatFacing.WalkRight ? -.15f : .14f;
+                x += clip.View == Character.CatFacing.Side ? -.15f : .14f;
                 bandage.transform.localPosition = new Vector3(mirror ? -x : x, y - .13f, -.006f);
                 bandage.transform.localRotation = Quaternion.Euler(0, 0, (anchors != null ? mirror ? anchors[6] : -anchors[6] : 0) + (mirror ? 18 : -18));
                 // Scales the bandage to .21 units wide, so a sprite .7 wide gets a scale of .3.

@@ -48,4 +48,18 @@ namespace ValraVik.Game
         [JsonIgnore]
         public Sprite[] Sprites { get; internal set; }
     }
+
+    // The effects manifest's "scuffs": the frames of the damaged-soil marks.
+    public sealed class WeatherPuddles
+    {
+        public float PixelsPerUnit { get; set; }
+        public WeatherSprite[] Frames { get; set; }
+    }
+
+    public sealed class WeatherSprite
+    {
+        public string Texture { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
+    }
 }

@@ -28,8 +28,8 @@ public static class PaintedPropRules
         key == "fence_gate" ? "done"
         : key == "fence" && !blueprint && stage == BuildingStage.Done ? (rotation == 90 ? "done_v" : "done")
         : key == "fence" ? "build0"
-        : key == "hut" && blueprint is false && stage != BuildingStage.Blueprint ? (stage == BuildingStage.Done ? "done" : "build1") : key == "hut" ? "build0"
-        : key == "quarry_shed" && blueprint is false && stage != BuildingStage.Blueprint ? (stage == BuildingStage.Done ? "done" : "build1") : key == "quarry_shed" ? "build0"
+        : key == "hut" && blueprint is false && stage != BuildingStage.Build0 ? (stage == BuildingStage.Done ? "done" : "build1") : key == "hut" ? "build0"
+        : key == "quarry_shed" && blueprint is false && stage != BuildingStage.Build0 ? (stage == BuildingStage.Done ? "done" : "build1") : key == "quarry_shed" ? "build0"
         : key == "campfire" && !blueprint && stage == BuildingStage.Done ? (lit ? "lit" : "unlit")
         : key == "campfire" ? "build"
         : key == "compost_bin" && !blueprint && stage == BuildingStage.Done ? CompostState(compostOrganics, compostGrade)

@@ -76,7 +76,7 @@ namespace ValraVik.Game
                 // This fills actions as a side effect. Refresh refills it once the popup opens
                 // here.
                 game.Simulation.GetPlotActions(index, actions);
-                if (actions.Count > 0 && actions[0].Kind == AvatarOrderKind.HouseAction && !actions[0].Cancel)
+                if (actions.Count > 0 && actions[0].Kind == AvatarOrderKind.Paint && !actions[0].Cancel)
                 {
                     cell = -1;
                     game.Hud.Panels.OpenHouse(0, index);
@@ -84,11 +84,11 @@ namespace ValraVik.Game
                 }
             }
             BuildingState building = game.Simulation.Buildings.At(index);
-            if (building != null && building.Type == "campfire" && building.Stage == BuildingStage.Finished
+            if (building != null && building.Type == "campfire" && building.Stage == BuildingStage.Done
                 && game.Simulation.PendingPlotOrder(index) == null)
             {
                 game.Simulation.GetPlotActions(index, actions);
-            if (actions.Count > 0 && actions[0].Kind == AvatarOrderKind.CampfireAction && !actions[0].Cancel)
+            if (actions.Count > 0 && actions[0].Kind == AvatarOrderKind.Cook && !actions[0].Cancel)
             {
                 cell = -1;
                 game.Hud.Panels.OpenCampfire(building.Id, index);
@@ -97,13 +97,13 @@ namespace ValraVik.Game
         }
         // Unlike the branches around it, a finished table opens its panel even while an order is
         // pending.
-        if (building != null && building.Type == "table" && building.Stage == BuildingStage.Finished)
+        if (building != null && building.Type == "table" && building.Stage == BuildingStage.Done)
         {
             cell = -1;
             game.Hud.Panels.OpenTable(building.Id);
             return;
         }
-        if (building != null && building.Stage == BuildingStage.Finished && !building.Demolish
+        if (building != null && building.Stage == BuildingStage.Done && !building.Demolish
                 && FarmPanels.HasBuildingCard(game.Simulation.Rules, building.Type)
                 && game.Simulation.PendingPlotOrder(index) == null)
                 {
@@ -153,7 +153,7 @@ namespace ValraVik.Game
         public void OpenZoneSign(int zoneId, int signCell)
         {
             // A zone destroyed meanwhile is no longer a sign.
-            if (game.Simulation.State.Zones.Find(z => z.Id == zoneId && z.Kind == ZoneKind.Dedicated) == null)
+            if (game.Simulation.State.Zones.Find(z => z.Id == zoneId && z.Kind == ZoneKind.Sow) == null)
                 return;
             // Close runs first so a previous popup's confirm state and sound are handled.
             // mockupCell = -1 makes the mockup reselect the zone's current crop.
@@ -175,7 +175,7 @@ namespace ValraVik.Game
             FarmSimulation sim = game.Simulation;
             foreach (CropRules crop in sim.Rules.Crops)
                 if (sim.State.UnlockedCrops.Contains(crop.Id))
-                    actions.Add(new PlotAction(AvatarOrderKind.Sow, true, crop.Id, sim.SeedCount(crop.Id), false, false));
+                    actions.Add(new PlotAction(AvatarOrderKind.Plant, true, crop.Id, sim.SeedCount(crop.Id), false, false));
         }
 
         ZoneOrder SignZone => zoneSign >= 0
@@ -248,7 +248,7 @@ namespace ValraVik.Game
                           || a.Enabled != b.Enabled || a.Cancel != b.Cancel;
             }
             // Any non-cancel sow action switches the popup to the crop grid and its plant button.
-            bool singleCrop = actions.Exists(o => o.Kind == AvatarOrderKind.Sow && !o.Cancel);
+            bool singleCrop = actions.Exists(o => o.Kind == AvatarOrderKind.Plant && !o.Cancel);
             if (changed)
             {
                 revision = FarmText.Revision;
@@ -264,7 +264,7 @@ namespace ValraVik.Game
                     PlotAction action = actions[i];
                     cached[i] = action;
                     labels[i].text = action.Cancel ? FarmText.Get("common.cancel_order")
-                        : action.Kind == AvatarOrderKind.Sow ? FarmText.Item(action.CropId) + "\n" + (action.SeedCount < 0 ? "∞" : action.SeedCount.ToString())
+                        : action.Kind == AvatarOrderKind.Plant ? FarmText.Item(action.CropId) + "\n" + (action.SeedCount < 0 ? "∞" : action.SeedCount.ToString())
                         : action.Kind == AvatarOrderKind.Claim
                             ? FarmText.Format("plot.claim", price) : FarmHud.OrderName(action.Kind);
                 }
@@ -273,9 +273,9 @@ namespace ValraVik.Game
             // leaves each label holding the art it drew with, so non-sow labels are cleared back
             // to no image here.
             for (int i = 0; i < actions.Count; i++)
-                labels[i].image = actions[i].Kind == AvatarOrderKind.Sow && !actions[i].Cancel
+                labels[i].image = actions[i].Kind == AvatarOrderKind.Plant && !actions[i].Cancel
                     ? game.FarmView.CropIcons[actions[i].CropId] : null;
-            bool house = actions[0].Kind == AvatarOrderKind.HouseAction && !actions[0].Cancel;
+            bool house = actions[0].Kind == AvatarOrderKind.Paint && !actions[0].Cancel;
             // Labels must fit their own buttons rather than truncate.
             float width = house ? 390 : singleCrop ? Mathf.Max(310, Mathf.Min(6, actions.Count) * 88 + 32) : 310;
             if (ui.Skin != null)
@@ -354,9 +354,9 @@ namespace ValraVik.Game
             }
             GUI.Label(new Rect(bounds.x + 20, bounds.y + 12, bounds.width - 40, titleHeight),
                       ui.Content(heading), ui.Title);
-            bool singleCrop = actions.Exists(o => o.Kind == AvatarOrderKind.Sow && !o.Cancel);
+            bool singleCrop = actions.Exists(o => o.Kind == AvatarOrderKind.Plant && !o.Cancel);
             float top = bounds.y + titleHeight + 14;
-            if (actions[0].Kind == AvatarOrderKind.HouseAction && !actions[0].Cancel)
+            if (actions[0].Kind == AvatarOrderKind.Paint && !actions[0].Cancel)
             {
                 DrawPaintRows(new Rect(bounds.x + 18, top, bounds.width - 36, 180));
                 motion.End();
@@ -367,29 +367,29 @@ namespace ValraVik.Game
                 PlotAction action = actions[i];
                 if (singleCrop)
                 {
-                    Texture art = action.Kind == AvatarOrderKind.Sow
+                    Texture art = action.Kind == AvatarOrderKind.Plant
                         ? labels[i].image : ui.Texture(FarmHud.OrderTexture(action.Kind));
                     // The art is passed separately, so the label's image is removed for the call
                     // and put back afterwards.
                     labels[i].image = null;
                     bool picked = ui.ToolButton(new Rect(bounds.x + 16 + (i % 6) * 88, top + (i / 6) * 100, 84, 96), art, labels[i],
-                        action.Kind == AvatarOrderKind.Sow && action.CropId == game.Input.SelectedCrop, !action.Enabled);
+                        action.Kind == AvatarOrderKind.Plant && action.CropId == game.Input.SelectedCrop, !action.Enabled);
                     labels[i].image = art;
                     if (!picked) continue;
                     // Picking a crop only selects it. Sowing happens through the plant button
                     // below.
-                    if (action.Kind == AvatarOrderKind.Sow) game.Input.SelectedCrop = action.CropId;
+                    if (action.Kind == AvatarOrderKind.Plant) game.Input.SelectedCrop = action.CropId;
                     else { Execute(action); break; }
                     continue;
                 }
-                bool destructive = action.Kind == AvatarOrderKind.Demolish || action.Kind == AvatarOrderKind.RemoveCrop;
+                bool destructive = action.Kind == AvatarOrderKind.Demolish || action.Kind == AvatarOrderKind.RemoveField;
                 // Demolish and remove-field need two clicks within 3 seconds. Unscaled time keeps
                 // the window running while the game is paused. The cell check stops an arm on one
                 // plot from carrying over to another.
                 bool armed = destructive && demolishConfirmCell == cell && Time.unscaledTime < demolishConfirmUntil;
                 if (action.Kind == AvatarOrderKind.Demolish)
                     labels[i].text = FarmText.Get(armed ? "common.confirm" : "build.demolish");
-                if (action.Kind == AvatarOrderKind.RemoveCrop)
+                if (action.Kind == AvatarOrderKind.RemoveField)
                     labels[i].text = FarmText.Get(armed ? "common.confirm" : "plot.remove_field");
                 GUI.enabled = action.Enabled;
                 bool clicked = ui.Action(new Rect(bounds.x + 18, top + i * (actionHeight + 6), bounds.width - 36, actionHeight),
@@ -412,7 +412,7 @@ namespace ValraVik.Game
             {
                 int selected = -1;
                 for (int i = 0; i < actions.Count; i++)
-                    if (actions[i].Kind == AvatarOrderKind.Sow && actions[i].CropId == game.Input.SelectedCrop) selected = i;
+                    if (actions[i].Kind == AvatarOrderKind.Plant && actions[i].CropId == game.Input.SelectedCrop) selected = i;
                 GUI.enabled = selected >= 0 && actions[selected].Enabled;
                 if (ui.ActionKey(new Rect(bounds.x + 24, bounds.yMax - 40 - actionHeight, bounds.width - 48, actionHeight)
                     ,"plot.plant", true, false) && selected >= 0)
@@ -428,7 +428,7 @@ namespace ValraVik.Game
             {
                 // A sign only changes its zone's crop. Other kinds just close, still with the
                 // confirm sound.
-                if (action.Kind == AvatarOrderKind.Sow) game.Simulation.ChangeZoneCrop(zoneSign, action.CropId);
+                if (action.Kind == AvatarOrderKind.Plant) game.Simulation.ChangeZoneCrop(zoneSign, action.CropId);
             }
             else if (action.Kind == AvatarOrderKind.Demolish)
                 game.Simulation.Buildings.QueueDemolish(game.Simulation.Buildings.At(cell).Id);
@@ -504,7 +504,7 @@ namespace ValraVik.Game
             // Pens and the smokehouse are checked before the pending-order test, so they show
             // their info even with an order queued. Storage and the hut give way to the action
             // popup so the order can be cancelled.
-            if (sim.Rules.AnimalsEnabled && building != null && building.Stage == BuildingStage.Finished)
+            if (sim.Rules.AnimalsEnabled && building != null && building.Stage == BuildingStage.Done)
             {
                 if (sim.Rules.Animals.ForPen(building.Type) != null) return PlaceInfo.Pen;
                 if (building.Type == "ahumadero") return PlaceInfo.Ahumadero;
@@ -513,7 +513,7 @@ namespace ValraVik.Game
             // The cell index is row-major: with width 20, index 45 is (5, 2).
             if (sim.Rules.Places.Storage.Contains(index % sim.State.Width, index / sim.State.Width))
                 return PlaceInfo.Storage;
-            return building != null && building.Type == "hut" && building.Stage == BuildingStage.Finished
+            return building != null && building.Type == "hut" && building.Stage == BuildingStage.Done
                 ? PlaceInfo.Hut : PlaceInfo.None;
         }
 
@@ -613,7 +613,7 @@ namespace ValraVik.Game
             // Slot and text positions in the layout are authored relative to the plot_popup piece.
             // This offset moves them to wherever the panel actually landed.
             Vector2 offset = panel.position - layout.Piece("plot_popup").Rect.position;
-            if (!blueprint && actions[0].Kind == AvatarOrderKind.HouseAction && !actions[0].Cancel)
+            if (!blueprint && actions[0].Kind == AvatarOrderKind.Paint && !actions[0].Cancel)
             {
                 game.Hud.Ui.PaperPanel(panel);
                 if (decorating) DrawDecorate(panel);
@@ -626,14 +626,14 @@ namespace ValraVik.Game
                 buildingMenu.DrawMockup(cell, canvas, offset, close);
                 return;
             }
-            bool singleCrop = actions.Exists(o => o.Kind == AvatarOrderKind.Sow && !o.Cancel);
+            bool singleCrop = actions.Exists(o => o.Kind == AvatarOrderKind.Plant && !o.Cancel);
             // The slot is reselected only when the popup moves to another cell. It starts on the
             // zone's crop or the player's selected crop, or on 0 when FindIndex finds neither.
             if (mockupCell != cell)
             {
                 mockupCell = cell;
                 mockupAction = Math.Max(0, actions.FindIndex(a =>
-                    a.Kind == AvatarOrderKind.Sow && a.CropId == (zone?.CropId
+                    a.Kind == AvatarOrderKind.Plant && a.CropId == (zone?.CropId
                         ?? game.Input.SelectedCrop)));
             }
             // The action list can shrink between frames, so the remembered slot is pulled back
@@ -646,14 +646,14 @@ namespace ValraVik.Game
                     // actions at slot 0, scrolling up gives (0 + 4) % 5 = 4.
                     int next = (mockupAction + (Event.current.delta.y > 0 ? 1 : actions.Count - 1)) % actions.Count;
                     mockupAction = next;
-                    if (actions[next].Kind == AvatarOrderKind.Sow) PickSeed(actions[next].CropId);
+                    if (actions[next].Kind == AvatarOrderKind.Plant) PickSeed(actions[next].CropId);
                     // Consumes the wheel event so later GUI code in this frame does not act on it
                     // too.
                     Event.current.Use();
             }
             string title = zone != null ? FarmText.Get("zone.sign_title")
                 : actions[0].Cancel ? FarmText.Format("common.pending", FarmHud.OrderName(actions[0].Kind))
-                : actions[0].Kind == AvatarOrderKind.CampfireAction ? FarmText.Get("build." + game.Simulation.Buildings.At(cell).Type)
+                : actions[0].Kind == AvatarOrderKind.Cook ? FarmText.Get("build." + game.Simulation.Buildings.At(cell).Type)
                 : actions[0].Kind == AvatarOrderKind.Claim ? FarmText.Get("plot.claim_name")
                 : FarmText.Get("plot.title");
             FarmHud.ShiftText(canvas, "plot_title", title, offset);
@@ -676,7 +676,7 @@ namespace ValraVik.Game
                 // Disabled actions are drawn at 45% alpha. The colour and GUI.enabled are restored
                 // after each slot.
                 if (!action.Enabled) GUI.color = new Color(color.r, color.g, color.b, color.a * 0.45f);
-                if (action.Kind == AvatarOrderKind.Sow && !action.Cancel)
+                if (action.Kind == AvatarOrderKind.Plant && !action.Cancel)
                     game.Hud.CropChoice(art, action.CropId);
                 else game.Hud.Ui.Icon(art, game.Hud.Ui.Texture(action.Cancel ? "Kit/close" : FarmHud.OrderTexture(action.Kind)));
                 GUI.color = color;
@@ -684,16 +684,16 @@ namespace ValraVik.Game
                 if (canvas.Button(ring, ring, null, false, true, null))
                 {
                     mockupAction = actionIndex;
-                    if (action.Kind == AvatarOrderKind.Sow && !action.Cancel) PickSeed(action.CropId);
+                    if (action.Kind == AvatarOrderKind.Plant && !action.Cancel) PickSeed(action.CropId);
                 }
                 GUI.enabled = enabled;
-                if (action.Kind == AvatarOrderKind.Sow && !action.Cancel)
+                if (action.Kind == AvatarOrderKind.Plant && !action.Cancel)
                 {
                     FarmHud.NativeImage(canvas, "count_chip", sx, layout.Plot.CountCy + offset.y);
                     canvas.TextAt("count", FarmHudGeometry.SeedStock(action.SeedCount), sx,
                                   layout.Plot.CountCy + offset.y, null, null, false);
                 }
-                game.Hud.Ui.HoverTip(ring, action.Kind == AvatarOrderKind.Sow && !action.Cancel ? "seed.tip"
+                game.Hud.Ui.HoverTip(ring, action.Kind == AvatarOrderKind.Plant && !action.Cancel ? "seed.tip"
                     : action.Cancel ? "common.cancel_order" : PlotActionKey(action.Kind));
             }
             PlotAction selected = actions[mockupAction];
@@ -711,7 +711,7 @@ namespace ValraVik.Game
             GUI.enabled = b2;
             string label = zone != null ? FarmText.Get(currentCrop ? "zone.current_crop" : "zone.change_crop")
                 : selected.Cancel ? FarmText.Get("common.cancel_order")
-                : selected.Kind == AvatarOrderKind.Sow ? FarmText.Get("plot.sow")
+                : selected.Kind == AvatarOrderKind.Plant ? FarmText.Get("plot.sow")
                 : selected.Kind == AvatarOrderKind.Claim ? FarmText.Format("plot.claim", game.Simulation.LandPrice)
                 : FarmHud.OrderName(selected.Kind);
             if (selected.Kind == AvatarOrderKind.Claim && !selected.Cancel)

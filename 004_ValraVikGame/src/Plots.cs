@@ -93,7 +93,7 @@ namespace ValraVik.Game
             }
             foreach (var zone in state.Zones)
             {
-                if (zone.Kind != ZoneKind.PlantZone || zone.CropId == null) continue;
+                if (zone.Kind != ZoneKind.Sow || zone.CropId == null) continue;
                 int key = -zone.Id;
                 live.Add(key);
                 UpdateSign(key, zone.Id, zone.CropId);
@@ -348,6 +348,16 @@ namespace ValraVik.Game
             // Projection times view, in this order, maps world to clip space.
             worldToClip = camera.projectionMatrix * worldToCamera;
             pixelRect = camera.pixelRect;
+        }
+
+        /// <summary>As Camera.WorldToScreenPoint: pixels from the bottom left, z the distance in
+        /// front of the camera.</summary>
+        public Vector3 ToScreen(Vector3 world)
+        {
+            Vector4 clip = worldToClip * new Vector4(world.x, world.y, world.z, 1f);
+            return new Vector3(pixelRect.x + (clip.x / clip.w + 1f) * .5f * pixelRect.width,
+                pixelRect.y + (clip.y / clip.w + 1f) * .5f * pixelRect.height,
+                -worldToCamera.MultiplyPoint3x4(world).z);
         }
     }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ValraVik.Core;
-using ValraVik.Character.Data;
+using ValraVik.Character;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,0 +1,44 @@
+// Stand-in for Unity's engine: UnityWebRequest, with no network behind it (every request ends in
+// a connection error, never Success), and the AOT attribute for native callbacks.
+using System;
+
+namespace UnityEngine.Networking
+{
+    public class DownloadHandler
+    {
+        public string text => "";
+        public byte[] data => Array.Empty<byte>();
+    }
+
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
+    {
+        public UnityWebRequest webRequest { get; internal set; }
+    }
+
+    public sealed class UnityWebRequest : IDisposable
+    {
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public UnityWebRequest(string url) => this.url = url;
+        public static UnityWebRequest Get(string uri) => new(uri);
+        public string url { get; set; }
+        public int timeout { get; set; }
+        public Result result { get; private set; } = Result.InProgress;
+        public string error { get; private set; }
+        public long responseCode => 0;
+        public bool isDone => result != Result.InProgress;
+        public DownloadHandler downloadHandler { get; set; } = new();
+        public UnityWebRequestAsyncOperation SendWebRequest()
+        {
+            result = Result.ConnectionError;
+            error = "Cannot connect to destination host";
+            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+        }
+        public void Dispose() { }
+    }
+}
+
+namespace AOT
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class MonoPInvokeCallbackAttribute : Attribute { public MonoPInvokeCallbackAttribute(Type type) { } }
+}
