@@ -112,12 +112,14 @@ namespace ValraVik.Game
         public static void SyncAutostart(bool on)
         {
             AutostartError = null;
-#pragma warning disable CA1416 // The Run key is Windows' own; elsewhere the registry throws and the error is shown.
+#pragma warning disable CA1416 // The Run key is Windows' own; without a user registry the error is shown.
             try
             {
-                using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey))
+                using (RegistryKey run = Registry.CurrentUser?.CreateSubKey(RunKey))
                 {
-                    if (on) run.SetValue(RunValue, "\"" + ExePath() + "\" -wallpaper");
+                    // Without a user registry, or when the key cannot be opened, there is no key to write.
+                    if (run == null) AutostartError = "the Run key cannot be opened";
+                    else if (on) run.SetValue(RunValue, "\"" + ExePath() + "\" -wallpaper");
                     else run.DeleteValue(RunValue, false);
                 }
             }

@@ -13,7 +13,7 @@ using System.Linq;
 
 namespace Steamworks
 {
-    public enum EResult { k_EResultFail = 2, k_EResultOK = 1 }
+    public enum EResult { k_EResultOK = 1 }
 
     public struct AppId_t
     {

@@ -20,7 +20,7 @@ namespace UnityEngine
         internal static string dataPathOverride;
         internal static bool quitRequested;
         internal static int exitCode;
-        public const string companyName = "ValraVik", productName = "Rallefen Land";
+        const string CompanyName = "ValraVik", ProductName = "Rallefen Land";
         public static event Action quitting;
         internal static void RaiseQuitting() => quitting?.Invoke();
 
@@ -29,7 +29,7 @@ namespace UnityEngine
         {
             get
             {
-                var path = dataPathOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), companyName, productName);
+                var path = dataPathOverride ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), CompanyName, ProductName);
                 Directory.CreateDirectory(path);
                 return path;
             }
@@ -66,13 +66,13 @@ namespace UnityEngine
         static readonly Stopwatch clock = Stopwatch.StartNew();
         static double scaled, unscaled;
         public static float time => (float)scaled;
-        public static double timeAsDouble => scaled;
+        internal static double timeAsDouble => scaled;
         public static float deltaTime { get; private set; }
         public static float unscaledTime => (float)unscaled;
         public static double unscaledTimeAsDouble => unscaled;
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
+        internal static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1;
         // When set, every frame lasts exactly 1/captureFramerate seconds of game time.
@@ -93,7 +93,6 @@ namespace UnityEngine
         public static int height { get; internal set; } = 1080;
         public static bool fullScreen { get; set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static float dpi => 96;
     }
 
     public static class PlayerPrefs
@@ -123,9 +122,6 @@ namespace UnityEngine
         public static void SetInt(string key, int value) => Values[key] = new JValue(value);
         public static void SetFloat(string key, float value) => Values[key] = new JValue((double)value);
         public static void SetString(string key, string value) => Values[key] = new JValue(value);
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
         public static void Save()
         {
             var o = new JObject();
@@ -145,8 +141,5 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
     }
 }

@@ -12,10 +12,10 @@ using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
@@ -24,7 +24,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     public sealed class Texture2D : Texture
@@ -63,12 +62,6 @@ namespace UnityEngine
                 Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
         }
         public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var block = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) Array.Copy(pixels, (y + j) * width + x, block, j * blockWidth, blockWidth);
-            return block;
-        }
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -78,7 +71,6 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int w, int h) { base.width = w; base.height = h; pixels = new Color[w * h]; return true; }
         // Nothing is ever rendered, so what is read from a render target or the screen is clear.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -95,11 +87,8 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => created;
-        bool created;
-        public bool Create() => created = true;
-        public void Release() => created = false;
+        public bool Create() => true;
+        public void Release() { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
@@ -135,7 +124,7 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> builtin = new(StringComparer.Ordinal);
         internal static string folder;
         // AppContext.BaseDirectory/Resources unless the host chose another folder.
-        public static string Folder => folder ?? Path.Combine(AppContext.BaseDirectory, "Resources");
+        internal static string Folder => folder ?? Path.Combine(AppContext.BaseDirectory, "Resources");
 
         // Text assets and PNG textures load from files; anything else (meshes, materials, audio,
         // fonts, prefabs) is art this stand-in cannot read, so it gives null, as a missing asset.
@@ -148,6 +137,8 @@ namespace UnityEngine
                 asset = new TextAsset(File.ReadAllBytes(text));
             else if (typeof(T).IsAssignableFrom(typeof(Texture2D)) && File.Exists(stem + ".png"))
                 asset = Png.Decode(File.ReadAllBytes(stem + ".png"));
+            // A shader is the renderer's program, not art: the inert renderer has every one, as Shader.Find does.
+            else if (typeof(T) == typeof(Shader)) asset = Shader.Find(Path.GetFileName(path));
             if (asset == null) return null;
             asset.name = Path.GetFileName(path);
             loaded[(path, typeof(T))] = asset;
@@ -196,8 +187,6 @@ namespace UnityEngine
         }
         static readonly JsonSerializerSettings settings = new() { ContractResolver = new FieldsOnly(), ObjectCreationHandling = ObjectCreationHandling.Replace };
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, settings);
-        public static object FromJson(string json, Type type) => JsonConvert.DeserializeObject(json, type, settings);
-        public static void FromJsonOverwrite(string json, object target) => JsonConvert.PopulateObject(json, target, settings);
         public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint) => JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
     }

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12, TouchDown = 30, TouchUp = 31, TouchMove = 32 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
     public enum FocusType { Keyboard = 1, Passive = 2 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextAlignment { Left, Center, Right }
@@ -37,12 +36,6 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool isMouse => type is EventType.MouseDown or EventType.MouseUp or EventType.MouseMove or EventType.MouseDrag;
-        public bool isKey => type is EventType.KeyDown or EventType.KeyUp;
         // In the current GUI space: GUI.matrix and the open groups apply, as in Unity.
         public Vector2 mousePosition { get => GUI.ToLocal(rawMouse); set => rawMouse = GUI.ToScreen(value); }
         public void Use() => type = EventType.Used;
@@ -91,8 +84,6 @@ namespace UnityEngine
             if (!bases.TryGetValue(owner, out idBase)) bases[owner] = idBase = (nextBase += 1 << 16);
             idCount = 0;
         }
-        public static Vector2 GUIToScreenPoint(Vector2 p) => GUI.ToScreen(p);
-        public static Vector2 ScreenToGUIPoint(Vector2 p) => GUI.ToLocal(p);
     }
 
     public static class GUI
@@ -106,7 +97,6 @@ namespace UnityEngine
 
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
@@ -130,7 +120,7 @@ namespace UnityEngine
             Event.current = e;
             foreach (var mb in PlayerLoopHost.WithOnGui())
             {
-                matrix = Matrix4x4.identity; color = backgroundColor = contentColor = Color.white; enabled = true;
+                matrix = Matrix4x4.identity; color = backgroundColor = Color.white; enabled = true; changed = false;
                 skinField = null; clips.Clear(); top = Whole;
                 GUIUtility.Begin(mb);
                 World.Call(mb, World.For(mb).OnGUI);
@@ -301,17 +291,11 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
         public TextClipping clipping { get; set; }
-        public Vector2 contentOffset { get; set; }
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; }
-        public bool stretchHeight { get; set; }
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; contentOffset = other.contentOffset;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
             border = other.border.Copy(); padding = other.padding.Copy(); margin = other.margin.Copy(); overflow = other.overflow.Copy();
@@ -325,11 +309,10 @@ namespace UnityEngine
             var width = lines.Max(l => Font.Width(l, Size));
             var height = lines.Length * lineHeight;
             if (content.image != null) { width += content.image.width; height = Math.Max(height, content.image.height); }
-            return new Vector2(fixedWidth > 0 ? fixedWidth : width + padding.horizontal, fixedHeight > 0 ? fixedHeight : height + padding.vertical);
+            return new Vector2(width + padding.horizontal, height + padding.vertical);
         }
         public float CalcHeight(GUIContent content, float width)
         {
-            if (fixedHeight > 0) return fixedHeight;
             var room = width - padding.horizontal;
             var lines = 0;
             foreach (var line in Plain(content.text).Split('\n'))
@@ -360,9 +343,7 @@ namespace UnityEngine
         public GUIStyle textField { get; set; }
         public GUIStyle textArea { get; set; }
         public GUIStyle toggle { get; set; }
-        public GUIStyle window { get; set; }
         public GUIStyle horizontalSlider { get; set; }
-        public GUIStyle horizontalSliderThumb { get; set; }
         internal static GUISkin CreateDefault()
         {
             GUIStyle Style(string name, TextAnchor anchor, bool wrap, RectOffset padding) =>
@@ -377,25 +358,21 @@ namespace UnityEngine
                 textField = Style("textfield", TextAnchor.UpperLeft, false, new(3, 3, 3, 3)),
                 textArea = Style("textarea", TextAnchor.UpperLeft, true, new(3, 3, 3, 3)),
                 toggle = Style("toggle", TextAnchor.UpperLeft, false, new(15, 0, 3, 0)),
-                window = Style("window", TextAnchor.UpperCenter, false, new(8, 8, 18, 8)),
                 horizontalSlider = Style("horizontalslider", TextAnchor.UpperLeft, false, new(-1, -1, 0, 0)),
-                horizontalSliderThumb = Style("horizontalsliderthumb", TextAnchor.UpperLeft, false, new(7, 7, 0, 0)),
             };
         }
         internal override Object Clone()
         {
             var copy = (GUISkin)base.Clone();
             copy.box = new(box); copy.button = new(button); copy.label = new(label); copy.textField = new(textField); copy.textArea = new(textArea);
-            copy.toggle = new(toggle); copy.window = new(window); copy.horizontalSlider = new(horizontalSlider); copy.horizontalSliderThumb = new(horizontalSliderThumb);
+            copy.toggle = new(toggle); copy.horizontalSlider = new(horizontalSlider);
             return copy;
         }
     }
 
     public struct CharacterInfo
     {
-        public int advance, minX, maxX, minY, maxY;
-        public int glyphWidth => maxX - minX;
-        public int glyphHeight => maxY - minY;
+        public int advance, minY, maxY;
     }
 
     public sealed class Font : Object
@@ -405,20 +382,17 @@ namespace UnityEngine
         public int ascent => (int)MathF.Round((fontSize > 0 ? fontSize : 16) * .9f);
         public int lineHeight => (int)MathF.Round((fontSize > 0 ? fontSize : 16) * 1.15f);
         public Material material { get; set; } = new Material((Shader)null);
-        public string[] fontNames { get; set; } = Array.Empty<string>();
         public Font() { }
         public Font(string name) { this.name = name; }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname) { fontSize = size, fontNames = new[] { fontname } };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new(fontnames.FirstOrDefault() ?? "") { fontSize = size, fontNames = fontnames };
-        public static string[] GetOSInstalledFontNames() => Array.Empty<string>();
-        public bool HasCharacter(char c) => true;
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname) { fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new(fontnames.FirstOrDefault() ?? "") { fontSize = size };
         public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
         // Glyph metrics are estimates from the character's kind: no font is rasterised here.
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size = 0, FontStyle style = FontStyle.Normal)
         {
             if (size <= 0) size = fontSize > 0 ? fontSize : 16;
             var advance = (int)MathF.Round(Advance(ch) * size);
-            info = new CharacterInfo { advance = advance, minX = 0, maxX = advance, minY = -(int)MathF.Round(size * .2f), maxY = (int)MathF.Round(size * .75f) };
+            info = new CharacterInfo { advance = advance, minY = -(int)MathF.Round(size * .2f), maxY = (int)MathF.Round(size * .75f) };
             return true;
         }
         internal static float Advance(char c) =>

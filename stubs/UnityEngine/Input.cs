@@ -75,9 +75,6 @@ namespace UnityEngine.InputSystem
         public KeyControl leftMetaKey => this[Key.LeftMeta];
         public KeyControl rightMetaKey => this[Key.RightMeta];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
         public KeyControl digit1Key => this[Key.Digit1];
         public KeyControl digit2Key => this[Key.Digit2];
         public KeyControl digit3Key => this[Key.Digit3];

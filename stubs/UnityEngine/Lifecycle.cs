@@ -42,27 +42,22 @@ namespace UnityEngine
             World.Step(co);
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in World.coroutines) if (c.owner == this && c.root == routine) c.done = true; }
-        public void StopAllCoroutines() => World.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
-    public sealed class WaitForSecondsRealtime : YieldInstruction { public float waitTime { get; set; } public WaitForSecondsRealtime(float time) => waitTime = time; }
-    public class AsyncOperation : YieldInstruction { public bool isDone { get; internal set; } public float progress => isDone ? 1 : 0; }
+    public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float waitTime; public WaitForSecondsRealtime(float time) => waitTime = time; }
+    public class AsyncOperation : YieldInstruction { public bool isDone { get; internal set; } }
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new();
         internal object waitingFor;
         internal int frame;
         internal double until;
         internal bool done;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; root = routine; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
     }
 
     // The live world: objects, behaviours in update order, coroutines, and what Destroy queued.
@@ -106,7 +101,7 @@ namespace UnityEngine
         }
         internal static bool Ready(MonoBehaviour mb) => !mb.destroyed && mb.awoken && mb.enabled && mb.gameObject.activeInHierarchy;
 
-        internal static void Added(MonoBehaviour mb, bool fresh = false)
+        internal static void Added(MonoBehaviour mb)
         {
             mb.awoken = mb.started = false;
             var order = For(mb).order;
@@ -351,9 +346,6 @@ namespace UnityEngine.SceneManagement
         internal readonly int handle;
         internal Scene(int handle) => this.handle = handle;
         public string name => SceneManager.names.TryGetValue(handle, out var n) ? n : "";
-        public bool isLoaded => SceneManager.names.ContainsKey(handle);
-        public bool IsValid() => handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             var h = handle;
@@ -379,7 +371,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static Scene GetActiveScene() => new(activeHandle);
-        public static int sceneCount => 1;
 
         // As in Unity, the load happens at the start of the next frame.
         public static void LoadScene(string sceneName)
@@ -391,7 +382,6 @@ namespace UnityEngine.SceneManagement
             }
             pending = sceneName;
         }
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadScene(sceneName);
 
         internal static void ApplyPending()
         {

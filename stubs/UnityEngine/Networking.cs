@@ -7,7 +7,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler
     {
         public string text => "";
-        public byte[] data => Array.Empty<byte>();
     }
 
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
@@ -23,14 +22,10 @@ namespace UnityEngine.Networking
         public string url { get; set; }
         public int timeout { get; set; }
         public Result result { get; private set; } = Result.InProgress;
-        public string error { get; private set; }
-        public long responseCode => 0;
-        public bool isDone => result != Result.InProgress;
         public DownloadHandler downloadHandler { get; set; } = new();
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             result = Result.ConnectionError;
-            error = "Cannot connect to destination host";
             return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
         }
         public void Dispose() { }

@@ -21,7 +21,6 @@ namespace UnityEngine
         internal bool destroyed;
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
 
         static bool IsNull(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
@@ -115,6 +114,8 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            // As in Unity, a TextMesh requires a MeshRenderer and brings one along.
+            if (type == typeof(TextMesh) && GetComponent<MeshRenderer>() == null) AddComponent(typeof(MeshRenderer));
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             components.Add(c);
@@ -137,11 +138,6 @@ namespace UnityEngine
             }
             Walk(this);
             return list.ToArray();
-        }
-        public T GetComponentInParent<T>()
-        {
-            for (var t = transform; t != null; t = t.parent) if (t.gameObject.GetComponent<T>() is T found && found != null) return found;
-            return default;
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -166,7 +162,8 @@ namespace UnityEngine
                 var clone = (Component)c.Clone();
                 clone.NewId(); clone.go = copy;
                 copy.components.Add(clone);
-                if (clone is MonoBehaviour mb) World.Added(mb, fresh: true);
+                if (clone is Camera cam) Camera.all.Add(cam);
+                if (clone is MonoBehaviour mb) World.Added(mb);
             }
             foreach (var child in source.transform.children.ToArray()) CloneTree(child.gameObject, t);
             return copy;
@@ -182,11 +179,9 @@ namespace UnityEngine
         public string tag { get => go.tag; set => go.tag = value; }
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -197,7 +192,6 @@ namespace UnityEngine
             get => isEnabled;
             set { if (isEnabled == value) return; isEnabled = value; if (this is MonoBehaviour mb) World.EnabledChanged(mb); }
         }
-        public bool isActiveAndEnabled => isEnabled && go.activeInHierarchy;
     }
 
     public class Collider : Component { public bool enabled { get; set; } = true; }
@@ -212,16 +206,11 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = Quaternion.Normalize(value); }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => parentTransform?.children.IndexOf(this) ?? 0;
-        public void SetSiblingIndex(int index) { if (parentTransform == null) return; var l = parentTransform.children; l.Remove(this); l.Insert(Mathf.Clamp(index, 0, l.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -247,21 +236,11 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion q) { localPosition = p; localRotation = q; }
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
-        public Vector3 InverseTransformDirection(Vector3 v) => Quaternion.Inverse(rotation) * v;
-        public void Translate(Vector3 v) => localPos += localRot * v;
-        public void Rotate(Vector3 euler) => localRotation = localRot * Quaternion.Euler(euler);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void LookAt(Vector3 target, Vector3 up) => rotation = Quaternion.LookRotation(target - position, up);
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -283,7 +262,6 @@ namespace UnityEngine
             if (wasActive != gameObject.activeInHierarchy) World.ActiveChanged(gameObject, !wasActive);
         }
         internal void Unparent() { parentTransform?.children.Remove(this); parentTransform = null; }
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null); }
 
         // Finds a child by name, or by a path such as "a/b".
         public Transform Find(string path)
@@ -296,6 +274,5 @@ namespace UnityEngine
             }
             return t;
         }
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentTransform) if (t == p) return true; return false; }
     }
 }

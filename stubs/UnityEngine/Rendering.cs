@@ -25,13 +25,11 @@ namespace UnityEngine
         public static Camera main => all.FirstOrDefault(c => Usable(c) && c.tag == "MainCamera") ?? all.FirstOrDefault(c => Usable(c) && c.targetTexture == null);
 
         float? fixedAspect;
-        Matrix4x4? customView, customProjection;
         public float fieldOfView { get; set; } = 60;
         public float nearClipPlane { get; set; } = .3f;
         public float farClipPlane { get; set; } = 1000;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5;
-        public float depth { get; set; }
         public Color backgroundColor { get; set; } = new(.19f, .3f, .47f, 0);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
@@ -40,23 +38,14 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public Rect pixelRect { get => new(0, 0, pixelWidth, pixelHeight); set { } }
+        public Rect pixelRect => new(0, 0, pixelWidth, pixelHeight);
         public float aspect { get => fixedAspect ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => fixedAspect = value; }
-        public void ResetAspect() => fixedAspect = null;
-        public Matrix4x4 worldToCameraMatrix
-        {
-            get => customView ?? Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            set => customView = value;
-        }
-        public Matrix4x4 projectionMatrix
-        {
-            get => customProjection ?? (orthographic
-                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
-                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
-            set => customProjection = value;
-        }
-        public void ResetWorldToCameraMatrix() => customView = null;
-        public void ResetProjectionMatrix() => customProjection = null;
+        // Unity's camera space looks down -z, hence the flip.
+        public Matrix4x4 worldToCameraMatrix =>
+            Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+        public Matrix4x4 projectionMatrix => orthographic
+            ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
+            : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
 
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
@@ -86,7 +75,6 @@ namespace UnityEngine
             return ray.GetPoint((p.z - near) / step);
         }
         public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3(p.x / pixelWidth, p.y / pixelHeight, 0));
-        public Ray ScreenPointToRay(Vector2 p) => ScreenPointToRay((Vector3)p);
         public void Render() { }
     }
 
@@ -96,13 +84,9 @@ namespace UnityEngine
         Vector3[] verts = Array.Empty<Vector3>();
         public Mesh() { }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
-        public int vertexCount => verts.Length;
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
-        public Vector4[] tangents { get; set; } = Array.Empty<Vector4>();
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
-        public Vector2[] uv2 { get; set; } = Array.Empty<Vector2>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
-        public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public int subMeshCount
@@ -115,28 +99,20 @@ namespace UnityEngine
             get => subMeshes.SelectMany(s => s).ToArray();
             set { subMeshes.Clear(); subMeshes.Add((int[])value.Clone()); RecalculateBounds(); }
         }
-        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
         public void SetTriangles(int[] triangles, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); subMeshes[submesh] = (int[])triangles.Clone(); RecalculateBounds(); }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else uv2 = uvs.ToArray(); }
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void Clear()
         {
-            verts = normals = Array.Empty<Vector3>(); tangents = Array.Empty<Vector4>(); uv = uv2 = Array.Empty<Vector2>(); colors = Array.Empty<Color>();
+            verts = normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); colors = Array.Empty<Color>();
             subMeshes.Clear(); subMeshes.Add(Array.Empty<int>()); bounds = default;
         }
         public void RecalculateBounds() => bounds = BoundsOf(verts, subMeshes.SelectMany(s => s));
         public void RecalculateNormals() => normals = new Vector3[verts.Length].Select(_ => Vector3.up).ToArray();
-        public void RecalculateTangents() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         public SubMeshDescriptor GetSubMesh(int index)
         {
-            int start = subMeshes.Take(index).Sum(s => s.Length);
-            return new SubMeshDescriptor(start, subMeshes[index].Length) { bounds = BoundsOf(verts, subMeshes[index]) };
+            return new SubMeshDescriptor { bounds = BoundsOf(verts, subMeshes[index]) };
         }
         static Bounds BoundsOf(Vector3[] v, IEnumerable<int> indices)
         {
@@ -167,13 +143,10 @@ namespace UnityEngine
         public static Shader Find(string name) { if (!found.TryGetValue(name, out var s)) found[name] = s = new Shader { name = name }; return s; }
         public static int PropertyToID(string name) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; }
         public bool isSupported => true;
-        public int renderQueue => (int)RenderQueue.Geometry;
         public static void SetGlobalFloat(string name, float v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalFloat(int id, float v) => globals[id] = v;
         public static void SetGlobalVector(string name, Vector4 v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalVector(int id, Vector4 v) => globals[id] = v;
-        public static void SetGlobalColor(string name, Color v) => globals[PropertyToID(name)] = v;
-        public static void SetGlobalColor(int id, Color v) => globals[id] = v;
         public static void SetGlobalTexture(string name, Texture v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalTexture(int id, Texture v) => globals[id] = v;
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
@@ -191,22 +164,15 @@ namespace UnityEngine
         public void SetColor(int id, Color v) => values[id] = v;
         public void SetFloat(string name, float v) => values[Shader.PropertyToID(name)] = v;
         public void SetFloat(int id, float v) => values[id] = v;
-        public void SetInt(string name, int v) => values[Shader.PropertyToID(name)] = (float)v;
-        public void SetInt(int id, int v) => values[id] = (float)v;
         public void SetVector(string name, Vector4 v) => values[Shader.PropertyToID(name)] = v;
         public void SetVector(int id, Vector4 v) => values[id] = v;
         public void SetTexture(string name, Texture v) => values[Shader.PropertyToID(name)] = v;
         public void SetTexture(int id, Texture v) => values[id] = v;
-        public void SetVectorArray(string name, Vector4[] v) => values[Shader.PropertyToID(name)] = v;
-        public void SetVectorArray(int id, Vector4[] v) => values[id] = v;
-        public void SetFloatArray(string name, float[] v) => values[Shader.PropertyToID(name)] = v;
-        public void SetFloatArray(int id, float[] v) => values[id] = v;
         public Color GetColor(string name) => Get(Shader.PropertyToID(name), default(Color));
         public Color GetColor(int id) => Get(id, default(Color));
         public float GetFloat(string name) => Get(Shader.PropertyToID(name), 0f);
         public float GetFloat(int id) => Get(id, 0f);
         public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), Vector4.zero);
-        public Vector4 GetVector(int id) => Get(id, Vector4.zero);
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name), null);
         public Texture GetTexture(int id) => Get<Texture>(id, null);
         public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
@@ -216,7 +182,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertySheet sheet = new();
-        public bool isEmpty => sheet.values.Count == 0;
         public void Clear() => sheet.values.Clear();
         public void SetColor(string name, Color v) => sheet.SetColor(name, v);
         public void SetColor(int id, Color v) => sheet.SetColor(id, v);
@@ -226,16 +191,6 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 v) => sheet.SetVector(id, v);
         public void SetTexture(string name, Texture v) => sheet.SetTexture(name, v);
         public void SetTexture(int id, Texture v) => sheet.SetTexture(id, v);
-        public void SetVectorArray(string name, Vector4[] v) => sheet.SetVectorArray(name, v);
-        public void SetVectorArray(int id, Vector4[] v) => sheet.SetVectorArray(id, v);
-        public void SetFloatArray(string name, float[] v) => sheet.SetFloatArray(name, v);
-        public void SetFloatArray(int id, float[] v) => sheet.SetFloatArray(id, v);
-        public Color GetColor(string name) => sheet.GetColor(name);
-        public Color GetColor(int id) => sheet.GetColor(id);
-        public float GetFloat(string name) => sheet.GetFloat(name);
-        public float GetFloat(int id) => sheet.GetFloat(id);
-        public Vector4 GetVector(string name) => sheet.GetVector(name);
-        public Vector4 GetVector(int id) => sheet.GetVector(id);
         internal void CopyFrom(MaterialPropertyBlock other) { Clear(); foreach (var p in other.sheet.values) sheet.values[p.Key] = p.Value; }
     }
 
@@ -258,14 +213,10 @@ namespace UnityEngine
         public bool enableInstancing { get; set; }
         public int renderQueue { get => queue >= 0 ? queue : (int)RenderQueue.Geometry; set => queue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords => keywords.ToArray();
         public void SetColor(string name, Color v) => sheet.SetColor(name, v);
         public void SetColor(int id, Color v) => sheet.SetColor(id, v);
         public void SetFloat(string name, float v) => sheet.SetFloat(name, v);
         public void SetFloat(int id, float v) => sheet.SetFloat(id, v);
-        public void SetInt(string name, int v) => sheet.SetInt(name, v);
-        public void SetInt(int id, int v) => sheet.SetInt(id, v);
         public void SetVector(string name, Vector4 v) => sheet.SetVector(name, v);
         public void SetVector(int id, Vector4 v) => sheet.SetVector(id, v);
         public void SetTexture(string name, Texture v) => sheet.SetTexture(name, v);
@@ -274,24 +225,15 @@ namespace UnityEngine
         public Color GetColor(int id) => sheet.GetColor(id);
         public float GetFloat(string name) => sheet.GetFloat(name);
         public float GetFloat(int id) => sheet.GetFloat(id);
-        public int GetInt(string name) => (int)sheet.GetFloat(name);
-        public Vector4 GetVector(string name) => sheet.GetVector(name);
-        public Vector4 GetVector(int id) => sheet.GetVector(id);
         public Texture GetTexture(string name) => sheet.GetTexture(name);
         public Texture GetTexture(int id) => sheet.GetTexture(id);
-        public void SetTextureOffset(string name, Vector2 v) => sheet.SetVector(name + "_Offset", v);
-        public void SetTextureScale(string name, Vector2 v) => sheet.SetVector(name + "_Scale", v);
         public Vector2 GetTextureOffset(string name) => sheet.GetVector(name + "_Offset");
         public Vector2 GetTextureScale(string name) => sheet.HasProperty(name + "_Scale") ? sheet.GetVector(name + "_Scale") : Vector2.one;
         public bool HasProperty(string name) => sheet.HasProperty(name);
         public bool HasProperty(int id) => sheet.HasProperty(id);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
         public void SetShaderPassEnabled(string pass, bool on) { if (on) disabledPasses.Remove(pass); else disabledPasses.Add(pass); }
-        public bool GetShaderPassEnabled(string pass) => !disabledPasses.Contains(pass);
         internal override Object Clone() => new Material(this);
     }
 
@@ -303,14 +245,11 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public Material sharedMaterial { get => materials.Length > 0 ? materials[0] : null; set => materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = (Material[])value.Clone(); }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) block = null; else (block ??= new()).CopyFrom(properties); }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
         public void GetPropertyBlock(MaterialPropertyBlock dest) { if (block != null) dest.CopyFrom(block); else dest.Clear(); }
-        public bool HasPropertyBlock() => block != null;
         internal virtual Bounds Local() => new(Vector3.zero, Vector3.zero);
         public Bounds localBounds { get => Local(); set { } }
         // The world box around the local one, as Unity's Renderer.bounds.
@@ -336,7 +275,6 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
-        public bool flipY { get; set; }
         internal override Bounds Local() => sprite != null ? sprite.bounds : base.Local();
     }
     public sealed class LineRenderer : Renderer
@@ -344,12 +282,8 @@ namespace UnityEngine
         Vector3[] points = Array.Empty<Vector3>();
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
         public float startWidth { get; set; } = 1;
         public float endWidth { get; set; } = 1;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
     }
@@ -368,9 +302,7 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1;
-        public float range { get; set; } = 10;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1;
         public int cullingMask { get; set; } = -1;
     }
 
@@ -378,7 +310,6 @@ namespace UnityEngine
     {
         public float length { get; set; }
         public bool isLooping { get; set; }
-        public float frameRate { get; set; } = 60;
     }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>(); }
     public struct AnimatorStateInfo
@@ -425,7 +356,6 @@ namespace UnityEngine
         public bool isPlaying => clip != null && !double.IsNaN(startedAt) && (loop || Time.unscaledTimeAsDouble - startedAt < clip.length / Math.Max(.01f, Math.Abs(pitch)));
         public void Play() => startedAt = Time.unscaledTimeAsDouble;
         public void Stop() => startedAt = double.NaN;
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1) { }
     }
 
     public struct RenderParams
@@ -436,20 +366,12 @@ namespace UnityEngine
         public bool receiveShadows { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; }
         public Bounds worldBounds { get; set; }
-        public int layer { get; set; }
-        public MaterialPropertyBlock matProps { get; set; }
     }
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
-        public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Color color, Material mat = null, int pass = -1) { }
         public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData, int instanceCount = -1, int startInstance = 0) where T : unmanaged { }
-        public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, List<T> instanceData, int instanceCount = -1, int startInstance = 0) where T : unmanaged { }
-        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld) { }
     }
 
     public static class RenderSettings
@@ -458,25 +380,20 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
-        public static Color ambientLight { get; set; }
         public static bool fog { get; set; }
         public static Color fogColor { get; set; }
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300;
-        public static float fogDensity { get; set; } = .01f;
         public static Light sun { get; set; }
-        public static Material skybox { get; set; }
     }
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;
         public static ColorSpace activeColorSpace => ColorSpace.Linear;
-        public static int antiAliasing { get; set; }
     }
     public static class Cursor
     {
-        public static bool visible { get; set; } = true;
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 }
@@ -490,9 +407,6 @@ namespace UnityEngine.Rendering
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
     public struct SubMeshDescriptor
     {
-        public SubMeshDescriptor(int indexStart, int indexCount) : this() { this.indexStart = indexStart; this.indexCount = indexCount; }
-        public int indexStart { get; set; }
-        public int indexCount { get; set; }
         public Bounds bounds { get; set; }
     }
     public static class OnDemandRendering { public static int renderFrameInterval { get; set; } = 1; }
@@ -507,7 +421,6 @@ namespace UnityEngine.Rendering
     public sealed class SortingGroup : Behaviour
     {
         public bool sortAtRoot { get; set; }
-        public int sortingOrder { get; set; }
     }
 }
 
@@ -529,8 +442,6 @@ namespace UnityEngine.Rendering.Universal
         public class SingleCameraRequest
         {
             public RenderTexture destination { get; set; }
-            public int mipLevel { get; set; }
-            public int slice { get; set; }
         }
     }
 }
