@@ -160,8 +160,8 @@ public static class FarmAnimals{
    FarmRules.Require(FarmRules.Finite(h.GoodbyeSadSeconds)&&h.GoodbyeSadSeconds>=0,"Invalid goodbye reaction.");
    var r2=h.Ranch;if(r2==null)continue;
    var amp=s.Buildings.Find(b=>b.Id==r2.PenId);var species=r.Animals.ForPen(amp?.Type);
-   // Depends on enum order: every phase from EnterGate to LeadClearGate is an escort.
-   bool escort=r2.Phase>=HelperPhase.EnterGate&&r2.Phase<=HelperPhase.LeadClearGate;
+   // Depends on enum order: every gate leg, from ToGate to CloseGate, is an escort.
+   bool escort=r2.Phase>=HelperPhase.ToGate&&r2.Phase<=HelperPhase.CloseGate;
    bool roundUp=r2.RoundUp&&(r2.Phase==HelperPhase.ToLooseAnimal||r2.Phase==HelperPhase.RoundUpToGate||r2.Phase==HelperPhase.RoundUpInside);
    bool placing=r2.AnimalId==-1&&r2.SiteId==-1&&!r2.RoundUp;
    bool product=r2.AnimalId>0&&r2.SiteId==-1&&!r2.RoundUp;

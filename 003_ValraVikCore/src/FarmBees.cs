@@ -125,7 +125,9 @@ namespace ValraVik.Core
             if (cell.Crop.Ready) return;
             CropRules crop = rules.Crop(cell.Crop.CropId);
             if (!crop.Wildflower && !cell.Crop.Watered) return;
-            cell.Crop.Progress += rules.Beehives.VisitGrowthSeconds;
+            // Growth past the stage is dropped here, as the crop tick drops it, so a crop never
+            // holds a full stage of progress between ticks.
+            cell.Crop.Progress = Math.Min(cell.Crop.Progress + rules.Beehives.VisitGrowthSeconds, FarmProducers.StageSeconds(cell.Crop, crop) - 1e-6);
             AddPollen(hive, crop.Wildflower ? "wildflower" : "plain", 1);
         }
 
@@ -182,7 +184,7 @@ namespace ValraVik.Core
                 if (!state.InBounds(x, y)) continue;
                 CellState cell = state.Cells[y * state.Width + x];
                 if (cell.Crop == null || cell.Crop.Ready) continue;
-                if (rules.Crop(cell.Crop.CropId).Wildflower || cell.Crop.Watered) cell.Crop.Progress += rules.Beehives.VisitGrowthSeconds;
+                if (rules.Crop(cell.Crop.CropId).Wildflower || cell.Crop.Watered) cell.Crop.Progress = Math.Min(cell.Crop.Progress + rules.Beehives.VisitGrowthSeconds, FarmProducers.StageSeconds(cell.Crop, rules.Crop(cell.Crop.CropId)) - 1e-6);
             }
         }
 

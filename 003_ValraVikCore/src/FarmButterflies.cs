@@ -47,7 +47,7 @@ namespace ValraVik.Core {
          var crop=state.Cells[cellIndex].Crop;
          if(crop==null||crop.Ready)return;
          // Wildflowers always gain a visit's growth; other crops only while watered.
-         if(rules.Crop(crop.CropId).Wildflower||crop.Watered)crop.Progress+=rules.Butterflies.VisitGrowthSeconds;
+         if(rules.Crop(crop.CropId).Wildflower||crop.Watered)crop.Progress=Math.Min(crop.Progress+rules.Butterflies.VisitGrowthSeconds,FarmProducers.StageSeconds(crop,rules.Crop(crop.CropId))-1e-6);
       }
    }
 }

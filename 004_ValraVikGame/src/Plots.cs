@@ -279,7 +279,7 @@ namespace ValraVik.Game
             view.Ground = PaintedCard.Create(root, "Painted pond ground", view.water);
             view.Ground.Ground = true;
             view.Ground.enabled = false;                 // a ground is no camera card
-            view.front = PaintedCard.Create(root, "Pond near rim", view.library.BuildingMaterial);
+            view.front = PaintedCard.Create(root, "Pond near rim", view.library?.BuildingMaterial);
             view.front.enabled = false;
             view.Show();
             return view;
@@ -291,7 +291,7 @@ namespace ValraVik.Game
             if (stage == building.Stage) return;
             stage = building.Stage;
             bool full = stage == BuildingStage.Done;
-            var set = library.Building(building.Type, full ? "done" : "dig");
+            var set = library?.Building(building.Type, full ? "done" : "dig");
             // If a stage has no sprite, the ground card is hidden.
             Ground.gameObject.SetActive(set?.Sprite != null);
             // The near rim is a separate picture, shown only for the finished pond.
@@ -316,7 +316,7 @@ namespace ValraVik.Game
             // Lilies are turned off whenever the lily texture is missing.
             water.SetFloat("_LilyAmount", lilies != null ? 1f : 0f);
             if (!full) return;
-            var front = library.Building(building.Type, "front");
+            var front = library?.Building(building.Type, "front");
             // If there is no front sprite, the rim switched on above is hidden again.
             if (front?.Sprite == null) { this.front.gameObject.SetActive(false); return; }
             // The rim hangs at the footprint's front edge, just above the ground card.

@@ -41,7 +41,7 @@ namespace ValraVik.Player
                 try { script.Parse(words, line); }
                 catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException)
                 {
-                    throw new FormatException(path + ":" + (n + 1) + ": " + e.Message + " (" + lines[n].Trim() + ")");
+                    throw new FormatException(path + ":" + (n + 1) + ": " + (e is IndexOutOfRangeException ? "a value is missing" : e.Message) + " (" + lines[n].Trim() + ")");
                 }
             }
             // Stable: steps of one frame keep the file's order, and a click's release stays ahead

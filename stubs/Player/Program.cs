@@ -19,6 +19,7 @@ namespace ValraVik.Player
     static class Program
     {
         static readonly string[] Parts = { "ValraVik.Core", "ValraVik.Character", "ValraVik.Game", "ValraVik.Steam" };
+        static volatile bool closing;
 
         static int Main(string[] args)
         {
@@ -53,10 +54,12 @@ namespace ValraVik.Player
             PlayerLoopHost.LoadScene("Farm");
             PlayerLoopHost.RunInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad, parts);
 
+            // Ctrl+C closes the player as closing its window does: the game quits (and saves).
+            Console.CancelKeyPress += (_, e) => { e.Cancel = true; closing = true; };
             // Frames back to back; Time advances by the frame rate the game asked for, not the clock.
             for (var frame = 1; !PlayerLoopHost.QuitRequested; frame++)
             {
-                if (frames > 0 && frame > frames)
+                if (closing || frames > 0 && frame > frames)
                 {
                     Application.Quit();
                     break;

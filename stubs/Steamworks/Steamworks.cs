@@ -1,11 +1,12 @@
 // Stand-in for Steamworks.NET and the Steam client, with only what SteamBridge calls. The
-// stand-in is the client: Init succeeds, the app id is the one in steam_appid.txt (read from the
-// working directory, as Steam does) or else the one RestartAppIfNecessary was given. The
-// achievements the app defines come from a small file, one API name a line (AchievementsFile,
-// which the host may point elsewhere); with no file there are none, as for an app whose
-// definitions have not arrived. What it answers follows from what was called: SetAchievement
-// marks a defined achievement, StoreStats queues a UserStatsStored_t that RunCallbacks delivers,
-// GetAchievement reports what was set. Nothing is kept between runs.
+// stand-in is the client: Init succeeds, and the app id is the one in steam_appid.txt (read from
+// the working directory, as Steam does) or else the one RestartAppIfNecessary was given. The
+// achievements the app defines come from a small file, one API name a line
+// (SteamStandIn.AchievementsFile, which the host may point elsewhere); with no file there are
+// none, as for an app whose definitions have not arrived, and SteamBridge then sets nothing.
+// What it answers follows from what was called: SetAchievement marks a defined achievement,
+// StoreStats queues a UserStatsStored_t that RunCallbacks delivers, GetAchievement reports what
+// was set. Nothing is kept between runs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,14 +36,17 @@ namespace Steamworks
         public static Callback<T> Create(DispatchDelegate func)
         {
             var callback = new Callback<T>(func);
-            SteamClient.handlers.Add((typeof(T), value => callback.handler((T)value), callback));
+            SteamStandIn.handlers.Add((typeof(T), value => callback.handler((T)value), callback));
             return callback;
         }
-        public void Dispose() => SteamClient.handlers.RemoveAll(h => h.owner == this);
+        public void Dispose() => SteamStandIn.handlers.RemoveAll(h => h.owner == this);
     }
 
-    static class SteamClient
+    // The stand-in's own state. The host's one knob: AchievementsFile, the achievement API
+    // names the app defines, one a line, read by SteamAPI.Init (relative to the working directory).
+    public static class SteamStandIn
     {
+        public static string AchievementsFile { get; set; } = "steam_achievements.txt";
         internal static readonly List<(Type type, Action<object> call, object owner)> handlers = new();
         internal static readonly Queue<object> pending = new();
         internal static readonly List<string> defined = new();
@@ -53,58 +57,57 @@ namespace Steamworks
 
     public static class SteamAPI
     {
-        public static string AchievementsFile { get; set; } = "steam_achievements.txt";
         public static bool IsSteamRunning() => true;
-        public static bool RestartAppIfNecessary(AppId_t unOwnAppID) { SteamClient.requestedAppId = unOwnAppID.m_AppId; return false; }
+        public static bool RestartAppIfNecessary(AppId_t unOwnAppID) { SteamStandIn.requestedAppId = unOwnAppID.m_AppId; return false; }
         public static bool Init()
         {
-            SteamClient.appId = File.Exists("steam_appid.txt") && uint.TryParse(File.ReadAllText("steam_appid.txt").Trim(), out var id) ? id : SteamClient.requestedAppId;
-            SteamClient.defined.Clear();
-            if (File.Exists(AchievementsFile))
-                SteamClient.defined.AddRange(File.ReadAllLines(AchievementsFile).Select(l => l.Trim()).Where(l => l.Length > 0).Distinct());
-            return SteamClient.running = true;
+            SteamStandIn.appId = File.Exists("steam_appid.txt") && uint.TryParse(File.ReadAllText("steam_appid.txt").Trim(), out var id) ? id : SteamStandIn.requestedAppId;
+            SteamStandIn.defined.Clear();
+            if (File.Exists(SteamStandIn.AchievementsFile))
+                SteamStandIn.defined.AddRange(File.ReadAllLines(SteamStandIn.AchievementsFile).Select(l => l.Trim()).Where(l => l.Length > 0).Distinct());
+            return SteamStandIn.running = true;
         }
         public static void RunCallbacks()
         {
-            while (SteamClient.pending.Count > 0)
+            while (SteamStandIn.pending.Count > 0)
             {
-                var result = SteamClient.pending.Dequeue();
-                foreach (var h in SteamClient.handlers.ToArray()) if (h.type == result.GetType()) h.call(result);
+                var result = SteamStandIn.pending.Dequeue();
+                foreach (var h in SteamStandIn.handlers.ToArray()) if (h.type == result.GetType()) h.call(result);
             }
         }
-        public static void Shutdown() { SteamClient.running = false; SteamClient.pending.Clear(); }
+        public static void Shutdown() { SteamStandIn.running = false; SteamStandIn.pending.Clear(); }
     }
 
     public static class SteamUtils
     {
-        public static AppId_t GetAppID() => new(SteamClient.appId);
+        public static AppId_t GetAppID() => new(SteamStandIn.appId);
         public static bool IsOverlayEnabled() => false;
     }
 
     public static class SteamApps { public static string GetCurrentGameLanguage() => "english"; }
-    public static class SteamUser { public static bool BLoggedOn() => SteamClient.running; }
+    public static class SteamUser { public static bool BLoggedOn() => SteamStandIn.running; }
     public static class SteamFriends { public static string GetPersonaName() => Environment.UserName; }
 
     public static class SteamUserStats
     {
-        public static uint GetNumAchievements() => SteamClient.running ? (uint)SteamClient.defined.Count : 0;
+        public static uint GetNumAchievements() => SteamStandIn.running ? (uint)SteamStandIn.defined.Count : 0;
         public static string GetAchievementName(uint iAchievement) =>
-            SteamClient.running && iAchievement < SteamClient.defined.Count ? SteamClient.defined[(int)iAchievement] : "";
+            SteamStandIn.running && iAchievement < SteamStandIn.defined.Count ? SteamStandIn.defined[(int)iAchievement] : "";
         public static bool GetAchievement(string pchName, out bool pbAchieved)
         {
-            pbAchieved = SteamClient.achieved.Contains(pchName);
-            return SteamClient.running && SteamClient.defined.Contains(pchName);
+            pbAchieved = SteamStandIn.achieved.Contains(pchName);
+            return SteamStandIn.running && SteamStandIn.defined.Contains(pchName);
         }
         public static bool SetAchievement(string pchName)
         {
-            if (!SteamClient.running || !SteamClient.defined.Contains(pchName)) return false;
-            SteamClient.achieved.Add(pchName);
+            if (!SteamStandIn.running || !SteamStandIn.defined.Contains(pchName)) return false;
+            SteamStandIn.achieved.Add(pchName);
             return true;
         }
         public static bool StoreStats()
         {
-            if (!SteamClient.running) return false;
-            SteamClient.pending.Enqueue(new UserStatsStored_t { m_nGameID = SteamClient.appId, m_eResult = EResult.k_EResultOK });
+            if (!SteamStandIn.running) return false;
+            SteamStandIn.pending.Enqueue(new UserStatsStored_t { m_nGameID = SteamStandIn.appId, m_eResult = EResult.k_EResultOK });
             return true;
         }
     }

@@ -183,11 +183,12 @@ namespace UnityEngine
                 foreach (var o in batch) DestroyNow(o);
             }
         }
-        internal static IEnumerable<T> Live<T>(bool includeInactive = false) where T : Object
+        // What Find*ObjectByType sees: the live objects on active game objects.
+        internal static IEnumerable<T> Live<T>() where T : Object
         {
             foreach (var go in objects.ToArray())
             {
-                if (go.destroyed || !includeInactive && !go.activeInHierarchy) continue;
+                if (go.destroyed || !go.activeInHierarchy) continue;
                 if (go is T g) yield return g;
                 foreach (var c in go.components) if (c is T t) yield return t;
             }
@@ -395,8 +396,8 @@ namespace UnityEngine.SceneManagement
             names.Remove(old);
             names[handle] = sceneName;
             activeHandle = handle;
-            table[sceneName]();
-            sceneLoaded?.Invoke(new Scene(handle), LoadSceneMode.Single);
+            try { table[sceneName](); sceneLoaded?.Invoke(new Scene(handle), LoadSceneMode.Single); }
+            catch (Exception e) { Debug.LogException(e); }
         }
         internal static void Reset()
         {

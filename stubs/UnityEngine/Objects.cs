@@ -10,8 +10,7 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -32,7 +31,6 @@ namespace UnityEngine
 
         // Destroy takes effect at the end of the frame, as in Unity; DestroyImmediate at once.
         public static void Destroy(Object obj) { if (obj) World.pendingDestroy.Add(obj); }
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
         public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
         {
@@ -42,18 +40,10 @@ namespace UnityEngine
 
         internal virtual Object Clone() => (Object)MemberwiseClone();
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             var copy = (T)Copy(original);
             (copy as GameObject ?? (copy as Component)?.gameObject)?.transform.SetParent(parent, worldPositionStays);
-            return copy;
-        }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var copy = (T)Copy(original);
-            var t = (copy as GameObject ?? (copy as Component)?.gameObject)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
             return copy;
         }
         static Object Copy(Object original)
@@ -71,8 +61,6 @@ namespace UnityEngine
         public static T FindAnyObjectByType<T>() where T : Object => World.Live<T>().FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => World.Live<T>().FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => World.Live<T>().ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object =>
-            World.Live<T>(inactive == FindObjectsInactive.Include).ToArray();
     }
 
     public class ScriptableObject : Object

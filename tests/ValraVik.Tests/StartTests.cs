@@ -1,0 +1,123 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ValraVik.Tests;
+
+// Runs of the built Player (stubs/Player) cannot overlap: a normal start takes the game's
+// one-copy lock, so a second one would stand aside as a second copy.
+[CollectionDefinition("Player host", DisableParallelization = true)]
+public class PlayerHostCollection { }
+
+// The game started as a person starts it: `dotnet Player.dll [flags]` in a child process, with
+// saves and settings in a temporary folder (VALRAVIK_DATA_PATH) and a frame limit (-hostFrames).
+[Collection("Player host")]
+public sealed class StartTests : IDisposable
+{
+    readonly string folder = Directory.CreateTempSubdirectory("valravik-start-").FullName;
+    string Data => Path.Combine(folder, "data");
+    string SavePath => Path.Combine(Data, "valravik-save.json");
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    // tests/ValraVik.Tests/bin/<configuration>/<tfm>/ -> stubs/Player/bin/<configuration>/<tfm>/Player.dll
+    static string PlayerDll()
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var root = bin.Parent.Parent.Parent.Parent.Parent.FullName;
+        return Path.Combine(root, "stubs", "Player", "bin", bin.Parent.Name, bin.Name, "Player.dll");
+    }
+
+    // Starts the Player, calls watch while it runs, and returns its exit code and log.
+    (int code, string log) Run(string[] args, Action<Process> watch = null)
+    {
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(PlayerDll());
+        foreach (var a in args) start.ArgumentList.Add(a);
+        start.Environment["VALRAVIK_DATA_PATH"] = Data;
+        using var process = Process.Start(start);
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        watch?.Invoke(process);
+        if (!process.WaitForExit(180_000)) process.Kill(true);
+        process.WaitForExit();
+        return (process.ExitCode, output.Result + error.Result);
+    }
+
+    JObject Save() => JObject.Parse(File.ReadAllText(SavePath));
+
+    [Fact]
+    public void WithNoFlagsTheFarmHandsOverToTheTitleScreen()
+    {
+        var (code, log) = Run(new[] { "-hostFrames", "60" });
+        Assert.True(code == 0, log);
+        Assert.Contains("[Player] quit after frame 60 in scene CatCreator: CatCreatorScreen (CatCreatorScreen off, FarmStartScreen)", log);
+    }
+
+    [Fact]
+    public void AnInputScriptLeavesTheSplashAndQuitsFromTheTitle()
+    {
+        // Any key leaves the splash; the title's Quit button (layout V02/Title) ends the run.
+        var script = Path.Combine(folder, "quit.txt");
+        File.WriteAllText(script, "10 key Space\n20 click 960 860\n");
+        var (code, log) = Run(new[] { "-hostFrames", "300", "-hostInput", script });
+        Assert.True(code == 0, log);
+        Assert.Contains("[Player] quit after frame 21 in scene CatCreator", log);
+    }
+
+    [Fact]
+    public void AFreshFarmIsBuiltRunsAutosavesAndSavesOnQuit()
+    {
+        // -fps 2: each frame is half a second, so the 30 s autosave comes at frame 60 and the run
+        // ends at 200 s of farm time.
+        double autosaved = -1;
+        var (code, log) = Run(new[] { "-skipCreator", "-freshStart", "-fps", "2", "-hostFrames", "400" }, process =>
+        {
+            while (!process.HasExited && !File.Exists(SavePath)) Thread.Sleep(5);
+            if (!process.HasExited) autosaved = (double)Save()["simTime"];
+        });
+        Assert.True(code == 0, log);
+        Assert.Contains("in scene Farm: FarmGame (FarmGame)", log);
+        Assert.InRange(autosaved, 29.5, 190);
+        var save = Save();
+        Assert.InRange((double)save["simTime"], 199.5, 200.5);
+        // The helpers gathered something on their own.
+        Assert.True(((JObject)save["stats"]).Properties().Sum(p => (int)p.Value["harvested"]) > 0, save["stats"].ToString());
+    }
+
+    [Fact]
+    public void ASecondStartWithoutFreshStartResumesTheSave()
+    {
+        Assert.Equal(0, Run(new[] { "-skipCreator", "-freshStart", "-fps", "2", "-hostFrames", "40" }).code);
+        var first = Save();
+        var (code, log) = Run(new[] { "-skipCreator", "-fps", "2", "-hostFrames", "20" });
+        Assert.True(code == 0, log);
+        var second = Save();
+        Assert.Equal((long)first["appearanceSeed"], (long)second["appearanceSeed"]);
+        Assert.InRange((double)second["simTime"], (double)first["simTime"] + 9.5, (double)first["simTime"] + 60);
+    }
+
+    [Fact]
+    public void TheFarmDemoEndsByItselfCompleted()
+    {
+        // A small screen keeps the demo's screenshots small; -fps 2 makes each frame 16 s of demo.
+        var capture = Path.Combine(folder, "capture");
+        var (code, log) = Run(new[] { "-farmDemo", "-captureDir", capture, "-screen-width", "320", "-screen-height", "180", "-fps", "2", "-hostFrames", "20000" });
+        var summary = Path.Combine(capture, "demo-summary.json");
+        Assert.True(code == 0 && File.Exists(summary), string.Join("\n", log.Split('\n').Where(l => !l.StartsWith("Warning: Missing UI text")).TakeLast(20))
+            + (File.Exists(summary) ? "\nobjectiveIndex " + JObject.Parse(File.ReadAllText(summary))["objectiveIndex"] : ""));
+        Assert.True((bool)JObject.Parse(File.ReadAllText(summary))["completed"]);
+    }
+
+    [Fact]
+    public void TheSeasonShowcaseWithoutACaptureFolderExitsWithTwo()
+    {
+        var (code, log) = Run(new[] { "-seasonShowcase", "-hostFrames", "60" });
+        Assert.Equal(2, code);
+        Assert.Contains("-seasonShowcase requires -captureDir.", log);
+    }
+}
