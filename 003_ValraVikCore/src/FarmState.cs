@@ -203,7 +203,7 @@ public sealed class FarmState
                 // only the forest clearing does.
                 bool startPatch = small != null ? small.Yard.Contains(x, y) || plot.Contains(x, y)
                     : rules.Start.Clearing.Contains(x, y);
-                // Built cells are always Built. A normal start gets a tilled plot. A small start
+                // Built cells are always Built land. A normal start gets a tilled plot. A small start
                 // gets an untilled plot that is weedy, has a full weed timer, and is planned for
                 // the first starting crop. Paths are never laid on built cells.
                 state.Cells.Add(new CellState

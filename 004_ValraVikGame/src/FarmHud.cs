@@ -2431,18 +2431,18 @@ namespace ValraVik.Game
                         return game.FarmView.CellPoint(building.Origin.X + .5f, building.Origin.Y + .5f, .4f);
                 return null;
             }
-            // The nearest ripe crop or tree to storage.
+            // The nearest rock pile or tree to storage.
             int best = -1; float bestDistance = float.MaxValue;
             for (int i = 0; i < state.Cells.Count; i++)
             {
                 var cell = state.Cells[i];
                 bool match;
-                // Crops match on any soil cell at Stage 2. Trees match only on their anchor cell
+                // Rock piles match on any claimed cell at Stage 2. Trees match only on their anchor cell
                 // (Anchor == i), so a tree covering several cells counts once.
                 if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.RockPile)
-                    match = cell.Land == ValraVik.Core.Land.Clear && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Quarry && cell.Resource.Stage == 2;
+                    match = cell.Land == ValraVik.Core.Land.Claimed && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Quarry && cell.Resource.Stage == 2;
                 else if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Tree)
-                    match = cell.Land == ValraVik.Core.Land.Clear && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Tree && cell.Resource.Anchor == i;
+                    match = cell.Land == ValraVik.Core.Land.Claimed && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Tree && cell.Resource.Anchor == i;
                 else
                     match = false;
                 if (!match) continue;
@@ -2453,7 +2453,7 @@ namespace ValraVik.Game
             }
             if (best < 0) return null;
             int x0 = best % state.Width, y0 = best / state.Width;
-            // The command-bubble target is the cell's (x0, y0) point, while a tree target is the
+            // The rock-pile target is the cell's (x0, y0) point, while a tree target is the
             // cell centre. Each uses its own height.
             return guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.RockPile ? game.FarmView.CellPoint(x0, y0, .55f) : game.FarmView.CellPoint(x0 + .5f, y0 + .5f, .45f);
         }

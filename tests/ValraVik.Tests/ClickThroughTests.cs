@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -138,17 +137,8 @@ public sealed class ClickThroughTests : IDisposable
         var data = Path.Combine(folder, "data");
         var input = Path.Combine(folder, "input.txt");
         File.WriteAllText(input, script);
-        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var player = Path.Combine(bin.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "Player", "bin", bin.Parent.Name, bin.Name, "Player.dll");
-        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { player, "-screen-width", "1920", "-screen-height", "1080", "-hostFrames", frames.ToString(), "-hostInput", input })
-            start.ArgumentList.Add(arg);
-        start.Environment["VALRAVIK_DATA_PATH"] = data;
-        using var process = Process.Start(start);
-        var error = process.StandardError.ReadToEndAsync();
-        var log = process.StandardOutput.ReadToEnd() + error.Result;
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, log);
+        var (code, log) = PlayerProcess.Run(folder, data, new[] { "-screen-width", "1920", "-screen-height", "1080", "-hostFrames", frames.ToString(), "-hostInput", input });
+        Assert.True(code == 0, log);
         return (log, data);
     }
 }

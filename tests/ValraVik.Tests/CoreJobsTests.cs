@@ -56,10 +56,7 @@ public class CoreJobsTests
         long wheat = s.Stats["wheat"].Stored;
         Assert.True(CoreFarm.RunUntil(sim, 600, () => s.Cells[ripe].Crop?.Ready != true && s.Stats["wheat"].Stored > wheat));
 
-        sim.AlwaysOpenMarket = true;
-        var basket = new MerchantBasket();
-        basket.Select(sim, false);
-        Assert.True(basket.Add(sim, "tree_apple") && basket.Add(sim, "tree_apple") && basket.Trade(sim));
+        Buy(sim, "tree_apple", 2);
         Assert.Equal(2, sim.PlantTrees(17, 21, 3, 1, "tree_apple"));
         Assert.True(CoreFarm.RunUntil(sim, 600, () => new[] { 17, 19 }.All(x => s.Cells[CoreFarm.Cell(sim, x, 21)].Resource?.Type == "apple")));
         Assert.Equal(0, sim.SeedCount("tree_apple"));

@@ -13,6 +13,34 @@ namespace ValraVik.Tests;
 [CollectionDefinition("Player host", DisableParallelization = true)]
 public class PlayerHostCollection { }
 
+static class PlayerProcess
+{
+    // tests/ValraVik.Tests/bin/<configuration>/<tfm>/ -> stubs/Player/bin/<configuration>/<tfm>/Player.dll
+    static string Dll()
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var root = bin.Parent.Parent.Parent.Parent.Parent.FullName;
+        return Path.Combine(root, "stubs", "Player", "bin", bin.Parent.Name, bin.Name, "Player.dll");
+    }
+
+    // Starts the Player in folder with saves and settings in data, calls watch while it runs,
+    // and returns its exit code and log.
+    internal static (int code, string log) Run(string folder, string data, string[] args, Action<Process> watch = null)
+    {
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Dll());
+        foreach (var a in args) start.ArgumentList.Add(a);
+        start.Environment["VALRAVIK_DATA_PATH"] = data;
+        using var process = Process.Start(start);
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        watch?.Invoke(process);
+        if (!process.WaitForExit(180_000)) process.Kill(true);
+        process.WaitForExit();
+        return (process.ExitCode, output.Result + error.Result);
+    }
+}
+
 // The game started as a person starts it: `dotnet Player.dll [flags]` in a child process, with
 // saves and settings in a temporary folder (VALRAVIK_DATA_PATH) and a frame limit (-hostFrames).
 [Collection("Player host")]
@@ -24,29 +52,7 @@ public sealed class StartTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, true);
 
-    // tests/ValraVik.Tests/bin/<configuration>/<tfm>/ -> stubs/Player/bin/<configuration>/<tfm>/Player.dll
-    static string PlayerDll()
-    {
-        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var root = bin.Parent.Parent.Parent.Parent.Parent.FullName;
-        return Path.Combine(root, "stubs", "Player", "bin", bin.Parent.Name, bin.Name, "Player.dll");
-    }
-
-    // Starts the Player, calls watch while it runs, and returns its exit code and log.
-    (int code, string log) Run(string[] args, Action<Process> watch = null)
-    {
-        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(PlayerDll());
-        foreach (var a in args) start.ArgumentList.Add(a);
-        start.Environment["VALRAVIK_DATA_PATH"] = Data;
-        using var process = Process.Start(start);
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        watch?.Invoke(process);
-        if (!process.WaitForExit(180_000)) process.Kill(true);
-        process.WaitForExit();
-        return (process.ExitCode, output.Result + error.Result);
-    }
+    (int code, string log) Run(string[] args, Action<Process> watch = null) => PlayerProcess.Run(folder, Data, args, watch);
 
     JObject Save() => JObject.Parse(File.ReadAllText(SavePath));
 
