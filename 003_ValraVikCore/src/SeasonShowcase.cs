@@ -28,7 +28,7 @@ public static class SeasonShowcase {
 	}
 	public static FarmState Create(FarmRules rules) {
 		// the fixed seed makes the showcase farm the same every run.
-		var s=FarmState.Create(rules,1234,false); s.Helpers.Clear();
+		var s=FarmState.Create(rules,1234,false); s.Helpers.Clear(); s.Brain.Cats.Clear();
 		foreach(CellState c in s.Cells){c.Resource=null;c.Path=false;c.GroundLogs=0;}
 		// cells are row-major (y*Width+x). A wild cell turned into a plot is counted as claimed.
 		foreach(ShowcaseCrop item in Crops(rules)){CellState c=s.Cells[item.Y*rules.Grid.Width+item.X];if(c.Land==Land.Wild)s.ClaimedCount++;c.Land=Land.Clear;c.Soil=Soil.Tilled;c.Crop=new CropState{CropId=item.Crop,Stage=item.Stage};}

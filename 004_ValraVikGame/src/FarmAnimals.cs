@@ -313,7 +313,7 @@ namespace ValraVik.Game
                 for (int yy = y - 1; yy <= y + rules.Height(0); yy++) for (int xx = x - 1; xx <= x + rules.Width(0); xx++)
                 { var c = sim.State.Cells[yy * sim.State.Width + xx]; if (c.Land == Land.Wild) sim.State.ClaimedCount++; c.Land = Land.Claimed; c.Crop = null; c.Plan = null; c.Weeds = false; c.WeedTimer = 0; c.GroundLogs = 0; c.Soil = Soil.Untilled; }
                 // A rejected blueprint moves on to the next candidate.
-                var b = sim.Buildings.PlaceBlueprint(type, x, y, 0, false); if (b == null) continue;
+                var b = sim.Buildings.PlaceBlueprint(type, x, y, 0, true); if (b == null) continue;
                 // Costs are recorded as delivered and counted in stats, and the stage is set to
                 // Done, so the building is finished at once.
                 foreach (var cost in rules.Costs) { b.Delivered[cost.Key] = cost.Value; sim.State.Stats[cost.Key].Harvested += cost.Value; sim.State.Stats[cost.Key].Stored += cost.Value; }
