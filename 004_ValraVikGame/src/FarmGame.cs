@@ -131,8 +131,9 @@ namespace ValraVik.Game
                 rules = FarmRules.FromJson(asset.text);
                 if (options.AnimalsDemo) rules.EnableAnimals();
                 // Showcase farm and tour runs default to 20 starting helpers unless -startCats
-                // says otherwise; 0 keeps the rules' count.
-                var startCats = FarmVideoRecorder.IntArg("-startCats", options.ShowcaseFarm || options.Tour ? 20 : 0);
+                // says otherwise; 0 keeps the rules' count. The animals demo keeps the rules' count,
+                // as a crowd of idle cats would take its rancher's chores (the day's eggs).
+                var startCats = FarmVideoRecorder.IntArg("-startCats", options.ShowcaseFarm && !options.AnimalsDemo || options.Tour ? 20 : 0);
                 if (startCats > 0) rules.Start.Helpers = startCats;
                 fresh = options.FreshStart || FarmStartScreen.NewFarmOnLoad;
                 FarmStartScreen.NewFarmOnLoad = false;

@@ -26,8 +26,11 @@ public sealed class ScriptedRunTests : IDisposable
     [Fact]
     public void TheAnimalsDemoPlacesItsPensAndStarts()
     {
-        var (code, log) = Run("-animalsDemo", "-hostFrames", "5");
+        // About 33 s of farm time: enough for the rancher's first beats, the eggs among them.
+        var capture = Path.Combine(folder, "capture");
+        var (code, log) = Run("-animalsDemo", "-captureDir", capture, "-screen-width", "320", "-screen-height", "180", "-hostFrames", "2000");
         Assert.True(code == 0, log);
         Assert.DoesNotContain("No se pudo iniciar la granja", log);
+        Assert.Single(Directory.GetFiles(capture, "animals_*_collecting_eggs.png"));
     }
 }
