@@ -32,6 +32,9 @@ namespace ValraVik.Game
         {
             this.sim = sim;
             this.options = options;
+            // The auto-player delivers the objectives, so Advance sees each one change and ends
+            // the run after the last.
+            sim.AutoDeliverObjectives = false;
             screenshots = !string.IsNullOrWhiteSpace(options.CaptureDirectory);
             output = screenshots ? Path.GetFullPath(options.CaptureDirectory)
                 : Path.Combine(Application.persistentDataPath, "ValraVikDemo");

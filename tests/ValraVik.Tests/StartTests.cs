@@ -116,7 +116,10 @@ public sealed class StartTests : IDisposable
         var summary = Path.Combine(capture, "demo-summary.json");
         Assert.True(code == 0 && File.Exists(summary), string.Join("\n", log.Split('\n').Where(l => !l.StartsWith("Warning: Missing UI text")).TakeLast(20))
             + (File.Exists(summary) ? "\nobjectiveIndex " + JObject.Parse(File.ReadAllText(summary))["objectiveIndex"] : ""));
-        Assert.True((bool)JObject.Parse(File.ReadAllText(summary))["completed"]);
+        var result = JObject.Parse(File.ReadAllText(summary));
+        Assert.True((bool)result["completed"]);
+        // The last objective ends the run 3 s later, well before the demo's hour is up.
+        Assert.True((double)result["simTime"] < 3599, "simTime " + result["simTime"]);
     }
 
     [Fact]
