@@ -24,7 +24,7 @@ namespace ValraVik.Game
             foreach (var candidate in candidates)
             {
                 Rect r = candidate.ScreenRect;
-                if (!r.Contains(screen) || r.width <= 0 || r.height <= 0) continue;
+                if (!r.Contains(screen)) continue;
                 if (candidate.Alpha != null && candidate.Alpha.Sample((screen.x - r.x) / r.width, (screen.y - r.y) / r.height) < AlphaThreshold) continue;
                 best = candidate;
                 return true;
