@@ -124,7 +124,7 @@ namespace ValraVik.Core
             foreach (HelperState helper in farm.Helpers)
             {
                 HelperTask task = helper.Task;
-                if (task == null || task.Type != TaskType.Plant && task.Type != TaskType.Plant) continue;
+                if (task == null || task.Type != TaskType.Plant) continue;
                 // A helper's seed or plant task reserves its cell only when the cell has no plan
                 // and is still plannable. An unknown crop id leaves the reservation at -1.
                 if (task.CellIndex >= 0 && task.CellIndex < reserved.Length && farm.Cells[task.CellIndex].Plan == null && reserved[task.CellIndex] < 0 && Plannable(farm.Cells[task.CellIndex]))

@@ -608,7 +608,7 @@ namespace ValraVik.Core
                     }
                 }
             }
-            cat.IdleReason = cat.Brain.Job == default ? HelperIdleReason.NoWork : HelperIdleReason.NoWork;
+            cat.IdleReason = cat.Brain.Job == default ? HelperIdleReason.NoWork : HelperIdleReason.NoWorkForJob;
             return null;
         }
 

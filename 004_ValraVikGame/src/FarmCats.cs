@@ -9,7 +9,7 @@ namespace ValraVik.Game
 {
     /// <summary>
     /// The looks of the farm's cats. Cat 0, the foreman, is the player's own cat from the active
-    /// slot's cat file; every other id gets a random look drawn from its own seed, so the same farm
+    /// slot's cat file, or the tour's chosen cat; every other id gets a random look drawn from its own seed, so the same farm
     /// always shows the same helpers.
     /// </summary>
     public sealed class FarmCats
@@ -25,6 +25,8 @@ namespace ValraVik.Game
         {
             this.state = state;
             seed = state.AppearanceSeed;
+            // A tour's creator hands its chosen cat to the farm for the session, with no file.
+            if (FarmStartScreen.SessionForeman != null) { player = FarmStartScreen.SessionForeman; return; }
             player = CatAppearance.Default();
             player.Name = "Capataz";
             // Isolated runs never read the player's file, so they repeat on every machine.

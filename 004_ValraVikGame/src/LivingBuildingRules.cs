@@ -22,7 +22,7 @@ namespace ValraVik.Game
         public static bool WantsInside(HelperState cat, FarmClock clock, DayRules day, bool helperRole, bool hasHome)
         {
             return hasHome && cat.InsideHome &&
-                cat.Activity != Activity.Sleep && cat.Activity != Activity.Sleep;
+                cat.Activity != Activity.Sleep;
         }
 
         public static bool Inside(bool wantsInside, float doorDistance, bool lifted)

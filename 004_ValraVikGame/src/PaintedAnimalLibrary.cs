@@ -74,7 +74,7 @@ public sealed class PaintedAnimalLibrary {
         // when pointing left, and ties go to front or back. At yaw 90, (1,0) becomes "back".
         return Math.Abs(screenX) > Math.Abs(screenDepth) ? ("side", screenX < 0) : (screenDepth > 0 ? "back" : "front", false);
     }
-    public static bool Visible(bool enabled, AnimalActivity activity) => enabled && activity != AnimalActivity.Inside && activity != AnimalActivity.Inside;
+    public static bool Visible(bool enabled, AnimalActivity activity) => enabled && activity != AnimalActivity.Inside;
     public static PaintedAnimalLibrary LoadRuntime() {
         // Loading is tried once, and a failure stays cached as null until Reset.
         if (attempted) return runtime;

@@ -57,10 +57,10 @@ namespace ValraVik.Game
             return null;
         }
 
-        /// <summary>The launch options' Isolated rule; arguments that do not parse count as isolated.</summary>
+        /// <summary>The launch options' Isolated rule, or a capture run; arguments that do not parse count as isolated.</summary>
         public static bool Isolated(string[] args)
         {
-            try { return FarmLaunchOptions.Parse(args).Isolated; }
+            try { return FarmLaunchOptions.Parse(args).Isolated || FarmStartCapture.Parse(args).Enabled || Array.IndexOf(args, "-recordVideo") >= 0; }
             catch (ArgumentException) { return true; }
         }
 

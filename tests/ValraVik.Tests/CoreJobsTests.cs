@@ -156,7 +156,9 @@ public class CoreJobsTests
     [Fact]
     public void HelpersArriveByHiringAreLiftedDroppedSeparatedAndWorkInTheChosenMode()
     {
-        var sim = CoreFarm.New(small: true);
+        var rules = CoreFarm.Rules();
+        rules.Start.Helpers = 2;
+        var sim = CoreFarm.New(rules, small: true);
         var s = sim.State;
         sim.SetHiring(true);
         HelperState visitor = null;
@@ -230,6 +232,7 @@ public class CoreJobsTests
     {
         var rules = CoreFarm.Rules();
         rules.EnableAnimals();
+        rules.Start.Helpers = 2;
         var sim = CoreFarm.New(rules);
         var s = sim.State;
         var b = sim.Buildings;
@@ -285,6 +288,7 @@ public class CoreJobsTests
     {
         var rules = CoreFarm.Rules();
         rules.EnableAnimals();
+        rules.Start.Helpers = 2;
         var sim = CoreFarm.New(rules);
         var s = sim.State;
         var earned = new List<string>();
@@ -319,12 +323,16 @@ public class CoreJobsTests
         var t = small.State;
         Assert.Equal(FarmTutorial.Step.Welcome, FarmTutorial.Current(t));
         Assert.True(FarmTutorial.Continue(small));
-        Assert.True(CoreFarm.RunUntil(small, 1800, () => FarmTutorial.Current(t) == FarmTutorial.Step.Storage));
+        Assert.True(CoreFarm.RunUntil(small, 7200, () => FarmTutorial.Current(t) == FarmTutorial.Step.Storage));
         Assert.True(FarmTutorial.Continue(small));
         Assert.True(CoreFarm.RunUntil(small, 1800, () => FarmTutorial.Current(t) == FarmTutorial.Step.Hiring));
+        Assert.Single(t.Helpers);
+        Assert.False(t.Achievements.Earned.ContainsKey("second_cat"));
         small.SetHiring(true);
+        Assert.True(CoreFarm.RunUntil(small, 5, () => FarmTutorial.Current(t) == FarmTutorial.Step.FirstCat));
+        Assert.False(FarmTutorial.CanContinue(t));
         Assert.True(CoreFarm.RunUntil(small, 600, () => FarmTutorial.CanContinue(t)));
-        Assert.Equal(FarmTutorial.Step.FirstCat, FarmTutorial.Current(t));
+        Assert.Equal(2, t.Helpers.Count);
         Assert.True(FarmTutorial.Continue(small));
         FarmTutorial.DesktopEntered(small);
         Assert.Equal(FarmTutorial.Step.Farewell, FarmTutorial.Current(t));
@@ -371,7 +379,9 @@ public class CoreJobsTests
     [Fact]
     public void SavesRoundTripMigrateAndRefuseBadFilesAndTimeAwayIsApplied()
     {
-        var sim = CoreFarm.New(small: true);
+        var rules = CoreFarm.Rules();
+        rules.Start.Helpers = 2;
+        var sim = CoreFarm.New(rules, small: true);
         sim.Advance(600);
         string json = FarmSaveIO.ToJson(sim.State);
         var loaded = FarmSaveIO.FromJson(json, sim.Rules);

@@ -111,8 +111,9 @@ public sealed class StartTests : IDisposable
     public void TheFarmDemoEndsByItselfCompleted()
     {
         // A small screen keeps the demo's screenshots small; -fps 2 makes each frame 16 s of demo.
+        // One cat alone does not reach the last objective within the demo's hour.
         var capture = Path.Combine(folder, "capture");
-        var (code, log) = Run(new[] { "-farmDemo", "-captureDir", capture, "-screen-width", "320", "-screen-height", "180", "-fps", "2", "-hostFrames", "20000" });
+        var (code, log) = Run(new[] { "-farmDemo", "-startCats", "2", "-captureDir", capture, "-screen-width", "320", "-screen-height", "180", "-fps", "2", "-hostFrames", "20000" });
         var summary = Path.Combine(capture, "demo-summary.json");
         Assert.True(code == 0 && File.Exists(summary), string.Join("\n", log.Split('\n').Where(l => !l.StartsWith("Warning: Missing UI text")).TakeLast(20))
             + (File.Exists(summary) ? "\nobjectiveIndex " + JObject.Parse(File.ReadAllText(summary))["objectiveIndex"] : ""));

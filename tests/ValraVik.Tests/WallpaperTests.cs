@@ -42,6 +42,8 @@ namespace ValraVik.Tests
             using (Mutex next = WallpaperStartup.Claim(name)) Assert.NotNull(next);
             // Scripted runs stand aside: they never count as a first or second copy.
             Assert.True(WallpaperStartup.Isolated(new[] { "-farmDemo" }));
+            Assert.True(WallpaperStartup.Isolated(new[] { "-captureStart", "start.png" }));
+            Assert.True(WallpaperStartup.Isolated(new[] { "-recordVideo", "video" }));
             Assert.False(WallpaperStartup.Isolated(new[] { "-wallpaper" }));
         }
 
