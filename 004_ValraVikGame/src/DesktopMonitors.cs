@@ -47,16 +47,14 @@ namespace ValraVik.Game
     /// </summary>
     public static class WallpaperMonitorChoice
     {
-        public const int Ask = -1, None = -2;
-
         /// <summary>
-        /// The index of the monitor to use; Ask when the player must choose among several, None when
+        /// The index of the monitor to use; -1 when the player must choose among several, -2 when
         /// no monitor fits (no monitors, or the named device is gone).
         /// </summary>
         public static int Choose(DesktopMonitor[] monitors, string setting, string gameDevice)
         {
-            if (monitors == null || monitors.Length == 0) return None;
-            if (setting == "ask") return monitors.Length > 1 ? Ask : 0;
+            if (monitors == null || monitors.Length == 0) return -2;
+            if (setting == "ask") return monitors.Length > 1 ? -1 : 0;
             if (setting == "game")
             {
                 int game = Array.FindIndex(monitors, m => m.Device == gameDevice);
@@ -65,7 +63,7 @@ namespace ValraVik.Game
                 return Math.Max(game, 0);
             }
             int named = Array.FindIndex(monitors, m => m.Device == setting);
-            return named >= 0 ? named : None;
+            return named >= 0 ? named : -2;
         }
 
         /// <summary>The next setting in the pause menu's cycle: ask, game, then each monitor, then ask again.</summary>

@@ -64,20 +64,12 @@ namespace ValraVik.Game
         {
             weather = FarmWeather.At(state, rules);
             Ground = GroundRainLook.At(state, rules);
-            Lightning = Flash(timer, weather.Storm);
-        }
-
-        /// <summary>
-        /// Each whole second of a full storm strikes with odds 1 in 12, fewer as the storm ramps;
-        /// a strike adds 0.9 light and fades within a third of a second. The same timer always
-        /// gives the same flashes.
-        /// </summary>
-        public static float Flash(float timer, double storm)
-        {
-            if (storm <= 0) return 0;
+            // Each whole second of a full storm strikes with odds 1 in 12, fewer as the storm ramps;
+            // a strike adds 0.9 light and fades within a third of a second. The same timer always
+            // gives the same flashes.
             var slot = Math.Floor(timer);
-            if (ForestStartLayout.Hash((uint)(long)slot) / 4294967296.0 >= storm / 12) return 0;
-            return .9f * Mathf.Exp(-(timer - (float)slot) * 9f);
+            Lightning = weather.Storm <= 0 || ForestStartLayout.Hash((uint)(long)slot) / 4294967296.0 >= weather.Storm / 12 ? 0
+                : .9f * Mathf.Exp(-(timer - (float)slot) * 9f);
         }
 
         public void Draw(Camera camera, IslandView islands, float dt)

@@ -72,9 +72,7 @@ namespace ValraVik.Game
                 for (int chunk = 0; chunk < chunkCount; chunk++)
                     foreach (FlowerCardInstance flower in chunkFlowers[chunk, s])
                     {
-                        // Pink has no colour slot of its own and shares the orange one.
-                        int colour = Array.IndexOf(FlowerSurfaces, flower.Surface);
-                        blooms[colour < 0 ? 2 : colour].Add(Matrix4x4.TRS(flower.Position, Quaternion.Euler(0f, flower.Yaw, 0f),
+                        blooms[Array.IndexOf(FlowerSurfaces, flower.Surface)].Add(Matrix4x4.TRS(flower.Position, Quaternion.Euler(0f, flower.Yaw, 0f),
                             new Vector3(flower.Width, flower.Height, flower.Width) * grid.CellSize));
                     }
                 for (int c = 0; c < blooms.Length; c++) Batch(blooms[c], batches.Blooms[s][c]);

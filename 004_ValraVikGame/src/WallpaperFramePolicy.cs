@@ -15,15 +15,13 @@ namespace ValraVik.Game
     /// <summary>The wallpaper's frame budget: a background should cost little, and nothing when nobody sees it.</summary>
     public static class WallpaperFramePolicy
     {
-        /// <summary>Above 2560×1440 the wallpaper draws at three quarters of the resolution and without MSAA.</summary>
-        public const long LargePixels = 2560L * 1440;
-
         public static WallpaperFrameDecision Decide(WallpaperVisibility visibility, bool battery, bool saver, long pixels)
         {
             // Fully covered: nothing is drawn, and the farm ticks on at 5 frames a second.
             if (visibility == WallpaperVisibility.Covered)
                 return new WallpaperFrameDecision { TargetFps = 5, Render = false, RenderScale = 1, EcoQoS = true };
-            bool large = pixels > LargePixels;
+            // Above 2560×1440 the wallpaper draws at three quarters of the resolution and without MSAA.
+            bool large = pixels > 2560L * 1440;
             bool partial = visibility == WallpaperVisibility.Partial;
             return new WallpaperFrameDecision
             {

@@ -9,7 +9,6 @@ namespace ValraVik.Game
     /// </summary>
     public sealed class WallpaperWindow
     {
-        public const string UnityClass = "UnityWndClass";
         public IntPtr Handle { get; }
         public bool Attached { get; private set; }
         /// <summary>The fallback: a top-level window held at the bottom of the z-order over the work area.</summary>
@@ -30,8 +29,8 @@ namespace ValraVik.Game
         public static IntPtr FindUnityWindow()
         {
             uint self = NativeDesktop.GetCurrentProcessId();
-            for (IntPtr w = NativeDesktop.FindWindowEx(IntPtr.Zero, IntPtr.Zero, UnityClass, null); w != IntPtr.Zero;
-                 w = NativeDesktop.FindWindowEx(IntPtr.Zero, w, UnityClass, null))
+            for (IntPtr w = NativeDesktop.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "UnityWndClass", null); w != IntPtr.Zero;
+                 w = NativeDesktop.FindWindowEx(IntPtr.Zero, w, "UnityWndClass", null))
             {
                 // Another Unity game's window has the same class.
                 NativeDesktop.GetWindowThreadProcessId(w, out uint pid);

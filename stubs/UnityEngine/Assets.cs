@@ -61,7 +61,6 @@ namespace UnityEngine
             return Color.LerpUnclamped(Color.LerpUnclamped(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx),
                 Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
         }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -122,16 +121,13 @@ namespace UnityEngine
         static readonly string[] TextExtensions = { ".txt", ".json", ".csv", ".bytes", ".xml", ".html", ".htm", ".yaml", ".fnt" };
         static readonly Dictionary<(string, Type), Object> loaded = new();
         static readonly Dictionary<string, Object> builtin = new(StringComparer.Ordinal);
-        internal static string folder;
-        // AppContext.BaseDirectory/Resources unless the host chose another folder.
-        internal static string Folder => folder ?? Path.Combine(AppContext.BaseDirectory, "Resources");
 
         // Text assets and PNG textures load from files; anything else (meshes, materials, audio,
         // fonts, prefabs) is art this stand-in cannot read, so it gives null, as a missing asset.
         public static T Load<T>(string path) where T : Object
         {
             if (loaded.TryGetValue((path, typeof(T)), out var hit) && hit) return (T)hit;
-            var stem = Path.Combine(Folder, path.Replace('/', Path.DirectorySeparatorChar));
+            var stem = Path.Combine(AppContext.BaseDirectory, "Resources", path.Replace('/', Path.DirectorySeparatorChar));
             Object asset = null;
             if (typeof(T).IsAssignableFrom(typeof(TextAsset)) && TextExtensions.Select(e => stem + e).FirstOrDefault(File.Exists) is { } text)
                 asset = new TextAsset(File.ReadAllBytes(text));
@@ -157,7 +153,6 @@ namespace UnityEngine
     public static class ImageConversion
     {
         public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex);
-        public static byte[] EncodeToJPG(this Texture2D tex) => Jpeg.Encode(tex, 75);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Jpeg.Encode(tex, quality);
     }
 
@@ -166,7 +161,6 @@ namespace UnityEngine
         // Nothing is rendered here, so a capture is an opaque black image of the screen's size.
         public static Texture2D CaptureScreenshotAsTexture() => Texture2D.Filled(Color.black, "Screenshot", Math.Max(1, Screen.width), Math.Max(1, Screen.height));
         public static void CaptureScreenshot(string filename) => File.WriteAllBytes(filename, CaptureScreenshotAsTexture().EncodeToPNG());
-        public static void CaptureScreenshot(string filename, int superSize) => CaptureScreenshot(filename);
     }
 
     public static class JsonUtility

@@ -9,10 +9,10 @@ namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12, TouchDown = 30, TouchUp = 31, TouchMove = 32 }
     public enum FocusType { Keyboard = 1, Passive = 2 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left, Center, Right }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter }
+    public enum TextAlignment { Left, Center }
     public enum TextClipping { Overflow, Clip }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum KeyCode
     {

@@ -97,7 +97,7 @@ namespace UnityEngine
         {
             if (m == null) return null;
             try { return m.Invoke(mb, BindingFlags.DoNotWrapExceptions, null, null, null); }
-            catch (Exception e) { Debug.LogException(e, mb); return null; }
+            catch (Exception e) { Console.Error.WriteLine(e); return null; }
         }
         internal static bool Ready(MonoBehaviour mb) => !mb.destroyed && mb.awoken && mb.enabled && mb.gameObject.activeInHierarchy;
 
@@ -202,7 +202,7 @@ namespace UnityEngine
                 var top = co.stack.Peek();
                 bool moved;
                 try { moved = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e, co.owner); co.done = true; return; }
+                catch (Exception e) { Console.Error.WriteLine(e); co.done = true; return; }
                 if (!moved)
                 {
                     co.stack.Pop();
@@ -247,7 +247,6 @@ namespace UnityEngine
         public static void LoadScene(string name) { SceneManager.LoadScene(name); SceneManager.ApplyPending(); }
         public static void SetScreenSize(int width, int height) { Screen.width = width; Screen.height = height; }
         public static string PersistentDataPath { get => Application.persistentDataPath; set { Application.dataPathOverride = value; PlayerPrefs.Reload(); } }
-        public static string ResourcesFolder { get => Resources.Folder; set => Resources.folder = value; }
         public static bool Focused { get => Application.isFocused; set => Application.isFocused = value; }
         public static bool QuitRequested => Application.quitRequested;
         public static int ExitCode => Application.exitCode;
@@ -259,7 +258,7 @@ namespace UnityEngine
                 foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } a && a.loadType == when)
                         try { m.Invoke(null, BindingFlags.DoNotWrapExceptions, null, null, null); }
-                        catch (Exception e) { Debug.LogException(e); }
+                        catch (Exception e) { Console.Error.WriteLine(e); }
         }
 
         // Input for the next frame. Positions are in pixels from the bottom-left, as the Input
@@ -268,7 +267,6 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool down) => (button == 0 ? Mouse.current.leftButton : button == 1 ? Mouse.current.rightButton : Mouse.current.middleButton).Set(down);
         public static void SetMousePosition(Vector2 position) => Mouse.current.Move(position);
         public static void SetScroll(Vector2 delta) => Mouse.current.scroll.value = delta;
-        public static void QueueEvent(Event e) => queued.Add(e);
         public static void QueueMouseEvent(EventType type, Vector2 position, int button = 0, int clickCount = 1) =>
             queued.Add(new Event { type = type, button = button, clickCount = clickCount, rawMouse = Event.ToGui(position) });
         public static void QueueScrollWheel(Vector2 position, Vector2 delta) =>
@@ -312,9 +310,9 @@ namespace UnityEngine
         public static void Quit()
         {
             foreach (var mb in World.behaviours.ToArray()) if (!mb.destroyed) World.Call(mb, World.For(mb).OnApplicationQuit);
-            try { Application.RaiseQuitting(); } catch (Exception e) { Debug.LogException(e); }
+            try { Application.RaiseQuitting(); } catch (Exception e) { Console.Error.WriteLine(e); }
             DestroyAll();
-            try { PlayerPrefs.Save(); } catch (Exception e) { Debug.LogException(e); }
+            try { PlayerPrefs.Save(); } catch (Exception e) { Console.Error.WriteLine(e); }
         }
         static void DestroyAll()
         {
@@ -340,7 +338,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -397,7 +395,7 @@ namespace UnityEngine.SceneManagement
             names[handle] = sceneName;
             activeHandle = handle;
             try { table[sceneName](); sceneLoaded?.Invoke(new Scene(handle), LoadSceneMode.Single); }
-            catch (Exception e) { Debug.LogException(e); }
+            catch (Exception e) { Console.Error.WriteLine(e); }
         }
         internal static void Reset()
         {

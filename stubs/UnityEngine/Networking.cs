@@ -9,14 +9,11 @@ namespace UnityEngine.Networking
         public string text => "";
     }
 
-    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public sealed class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError }
         public UnityWebRequest(string url) => this.url = url;
         public static UnityWebRequest Get(string uri) => new(uri);
         public string url { get; set; }
@@ -26,7 +23,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             result = Result.ConnectionError;
-            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+            return new UnityWebRequestAsyncOperation { isDone = true };
         }
         public void Dispose() { }
     }

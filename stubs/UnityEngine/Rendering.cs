@@ -8,13 +8,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum LightType { Spot, Directional, Point, Rectangle, Disc }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum FogMode { Linear = 1, ExponentialSquared = 3 }
+    public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum CursorMode { Auto, ForceSoftware }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum ColorSpace { Linear = 1 }
+    public enum CursorMode { Auto }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public sealed class Camera : Behaviour
     {
@@ -400,11 +400,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum ShadowCastingMode { Off, On }
+    public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Trilight = 1 }
     public struct SubMeshDescriptor
     {
         public Bounds bounds { get; set; }

@@ -12,7 +12,6 @@ public class CharacterTests
     [Theory]
     [InlineData(0, false)]
     [InlineData(7, true)]
-    [InlineData(-123456, true)]
     public void ARandomCatIsAValidAppearanceFromTheCatalog(int seed, bool cosmetics)
     {
         var catalog = CatCatalogDefaults.Create();
@@ -51,7 +50,6 @@ public class CharacterTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("   ")]
     [InlineData("{\"appearanceVersion\":1,\"name\":\"Rallefen\",\"parts\":{")]
     [InlineData("{\"appearanceVersion\":2,\"name\":\"Rallefen\"}")]

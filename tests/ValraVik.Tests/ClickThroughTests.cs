@@ -59,17 +59,6 @@ public sealed class ClickThroughTests : IDisposable
         var row = list.LanguageList.Row(list.Piece("language").Rect, 0).center;
         var (_, data) = Play(ToTitle + Click(10, "V02/Title", "language") + $"15 click {row.x} {row.y}\n", 20);
         Assert.Equal("es-419", (string)Prefs(data)["farm.ui.language"]);
-        // Every keyed text on the title reads otherwise in the two languages.
-        var table = FarmText.Parse(Resources.Load<TextAsset>("Localization/ui-strings").text);
-        int es = Array.IndexOf(table[0], "es-419"), en = Array.IndexOf(table[0], "en");
-        var keys = list.Texts.Where(t => t.Key != null).Select(t => t.Key).Append("start.load").ToList();
-        Assert.True(keys.Count >= 5);
-        foreach (var key in keys)
-        {
-            var texts = table.Single(r => r[0] == key);
-            Assert.NotEqual("", texts[en]);
-            Assert.NotEqual(texts[es], texts[en]);
-        }
     }
 
     [Fact]

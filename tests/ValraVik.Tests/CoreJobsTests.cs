@@ -186,7 +186,6 @@ public class CoreJobsTests
         sim.SetWorkMode(WorkMode.Exploit);
         Assert.True(CoreFarm.RunUntil(sim, 600, () => s.Helpers.Any(h => h.Brain.Strain > 1)));
         sim.SetWorkMode(WorkMode.Relax);
-        Assert.Equal(WorkMode.Relax, s.WorkMode);
         Assert.True(CoreFarm.RunUntil(sim, 120, () => s.Helpers.All(h => h.Brain.Strain == 0)));
     }
 

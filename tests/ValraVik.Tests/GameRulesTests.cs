@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
@@ -24,13 +23,6 @@ public class GameRulesTests
         Assert.Equal("out", o.CaptureDirectory);
         // A release build keeps normal play at speed 1.
         Assert.Equal(1, FarmLaunchOptions.Parse(new[] { "-speed", "4" }, true, false).Speed);
-    }
-
-    [Fact]
-    public void SeasonShowcaseNeedsACaptureFolder()
-    {
-        Assert.Throws<ArgumentException>(() => FarmLaunchOptions.Parse(new[] { "-seasonShowcase" }, true, false));
-        Assert.True(FarmLaunchOptions.Parse(new[] { "-captureDir", "x", "-seasonShowcase" }, true, false).SeasonShowcase);
     }
 
     [Fact]

@@ -212,7 +212,7 @@ namespace ValraVik.Tests
                 new DesktopMonitor { Device = @"\\.\DISPLAY1", Number = 1, Primary = true },
                 new DesktopMonitor { Device = @"\\.\DISPLAY2", Number = 2 },
             };
-            Assert.Equal(WallpaperMonitorChoice.Ask, WallpaperMonitorChoice.Choose(two, "ask", @"\\.\DISPLAY2"));
+            Assert.Equal(-1, WallpaperMonitorChoice.Choose(two, "ask", @"\\.\DISPLAY2"));
             Assert.Equal(0, WallpaperMonitorChoice.Choose(new[] { two[1] }, "ask", null));
             Assert.Equal(1, WallpaperMonitorChoice.Choose(two, "game", @"\\.\DISPLAY2"));
             Assert.Equal(0, WallpaperMonitorChoice.Choose(two, "game", @"\\.\DISPLAY9"));
