@@ -3,7 +3,9 @@
 // (Time.frameCount during that frame); X Y are screen pixels from the TOP-LEFT corner.
 //   FRAME key KEY [down|up]           a key of UnityEngine.InputSystem.Key (Escape, Enter, Space, A,
 //                                     Digit1, F1, LeftArrow...); without down/up: pressed on FRAME,
-//                                     released on FRAME+1. A press also sends IMGUI a KeyDown.
+//                                     released on FRAME+1. A press also sends IMGUI a KeyDown, and
+//                                     with the modifier keys held then (Ctrl, Shift, Alt, Meta) it
+//                                     presses any hotkey of that combination (WM_HOTKEY to its window)
 //   FRAME move X Y                    the mouse moves to X Y
 //   FRAME click X Y [left|right|middle]  moves there, presses on FRAME (IMGUI MouseDown) and
 //                                     releases on FRAME+1 (IMGUI MouseUp)
@@ -12,13 +14,23 @@
 //   FRAME scroll N                    N wheel notches at the mouse, positive away from the person
 //                                     (Input System scroll y = 120 N; IMGUI ScrollWheel delta y = -3 N)
 //   FRAME type TEXT                   IMGUI KeyDown events carrying TEXT's characters (text fields)
+//   FRAME tray [left|right]           a click on the tray icon (Shell_NotifyIcon), pressed on FRAME;
+//                                     on release (FRAME+1) the icon answers with its callback message
+//   FRAME menu ITEM                   the next tray menu to open returns ITEM (1 its first item, 2 the
+//                                     second...), as the person's click on it; give it on the tray
+//                                     click's frame or before
+// The Windows stand-in (stubs/Windows) follows the mouse too, for the desktop shell's polling; IMGUI
+// gets a mouse event only where the game's own window is the window under the cursor, as on Windows
+// (on the desktop the farm lies under the icons, and the shell's polling sees the click instead).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using ValraVik.Game;
 
 namespace ValraVik.Player
 {
@@ -70,14 +82,14 @@ namespace ValraVik.Player
                     if (!char.IsLetter(w[2][0]) || !Enum.TryParse<Key>(w[2], out var key) || key == Key.None)
                         throw new FormatException("unknown key '" + w[2] + "'");
                     var mode = w.Length > 3 ? w[3] : "press";
-                    if (mode is "down" or "press") At(frame, () => { PlayerLoopHost.SetKey(key, true); PlayerLoopHost.QueueKeyEvent(KeyCodeOf(key)); });
+                    if (mode is "down" or "press") At(frame, () => { PlayerLoopHost.SetKey(key, true); PlayerLoopHost.QueueKeyEvent(KeyCodeOf(key)); Hotkey(key); });
                     if (mode == "up") At(frame, () => PlayerLoopHost.SetKey(key, false));
                     else if (mode == "press") At(frame + 1, () => PlayerLoopHost.SetKey(key, false));
                     else if (mode != "down") throw new FormatException("key takes down or up");
                     break;
                 case "move":
                     var (mx, my) = (Float(w[2]), Float(w[3]));
-                    At(frame, () => PlayerLoopHost.SetMousePosition(Pixel(mx, my)));
+                    At(frame, () => { var p = Pixel(mx, my); PlayerLoopHost.SetMousePosition(p); OverGame(p); });
                     break;
                 case "click":
                     var (cx, cy) = (Float(w[2]), Float(w[3]));
@@ -98,7 +110,7 @@ namespace ValraVik.Player
                         {
                             var p = Pixel(x1 + (x2 - x1) * t, y1 + (y2 - y1) * t);
                             PlayerLoopHost.SetMousePosition(p);
-                            PlayerLoopHost.QueueMouseEvent(EventType.MouseDrag, p);
+                            if (OverGame(p)) PlayerLoopHost.QueueMouseEvent(EventType.MouseDrag, p);
                         });
                     }
                     At(frame + count + 1, () => Press(Pixel(x2, y2), 0, false));
@@ -108,12 +120,22 @@ namespace ValraVik.Player
                     At(frame, () =>
                     {
                         PlayerLoopHost.SetScroll(new Vector2(0, 120 * notches));
-                        PlayerLoopHost.QueueScrollWheel(UnityEngine.InputSystem.Mouse.current.position.ReadValue(), new Vector2(0, -3 * notches));
+                        var at = UnityEngine.InputSystem.Mouse.current.position.ReadValue();
+                        if (OverGame(at)) PlayerLoopHost.QueueScrollWheel(at, new Vector2(0, -3 * notches));
                     });
                     break;
                 case "type":
                     var text = line.Substring(line.IndexOf("type", StringComparison.Ordinal) + 4).Trim();
                     At(frame, () => { foreach (var c in text) PlayerLoopHost.QueueKeyEvent(KeyCode.None, c); });
+                    break;
+                case "tray":
+                    var right = w.Length > 2 ? Array.IndexOf(new[] { "left", "right" }, w[2]) : 0;
+                    if (right < 0) throw new FormatException("the tray takes left or right");
+                    At(frame + 1, () => ClickTray(right == 1));
+                    break;
+                case "menu":
+                    var item = Int(w[2]);
+                    At(frame, () => StandInChooseMenuCommand(item));
                     break;
                 default:
                     throw new FormatException("unknown step '" + w[1] + "'");
@@ -124,7 +146,42 @@ namespace ValraVik.Player
         {
             PlayerLoopHost.SetMousePosition(at);
             PlayerLoopHost.SetMouseButton(button, down);
-            PlayerLoopHost.QueueMouseEvent(down ? EventType.MouseDown : EventType.MouseUp, at, button);
+            if (OverGame(at)) PlayerLoopHost.QueueMouseEvent(down ? EventType.MouseDown : EventType.MouseUp, at, button);
+        }
+
+        // The Windows stand-in's own calls, for what the person does outside the game's window.
+        [DllImport("user32.dll")] static extern int StandInMouse(int x, int y, int buttons);
+        [DllImport("user32.dll")] static extern int StandInPressHotkey(uint modifiers, uint key);
+        [DllImport("user32.dll")] static extern void StandInChooseMenuCommand(int command);
+        [DllImport("shell32.dll")] static extern uint StandInTrayIcon(out IntPtr window, out uint callback);
+
+        // Tells the Windows stand-in where the mouse is and which buttons are held; true when the
+        // game's own window is under it.
+        static bool OverGame(Vector2 at)
+        {
+            var mouse = UnityEngine.InputSystem.Mouse.current;
+            var buttons = (mouse.leftButton.isPressed ? 1 : 0) | (mouse.rightButton.isPressed ? 2 : 0) | (mouse.middleButton.isPressed ? 4 : 0);
+            return StandInMouse((int)at.x, (int)(Screen.height - at.y), buttons) != 0;
+        }
+
+        // RegisterHotKey's combination reaches its window whichever window has the focus: modifier
+        // bits Alt 1, Ctrl 2, Shift 4, Win 8; letters and digits are their own virtual-key codes,
+        // F1 to F12 are 0x70 to 0x7B.
+        static void Hotkey(Key key)
+        {
+            var k = Keyboard.current;
+            var modifiers = (k.altKey.isPressed ? 1u : 0) | (k.ctrlKey.isPressed ? 2u : 0) | (k.shiftKey.isPressed ? 4u : 0) | (k.leftMetaKey.isPressed || k.rightMetaKey.isPressed ? 8u : 0);
+            var vk = key >= Key.A && key <= Key.Z ? 'A' + (uint)(key - Key.A) : key >= Key.F1 && key <= Key.F12 ? 0x70 + (uint)(key - Key.F1)
+                : key == Key.Digit0 ? '0' : key >= Key.Digit1 && key <= Key.Digit9 ? '1' + (uint)(key - Key.Digit1) : 0;
+            if (vk != 0) StandInPressHotkey(modifiers, vk);
+        }
+
+        // A version 4 icon hears of a click on the button's release: NIN_SELECT for the left button,
+        // WM_CONTEXTMENU for the right, its id in lParam's high word.
+        static void ClickTray(bool right)
+        {
+            var id = StandInTrayIcon(out var window, out var callback);
+            if (id != 0) NativeDesktop.PostMessage(window, callback, IntPtr.Zero, new IntPtr((right ? NativeDesktop.WM_CONTEXTMENU : NativeDesktop.NIN_SELECT) | id << 16));
         }
 
         // Top-left pixels to the Input System's bottom-left ones, with the screen height of that frame.

@@ -3,9 +3,10 @@
  * taskbar, and the WorkerW that Progman splits off when asked with 0x052C), this process's Unity
  * window, one monitor sized from Unity's -screen-width/-screen-height (1920x1080 without them),
  * window classes, windows, the message queue, timers and hotkeys. Nothing is drawn.
- * Two calls of its own let a test act as the person at the keyboard: StandInPressHotkey presses a
- * registered hotkey, StandInChooseMenuCommand picks the command the next tray menu returns (it
- * returns none otherwise). Only the functions ValraVik.Game calls are here. */
+ * Calls of its own let the host or a test act as the person: StandInMouse moves the cursor and
+ * holds the mouse buttons, StandInPressHotkey presses a registered hotkey, StandInChooseMenuCommand
+ * picks the command the next tray menu returns (it returns none otherwise). Only the functions
+ * ValraVik.Game calls are here. */
 #define _GNU_SOURCE
 #include <pthread.h>
 #include <stdint.h>
@@ -62,7 +63,7 @@ static pthread_cond_t changed = PTHREAD_COND_INITIALIZER;
 static int ready, width = 1920, height = 1080;
 static Window windows[MAX]; /* in z-order, topmost first; siblings keep their order among themselves */
 static int window_count;
-static HWND next_handle = 0x10020, foreground;
+static HWND next_handle = 0x10020, foreground, game; /* game: this process's Unity window */
 static struct { WCHAR name[64]; WNDPROC proc; } classes[64];
 static int class_count;
 static WCHAR atoms[64][64];
@@ -77,6 +78,7 @@ static int hotkey_count;
 static uintptr_t menus = 0x20000;
 static int menu_command;
 static POINT cursor;
+static int held, unread; /* mouse buttons as virtual keys: 1 left, 2 right, 4 middle */
 static __thread int quit_posted, quit_code;
 
 static int tid(void) { return (int)syscall(SYS_gettid); }
@@ -151,7 +153,7 @@ static void init(void)
     RECT screen = { 0, 0, width, height }, bar = { 0, height - TASKBAR, width, height };
     Window *unity = add(window_count, "UnityWndClass", NULL, 0, (uint32_t)getpid(), WS_POPUP | WS_VISIBLE, screen);
     wfrom(unity->title, 64, "Rallefen Land");
-    foreground = unity->handle;
+    foreground = game = unity->handle;
     add(window_count, "Shell_TrayWnd", NULL, 0, EXPLORER_PID, WS_POPUP | WS_VISIBLE, bar);
     Window *progman = add(window_count, "Progman", NULL, 0, EXPLORER_PID, WS_POPUP | WS_VISIBLE, screen);
     wfrom(progman->title, 64, "Program Manager");
@@ -414,8 +416,34 @@ int StandInPressHotkey(uint32_t mods, uint32_t vk)
     return found;
 }
 
+HWND WindowFromPoint(POINT p);
+
+/* The stand-in's own: the person's mouse is at x, y with the buttons held (1 left, 2 right, 4 middle).
+ * While a window polls on a timer, a press reads as held at least once, since the host's frames come
+ * faster than a hand. 1 when the Unity window is the window under the cursor and so gets the mouse. */
+int StandInMouse(int x, int y, int buttons)
+{
+    pthread_mutex_lock(&lock); init();
+    POINT p = { x, y };
+    cursor = p;
+    unread = timer_count ? unread | (buttons & ~held) : 0;
+    held = buttons;
+    pthread_mutex_unlock(&lock);
+    return WindowFromPoint(p) == game;
+}
+
 BOOL GetCursorPos(POINT *p) { pthread_mutex_lock(&lock); init(); *p = cursor; pthread_mutex_unlock(&lock); return 1; }
-int16_t GetAsyncKeyState(int key) { return 0; } /* no key or button is held */
+
+/* Only the mouse buttons (VK_LBUTTON 1, VK_RBUTTON 2, VK_MBUTTON 4) are ever held. */
+int16_t GetAsyncKeyState(int key)
+{
+    int bit = key == 1 || key == 2 || key == 4 ? key : 0;
+    pthread_mutex_lock(&lock);
+    int down = (held | unread) & bit;
+    unread &= ~bit;
+    pthread_mutex_unlock(&lock);
+    return down ? (int16_t)0x8000 : 0;
+}
 int GetSystemMetrics(int index) { return 0; }   /* SM_SWAPBUTTON: the buttons are not swapped */
 
 /* ---- finding and placing windows ------------------------------------------------------------ */

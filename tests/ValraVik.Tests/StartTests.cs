@@ -108,6 +108,22 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
+    public void OnTheDesktopTheTrayMenusQuitEndsTheGameAndSavesTheFarm()
+    {
+        // A saved farm starts as the wallpaper; a right click on the tray icon opens its menu, whose
+        // second item quits. The farm runs 30 frames a second there, so the save made on quitting
+        // holds some 200 frames of farm time, the one made on entering none.
+        Assert.Equal(0, Run(new[] { "-skipCreator", "-freshStart", "-hostFrames", "10" }).code);
+        var script = Path.Combine(folder, "tray.txt");
+        File.WriteAllText(script, "200 tray right\n200 menu 2\n");
+        var (code, log) = Run(new[] { "-wallpaper", "-hostFrames", "1000", "-hostInput", script });
+        Assert.True(code == 0, log);
+        Assert.Contains("[Wallpaper] on the desktop", log);
+        Assert.Matches(@"quit after frame 2\d\d in scene Farm", log);
+        Assert.InRange((double)Save()["simTime"], 5, 10);
+    }
+
+    [Fact]
     public void TheFarmDemoEndsByItselfCompleted()
     {
         // A small screen keeps the demo's screenshots small; -fps 2 makes each frame 16 s of demo.
