@@ -73,6 +73,15 @@ public sealed class ClickThroughTests : IDisposable
     }
 
     [Fact]
+    public void TheSplashsLanguageDropdownOpensAndKeepsTheChoice()
+    {
+        var splash = Layout("V02/Splash");
+        var row = splash.LanguageList.Row(splash.Piece("language").Rect, 0).center;
+        var (_, data) = Play(Click(5, "V02/Splash", "language") + $"10 click {row.x} {row.y}\n", 15);
+        Assert.Equal("es-419", (string)Prefs(data)["farm.ui.language"]);
+    }
+
+    [Fact]
     public void FromTheHudAToolIsPickedAndAnOrderGivenOnTheGround()
     {
         // The plow is the toolbar's third tool: (390 + 2 * 94 + 42, 804 + 39) design units.
