@@ -74,17 +74,16 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         internal static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1;
         // When set, every frame lasts exactly 1/captureFramerate seconds of game time.
         public static int captureFramerate { get; set; }
         internal static void Advance(float dt)
         {
             if (captureFramerate > 0) dt = 1f / captureFramerate;
             frameCount++;
-            unscaledDeltaTime = dt; deltaTime = dt * timeScale;
+            unscaledDeltaTime = dt; deltaTime = dt;
             unscaled += dt; scaled += deltaTime;
         }
-        internal static void Reset() { scaled = unscaled = 0; deltaTime = unscaledDeltaTime = 0; frameCount = 0; timeScale = 1; captureFramerate = 0; }
+        internal static void Reset() { scaled = unscaled = 0; deltaTime = unscaledDeltaTime = 0; frameCount = 0; captureFramerate = 0; }
     }
 
     public static class Screen
@@ -134,10 +133,8 @@ namespace UnityEngine
     {
         public static bool isDebugBuild => false;
         public static void Log(object message) => Console.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
     }
 }

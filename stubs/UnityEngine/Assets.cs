@@ -31,15 +31,13 @@ namespace UnityEngine
         Color[] pixels;
         static Texture2D white, black;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            base.width = width; base.height = height; format = textureFormat;
+            base.width = width; base.height = height;
             pixels = new Color[width * height];
         }
         public override int width { get => base.width; set { } }
         public override int height { get => base.height; set { } }
-        public TextureFormat format { get; }
         public bool isReadable => true;
         public static Texture2D whiteTexture => white ??= Filled(Color.white, "UnityWhite");
         public static Texture2D blackTexture => black ??= Filled(Color.black, "UnityBlack");
@@ -62,10 +60,6 @@ namespace UnityEngine
                 Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
         }
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++) Array.Copy(colors, j * blockWidth, pixels, (y + j) * width + x, blockWidth);
-        }
         public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
         public void Apply() { }
@@ -82,10 +76,7 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
         public bool Create() => true;
         public void Release() { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new(width, height, depthBuffer, format);
@@ -109,10 +100,8 @@ namespace UnityEngine
     public sealed class TextAsset : Object
     {
         readonly byte[] data;
-        public TextAsset(string text) : this(System.Text.Encoding.UTF8.GetBytes(text ?? "")) { }
         internal TextAsset(byte[] data) => this.data = data;
         public string text => new StreamReader(new MemoryStream(data), true).ReadToEnd();
-        public byte[] bytes => (byte[])data.Clone();
         public override string ToString() => text;
     }
 
@@ -181,8 +170,6 @@ namespace UnityEngine
         }
         static readonly JsonSerializerSettings settings = new() { ContractResolver = new FieldsOnly(), ObjectCreationHandling = ObjectCreationHandling.Replace };
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, settings);
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint) => JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
     }
 
     // PNG files: 8-bit RGBA out; in, any non-interlaced colour type at 1 to 16 bits.

@@ -65,8 +65,6 @@ namespace UnityEngine
         internal static string nextName, focusRequest;
         internal static readonly Dictionary<string, int> named = new();
         public static int GetControlID(FocusType focus) => GetControlID(focus, default);
-        public static int GetControlID(int hint, FocusType focus) => GetControlID(focus, default);
-        public static int GetControlID(int hint, FocusType focus, Rect position) => GetControlID(focus, position);
         // Ids count up within one OnGUI call, so a control keeps its id from event to event.
         public static int GetControlID(FocusType focus, Rect position)
         {
@@ -99,7 +97,6 @@ namespace UnityEngine
         public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
-        public static int depth { get; set; }
         public static Matrix4x4 matrix { get => m; set { m = value; inverse = value.inverse; } }
         public static GUISkin skin { get => skinField ??= DefaultSkin; set => skinField = value; }
         static GUISkin DefaultSkin => defaultSkin ??= GUISkin.CreateDefault();
@@ -154,27 +151,18 @@ namespace UnityEngine
             return scrollPosition;
         }
         public static void EndScrollView() => EndGroup();
-        public static void EndScrollView(bool handleScrollWheel) => EndGroup();
         static Rect Intersect(Rect a, Rect b) => Rect.MinMaxRect(Math.Max(a.xMin, b.xMin), Math.Max(a.yMin, b.yMin), Math.Max(Math.Max(a.xMin, b.xMin), Math.Min(a.xMax, b.xMax)), Math.Max(Math.Max(a.yMin, b.yMin), Math.Min(a.yMax, b.yMax)));
 
-        public static void Label(Rect position, string text) { }
         public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, Texture image) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, GUIContent content) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
         public static void Box(Rect position, GUIContent content, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
         // A press inside takes hotControl; the release over the button, while it holds it, clicks.
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
@@ -205,9 +193,6 @@ namespace UnityEngine
             GUIUtility.focusRequest = name;
             if (GUIUtility.named.TryGetValue(name, out var id)) GUIUtility.keyboardControl = id;
         }
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
             var id = GUIUtility.GetControlID(FocusType.Keyboard, position);
@@ -242,11 +227,7 @@ namespace UnityEngine
         public string tooltip { get; set; }
         public GUIContent() : this("") { }
         public GUIContent(string text) : this(text, null, "") { }
-        public GUIContent(Texture image) : this("", image, "") { }
-        public GUIContent(string text, Texture image) : this(text, image, "") { }
-        public GUIContent(string text, string tooltip) : this(text, null, tooltip) { }
         public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(GUIContent src) : this(src.text, src.image, src.tooltip) { }
     }
 
     public class RectOffset
@@ -256,8 +237,6 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect r) => Rect.MinMaxRect(r.xMin - left, r.yMin - top, r.xMax + right, r.yMax + bottom);
-        public Rect Remove(Rect r) => Rect.MinMaxRect(r.xMin + left, r.yMin + top, r.xMax - right, r.yMax - bottom);
         internal RectOffset Copy() => new(left, right, top, bottom);
     }
 
@@ -282,8 +261,6 @@ namespace UnityEngine
         public GUIStyleState onFocused { get; set; } = new();
         public RectOffset border { get; set; } = new();
         public RectOffset padding { get; set; } = new();
-        public RectOffset margin { get; set; } = new();
-        public RectOffset overflow { get; set; } = new();
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
@@ -298,7 +275,7 @@ namespace UnityEngine
             wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-            border = other.border.Copy(); padding = other.padding.Copy(); margin = other.margin.Copy(); overflow = other.overflow.Copy();
+            border = other.border.Copy(); padding = other.padding.Copy();
         }
         int Size => fontSize > 0 ? fontSize : (font ?? GUI.skin.font)?.fontSize > 0 ? (font ?? GUI.skin.font).fontSize : 13;
         public float lineHeight => MathF.Round(Size * 1.15f);
@@ -329,9 +306,7 @@ namespace UnityEngine
             }
             return lines * lineHeight + padding.vertical;
         }
-        public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
-        public void Draw(Rect position, GUIContent content, int controlID) { }
     }
 
     public sealed class GUISkin : ScriptableObject
@@ -378,13 +353,9 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         public int fontSize { get; internal set; }
-        public bool dynamic => true;
         public int ascent => (int)MathF.Round((fontSize > 0 ? fontSize : 16) * .9f);
-        public int lineHeight => (int)MathF.Round((fontSize > 0 ? fontSize : 16) * 1.15f);
         public Material material { get; set; } = new Material((Shader)null);
-        public Font() { }
         public Font(string name) { this.name = name; }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname) { fontSize = size };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new(fontnames.FirstOrDefault() ?? "") { fontSize = size };
         public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
         // Glyph metrics are estimates from the character's kind: no font is rasterised here.

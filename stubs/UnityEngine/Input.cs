@@ -27,7 +27,6 @@ namespace UnityEngine.InputSystem
         public virtual bool isPressed => down;
         public virtual bool wasPressedThisFrame => pressed;
         public virtual bool wasReleasedThisFrame => released;
-        public float ReadValue() => isPressed ? 1 : 0;
         internal void Set(bool value)
         {
             if (value == down) return;

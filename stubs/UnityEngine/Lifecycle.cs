@@ -14,7 +14,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
         public RuntimeInitializeLoadType loadType { get; }
     }
@@ -247,7 +246,6 @@ namespace UnityEngine
         public static void LoadScene(string name) { SceneManager.LoadScene(name); SceneManager.ApplyPending(); }
         public static void SetScreenSize(int width, int height) { Screen.width = width; Screen.height = height; }
         public static string PersistentDataPath { get => Application.persistentDataPath; set { Application.dataPathOverride = value; PlayerPrefs.Reload(); } }
-        public static bool Focused { get => Application.isFocused; set => Application.isFocused = value; }
         public static bool QuitRequested => Application.quitRequested;
         public static int ExitCode => Application.exitCode;
 
@@ -351,8 +349,6 @@ namespace UnityEngine.SceneManagement
             return World.objects.Where(g => !g.destroyed && g.transform.parent == null && g.sceneHandle == h).ToArray();
         }
         internal const int DontDestroyHandle = -1;
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene o) => handle == o.handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => handle;

@@ -14,9 +14,7 @@ namespace UnityEngine.Networking
     public sealed class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError }
-        public UnityWebRequest(string url) => this.url = url;
-        public static UnityWebRequest Get(string uri) => new(uri);
-        public string url { get; set; }
+        public static UnityWebRequest Get(string uri) => new();
         public int timeout { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public DownloadHandler downloadHandler { get; set; } = new();

@@ -22,7 +22,7 @@ namespace UnityEngine
         public Camera() => all.Add(this);
         static bool Usable(Camera c) => c && c.enabled && c.gameObject.activeInHierarchy;
         // The enabled camera tagged MainCamera, else the first enabled camera that draws to the screen.
-        public static Camera main => all.FirstOrDefault(c => Usable(c) && c.tag == "MainCamera") ?? all.FirstOrDefault(c => Usable(c) && c.targetTexture == null);
+        public static Camera main => all.FirstOrDefault(c => Usable(c) && c.gameObject.tag == "MainCamera") ?? all.FirstOrDefault(c => Usable(c) && c.targetTexture == null);
 
         float? fixedAspect;
         public float fieldOfView { get; set; } = 60;
@@ -102,7 +102,6 @@ namespace UnityEngine
         public void SetTriangles(int[] triangles, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); subMeshes[submesh] = (int[])triangles.Clone(); RecalculateBounds(); }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetVertices(Vector3[] v) => vertices = v;
         public void Clear()
         {
             verts = normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); colors = Array.Empty<Color>();
@@ -143,15 +142,10 @@ namespace UnityEngine
         public static Shader Find(string name) { if (!found.TryGetValue(name, out var s)) found[name] = s = new Shader { name = name }; return s; }
         public static int PropertyToID(string name) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; }
         public bool isSupported => true;
-        public static void SetGlobalFloat(string name, float v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalFloat(int id, float v) => globals[id] = v;
-        public static void SetGlobalVector(string name, Vector4 v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalVector(int id, Vector4 v) => globals[id] = v;
-        public static void SetGlobalTexture(string name, Texture v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalTexture(int id, Texture v) => globals[id] = v;
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static float GetGlobalFloat(int id) => globals.TryGetValue(id, out var v) && v is float f ? f : 0;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
         public static Vector4 GetGlobalVector(int id) => globals.TryGetValue(id, out var v) && v is Vector4 f ? f : Vector4.zero;
     }
 
@@ -169,14 +163,10 @@ namespace UnityEngine
         public void SetTexture(string name, Texture v) => values[Shader.PropertyToID(name)] = v;
         public void SetTexture(int id, Texture v) => values[id] = v;
         public Color GetColor(string name) => Get(Shader.PropertyToID(name), default(Color));
-        public Color GetColor(int id) => Get(id, default(Color));
         public float GetFloat(string name) => Get(Shader.PropertyToID(name), 0f);
-        public float GetFloat(int id) => Get(id, 0f);
         public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), Vector4.zero);
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name), null);
-        public Texture GetTexture(int id) => Get<Texture>(id, null);
         public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => values.ContainsKey(id);
     }
 
     public sealed class MaterialPropertyBlock
@@ -214,23 +204,15 @@ namespace UnityEngine
         public int renderQueue { get => queue >= 0 ? queue : (int)RenderQueue.Geometry; set => queue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void SetColor(string name, Color v) => sheet.SetColor(name, v);
-        public void SetColor(int id, Color v) => sheet.SetColor(id, v);
         public void SetFloat(string name, float v) => sheet.SetFloat(name, v);
-        public void SetFloat(int id, float v) => sheet.SetFloat(id, v);
         public void SetVector(string name, Vector4 v) => sheet.SetVector(name, v);
-        public void SetVector(int id, Vector4 v) => sheet.SetVector(id, v);
         public void SetTexture(string name, Texture v) => sheet.SetTexture(name, v);
-        public void SetTexture(int id, Texture v) => sheet.SetTexture(id, v);
         public Color GetColor(string name) => sheet.GetColor(name);
-        public Color GetColor(int id) => sheet.GetColor(id);
         public float GetFloat(string name) => sheet.GetFloat(name);
-        public float GetFloat(int id) => sheet.GetFloat(id);
         public Texture GetTexture(string name) => sheet.GetTexture(name);
-        public Texture GetTexture(int id) => sheet.GetTexture(id);
         public Vector2 GetTextureOffset(string name) => sheet.GetVector(name + "_Offset");
         public Vector2 GetTextureScale(string name) => sheet.HasProperty(name + "_Scale") ? sheet.GetVector(name + "_Scale") : Vector2.one;
         public bool HasProperty(string name) => sheet.HasProperty(name);
-        public bool HasProperty(int id) => sheet.HasProperty(id);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
         public void SetShaderPassEnabled(string pass, bool on) { if (on) disabledPasses.Remove(pass); else disabledPasses.Add(pass); }
@@ -265,7 +247,7 @@ namespace UnityEngine
             }
         }
     }
-    public sealed class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public sealed class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
     public sealed class MeshRenderer : Renderer
     {
         internal override Bounds Local() => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? base.Local();
