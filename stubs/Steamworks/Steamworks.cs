@@ -2,7 +2,7 @@
 // stand-in is the client: Init succeeds, and the app id is the one in steam_appid.txt (read from
 // the working directory, as Steam does) or else the one RestartAppIfNecessary was given. The
 // achievements the app defines come from a small file, one API name a line
-// (SteamStandIn.AchievementsFile, which the host may point elsewhere); with no file there are
+// (steam_achievements.txt in the working directory); with no file there are
 // none, as for an app whose definitions have not arrived, and SteamBridge then sets nothing.
 // What it answers follows from what was called: SetAchievement marks a defined achievement,
 // StoreStats queues a UserStatsStored_t that RunCallbacks delivers, GetAchievement reports what
@@ -42,11 +42,10 @@ namespace Steamworks
         public void Dispose() => SteamStandIn.handlers.RemoveAll(h => h.owner == this);
     }
 
-    // The stand-in's own state. The host's one knob: AchievementsFile, the achievement API
-    // names the app defines, one a line, read by SteamAPI.Init (relative to the working directory).
-    public static class SteamStandIn
+    // The stand-in's own state.
+    internal static class SteamStandIn
     {
-        public static string AchievementsFile { get; set; } = "steam_achievements.txt";
+        internal const string AchievementsFile = "steam_achievements.txt";
         internal static readonly List<(Type type, Action<object> call, object owner)> handlers = new();
         internal static readonly Queue<object> pending = new();
         internal static readonly List<string> defined = new();
