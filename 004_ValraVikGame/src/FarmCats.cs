@@ -9,8 +9,8 @@ namespace ValraVik.Game
 {
     /// <summary>
     /// The looks of the farm's cats. Cat 0, the foreman, is the player's own cat from the active
-    /// slot's cat file, or the tour's chosen cat; every other id gets a random look drawn from its own seed, so the same farm
-    /// always shows the same helpers.
+    /// slot's cat file, or the tour's chosen cat; every other id gets a random look drawn from its
+    /// own seed, so the same farm always shows the same helpers.
     /// </summary>
     public sealed class FarmCats
     {

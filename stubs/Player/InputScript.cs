@@ -164,16 +164,17 @@ namespace ValraVik.Player
             return StandInMouse((int)at.x, (int)(Screen.height - at.y), buttons) != 0;
         }
 
-        // RegisterHotKey's combination reaches its window whichever window has the focus: modifier
-        // bits Alt 1, Ctrl 2, Shift 4, Win 8; letters and digits are their own virtual-key codes,
-        // F1 to F12 are 0x70 to 0x7B.
+        // RegisterHotKey's combination reaches its window whichever window has the focus. The game's
+        // WallpaperHotkey reads the combination, as the pause menu's recorder does; with Win held,
+        // or a key it has no code for, no hotkey the game can register matches.
         static void Hotkey(Key key)
         {
             var k = Keyboard.current;
-            var modifiers = (k.altKey.isPressed ? 1u : 0) | (k.ctrlKey.isPressed ? 2u : 0) | (k.shiftKey.isPressed ? 4u : 0) | (k.leftMetaKey.isPressed || k.rightMetaKey.isPressed ? 8u : 0);
-            var vk = key >= Key.A && key <= Key.Z ? 'A' + (uint)(key - Key.A) : key >= Key.F1 && key <= Key.F12 ? 0x70 + (uint)(key - Key.F1)
-                : key == Key.Digit0 ? '0' : key >= Key.Digit1 && key <= Key.Digit9 ? '1' + (uint)(key - Key.Digit1) : 0;
-            if (vk != 0) StandInPressHotkey(modifiers, vk);
+            var name = key.ToString();
+            var text = (k.ctrlKey.isPressed ? "Ctrl+" : "") + (k.altKey.isPressed ? "Alt+" : "") + (k.shiftKey.isPressed ? "Shift+" : "")
+                + (name.StartsWith("Digit", StringComparison.Ordinal) ? name.Substring(5) : name);
+            if (!k.leftMetaKey.isPressed && !k.rightMetaKey.isPressed && WallpaperHotkey.TryParse(text, out var hotkey))
+                StandInPressHotkey(hotkey.Modifiers, hotkey.Key);
         }
 
         // A version 4 icon hears of a click on the button's release: NIN_SELECT for the left button,
