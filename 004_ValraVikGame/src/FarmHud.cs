@@ -2438,11 +2438,11 @@ namespace ValraVik.Game
                 var cell = state.Cells[i];
                 bool match;
                 // Rock piles match on any claimed cell at Stage 2. Trees match only on their anchor cell
-                // (Anchor == i), so a tree covering several cells counts once.
+                // (their own cell when they have no anchor), so a tree covering several cells counts once.
                 if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.RockPile)
                     match = cell.Land == ValraVik.Core.Land.Claimed && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Quarry && cell.Resource.Stage == 2;
                 else if (guide.ArrowTarget == ValraVik.Core.TutorialArrowTarget.Tree)
-                    match = cell.Land == ValraVik.Core.Land.Claimed && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Tree && cell.Resource.Anchor == i;
+                    match = cell.Land == ValraVik.Core.Land.Claimed && cell.Resource?.Kind == ValraVik.Core.ResourceKind.Tree && (cell.Resource.Anchor ?? i) == i;
                 else
                     match = false;
                 if (!match) continue;

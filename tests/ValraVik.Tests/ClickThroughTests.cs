@@ -81,6 +81,23 @@ public sealed class ClickThroughTests : IDisposable
     }
 
     [Fact]
+    public void AtTheWoodStepTheCameraTurnsToATreeThatTheFellToolOrdersFelled()
+    {
+        // A farm saved at the Wood step with no wood; once loaded, the camera centres the tree the
+        // step points at, and the fell tool, the toolbar's second (390 + 94 + 42 design units), clicks it.
+        var rules = Rules();
+        var data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+        var state = FarmState.Create(rules, 1, true);
+        state.Tutorial.Step = (int)FarmTutorial.Step.Wood;
+        state.Inventory["wood"] = 0;
+        File.WriteAllText(Path.Combine(data, FarmSaveSlots.SaveFile(1)), FarmSaveIO.ToJson(state));
+        File.WriteAllText(Path.Combine(data, FarmSaveSlots.CatFile(1)), "{}");
+        Play(ToTitle + Click(10, "V02/Title", "continue") + Click(15, "V02/Load", "load") + "30 click 631 1011\n90 click 960 540\n", 95);
+        var saved = FarmSaveIO.LoadFile(Path.Combine(data, FarmSaveSlots.SaveFile(1)), rules);
+        Assert.Contains(saved.AvatarOrders, o => o.Kind == AvatarOrderKind.Fell && saved.Cells[o.CellIndex].Resource?.Kind == ResourceKind.Tree);
+    }
+
+    [Fact]
     public void ThePauseMenuChangesASettingSavesAndGoesBackToTheTitle()
     {
         // The HUD's settings button (12, 826, 64, 62) opens the menu; the game tab's autosave
