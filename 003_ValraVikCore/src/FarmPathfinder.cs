@@ -160,7 +160,8 @@ namespace ValraVik.Core
         /// <summary>
         /// Returns true with point unchanged when it lies outside every obstacle, and false when it
         /// lies deeper than the tolerance inside one. For a point on an edge, it tries one step in
-        /// each of eight directions to find an outside spot.
+        /// each of eight directions to find an outside spot, doubling the step while none is: on
+        /// an edge two obstacles share, a short step lands inside the other one.
         /// </summary>
         internal bool OutdoorBoundary(Vec2 point,out Vec2 outdoor)
         {
@@ -168,10 +169,9 @@ namespace ValraVik.Core
             if(!Inside(point))return true;
             foreach(var obstacle in obstacles)if(StrictlyInside(obstacle,point))
                 return false;
-            const float Step=BoundaryTolerance*2;
-            for(int d=0;d<Dx.Length;d++)
+            for(float step=BoundaryTolerance*2;step<(width+height)*Spacing;step*=2)for(int d=0;d<Dx.Length;d++)
             {
-                Vec2 candidate=point+new Vec2(Dx[d]*Step,Dy[d]*Step);
+                Vec2 candidate=point+new Vec2(Dx[d]*step,Dy[d]*step);
                 if(!Inside(candidate)){outdoor=candidate;return true;}
             }
             return false;

@@ -190,6 +190,19 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public void ACatOnTheEdgeACampfireSharesWithTheStorageFrontWalksToItsOrder()
+    {
+        var sim = CoreFarm.New();
+        var s = sim.State;
+        // The storage's front (x 24.5-26.5) and this campfire's back (x 25.5-27.5) both lie on y 20.5.
+        Assert.NotNull(sim.Buildings.PlaceBlueprint("campfire", 26, 19, 0, true));
+        s.Helpers[0].Position = new Vec2(26, 20.5f);
+        int cell = CoreFarm.Cell(sim, 29, 20);
+        Assert.True(sim.OrderAvatar(cell, AvatarOrderKind.Plow));
+        Assert.True(CoreFarm.RunUntil(sim, 10, () => s.Cells[cell].Soil == Soil.Tilled));
+    }
+
+    [Fact]
     public void GoodsAreSoldMarkedForTheMerchantAndTradedThroughTheBasket()
     {
         var sim = CoreFarm.New();
