@@ -230,7 +230,8 @@ namespace ValraVik.Game
                              panelSize.x, panelSize.y);
                 return;
             }
-            sim.GetPlotActions(cell, actions);
+            // A zone's sign lists the crops it can sow, as the mockup popup does.
+            if (SignZone != null) ZoneCropActions(); else sim.GetPlotActions(cell, actions);
             if (actions.Count == 0)
             {
                 Close();

@@ -81,6 +81,24 @@ public sealed class ClickThroughTests : IDisposable
     }
 
     [Fact]
+    public void AClickOnASowZonesSignPicksAnotherCropForTheZone()
+    {
+        // A resumed farm with wheat unlocked and a carrot zone at (23, 25), whose sign stands at
+        // (960, 377) under the camera's home. Its menu lists carrot and wheat; wheat's tile is
+        // picked, then the plant button below.
+        var rules = Rules();
+        var data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+        var state = FarmState.Create(rules, 1);
+        state.UnlockedCrops.Add("wheat");
+        var zone = new FarmSimulation(rules, state).CreateZone(ZoneKind.Sow, "carrot", 23, 25, 2, 2);
+        File.WriteAllText(Path.Combine(data, FarmSaveSlots.SaveFile(1)), FarmSaveIO.ToJson(state));
+        File.WriteAllText(Path.Combine(data, FarmSaveSlots.CatFile(1)), "{}");
+        Play(ToTitle + Click(10, "V02/Title", "continue") + Click(15, "V02/Load", "load") + "90 click 960 377\n110 click 949 226\n115 click 960 324\n", 120);
+        var saved = FarmSaveIO.LoadFile(Path.Combine(data, FarmSaveSlots.SaveFile(1)), rules);
+        Assert.Equal("wheat", saved.Zones.Single(z => z.Id == zone.Id).CropId);
+    }
+
+    [Fact]
     public void AtTheWoodStepTheCameraTurnsToATreeThatTheFellToolOrdersFelled()
     {
         // A farm saved at the Wood step with no wood; once loaded, the camera centres the tree the
