@@ -87,14 +87,10 @@ public sealed class ClickThroughTests : IDisposable
         // (960, 377) under the camera's home. Its menu lists carrot and wheat; wheat's tile is
         // picked, then the plant button below.
         var rules = Rules();
-        var data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
         var state = FarmState.Create(rules, 1);
         state.UnlockedCrops.Add("wheat");
         var zone = new FarmSimulation(rules, state).CreateZone(ZoneKind.Sow, "carrot", 23, 25, 2, 2);
-        File.WriteAllText(Path.Combine(data, FarmSaveSlots.SaveFile(1)), FarmSaveIO.ToJson(state));
-        File.WriteAllText(Path.Combine(data, FarmSaveSlots.CatFile(1)), "{}");
-        Play(ToTitle + Click(10, "V02/Title", "continue") + Click(15, "V02/Load", "load") + "90 click 960 377\n110 click 949 226\n115 click 960 324\n", 120);
-        var saved = FarmSaveIO.LoadFile(Path.Combine(data, FarmSaveSlots.SaveFile(1)), rules);
+        var saved = Resume(state, "90 click 960 377\n110 click 949 226\n115 click 960 324\n", 120);
         Assert.Equal("wheat", saved.Zones.Single(z => z.Id == zone.Id).CropId);
     }
 
@@ -103,15 +99,10 @@ public sealed class ClickThroughTests : IDisposable
     {
         // A farm saved at the Wood step with no wood; once loaded, the camera centres the tree the
         // step points at, and the fell tool, the toolbar's second (390 + 94 + 42 design units), clicks it.
-        var rules = Rules();
-        var data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
-        var state = FarmState.Create(rules, 1, true);
+        var state = FarmState.Create(Rules(), 1, true);
         state.Tutorial.Step = (int)FarmTutorial.Step.Wood;
         state.Inventory["wood"] = 0;
-        File.WriteAllText(Path.Combine(data, FarmSaveSlots.SaveFile(1)), FarmSaveIO.ToJson(state));
-        File.WriteAllText(Path.Combine(data, FarmSaveSlots.CatFile(1)), "{}");
-        Play(ToTitle + Click(10, "V02/Title", "continue") + Click(15, "V02/Load", "load") + "30 click 631 1011\n90 click 960 540\n", 95);
-        var saved = FarmSaveIO.LoadFile(Path.Combine(data, FarmSaveSlots.SaveFile(1)), rules);
+        var saved = Resume(state, "30 click 631 1011\n90 click 960 540\n", 95);
         Assert.Contains(saved.AvatarOrders, o => o.Kind == AvatarOrderKind.Fell && saved.Cells[o.CellIndex].Resource?.Kind == ResourceKind.Tree);
     }
 
@@ -157,6 +148,17 @@ public sealed class ClickThroughTests : IDisposable
         var resumed = FarmSaveIO.LoadFile(Path.Combine(data, FarmSaveSlots.SaveFile(1)), rules);
         Assert.Equal(4001, resumed.Coins);
         Assert.True(resumed.SavedAtUtcTicks > 0);
+    }
+
+    // Saves the farm in slot 1 (with an empty cat file), resumes it through the title's Continue
+    // and Load, plays the script from there and returns the farm saved on the way out.
+    FarmState Resume(FarmState state, string script, int frames)
+    {
+        var data = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+        File.WriteAllText(Path.Combine(data, FarmSaveSlots.SaveFile(1)), FarmSaveIO.ToJson(state));
+        File.WriteAllText(Path.Combine(data, FarmSaveSlots.CatFile(1)), "{}");
+        Play(ToTitle + Click(10, "V02/Title", "continue") + Click(15, "V02/Load", "load") + script, frames);
+        return FarmSaveIO.LoadFile(Path.Combine(data, FarmSaveSlots.SaveFile(1)), Rules());
     }
 
     static FarmRules Rules() => FarmRules.FromJson(Resources.Load<TextAsset>("Rules/rules").text);
