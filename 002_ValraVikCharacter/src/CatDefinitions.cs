@@ -183,7 +183,8 @@ namespace ValraVik.Character
                 target.Rest["hips"].Position = new Vector2(0, .14f);
                 CopyShape(body, facing, target); CopyShape(head, facing, target); CopyShape(options["tail"], facing, target);
                 // Set after the shapes, so no shape's prop position survives.
-                target.Rest["prop"].Position = new Vector2(.025f, -.025f);
+                var shapeProp = target.Rest["prop"];
+                target.Rest["prop"] = new CatSocketRest("prop", .025f, -.025f) { Rotation = shapeProp.Rotation, Scale = shapeProp.Scale };
                 foreach (var pair in options)
                 {
                     var option = pair.Value; if (option == null) continue;
