@@ -569,7 +569,8 @@ public sealed class FarmBrain : IBuildingPlanner
         if (woodlotsUp >= wantedWoodlots) return;
         int extra = -1;
         foreach (int cand in FarmPlan.LotsByRole(r, "workshops"))
-            if (cand != lot && !FarmLots.IsLegacy(s, r, cand) && !IsOpen(s, cand))
+            if (cand != lot && !FarmLots.IsLegacy(s, r, cand) && !IsOpen(s, cand)
+                && !FarmPlotIndex.OverlapsLot(s, r, cand))
             {
                 extra = cand;
                 break;
