@@ -186,7 +186,7 @@ namespace ValraVik.Core
                 {
                     double price = Price(r, id, Need(r, other, id), trip.Goods[id]);
                     int count = Amount(trip.Goods[id], Need(r, other, id), other.Coins,
-                        price, Math.Min(int.MaxValue - Stock(other, id), (int)((int.MaxValue - colony.Coins) / price)));
+                        price, Math.Min(int.MaxValue - Stock(other, id), (int)Math.Min(int.MaxValue, (int.MaxValue - colony.Coins) / price)));
                     if (count == 0) continue;
                     int paid = Cost(count, price);
                     other.Coins -= paid; colony.Coins += paid;
@@ -200,7 +200,7 @@ namespace ValraVik.Core
                     int need = Math.Max(0, r.Migration.KeepPerItem - s.Inventory[id]);
                     double price = Price(r, id, need, trip.Goods[id]);
                     int count = Amount(trip.Goods[id], need, s.Coins, price,
-                        (int)((int.MaxValue - colony.Coins) / price));
+                        (int)Math.Min(int.MaxValue, (int.MaxValue - colony.Coins) / price));
                     if (count == 0) continue;
                     int paid = Cost(count, price);
                     s.Coins -= paid; colony.Coins += paid;
@@ -229,7 +229,7 @@ namespace ValraVik.Core
                     int available; Surplus(r, other).TryGetValue(id, out available);
                     double price = Price(r, id, need, available);
                     int count = Amount(available, need, colony.Coins, price,
-                        Math.Min(int.MaxValue - Stock(colony, id) - (trip.Goods.TryGetValue(id, out carried) ? carried : 0), (int)((int.MaxValue - other.Coins) / price)));
+                        Math.Min(int.MaxValue - Stock(colony, id) - (trip.Goods.TryGetValue(id, out carried) ? carried : 0), (int)Math.Min(int.MaxValue, (int.MaxValue - other.Coins) / price)));
                     if (count == 0) continue;
                     int paid = Cost(count, price);
                     colony.Coins -= paid; other.Coins += paid;
@@ -244,7 +244,7 @@ namespace ValraVik.Core
                     int available = Math.Max(0, s.Inventory[id] - r.Migration.KeepPerItem);
                     double price = Price(r, id, need, available);
                     int count = Amount(available, need, colony.Coins, price,
-                        (int)((int.MaxValue - s.Coins) / price));
+                        (int)Math.Min(int.MaxValue, (int.MaxValue - s.Coins) / price));
                     if (count == 0) continue;
                     int paid = Cost(count, price);
                     colony.Coins -= paid; s.Coins += paid;
@@ -292,7 +292,7 @@ namespace ValraVik.Core
             int need, int sellerCoins, out int paid)
         {
             double price = Price(r, id, need, supply);
-            int count = Amount(supply, need, buyer.Coins, price, (int)((int.MaxValue - sellerCoins) / price));
+            int count = Amount(supply, need, buyer.Coins, price, (int)Math.Min(int.MaxValue, (int.MaxValue - sellerCoins) / price));
             // The cost is set before the zero check, so a zero count always reports zero paid.
             paid = Cost(count, price);
             if (count == 0) return 0;
