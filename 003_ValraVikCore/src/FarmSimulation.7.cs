@@ -28,10 +28,10 @@ namespace ValraVik.Core
                 // for good and a later one must be raised again.
                 State.MediationOpportunities.RemoveAt(i);
                 // && binds tighter than ||. The last clause rejects only pairs with no pending
-                // resolution, no sulk and a relation at or above EnemyBelow. 1.0f / CellSize is
-                // one cell in position units.
+                // resolution, no sulk and a relation at or above EnemyBelow. Positions are in
+                // cells, so 1.0f is one cell.
                 if (!FarmSocial.ResolutionAvailable(callerHelper) || !FarmSocial.ResolutionAvailable(targetHelper)
-                    || Vec2.Distance(callerHelper.Position, targetHelper.Position) > 1.0f / Rules.Grid.CellSize
+                    || Vec2.Distance(callerHelper.Position, targetHelper.Position) > 1.0f
                     || Pending(callerHelper.Id, targetHelper.Id) == null && !FarmSocial.Sulking(State, callerHelper.Id, targetHelper.Id)
                     && FarmSocial.Get(State, Rules, callerHelper.Id, targetHelper.Id) >= rules.EnemyBelow)
                 {

@@ -529,7 +529,7 @@ namespace ValraVik.Core {
             foreach (HelperState other in State.Helpers) {
                 // Every helper on the ground within one cell of the drop point is a mediation
                 // chance. Lifted helpers are ignored.
-                if (other.Id == id || other.Activity == Activity.Lifted || Vec2.Distance(helper.Position, other.Position) > 1f / Rules.Grid.CellSize) continue;
+                if (other.Id == id || other.Activity == Activity.Lifted || Vec2.Distance(helper.Position, other.Position) > 1f) continue;
                 // The list keeps the latest 16, dropping the oldest first.
                 if (State.MediationOpportunities.Count == 16) State.MediationOpportunities.RemoveAt(0);
                 State.MediationOpportunities.Add(new MediationOpportunity { A = id, B = other.Id, Time = State.SimTime });
