@@ -36,7 +36,11 @@ public sealed partial class FarmSimulation
         zone.Cells.AddRange(targets);
         foreach (var i in targets)
         {
+            int prevZoneId = State.Cells[i].ZoneId;
             State.Cells[i].ZoneId = zone.Id;
+            // An unsown cell taken from an older sow zone leaves that zone, so it can still complete.
+            ZoneOrder prevZone = prevZoneId >= 0 ? ZoneById(prevZoneId) : null;
+            if (prevZone != null && prevZone.Kind == ZoneKind.Sow && !prevZone.Done.Contains(i)) { prevZone.Cells.Remove(i); CheckZoneComplete(prevZoneId); }
             State.PlayerRemoved.Remove(i);
             // Cell index is row-major. With a grid width of 20, index 47 is x = 7, y = 2.
             if (kind == ZoneKind.Sow) SetPlan(i % Rules.Grid.Width, i / Rules.Grid.Width, cropId);
@@ -59,6 +63,7 @@ public sealed partial class FarmSimulation
         foreach (var i in State.Zones[index].Cells)
         {
             CellState c = State.Cells[i];
+            if (c.ZoneId != id) continue;
             c.ZoneId = -1;
             if (c.ClaimedBy >= 0) { HelperState h = Helper(c.ClaimedBy); if (h != null) ReleaseTask(h); }
         }

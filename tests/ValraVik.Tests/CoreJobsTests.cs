@@ -43,13 +43,17 @@ public class CoreJobsTests
         Assert.True(CoreFarm.RunUntil(sim, 300, () => s.Cells[cell].Crop == null && s.Stats["carrot"].Stored > stored));
 
         Assert.True(CoreFarm.RunUntil(sim, 1200, () => s.UnlockedCrops.Contains("wheat")));
+        var plow = sim.CreateZone(ZoneKind.Plow, null, 17, 17, 3, 2);
         var zone = sim.CreateZone(ZoneKind.Sow, "carrot", 17, 17, 3, 2);
         Assert.NotNull(zone);
+        Assert.True(sim.CancelZone(plow.Id));
+        Assert.All(zone.Cells, i => Assert.Equal(zone.Id, s.Cells[i].ZoneId));
         Assert.True(sim.CancelZone(zone.Id));
         Assert.All(zone.Cells, i => Assert.Equal(-1, s.Cells[i].ZoneId));
         zone = sim.CreateZone(ZoneKind.Sow, "carrot", 17, 17, 3, 2);
+        var newer = sim.CreateZone(ZoneKind.Sow, "carrot", 19, 17, 1, 2);
         Assert.True(sim.ChangeZoneCrop(zone.Id, "wheat"));
-        Assert.True(CoreFarm.RunUntil(sim, 1800, () => !s.Zones.Contains(zone)));
+        Assert.True(CoreFarm.RunUntil(sim, 1800, () => !s.Zones.Contains(zone) && !s.Zones.Contains(newer)));
         Assert.All(zone.Cells, i => Assert.Equal("wheat", s.Cells[i].Crop?.CropId ?? s.Cells[i].Plan));
         int ripe = -1;
         Assert.True(CoreFarm.RunUntil(sim, 1800, () => (ripe = zone.Cells.FirstOrDefault(i => s.Cells[i].Crop?.Ready == true, -1)) >= 0));
