@@ -444,6 +444,7 @@ namespace ValraVik.Game
             {
                 Selected = b.Id;
                 Rotation = 0;
+                MovingId = -1;
                 Reset();
             }
             // The colour is restored right after the button so the fade never reaches the padlock
