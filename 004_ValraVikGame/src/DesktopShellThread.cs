@@ -89,6 +89,7 @@ namespace ValraVik.Game
             // Only one instance receives window messages; the last one started replaces any
             // earlier one.
             current = this;
+            ready.Reset();
             thread = new Thread(Run) { IsBackground = true, Name = "RallefenShell" };
             thread.Start();
             // Wait for the window to exist so the caller can post to it right away;
@@ -296,8 +297,7 @@ namespace ValraVik.Game
                     uint notification = (uint)(lParam.ToInt64() & 0xFFFF);
                     if (notification == NativeDesktop.NIN_SELECT || notification == NativeDesktop.NIN_KEYSELECT
                         || notification == NativeDesktop.WM_LBUTTONUP) Enqueue(ShellEventKind.ReturnToGame);
-                    else if (notification == NativeDesktop.WM_CONTEXTMENU
-                        || notification == NativeDesktop.WM_RBUTTONUP)
+                    else if (notification == NativeDesktop.WM_CONTEXTMENU)
                     {
                         long at = wParam.ToInt64();
                         // With NOTIFYICON_VERSION_4, wParam packs the anchor point, x in the low
