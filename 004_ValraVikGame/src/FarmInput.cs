@@ -458,7 +458,8 @@ namespace ValraVik.Game
             }
             if (a == b)
             {
-                if (!game.Simulation.PaintOrder(a.y * game.Simulation.State.Width + a.x, Tool)) Reject();
+                if (!game.Simulation.State.InBounds(a.x, a.y)
+                    || !game.Simulation.PaintOrder(a.y * game.Simulation.State.Width + a.x, Tool)) Reject();
                 return;
             }
             var (rx, ry, rw, rh) = FarmZonesInput.Rect(a, b);
