@@ -143,7 +143,7 @@ namespace ValraVik.Game
                     while (p.x != to.x) { p.x += Math.Sign(to.x - p.x); region.Add(p); }
                     while (p.y != to.y) { p.y += Math.Sign(to.y - p.y); region.Add(p); }
                 }
-                return BuildContour(region, margin, grid, seed);
+                return BuildContour(region, region.Count == cells.Count ? margin + .055f : margin, grid, seed);
             }
             // Triangulate only clips ears with a positive cross product, so the outline must have
             // positive area, meaning counter-clockwise in x/y.
