@@ -803,6 +803,7 @@ namespace ValraVik.Game
             bladesB = materials.Get(EnvironmentSurface.GrassTuftB, value);
             tall = materials.Get(EnvironmentSurface.GrassTall, value);
             low = materials.Get(EnvironmentSurface.WeedsLow, value);
+            undergrowth = materials.Get(EnvironmentSurface.Undergrowth, value);
             vines = materials.Get(EnvironmentSurface.Vines, value);
             for (int c = 0; c < FlowerSurfaces.Length; c++)
                 flowerColors[c] = FlowerMaterial(FlowerSurfaces[c], value);
