@@ -288,7 +288,7 @@ namespace ValraVik.Game
         }
         public void Tick(bool requested, bool cooking, double dt, double igniteSeconds, double outSeconds)
         {
-            Steam = requested;
+            Steam = requested && cooking;
             // A request while Unlit or Out restarts ignition from zero. Dropping the request while
             // Igniting or Lit starts the out effect.
             if (requested && (Phase == CampfirePhase.Unlit || Phase == CampfirePhase.Out))
