@@ -320,7 +320,7 @@ namespace ValraVik.Game
             var dip = limp ? -.025f * Mathf.Max(0, Mathf.Sin((float)time * Mathf.PI * 2)) : 0;
             if (dip != appliedDip) { body.transform.localPosition += new Vector3(0, dip - appliedDip, 0); appliedDip = dip; }
             var hat = skin ? library.HatFor(job, tier) : headAccessory;
-            ShowSlot(head, hat, clip, frame, mirror, false);
+            ShowSlot(head, hat, clip, frame, mirror, FarmUiSettings.Accessories);
             bandage.enabled = hurt && bandage.sharedMaterial != null;
             if (bandage.enabled)
             {
@@ -355,7 +355,9 @@ namespace ValraVik.Game
                     var extra=PaintedPropLibrary.Current?.Good(pileItems[i])?.Sprite;
                     if(extra==null) continue;
                     // Slots are created on first use and reused afterwards.
-                    ref var slot=ref pileSlots[i-1]; var r=slot??=MakeSlot("Carry pile "+i,3);
+                    ref var slot=ref pileSlots[i-1];
+                    if(slot==null) { slot=MakeSlot("Carry pile "+i,3); slot.sharedMaterial=product.sharedMaterial; }
+                    var r=slot; r.SetPropertyBlock(productProperties);
                     r.enabled=true; r.sprite=extra; r.flipX=mirror; r.transform.localScale=Vector3.one*(.30f/extra.bounds.size.y);
                     // Each extra item sits .234 higher and .0006 nearer in z, so item 2 is at p.y
                     // + .318. A good with no sprite leaves its place empty.
