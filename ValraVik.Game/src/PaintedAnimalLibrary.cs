@@ -102,7 +102,7 @@ public sealed class PaintedAnimalLibrary {
     }
     void Dispose() {
         foreach (var item in Clips) if (item.Sprites != null) foreach (var sprite in item.Sprites) GreyboxMaterials.Release(sprite);
-        foreach (var material in textures) if (material != null) Resources.UnloadAsset(material);
+        foreach (var texture in textures) if (texture != null) Resources.UnloadAsset(texture);
         textures.Clear();
     }
     /// <summary>
