@@ -421,15 +421,15 @@ namespace ValraVik.Game
                 }
                 // Item is null once a removed good finishes shrinking, and the card is then
                 // hidden.
-                PaintedGood view = slot.Item == null ? null : library.Good(slot.Item);
-                slot.Card.gameObject.SetActive(view != null);
-                if (view != null)
+                PaintedGood picture = slot.Item == null ? null : library.Good(slot.Item);
+                slot.Card.gameObject.SetActive(picture != null);
+                if (picture != null)
                 {
                     float[] anchor = definition.Slots[index];
                     slot.Card.transform.position = card.Anchor(image, anchor);
                     // anchor[2] is a share of the building width: Width 4, anchor 0.25 and scale 1
                     // give a good one unit wide.
-                    slot.Card.Show(view.Sprite, definition.Width * anchor[2] * slot.Scale);
+                    slot.Card.Show(picture.Sprite, definition.Width * anchor[2] * slot.Scale);
                     slot.Card.Deform(deform.Item1, deform.Item2);
                 }
             }
@@ -483,10 +483,10 @@ namespace ValraVik.Game
             else
             {
                 PaintedEffectStrip ignite;
-                PaintedEffectStrip longFade;
+                PaintedEffectStrip goingOut;
                 // Cooking also keeps the fire going. Missing strips fall back to 0.75 s for ignite
                 // and 2/3 s for going out.
-                fire.Tick(requested || cooking, cooking, dt, library.Effects.TryGetValue("fire_ignite", out ignite) ? ignite.Duration : 0.75, library.Effects.TryGetValue("fire_out", out longFade) ? longFade.Duration : 0.6666666666666666);
+                fire.Tick(requested || cooking, cooking, dt, library.Effects.TryGetValue("fire_ignite", out ignite) ? ignite.Duration : 0.75, library.Effects.TryGetValue("fire_out", out goingOut) ? goingOut.Duration : 0.6666666666666666);
             }
             // This clock runs even while the strips are hidden.
             steamSeconds += Math.Max(0, dt);
