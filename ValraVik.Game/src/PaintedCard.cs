@@ -184,7 +184,7 @@ namespace ValraVik.Game
             const float inner = 0.68f;
             float dx = Math.Max(0, Math.Abs(x) - inner);
             float dy = Math.Max(0, Math.Abs(y) - inner);
-            float t = Math.Max(0, Math.Min(1, 1 - (float)Math.Sqrt((double)(dx * dx + dy * dy)) / (1 - inner)));
+            float t = Math.Max(0, Math.Min(1, 1 - (float)Math.Sqrt(dx * dx + dy * dy) / (1 - inner)));
             return 0.35f * t * t * (3 - 2 * t);
         }
 
