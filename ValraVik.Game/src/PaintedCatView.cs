@@ -299,12 +299,12 @@ namespace ValraVik.Game
         }
         public void Show(string rigAction, Character.CatFacing rigFacing, bool left, float dt, float animationSpeed, Core.CatJob job, string cropId = null, bool limp = false, bool hurt = false, int tier = 1, int? frameOverride = null)
         {
-            var skin = FarmUiSettings.Accessories && helperId != 0 && job != Core.CatJob.None && library.HasUniforms;
+            var uniform = FarmUiSettings.Accessories && helperId != 0 && job != Core.CatJob.None && library.HasUniforms;
             var clipAction = rigAction == "harvest" ? PaintedHarvest.ClipForProduct(cropId) : rigAction;
-            var clip = library.Resolve(clipAction, rigFacing, skin);
+            var clip = library.Resolve(clipAction, rigFacing, uniform);
             if (clip == null) { product.enabled = false; return; }
             // The garment is rewritten only when the job or the uniform state changes.
-            if (lastJob != job || lastUniform != skin) { lastJob = job; lastUniform = skin; properties.SetVector(GarmentId, skin ? PaintedCatAccessories.Garment(job) : Vector4.zero); body.SetPropertyBlock(properties); }
+            if (lastJob != job || lastUniform != uniform) { lastJob = job; lastUniform = uniform; properties.SetVector(GarmentId, uniform ? PaintedCatAccessories.Garment(job) : Vector4.zero); body.SetPropertyBlock(properties); }
             // A new clip resets time. Looping clips start partway through by phase, so phase .25
             // on a 2 s loop starts at .5 s and cats stay out of step. Restart forces this reset.
             if (action != clipAction) { action = clipAction; time = clip.Loop ? phase * clip.Duration : 0; }
@@ -319,7 +319,7 @@ namespace ValraVik.Game
             // moves by the difference from the last dip so the offset never accumulates.
             var dip = limp ? -.025f * Mathf.Max(0, Mathf.Sin((float)time * Mathf.PI * 2)) : 0;
             if (dip != appliedDip) { body.transform.localPosition += new Vector3(0, dip - appliedDip, 0); appliedDip = dip; }
-            var hat = skin ? library.HatFor(job, tier) : headAccessory;
+            var hat = uniform ? library.HatFor(job, tier) : headAccessory;
             ShowSlot(head, hat, clip, frame, mirror, FarmUiSettings.Accessories);
             bandage.enabled = hurt && bandage.sharedMaterial != null;
             if (bandage.enabled)
