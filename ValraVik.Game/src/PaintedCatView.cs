@@ -348,7 +348,7 @@ namespace ValraVik.Game
             {
                 var p=PaintedHarvest.LocalOffset(clip,clip.Holds[frame],mirror);
                 product.enabled=true; product.sprite=good; product.flipX=mirror;
-                product.transform.localScale=Vector3.one*(.30f/good.bounds.size.y);
+                product.transform.localScale=Vector3.one*(PaintedRanchGoods.Height/good.bounds.size.y);
                 product.transform.localPosition=new Vector3(p.x,p.y-.15f,-.004f);
                 for(var i=1;i<pileCount;i++)
                 {
@@ -358,7 +358,7 @@ namespace ValraVik.Game
                     ref var slot=ref pileSlots[i-1];
                     if(slot==null) { slot=MakeSlot("Carry pile "+i,3); slot.sharedMaterial=product.sharedMaterial; }
                     var r=slot; r.SetPropertyBlock(productProperties);
-                    r.enabled=true; r.sprite=extra; r.flipX=mirror; r.transform.localScale=Vector3.one*(.30f/extra.bounds.size.y);
+                    r.enabled=true; r.sprite=extra; r.flipX=mirror; r.transform.localScale=Vector3.one*(PaintedRanchGoods.Height/extra.bounds.size.y);
                     // Each extra item sits .234 higher and .0006 nearer in z, so item 2 is at p.y
                     // + .318. A good with no sprite leaves its place empty.
                     r.transform.localPosition=new Vector3(p.x,p.y-.15f+.234f*i,-.004f-.0006f*i);
