@@ -15,7 +15,7 @@ namespace ValraVik.Game
         /// <summary>
         /// 0.56 × 0.8 = 0.448.
         /// </summary>
-        public static float TreeWorldScale => DisplayFactor * 0.8f;
+        public static float TreeWorldScale => DisplayFactor * TreeBoost;
 
         /// <summary>
         /// Ids not listed, including unknown ones, also get CropBoost.
