@@ -293,7 +293,7 @@ public sealed class PauseMenu
             {
                 // The knob is placed from the speed value that was actually stored, not from the
                 // raw mouse position.
-                case "speed": { float legacy = PauseMenuModel.UnitToSpeed(unit); FarmUiSettings.SetSpeed(legacy); if (game != null) game.Speed = legacy; unit = PauseMenuModel.SpeedToUnit(legacy); break; }
+                case "speed": { float speed = PauseMenuModel.UnitToSpeed(unit); FarmUiSettings.SetSpeed(speed); if (game != null) game.Speed = speed; unit = PauseMenuModel.SpeedToUnit(speed); break; }
                 // Scale is read back from FarmUiSettings after setting, so the knob matches what
                 // was stored.
                 case "scale": FarmUiSettings.SetScale(0.75f + unit * 0.75f); unit = (FarmUiSettings.Scale - 0.75f) / 0.75f; break;
