@@ -537,9 +537,9 @@ namespace ValraVik.Game
             {
                 // Five item kinds per storage row, at least one row. Twelve kinds give (12 + 4) /
                 // 5 = 3 rows.
-                int storedKinds = Math.Max(1, (StoredKinds() + 4) / 5);
+                int storageRows = Math.Max(1, (StoredKinds() + 4) / 5);
                 Vector2 size = kind == PlaceInfo.Pen || kind == PlaceInfo.Ahumadero ? AnimalPanelSize(kind)
-                    : kind == PlaceInfo.Storage ? new Vector2(476, 128 + storedKinds * 102)
+                    : kind == PlaceInfo.Storage ? new Vector2(476, 128 + storageRows * 102)
                     : new Vector2(400, 170 + ResidentRows(game.Simulation.Buildings.At(cell)?.Id ?? -1) * 60);
                 // Resized around the layout popup's centre x and bottom edge, so it still grows
                 // upward from the anchor.
@@ -704,12 +704,12 @@ namespace ValraVik.Game
             if (currentCrop)
                 selected = new PlotAction(selected.Kind, false, selected.CropId, selected.SeedCount, false, false);
             Rect sow = FarmHudGeometry.Move(MockupLayout.RectOf(layout.Plot.Sow), offset);
-            bool b2 = GUI.enabled;
-            GUI.enabled = b2 && selected.Enabled;
+            bool wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && selected.Enabled;
             Color oldColor = GUI.color;
             if (!selected.Enabled) GUI.color = new Color(oldColor.r, oldColor.g, oldColor.b, oldColor.a * 0.45f);
             if (canvas.Button(sow, sow, "sow", false, false, null)) Execute(selected);
-            GUI.enabled = b2;
+            GUI.enabled = wasEnabled;
             string label = zone != null ? FarmText.Get(currentCrop ? "zone.current_crop" : "zone.change_crop")
                 : selected.Cancel ? FarmText.Get("common.cancel_order")
                 : selected.Kind == AvatarOrderKind.Plant ? FarmText.Get("plot.sow")
