@@ -910,7 +910,7 @@ namespace ValraVik.Game
                 if (count <= 0) continue;
                 // Five 84 px columns with rows PortraitPitch + 42 = 102 tall, the same 102
                 // MockupBounds allows per storage row.
-                Rect cell = new Rect(r.x + 28 + (visible % 5) * StorageSlot, r.y + 100 + (visible / 5) * (PortraitPitch + 42), StorageSlot, PortraitPitch + 42);
+                Rect cell = new Rect(r.x + 28 + (visible % StorageColumns) * StorageSlot, r.y + 100 + (visible / StorageColumns) * (PortraitPitch + 42), StorageSlot, PortraitPitch + 42);
                 visible++;
                 Rect icon = new Rect(cell.x + 8, cell.y, 68, 68);
                 Texture2D art = catalog?.Good(item.Id)?.Sprite?.texture;
