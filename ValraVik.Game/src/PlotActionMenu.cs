@@ -829,7 +829,7 @@ namespace ValraVik.Game
                 // Each row is centred on its own length. Seven residents give a row of 5, then a
                 // row of 2 centred under it, each box 52 px on a 60 px pitch.
                 int inRow = Math.Min(5, residents - (shown / 5) * 5);
-                Rect r = new Rect(area.center.x - (inRow * 60 - 8) * 0.5f + (shown % 5) * 60, area.y + (shown / 5) * 60, 52, 52);
+                Rect r = new Rect(area.center.x - (inRow * PortraitPitch - 8) * 0.5f + (shown % 5) * PortraitPitch, area.y + (shown / 5) * PortraitPitch, PortraitSize, PortraitSize);
                 shown++;
                 GUI.Box(r, GUIContent.none, ui.Round);
                 game.Hud.DrawPortrait(new Rect(r.x + 4, r.y + 4, r.width - 8, r.height - 8), h.Id);
