@@ -206,9 +206,9 @@ namespace ValraVik.Game
             if (window.Handle == IntPtr.Zero) { game.Hud?.MessageText("wallpaper.failed", 0); return; }
             gameDevice = DesktopMonitors.GameDevice(window.Handle);
             Monitors = DesktopMonitors.Enumerate();
-            string pair = selectionReady ? sessionTarget : FarmUiSettings.WallpaperMonitor;
-            if (options.WallpaperSelfTest > 0 && pair == "ask") pair = "game"; // A self-test has nobody to answer the monitor dialog.
-            int index = WallpaperMonitorChoice.Choose(Monitors, pair, gameDevice);
+            string setting = selectionReady ? sessionTarget : FarmUiSettings.WallpaperMonitor;
+            if (options.WallpaperSelfTest > 0 && setting == "ask") setting = "game"; // A self-test has nobody to answer the monitor dialog.
+            int index = WallpaperMonitorChoice.Choose(Monitors, setting, gameDevice);
             // -1 means the player must choose. Any other negative index means no monitor can be
             // used.
             if (index == -1)
@@ -223,7 +223,7 @@ namespace ValraVik.Game
             // The session choice is consumed here. Later entries read the saved setting again.
             selectionReady = false;
             if (index < 0) { game.Hud?.MessageText("wallpaper.failed", 0); return; }
-            sessionTarget = pair;
+            sessionTarget = setting;
             target = Monitors[index];
             monitor = WallpaperEnvironment.Bounds(target);
             // Only a non-windowed mode is switched, and it earns the two settling frames.
