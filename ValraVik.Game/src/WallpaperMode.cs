@@ -453,13 +453,13 @@ namespace ValraVik.Game
             policyClock = 0;
 
             WallpaperVisibility state = WallpaperEnvironment.Visibility(window.Handle, target, shell.SessionLocked);
-            WallpaperVisibility oldState = visibility.Step(state, period);
-            if (oldState != loggedState) { loggedState = oldState; Log("visibility " + oldState + " (" + WallpaperEnvironment.Reason + ")"); }
+            WallpaperVisibility filtered = visibility.Step(state, period);
+            if (filtered != loggedState) { loggedState = filtered; Log("visibility " + filtered + " (" + WallpaperEnvironment.Reason + ")"); }
 
             // The filtered state drives the frame control, not the raw one: deciding from raw readings would re-toggle OnDemandRendering.renderFrameInterval after every blip.
             WallpaperEnvironment.Power(out bool battery, out bool saver);
             // The cast to long makes the pixel count multiply in 64 bits.
-            WallpaperFrameDecision decision = WallpaperFramePolicy.Decide(oldState, battery, saver, (long)target.Width * target.Height);
+            WallpaperFrameDecision decision = WallpaperFramePolicy.Decide(filtered, battery, saver, (long)target.Width * target.Height);
             Application.targetFrameRate = decision.TargetFps;
             // vSync is turned off because Unity ignores targetFrameRate while vSyncCount is above
             // zero.
