@@ -193,8 +193,8 @@ namespace ValraVik.Character {
         }
 
         public void Play(string actionId, float speed = 1, float phase = 0) {
-            var clipPair = Clips.Find(actionId)?.Facings[(int)facing];
-            if (clipPair == null) return;
+            var clip = Clips.Find(actionId)?.Facings[(int)facing];
+            if (clip == null) return;
             action = actionId; this.phase = Mathf.Max(0, phase); finished = false;
             animator.speed = Mathf.Max(0, speed);
             if (Application.isPlaying) {
@@ -202,7 +202,7 @@ namespace ValraVik.Character {
                 // the state.
                 if (!animator.isInitialized) { animator.Rebind(); animator.Play(StateName, 0, this.phase); animator.Update(0); return; }
                 // The offset is in seconds. For example, phase 0.5 on a 2 s clip starts at 1 s.
-                animator.CrossFadeInFixedTime(StateName, .06f, 0, this.phase * clipPair.length);
+                animator.CrossFadeInFixedTime(StateName, .06f, 0, this.phase * clip.length);
                 animator.Update(0);
             }
         }
