@@ -67,7 +67,7 @@ namespace ValraVik.Game
                 stones.Add(new UndersideStoneInstance(vertex, random.Next(3),
                     0.4f + (float)random.NextDouble() * 0.7f,
                     // Arbitrary upright Y — a lateral Y tip erased the authored samples, which
-                    // must stand readable in any orientation (UNDERSIDE_PROP_1.svg ratified).
+                    // must stand readable in any orientation.
                     new Vector3((float)random.NextDouble() * 34f - 17f,
                                 (float)random.NextDouble() * 360f,
                                 (float)random.NextDouble() * 34f - 17f)));

@@ -8,10 +8,10 @@ using UnityEngine.Rendering;
 namespace ValraVik.Game
 {
     /// All island materials derive from one shader's basis: Cozy Stylized's defining
-    /// ramp shading (DESIGN.md is authoritative), where the shader's palette properties
+    /// ramp shading, where the shader's palette properties
     /// win over any dressing token and the surface's tint paints the one hue.
     /// Grass does NOT come from here: it is foliage cards on a global flyweight
-    /// (GrassCards/GrassCardMaterials, UNITY_FIRST_PERF_0001 §4.1), each sort of card
+    /// (GrassCards/GrassCardMaterials), each sort of card
     /// with its painted sheet and its own blend.
     public sealed class GreyboxMaterials : IDisposable
     {
