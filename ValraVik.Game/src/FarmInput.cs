@@ -375,8 +375,8 @@ namespace ValraVik.Game
                     }
                     else
                     {
-                        int cat = game.FarmView.PickCard(game.CameraRig.Camera, cursor);
-                        game.Hud.PlotMenu.Open(cat >= 0 ? cat : cell);
+                        int card = game.FarmView.PickCard(game.CameraRig.Camera, cursor);
+                        game.Hud.PlotMenu.Open(card >= 0 ? card : cell);
                     }
                 }
                 // A release finishes a zone drag.
