@@ -74,8 +74,8 @@ namespace ValraVik.Game
         {
             // Files that are not there are skipped, so deleting a slot that is already partly gone
             // does not throw.
-            foreach (string y in new[] { SavePath(slot), SavePath(slot) + ".bak", SavePath(slot) + ".tmp", CatPath(slot) })
-                if (File.Exists(y)) File.Delete(y);
+            foreach (string path in new[] { SavePath(slot), SavePath(slot) + ".bak", SavePath(slot) + ".tmp", CatPath(slot) })
+                if (File.Exists(path)) File.Delete(path);
             // Active is read after the files are gone, so MostRecent only considers the remaining
             // slots. With none left, slot 1 becomes active.
             if (Active == slot)
@@ -110,20 +110,20 @@ namespace ValraVik.Game
             var season = FarmSeasons.At(simTime, rules);
             // Days per year is DaysPerSeason times the number of seasons, rounded and at least 1
             // so the year division never divides by zero. For example, 7 × 4 = 28.
-            long year = Math.Max(1, (int)Math.Round((double)rules.Day.DaysPerSeason * rules.Seasons.Order.Count));
+            long daysPerYear = Math.Max(1, (int)Math.Round((double)rules.Day.DaysPerSeason * rules.Seasons.Order.Count));
             int cats = 0;
             // Every helper entry not marked visitor true counts as a cat. Without a helpers array
             // the count is 0.
             if (o["helpers"] is JArray helpers)
-                foreach (JToken message in helpers)
-                    if ((bool?)message["visitor"] != true) cats++;
+                foreach (JToken helper in helpers)
+                    if ((bool?)helper["visitor"] != true) cats++;
             // Year treats DayIndex as 1-based: with 28-day years, days 1 to 28 are year 1 and day
             // 29 is year 2.
             return new SlotSummary
             {
                 Slot = slot, Exists = true,
                 Day = calendar.DayIndex, Season = FarmSeasons.Name(season.Season),
-                Year = (int)((calendar.DayIndex - 1) / year + 1),
+                Year = (int)((calendar.DayIndex - 1) / daysPerYear + 1),
                 Cats = cats, Cookies = (long?)o["coins"] ?? 0, Saved = saved,
             };
         }
