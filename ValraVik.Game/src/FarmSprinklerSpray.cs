@@ -84,7 +84,7 @@ public sealed class SprinklerSpray : IDisposable
         // and phase separately, so sprinklers fall out of step.
         var period = MinPeriod + ForestStartLayout.Hash((uint)(sprinklerId * 2)) / 4294967296.0 * 4d;
         var offset = ForestStartLayout.Hash((uint)(sprinklerId * 2 + 1)) / 4294967296.0 * period;
-        return Mod(timer + offset, period) < 2d;
+        return Mod(timer + offset, period) < BurstSeconds;
     }
     /// <summary>
     /// Floor-based so a negative timer still lands in [0, m).
