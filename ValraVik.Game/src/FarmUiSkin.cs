@@ -296,11 +296,11 @@ namespace ValraVik.Game
         public void PaperPanel(Rect rect)
         {
             Texture2D pack = Texture("Kit/panel");
-            bool fitted = !Fits(rect, Panel);
-            Surface(fitted || pack != null);
-            if (fitted && pack != null)
+            bool tooSmall = !Fits(rect, Panel);
+            Surface(tooSmall || pack != null);
+            if (tooSmall && pack != null)
                 DrawSliced(rect, pack, 0f, pack.height, Panel.border.left, Panel.border.top);
-            else GUI.Box(rect, GUIContent.none, fitted ? Chip : Panel);
+            else GUI.Box(rect, GUIContent.none, tooSmall ? Chip : Panel);
         }
 
         /// <summary>Rotate every draw after this call, about a screen point, for the rest of the pass.</summary>
