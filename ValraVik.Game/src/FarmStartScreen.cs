@@ -444,9 +444,9 @@ namespace ValraVik.Game
                 RefreshColors();
                 yield return new WaitForSeconds(0.65f);
             }
-            foreach (int loop in new[] { 1, 2, 3, 0 })
+            foreach (int direction in new[] { 1, 2, 3, 0 })
             {
-                facing = loop;
+                facing = direction;
                 yield return new WaitForSeconds(0.85f);
             }
             appearance.Name = string.Empty;
@@ -636,8 +636,8 @@ namespace ValraVik.Game
                 MockupLayout layout = canvas.Layout;
                 // While the delete confirm is open the rows and buttons are inert. Input is turned
                 // back on below for the confirm dialog alone.
-                bool articleTapEnabled = interactive && confirmSlot < 0;
-                canvas.InputEnabled = articleTapEnabled;
+                bool rowsInteractive = interactive && confirmSlot < 0;
+                canvas.InputEnabled = rowsInteractive;
                 canvas.Piece("panel");
                 canvas.Text("title", FarmText.Get("load.title"));
                 MockupPiece first = layout.Piece("row");
@@ -646,7 +646,7 @@ namespace ValraVik.Game
                 // example, y 300 and 700 give a step of (700 - 300) / 4 = 100. If either piece is
                 // missing the step is 0 and all rows overlap.
                 float rowStep = first == null || last == null ? 0f : (last.Rect.y - first.Rect.y) / (slots.Length - 1f);
-                for (int i = 0; i < slots.Length; i++) DrawSlotRow(layout, i, i * rowStep, articleTapEnabled);
+                for (int i = 0; i < slots.Length; i++) DrawSlotRow(layout, i, i * rowStep, rowsInteractive);
                 bool choice = chosenSlot >= 0 && slots[chosenSlot] != null && slots[chosenSlot].Exists;
                 if (canvas.Button("close")) { page = FarmStartModel.Page.Title; GUIUtility.hotControl = 0; }
                 if (!choice) { canvas.Faded("load", 0.45f); canvas.Faded("delete", 0.45f); }
@@ -894,10 +894,10 @@ namespace ValraVik.Game
                     if (text.Id == "continue_note") { if (hasFarmSave && savedSeason != null) canvas.Text(text.Id, FarmText.Format("load.farm", FarmSaveSlots.Active) + " · " + FarmText.Format("time.day_label", savedDay) + " · " + FarmText.Get("season." + savedSeason)); }
                     else if (text.Id == "continue")
                     {
-                        Color lighter = GUI.color;
+                        Color saved = GUI.color;
                         if (!hasFarmSave) GUI.color = new Color(1f, 1f, 1f, 0.4f);
                         canvas.Text(text.Id, FarmText.Get("start.load"));
-                        GUI.color = lighter;
+                        GUI.color = saved;
                     }
                     else if (text.Id != "language")
                     {
