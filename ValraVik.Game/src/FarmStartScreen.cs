@@ -73,11 +73,11 @@ namespace ValraVik.Game
 
         /// <summary>Load-screen slots and each slot's stored cat for its
         /// portrait.</summary>
-        readonly SlotSummary[] slots = new SlotSummary[5];
+        readonly SlotSummary[] slots = new SlotSummary[FarmSaveSlots.Count];
         /// <summary>
         /// A null entry draws the default cat's portrait.
         /// </summary>
-        readonly CatAppearance[] slotCats = new CatAppearance[5];
+        readonly CatAppearance[] slotCats = new CatAppearance[FarmSaveSlots.Count];
         /// <summary>
         /// -1 means no selection or no confirm.
         /// </summary>
@@ -310,7 +310,7 @@ namespace ValraVik.Game
             // Half of 1080 px at 100 px per unit is 5.4. With the 16:9 aspect the camera sees 19.2
             // × 10.8 units, which is exactly the 1920×1080 texture drawn over the whole canvas.
             previewCamera.orthographicSize = 5.4f;
-            previewCamera.aspect = 1920f / 1080f;
+            previewCamera.aspect = Width / Height;
             previewCamera.clearFlags = CameraClearFlags.SolidColor;
             // A transparent clear lets only the cat cover the creator panel.
             previewCamera.backgroundColor = Color.clear;
