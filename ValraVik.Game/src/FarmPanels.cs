@@ -112,8 +112,8 @@ namespace ValraVik.Game
                 // The "new" tags are worked out afresh on every opening, from crops not yet
                 // recorded as seen.
                 newCrops.Clear();
-                foreach (var id2 in Sim.State.UnlockedCrops)
-                    if (!Sim.State.Achievements.MerchantSeen.Contains(id2)) newCrops.Add(id2);
+                foreach (var crop in Sim.State.UnlockedCrops)
+                    if (!Sim.State.Achievements.MerchantSeen.Contains(crop)) newCrops.Add(crop);
                 // Marked as seen only after newCrops is filled; swapping these steps would leave
                 // nothing tagged new. A crop therefore wears its tag only on the first opening
                 // after it unlocks.
@@ -438,16 +438,16 @@ namespace ValraVik.Game
 
             var items = FarmStorage.Items(Sim.State, Sim.Rules, storageTab);
             // Twelve cells to a page, rounded up and never below 1: 25 items make 3 pages.
-            var counts = Math.Max(1, (items.Count + 11) / 12);
+            var pages = Math.Max(1, (items.Count + 11) / 12);
             var scroll = Event.current;
             if (scroll.type == EventType.ScrollWheel)
             {
                 // One page per wheel event, clamped to the pages there are.
-                storagePage = Mathf.Clamp(storagePage + (scroll.delta.y > 0 ? 1 : -1), 0, counts - 1);
+                storagePage = Mathf.Clamp(storagePage + (scroll.delta.y > 0 ? 1 : -1), 0, pages - 1);
                 scroll.Use();
             }
             // Clamped again in case a tab switch or a shrinking list left the page past the end.
-            storagePage = Mathf.Clamp(storagePage, 0, counts - 1);
+            storagePage = Mathf.Clamp(storagePage, 0, pages - 1);
 
             if (items.Count == 0)
                 canvas.Text("empty", FarmText.Get(total == 0 ? "storage.empty" : "storage.tab_empty"));
@@ -476,12 +476,12 @@ namespace ValraVik.Game
             }
 
             // The arrows dim at either end of the list.
-            if (counts > 1)
+            if (pages > 1)
             {
                 // The arrows are disabled at either end, so these steps stay within the pages.
                 PageArrow(L.Button("page_prev").Rect, false, storagePage > 0, "merchant.page_prev", () => storagePage--);
-                PageArrow(L.Button("page_next").Rect, true, storagePage + 1 < counts, "merchant.page_next", () => storagePage++);
-                canvas.Text("page", (storagePage + 1) + "/" + counts);
+                PageArrow(L.Button("page_next").Rect, true, storagePage + 1 < pages, "merchant.page_next", () => storagePage++);
+                canvas.Text("page", (storagePage + 1) + "/" + pages);
             }
         }
 
@@ -654,11 +654,10 @@ namespace ValraVik.Game
                     ev.Use();
                 }
                 var bubble = strip.Bubble;
-                // This is an x coordinate despite the name: the bubble's centre, kept within the
-                // strip for a bubble of width W.
-                var by = (float)FarmPanelModel.BubbleCenter(cx, strip.X0, strip.X24, bubble.W);
-                Image(bubble.Texture, Centre(by, strip.Cy + bubble.Dy, bubble.W, bubble.H));
-                canvas.TextAt("bubble", pegHours[i].ToString("00") + ":00", by, strip.Cy + bubble.Dy + bubble.TextDy);
+                // The bubble's centre x, kept within the strip for a bubble of width W.
+                var bubbleX = (float)FarmPanelModel.BubbleCenter(cx, strip.X0, strip.X24, bubble.W);
+                Image(bubble.Texture, Centre(bubbleX, strip.Cy + bubble.Dy, bubble.W, bubble.H));
+                canvas.TextAt("bubble", pegHours[i].ToString("00") + ":00", bubbleX, strip.Cy + bubble.Dy + bubble.TextDy);
             }
 
             for (int i = 0; i < L.Presets.Cells.Length; i++)
@@ -792,13 +791,13 @@ namespace ValraVik.Game
                 var babyAnimal = MerchantBasket.Animal(Sim.Rules, rule.Id);
                 // Animals need free pen room. Other listings count as available when selling, when
                 // they are stored goods or tree seeds, or when the crop is unlocked.
-                var planted = babyAnimal != null
+                var available = babyAnimal != null
                     ? FarmAnimals.PurchaseRoom(Sim.State, Sim.Rules, babyAnimal) > 0
                     : basket.Selling || have
                         || MerchantBasket.TreeSeed(Sim.Rules, rule.Id) != null
                         || Sim.State.UnlockedCrops.Contains(rule.Id);
                 // Nothing can be bought while the market is away.
-                var possible = planted && (basket.Selling || !closed);
+                var possible = available && (basket.Selling || !closed);
                 basket.Items.TryGetValue(rule.Id, out var owned);
                 if (owned > 0)
                     Native(card.Selected.Texture, cell.x + card.Selected.Dx, cell.y + card.Selected.Dy);
@@ -815,12 +814,12 @@ namespace ValraVik.Game
                 }
                 else if (babyAnimal != null)
                     YoungGoods(rule.Id, babyAnimal.Id, package);
-                else if (planted)
+                else if (available)
                     Icon("Seeds/" + rule.Id, package);
                 else MissingTexture(hud.Ui.Texture("V02/Icons/Seeds/" + rule.Id), package);
                 GUI.color = previous;
 
-                if (!planted)
+                if (!available)
                 {
                     canvas.TextAt("item_name", FarmText.Item(rule.Id), cell.center.x, cell.y + card.NameCy);
                     Image("coin_small", Relative(card.Coin, cell.x, cell.y));
@@ -926,14 +925,14 @@ namespace ValraVik.Game
                 }, FarmText.Format("merchant.page", merchantPage + 1, pages));
             }
 
-            var slot0 = L.Basket;
+            var basketSlots = L.Basket;
             int shown = 0;
-            // Only the first slot0.Max basket entries are drawn; any further entries stay in the
+            // Only the first basketSlots.Max basket entries are drawn; any further entries stay in the
             // basket and still count toward the total.
             foreach (var entry in basket.Items)
             {
-                if (shown >= slot0.Max) break;
-                var at = Relative(slot0.First, shown * slot0.Pitch, 0f);
+                if (shown >= basketSlots.Max) break;
+                var at = Relative(basketSlots.First, shown * basketSlots.Pitch, 0f);
                 if (basket.Selling || MerchantBasket.StoredGoods(Sim.Rules, entry.Key)) Goods(entry.Key, at);
                 else
                 {
@@ -942,7 +941,7 @@ namespace ValraVik.Game
                     else Icon("Seeds/" + entry.Key, at);
                 }
                 canvas.TextInRect("basket_count", "×" + entry.Value,
-                    FarmHudGeometry.BasketCount(at, slot0.CountDx, slot0.Pitch));
+                    FarmHudGeometry.BasketCount(at, basketSlots.CountDx, basketSlots.Pitch));
                 shown++;
             }
             canvas.Text("total", basket.Total(Sim).ToString());
