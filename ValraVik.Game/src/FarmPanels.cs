@@ -1145,7 +1145,7 @@ namespace ValraVik.Game
             var ordered = Sim.PendingPlotOrder(anchor) != null;
             // Quarrying waits if this plot already has a pending order or 12 avatar orders are
             // queued.
-            var possible = !ordered && Sim.State.AvatarOrders.Count < 12;
+            var possible = !ordered && Sim.State.AvatarOrders.Count < FarmSimulation.AvatarQueueLimit;
             var was = GUI.enabled;
             GUI.enabled = was && possible;
             // The button is both disabled and rechecked after the click, so a disabled press never
@@ -1923,7 +1923,7 @@ namespace ValraVik.Game
                 + (loose > 0 ? FarmText.Format("pen.loose", loose) : FarmText.Get("pen.all_inside")));
             var anchor = Sim.Buildings.Anchor(pen);
             // An order waits if this pen already has one pending or 12 avatar orders are queued.
-            var canOrder = Sim.PendingPlotOrder(anchor) == null && Sim.State.AvatarOrders.Count < 12;
+            var canOrder = Sim.PendingPlotOrder(anchor) == null && Sim.State.AvatarOrders.Count < FarmSimulation.AvatarQueueLimit;
             if (OrderButton("roundup", loose > 0 && canOrder))
                 Sim.OrderAvatar(anchor, AvatarOrderKind.RoundUp, null);
 
