@@ -18,11 +18,11 @@ namespace ValraVik.Core
         public static string PlantableWoodlotSpecies(FarmState state, FarmRules rules, int index)
         {
             int x = index % state.Width, y = index / state.Width;
-            int? logged = FarmPlan.Lot(rules, x, y);
+            int? lot = FarmPlan.Lot(rules, x, y);
             // Null when the cell is not in a lot, the lot has no state, or the lot is not a
             // woodlot.
-            if (!logged.HasValue || !state.Lots.TryGetValue(logged.Value, out LotState info) || !info.Woodlot) return null;
-            int left = logged.Value % state.Width, top = logged.Value / state.Width;
+            if (!lot.HasValue || !state.Lots.TryGetValue(lot.Value, out LotState info) || !info.Woodlot) return null;
+            int left = lot.Value % state.Width, top = lot.Value / state.Width;
             int step = rules.Plan.LotSize - 1;
             // Example: LotSize 5 gives step 4. A cell one row down and one column in has position
             // 5, so index 2, "wildcherry".
