@@ -229,8 +229,8 @@ namespace ValraVik.Core
                     TreeRules tree=TreeSeed(sim.Rules,p.Key);
                     if(tree==null)
                     {
-                        int seedIndex=sim.SeedCount(p.Key);
-                        if(seedIndex>=0)sim.State.Seeds[p.Key]+=p.Value;
+                        int seedCount=sim.SeedCount(p.Key);
+                        if(seedCount>=0)sim.State.Seeds[p.Key]+=p.Value;
                     }
                     else
                     {int owned;sim.State.TreeSeeds.TryGetValue(tree.Id,out owned);
