@@ -165,10 +165,10 @@ public static class FarmMigration {
     /// decremented to undo the delivery, but never below zero.
     /// </summary>
     static void ReturnBundle(FarmState s, BridgeState b) {
-        var cell = b.Bundles.First(p => p.Value > 0).Key;
-        if (--b.Bundles[cell] == 0) b.Bundles.Remove(cell);
-        s.Inventory[cell]++;
-        if (s.Stats.TryGetValue(cell, out var stat) && stat.Delivered > 0) stat.Delivered--;
+        var crop = b.Bundles.First(p => p.Value > 0).Key;
+        if (--b.Bundles[crop] == 0) b.Bundles.Remove(crop);
+        s.Inventory[crop]++;
+        if (s.Stats.TryGetValue(crop, out var stat) && stat.Delivered > 0) stat.Delivered--;
     }
     /// <summary>
     /// Each segment advances width × (1 − overlap). Gap 3, width 1, overlap 0.25 gives 3 / 0.75 = 4
