@@ -187,10 +187,10 @@ public static class FarmMigration {
         if (s.Islets.Count != 0) return;
         var m = r.Migration;
         for (int i = 0; i < 4; i++) {
-            bool left = i % 2 == 0;
+            bool east = i % 2 == 0;
             float y = r.Grid.Height * (i < 2 ? 0.25f : 0.85f);
-            float dir = left ? 1 : -1;
-            var rim = new Vec2(left ? r.Grid.Width - 0.5f : -0.5f, y);
+            float dir = east ? 1 : -1;
+            var rim = new Vec2(east ? r.Grid.Width - 0.5f : -0.5f, y);
             // Gap is in world units, so it is divided by CellSize to place the landing in cells.
             var landing = rim + new Vec2(dir * (float)(m.Gap / r.Grid.CellSize), 0);
             s.Islets.Add(new IsletState {
