@@ -311,8 +311,8 @@ public static class NeuronChooser
     public static void Evaluate(BrainContext c, BrainScratch s)
     {
         var neurons = c.Rules.Brain.Neurons;
-        // g ends as the highest layer among eligible neurons.
-        var g = -1;
+        // topLayer ends as the highest layer among eligible neurons.
+        var topLayer = -1;
         var max = double.NegativeInfinity;
         s.Count = 0;
         for (var i = 0; i < neurons.Count; i++)
@@ -334,20 +334,20 @@ public static class NeuronChooser
             var weight = Weight(n, c);
             s.Weights[i] = weight;
             max = Math.Max(max, weight);
-            g = Math.Max(g, (int)n.Layer);
+            topLayer = Math.Max(topLayer, (int)n.Layer);
             s.Count++;
         }
         var totalAll = 0.0;
         var total = 0.0;
         var maxTop = double.NegativeInfinity;
-        for (var i = 0; i < neurons.Count; i++) if (s.Eligible[i] && (int)neurons[i].Layer == g) maxTop = Math.Max(maxTop, s.Weights[i]);
+        for (var i = 0; i < neurons.Count; i++) if (s.Eligible[i] && (int)neurons[i].Layer == topLayer) maxTop = Math.Max(maxTop, s.Weights[i]);
         for (var i = 0; i < neurons.Count; i++)
             if (s.Eligible[i])
             {
                 // Shifting by the maximum keeps Math.Exp from overflowing on large weights; the
                 // ratios are unchanged.
                 totalAll += Math.Exp(s.Weights[i] - max);
-                if ((int)neurons[i].Layer == g) total += Math.Exp(s.Weights[i] - maxTop);
+                if ((int)neurons[i].Layer == topLayer) total += Math.Exp(s.Weights[i] - maxTop);
             }
         for (var i = 0; i < 3; i++) s.Top[i] = -1;
         for (var i = 0; i < neurons.Count; i++)
@@ -357,7 +357,7 @@ public static class NeuronChooser
             // top layer, 80% of a softmax over that layer; with equal weights, top-layer A and
             // lower B get 0.1 + 0.8 = 0.9 and 0.1.
             s.Probabilities[i] = 0.2 * Math.Exp(s.Weights[i] - max) / totalAll +
-                                 ((int)neurons[i].Layer == g ? 0.8 * Math.Exp(s.Weights[i] - maxTop) / total : 0);
+                                 ((int)neurons[i].Layer == topLayer ? 0.8 * Math.Exp(s.Weights[i] - maxTop) / total : 0);
             // Inserts into the descending top three; ties keep the earlier index.
             for (var k = 0; k < 3; k++) if (s.Top[k] < 0 || s.Probabilities[i] > s.Probabilities[s.Top[k]]) { for (var m = 2; m > k; m--) s.Top[m] = s.Top[m - 1]; s.Top[k] = i; break; }
         }
@@ -373,23 +373,23 @@ public static class NeuronChooser
         // Consumes the first random draw; the order band, pick, success, cooldown jitter fixes the
         // sequence, so reordering changes every later roll.
         var band = c.Brain.Random() < 0.8;
-        var g = -1;
+        var topLayer = -1;
         // Same highest-eligible-layer rule as Evaluate.
-        for (var i = 0; i < neurons.Count; i++) if (s.Eligible[i]) g = Math.Max(g, (int)neurons[i].Layer);
+        for (var i = 0; i < neurons.Count; i++) if (s.Eligible[i]) topLayer = Math.Max(topLayer, (int)neurons[i].Layer);
         var max = double.NegativeInfinity;
         // The band is the same 80% split that Evaluate reports, settled here by one draw instead
         // of mixing.
-        for (var i = 0; i < neurons.Count; i++) if (s.Eligible[i] && (!band || (int)neurons[i].Layer == g)) max = Math.Max(max, s.Weights[i]);
+        for (var i = 0; i < neurons.Count; i++) if (s.Eligible[i] && (!band || (int)neurons[i].Layer == topLayer)) max = Math.Max(max, s.Weights[i]);
         var total = 0.0;
-        for (var i = 0; i < neurons.Count; i++) if (s.Eligible[i] && (!band || (int)neurons[i].Layer == g)) total += Math.Exp(s.Weights[i] - max);
-        var n1 = c.Brain.Random() * total;
+        for (var i = 0; i < neurons.Count; i++) if (s.Eligible[i] && (!band || (int)neurons[i].Layer == topLayer)) total += Math.Exp(s.Weights[i] - max);
+        var draw = c.Brain.Random() * total;
         for (var i = 0; i < neurons.Count; i++)
         {
-            if (!s.Eligible[i] || (band && (int)neurons[i].Layer != g)) continue;
-            n1 -= Math.Exp(s.Weights[i] - max);
+            if (!s.Eligible[i] || (band && (int)neurons[i].Layer != topLayer)) continue;
+            draw -= Math.Exp(s.Weights[i] - max);
             // Picks the first neuron where the running sum reaches the draw, so a draw of 0 picks
             // the first candidate.
-            if (n1 > 0) continue;
+            if (draw > 0) continue;
             var n = neurons[i];
             // Fishing odds depend on how many helpers are fishing right now.
             var chance = n.Intent == "fish" ? FarmFishing.Chance(c.Rules, c.Farm.Helpers.FindAll(h => h.Fishing != null).Count) : n.SuccessChance;
