@@ -249,7 +249,7 @@ public static class FarmSocial {
     /// <summary>Cheap gate: a cat who is highly stressed.</summary>
     public static bool QuarrelMood(FarmState s, FarmRules r, HelperState h)
     {
-        return h.Brain != null && h.Brain.Stress >= 70;
+        return h.Brain != null && h.Brain.Stress >= BrainMorale.StressedAt;
     }
 
     /// <summary>A near cat ready to fight: in a bad mood, close, free, not still friendly.</summary>
