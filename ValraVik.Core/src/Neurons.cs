@@ -460,7 +460,7 @@ public static class BrainPersistence {
     }
     private static IEnumerable<HelperState> AllCats(FarmState farm) {
         foreach (HelperState c in farm.Helpers) yield return c;
-        foreach (ColonyState other in farm.Colonies) foreach (HelperState c in other.Cats) yield return c;
+        foreach (ColonyState colony in farm.Colonies) foreach (HelperState c in colony.Cats) yield return c;
     }
     private static void Normalize(CatBrainState b, int seed, int id) {
         CatBrainState fresh = CatBrainState.Create(seed, id);
