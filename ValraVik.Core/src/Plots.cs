@@ -97,7 +97,7 @@ namespace ValraVik.Core
             foreach (var (x, y) in FarmPlots.Ring(p.X, p.Y, p.W, p.H))
             {
                 if (!s.InBounds(x, y)) continue;
-                var move = false;
+                var touched = false;
                 foreach (var o in s.Plots)
                 {
                     if (o == p) continue;
@@ -107,11 +107,11 @@ namespace ValraVik.Core
                     if (x >= o.X - 1 && x <= o.X + o.W && y >= o.Y - 1
                         && y <= o.Y + o.H)
                     {
-                        move = true;
+                        touched = true;
                         break;
                     }
                 }
-                if (!move) ring.Add(y * s.Width + x);
+                if (!touched) ring.Add(y * s.Width + x);
             }
             return ring;
         }
