@@ -63,7 +63,7 @@ namespace ValraVik.Core {
 			var geometry=rules.Grid;
 			var random=new Random(seed);
 			var avoid=new Vec2[]{rules.Places.House.ToVec2(),rules.Places.Storage.ToVec2()};
-			var softs=new List<int>();
+			var seedlings=new List<int>();
 			for(var index=0;index<state.Cells.Count;index++) {
 				var x=index%geometry.Width;var y=index/geometry.Width;var cell=state.Cells[index];
 				// The outer ring of cells is never planted.
@@ -77,11 +77,11 @@ namespace ValraVik.Core {
 				var stage=random.Next(c.Stages);cell.Crop=new CropState{CropId=crop,Stage=stage,Progress=random.NextDouble()*c.StageSeconds,Watered=random.NextDouble()<.6,Ready=false};
 				state.UnlockedCrops.Add(crop);
 				// At most one cell per patch (x%4==1, y%3==1) can be picked, with an 8% chance.
-				if(x%4==1&&y%3==1&&random.NextDouble()<.08) softs.Add(index);
+				if(x%4==1&&y%3==1&&random.NextDouble()<.08) seedlings.Add(index);
 			}
 			// At most two picks get a fresh seedling: indices 0 and count/2, e.g. 0 and 2 of 5.
 			// The new crop is the first one in Crops that differs from the current crop.
-			for(var i=0;i<Math.Min(2,softs.Count);i++) { var cell=state.Cells[softs[i*softs.Count/2]];var crop=Array.Find(Crops,c=>c!=cell.Crop.CropId);cell.Plan=crop;cell.Crop=new CropState{CropId=crop,Stage=0,Progress=0,Watered=true,Ready=false};state.UnlockedCrops.Add(crop); }
+			for(var i=0;i<Math.Min(2,seedlings.Count);i++) { var cell=state.Cells[seedlings[i*seedlings.Count/2]];var crop=Array.Find(Crops,c=>c!=cell.Crop.CropId);cell.Plan=crop;cell.Crop=new CropState{CropId=crop,Stage=0,Progress=0,Watered=true,Ready=false};state.UnlockedCrops.Add(crop); }
 			// Only seed entries that already exist are raised to at least 30; none are lowered or
 			// added.
 			foreach(var crop in Crops) if(state.Seeds.ContainsKey(crop)) state.Seeds[crop]=Math.Max(state.Seeds[crop],30);
