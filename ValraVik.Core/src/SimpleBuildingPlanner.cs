@@ -156,9 +156,9 @@ public sealed class SimpleBuildingPlanner : IBuildingPlanner
         for (int i = 0; i < s.Cells.Count; i++)
         {
             int x = i % s.Width, y = i / s.Width;
-            float home = Vec2.Distance(
+            float distance = Vec2.Distance(
                 new Vec2(x, y), r.Places.House.ToVec2());
-            if (home > 4f / r.Grid.CellSize || home >= bestD) continue;
+            if (distance > 4f / r.Grid.CellSize || distance >= bestD) continue;
             // Only 0 and 90 are tried, in that order. The break keeps the first that fits, so the
             // unturned plan wins ties.
             for (int rot = 0; rot <= 90; rot += 90)
@@ -176,7 +176,7 @@ public sealed class SimpleBuildingPlanner : IBuildingPlanner
                 if (inPlot || !buildings.BrainCanPlace(type, x, y, rot))
                     continue;
                 best = i;
-                bestD = home;
+                bestD = distance;
                 turn = rot;
                 break;
             }
