@@ -151,9 +151,9 @@ namespace ValraVik.Core
             // A day is 1440 game minutes over Day.Seconds real seconds, so this value is in game
             // minutes to match the PerMinute rates. With a 720-second day, one real second is 2
             // minutes.
-            double seconds = dt * 1440d / rules.Day.Seconds;
+            double minutes = dt * 1440d / rules.Day.Seconds;
             // Wet is always held between 0 and 1.
-            cat.Wet = System.Math.Max(0, System.Math.Min(1, cat.Wet + perMinute * seconds));
+            cat.Wet = System.Math.Max(0, System.Math.Min(1, cat.Wet + perMinute * minutes));
         }
     }
 }
