@@ -47,8 +47,8 @@ public static class FarmUnlocks
                 // / Width.
                 int lot = lots[i];                 // lot-corner cell index
                 // An open field lot counts without scanning its cells.
-                if (role == "fields" && state.Lots.TryGetValue(lot, out LotState store) &&
-                        store.Open) { count++; continue; }
+                if (role == "fields" && state.Lots.TryGetValue(lot, out LotState lotState) &&
+                        lotState.Open) { count++; continue; }
                 int open = 0, lx = lot % side, ly = lot / side;
                 for (int y = ly; y < ly + reserve; y++)
                     for (int x = lx; x < lx + reserve; x++) {
