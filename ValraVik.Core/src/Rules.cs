@@ -46,7 +46,7 @@ namespace ValraVik.Core
     public sealed class FarmPlanRules
     {
         public int LotSize = 0;
-        public Origin Anchor;          // Hearth step-0 center.
+        public Origin Anchor;          // Center of the starting hearth.
         public ClearedPatch Hearth;    // The free starting patch.
         public List<DistrictRule> Districts;
 
@@ -214,7 +214,7 @@ namespace ValraVik.Core
 
     public sealed class PlaceRules
     {
-        public PlacePosition Storage;     // Step-0 homestead items.
+        public PlacePosition Storage;     // Starting homestead items.
         public PlacePosition House;
     }
 
