@@ -134,8 +134,8 @@ namespace ValraVik.Game
                     foreach (EmoteId emote in Enum.GetValues(typeof(EmoteId))) if (PaintedPropLibrary.LoadEmote(emote) != null) AddCat(new Act("idle", EmoteLabels[(int)emote], CatFacing.Front), emote);
                     break;
                 default:
-                    int first = current.Kind == PageKind.Homes ? 0 : 6, count2 = current.Kind == PageKind.Homes ? 6 : BuildingKeys.Length;
-                    for (int i = first; i < count2; ++i)
+                    int first = current.Kind == PageKind.Homes ? 0 : 6, end = current.Kind == PageKind.Homes ? 6 : BuildingKeys.Length;
+                    for (int i = first; i < end; ++i)
                     {
                         var building = props.Building(BuildingKeys[i], BuildingStates[i]); if (building == null) continue;
                         var item = Add(BuildingLabels[i]); item.Card = PaintedCard.Create(item.Root, BuildingKeys[i], props.Material); item.Card.Show(building);
