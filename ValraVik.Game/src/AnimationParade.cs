@@ -203,12 +203,12 @@ namespace ValraVik.Game
                     item.Root.rotation = camera.transform.rotation;
                     var clip = catLibrary.Resolve(item.Act.Action, item.Act.Facing);
                     if (replay && !clip.Loop) item.Cat.Restart();
-                    string action = item.Act.Product;
+                    string product = item.Act.Product;
                     // On the harvest page the product cycles and the caption follows it, so
                     // ProductLabels needs an entry for every product ProductsFor can return.
                     // HarvestTime only advances on this page.
-                    if (pages[page].Kind == PageKind.Harvests) { action = HarvestProductAt(item.Act.Product, item.HarvestTime, clip.Duration); item.Label = ProductLabels[action]; item.HarvestTime += dt; }
-                    item.Cat.Show(item.Act.Action, item.Act.Facing, false, dt, 1f, item.Act.Job, action);
+                    if (pages[page].Kind == PageKind.Harvests) { product = HarvestProductAt(item.Act.Product, item.HarvestTime, clip.Duration); item.Label = ProductLabels[product]; item.HarvestTime += dt; }
+                    item.Cat.Show(item.Act.Action, item.Act.Facing, false, dt, 1f, item.Act.Job, product);
                     item.Cat.SetFeet(item.Root.position); item.Bubble?.Tick(dt, false);
                 }
                 item.Card?.Face(camera);
