@@ -113,11 +113,11 @@ namespace ValraVik.Game
                 var fraction = (float)Math.Max(0, Math.Min(1,
                     1 - hive.BeeTimer[i] / FarmBees.TripSeconds(hive.Origin, cell)));
                 var bed = GridPresentation.AtHeight(rules.Grid.ToWorld(cell), 0);
-                var halfFraction = fraction < .5f;
+                var outbound = fraction < .5f;
                 var position = TripPosition(hivePosition, bed, fraction, catHeight * PeakFactor);
                 // True when the bee is moving towards lower x on its current leg. The sprite is
                 // then mirrored by a negative x scale.
-                var outbound = (halfFraction ? bed.x - hivePosition.x : hivePosition.x - bed.x) < 0;
+                var mirrored = (outbound ? bed.x - hivePosition.x : hivePosition.x - bed.x) < 0;
                 cards[i].gameObject.SetActive(true);
                 cards[i].localPosition = position;
                 // Billboard: the card always faces the camera.
@@ -125,7 +125,7 @@ namespace ValraVik.Game
                 var height = catHeight * HeightFactor;
                 // Keeps the sprite's aspect ratio at the chosen height.
                 var width = height * sprite.Width / sprite.Height;
-                cards[i].localScale = new(outbound ? -width : width, height, 1);
+                cards[i].localScale = new(mirrored ? -width : width, height, 1);
                 var frame = PaintedCatPlayback.FrameIndex(timer, Fps, sprite.Textures.Length, true);
                 // Per-bee texture goes through the property block, so the shared material stays
                 // untouched.
