@@ -121,7 +121,7 @@ namespace ValraVik.Game
             var pending = s.PendingPlotOrder(anchor) != null;
             // New orders are refused once 12 avatar orders are queued. Cancelling a pending order
             // stays possible.
-            GUI.enabled = pending || s.State.AvatarOrders.Count < 12;
+            GUI.enabled = pending || s.State.AvatarOrders.Count < FarmSimulation.AvatarQueueLimit;
             if (ui.ActionKey(new Rect(x, y, w, 40),
                 pending ? "common.cancel_order" : "build.build_here", !pending, pending))
             {
@@ -171,7 +171,7 @@ namespace ValraVik.Game
             FarmHud.ShiftText(canvas, "plot_title", heading.text, delta);
             var anchor = s.Buildings.Anchor(b);
             var pending = s.PendingPlotOrder(anchor) != null;
-            var confirmEnabled = pending || s.State.AvatarOrders.Count < 12;
+            var confirmEnabled = pending || s.State.AvatarOrders.Count < FarmSimulation.AvatarQueueLimit;
             // Only an unbuilt blueprint that is not a fence segment can be moved.
             var movable = b.Stage == BuildingStage.Build0 && !FarmFence.Segment(b.Type);
             var tips = new[] {
