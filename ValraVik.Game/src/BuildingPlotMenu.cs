@@ -179,7 +179,7 @@ namespace ValraVik.Game
                 "build.move_blueprint",
                 "build.cancel_blueprint",
             };
-            var labels = new[] { pending ? "Kit/close" : "Icons/tool_build",
+            var icons = new[] { pending ? "Kit/close" : "Icons/tool_build",
                 "Icons/tool_move", "Kit/close" };
             // Falls back to the first slot if the blueprint can no longer be moved.
             if (mockupChoice == 1 && !movable)
@@ -207,7 +207,7 @@ namespace ValraVik.Game
                     GUI.color = new Color(color.r, color.g, color.b, color.a * .45f);
                 }
                 game.Hud.Ui.Icon(new Rect(rect.x + 6, rect.y + 6, rect.width - 12, rect.height - 12),
-                    game.Hud.Ui.Texture(labels[i]));
+                    game.Hud.Ui.Texture(icons[i]));
                 GUI.color = color;
                 if (canvas.Button(rect, rect, null, false, true, null))
                 {
