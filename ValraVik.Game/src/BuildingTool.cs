@@ -517,23 +517,22 @@ namespace ValraVik.Game
         }
 
         /// <summary>
-        /// Hit test for drag start, with the layout constants inlined: 116 is Pitch, 48 is half of
-        /// ButtonDiameter, and 100 is ButtonCenterY, which is also the centre of the 52 + 96 button
-        /// rect. With scroll 0, x 130 gives index 1 and centre 174, which is 44 px away and so on
-        /// the button.
+        /// Hit test for drag start: 48 is half of ButtonDiameter, and ButtonCenterY (100) is also
+        /// the centre of the 52 + 96 button rect. With scroll 0 and Pitch 116, x 130 gives index 1
+        /// and centre 174, which is 44 px away and so on the button.
         /// </summary>
         bool OnButton(Vector2 point)
         {
             // Button centers sit at 116px intervals; the clickable surface is the 96px circle.
-            int index = Mathf.FloorToInt((point.x + scroll) / 116f);
+            int index = Mathf.FloorToInt((point.x + scroll) / Pitch);
             // A point left of the first button or past the last one floors outside the entries, so
             // it counts as empty strip.
             if (index < 0 || index >= entries.Length)
             {
                 return false;
             }
-            float center = 116f * (index + 0.5f) - scroll;
-            return Vector2.Distance(point, new Vector2(center, 100f)) <= 48f;
+            float center = Pitch * (index + 0.5f) - scroll;
+            return Vector2.Distance(point, new Vector2(center, ButtonCenterY)) <= 48f;
         }
 
         void HandleScroll(Rect content, float maxScroll)
@@ -599,7 +598,7 @@ namespace ValraVik.Game
             {
                 // One click moves a whole page, for example 4 visible buttons times 116 = 464 px,
                 // clamped at both ends.
-                scroll = Mathf.Clamp(scroll + (flip ? -1 : 1) * visibleCount * 116f, 0f, maxScroll);
+                scroll = Mathf.Clamp(scroll + (flip ? -1 : 1) * visibleCount * Pitch, 0f, maxScroll);
             }
         }
     }
