@@ -323,7 +323,7 @@ namespace ValraVik.Game
         public bool Refresh(FarmState state, Season season, IslandView islands, float timer, float dt=0f)
         {
             this.state = state;
-            bool bounds = false;
+            bool footprintsChanged = false;
             removed.Clear();
             var weather = FarmWeather.At(state, rules).Kind;
             var phase = FarmClock.At(state.SimTime, rules).Phase;
@@ -334,12 +334,12 @@ namespace ValraVik.Game
             // Dug ground is parented to the shared parent, not to Root, so it has to be released
             // on its own. The footprint entry is removed by value, so Bounds must still equal what
             // was added.
-            foreach (int id in removed) { footprints.Remove(sites[id].Bounds); sites[id].Animal?.Dispose(); sites[id].Smoke?.Dispose(); sites[id].Spray?.Dispose(); sites[id].Bees?.Dispose(); GreyboxMaterials.Release(sites[id].Root); if (sites[id].Dug!=null)GreyboxMaterials.Release(sites[id].Dug); sites.Remove(id); bounds = true; }
+            foreach (int id in removed) { footprints.Remove(sites[id].Bounds); sites[id].Animal?.Dispose(); sites[id].Smoke?.Dispose(); sites[id].Spray?.Dispose(); sites[id].Bees?.Dispose(); GreyboxMaterials.Release(sites[id].Root); if (sites[id].Dug!=null)GreyboxMaterials.Release(sites[id].Dug); sites.Remove(id); footprintsChanged = true; }
             foreach (var b in state.Buildings) {
                 if (!rules.AnimalsEnabled && FarmAnimals.Building(b.Type)) continue;
                 // Origin and Rotation are recorded here so that later refreshes can tell the
                 // building moved and rebuild the site.
-                if (!sites.TryGetValue(b.Id, out Site s)) { sites.Add(b.Id, s = Create(b)); s.Origin = b.Origin; s.Rotation = b.Rotation; bounds = true; }
+                if (!sites.TryGetValue(b.Id, out Site s)) { sites.Add(b.Id, s = Create(b)); s.Origin = b.Origin; s.Rotation = b.Rotation; footprintsChanged = true; }
                 // Sites off visible islands are hidden. Finished paths are hidden as well.
                 s.Root.SetActive(islands.Visible(s.Root.transform.localPosition) && (b.Type != "path" || b.Stage != BuildingStage.Done));
                 // Ponds handle their own display and skip the rest of this pass.
@@ -406,7 +406,7 @@ namespace ValraVik.Game
                         measure.Encapsulate(EnvironmentModels.TransformBounds(s.Living != null ? s.Living.FramingBounds : s.Painted.Bounds, parent.worldToLocalMatrix));
                         var fire=images.Anchor(b.Type,"fire"); if(s.FireAnchor!=null&&fire!=null)s.FireAnchor.position=s.Painted.Anchor(image,fire);
                     }
-                    if (measure != s.Bounds) { footprints.Remove(s.Bounds); s.Bounds = measure; footprints.Add(measure); bounds = true; }
+                    if (measure != s.Bounds) { footprints.Remove(s.Bounds); s.Bounds = measure; footprints.Add(measure); footprintsChanged = true; }
                 }
                 s.Animal?.Refresh(state,timer);
                 if(s.Smoke!=null){bool on=s.Root.activeSelf&&FarmProducers.Running(state,b);s.Smoke.SetVisible(on);if(on&&Camera.main!=null)s.Smoke.Draw(Camera.main,timer);}
@@ -423,7 +423,7 @@ namespace ValraVik.Game
                 // the camera, tilted -12 or 14 degrees.
                 if (s.Flames != null) for (int i = 0; i < s.Flames.Length; i++) { var tongue = s.Flames[i]; tongue.SetActive(lit&&(s.Living==null||!s.Living.HasFireMedia||!s.Painted.gameObject.activeSelf)); if(s.FireAnchor!=null)tongue.transform.localPosition=new Vector3(i*.05f,s.Painted.gameObject.activeSelf?0f:.2f,0f); tongue.transform.localScale = new Vector3(.13f, .30f + .09f * Mathf.Sin(timer * (12 + i * 3) + b.Id), 1f); if (Camera.main != null) tongue.transform.rotation = Camera.main.transform.rotation * Quaternion.Euler(0, 0, i == 0 ? -12 : 14); }
             }
-            return bounds;
+            return footprintsChanged;
         }
         public void DrawMaterials(Camera camera, float scale, FarmUiSkin ui)
         {
