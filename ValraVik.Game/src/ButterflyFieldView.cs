@@ -21,8 +21,8 @@ public sealed class ButterflyFieldView : IDisposable
         // One material is shared by every card of every field; ResetRuntime clears it so each play
         // session builds a fresh one.
         if (sharedMaterial != null) return sharedMaterial;
-        Material async = Resources.Load<Material>("Materials/CatGround");
-        sharedMaterial = async != null ? new Material(async) : new Material(Shader.Find("Universal Render Pipeline/Unlit"));
+        Material template = Resources.Load<Material>("Materials/CatGround");
+        sharedMaterial = template != null ? new Material(template) : new Material(Shader.Find("Universal Render Pipeline/Unlit"));
         CatViewAssets.ConfigureGroundMaterial(sharedMaterial);
         // Queue 3006 is in Unity's transparent range, so the cards draw after opaque geometry.
         sharedMaterial.renderQueue = 3006;
@@ -94,14 +94,14 @@ public sealed class ButterflyFieldView : IDisposable
         {
             // Butterflies beyond the card capacity are never drawn.
             if (slot >= active) { cards[slot].gameObject.SetActive(false); continue; }
-            ButterflyState state_ = state.Butterflies[slot];
+            ButterflyState butterfly = state.Butterflies[slot];
             // The colour depends only on AppearanceSeed and slot, so a slot keeps its colour
             // across frames.
             CritterSprite sprite = library?.Get(ForestStartLayout.CellSeed(state.AppearanceSeed, slot * 457 + 11) % 2u == 0 ? "butterfly_orange" : "butterfly_blue");
-            if (state_.Target < 0 || sprite == null) { cards[slot].gameObject.SetActive(false); continue; }
+            if (butterfly.Target < 0 || sprite == null) { cards[slot].gameObject.SetActive(false); continue; }
             // A new leg starts at the old target. On the first target both ends are the same cell,
             // so the butterfly hovers there.
-            if (currentTarget[slot] != state_.Target) { previousTarget[slot] = currentTarget[slot] < 0 ? state_.Target : currentTarget[slot]; currentTarget[slot] = state_.Target; legTimer[slot] = 0; }
+            if (currentTarget[slot] != butterfly.Target) { previousTarget[slot] = currentTarget[slot] < 0 ? butterfly.Target : currentTarget[slot]; currentTarget[slot] = butterfly.Target; legTimer[slot] = 0; }
             legTimer[slot] += dt;
             Vector3 start = GridPresentation.AtHeight(rules.Grid.ToWorld(CellVec(rules, previousTarget[slot])), 0), destination = GridPresentation.AtHeight(rules.Grid.ToWorld(CellVec(rules, currentTarget[slot])), 0);
             float fraction = Mathf.Clamp01(legTimer[slot] / FlightSeconds);
