@@ -591,9 +591,9 @@ namespace ValraVik.Core
             var days = State.Merchant?.Phase == MerchantPhase.Arriving ? 0 : DaysUntilMerchant;
             // Holds whole minutes: ArriveHour 9.5 gives 570, printed as 9:30 with invariant
             // digits.
-            var tenths = (int)Math.Round(Rules.Merchant.ArriveHour * 60);
-            var time = (tenths / 60).ToString(System.Globalization.CultureInfo.InvariantCulture)
-                + ":" + (tenths % 60).ToString("00", System.Globalization.CultureInfo.InvariantCulture);
+            var minutes = (int)Math.Round(Rules.Merchant.ArriveHour * 60);
+            var time = (minutes / 60).ToString(System.Globalization.CultureInfo.InvariantCulture)
+                + ":" + (minutes % 60).ToString("00", System.Globalization.CultureInfo.InvariantCulture);
             return days == 0 ? FarmText.Format("merchant.when_today", time)
                 : days == 1 ? FarmText.Format("merchant.when_tomorrow", time)
                 : FarmText.Format("merchant.when_days", days);
