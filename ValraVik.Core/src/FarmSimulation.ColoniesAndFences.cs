@@ -245,41 +245,41 @@ namespace ValraVik.Core
 
         private bool UpdateJourney(HelperState h, double dt)
         {
-            var bag = State.ColonyJourneys.Find(v => v.Cat == h.Id);
-            if (bag == null) return false;
-            var colony = State.Colonies.Find(v => v.Id == bag.Colony);
-            if (colony == null) { State.ColonyJourneys.Remove(bag); h.Visitor = false; return false; }
+            var journey = State.ColonyJourneys.Find(v => v.Cat == h.Id);
+            if (journey == null) return false;
+            var colony = State.Colonies.Find(v => v.Id == journey.Colony);
+            if (colony == null) { State.ColonyJourneys.Remove(journey); h.Visitor = false; return false; }
             var landing = State.Islets[colony.Islet].Landing;
             var storage = Rules.Places.Storage.ToVec2();
             // Return journeys and the first trade leg head to storage. Leave journeys and the
             // second trade leg head to the island landing.
-            bool returning = bag.Kind == ColonyJourneyKind.Return || bag.Kind == ColonyJourneyKind.Trade && bag.Leg == 0;
-            h.Activity = bag.Kind != ColonyJourneyKind.Leave && !bag.Goods.Values.Any(n => n > 0) ? Activity.Walk : Activity.Carry;
+            bool returning = journey.Kind == ColonyJourneyKind.Return || journey.Kind == ColonyJourneyKind.Trade && journey.Leg == 0;
+            h.Activity = journey.Kind != ColonyJourneyKind.Leave && !journey.Goods.Values.Any(n => n > 0) ? Activity.Walk : Activity.Carry;
             if (!MigrationMove(h, returning ? storage : landing, dt)) return true;
-            if (bag.Kind == ColonyJourneyKind.Trade && bag.Leg == 0)
+            if (journey.Kind == ColonyJourneyKind.Trade && journey.Leg == 0)
             {
                 // Goods are swapped at storage, then the helper turns back toward the colony.
-                FarmColonyTrade.Exchange(State, Rules, bag);
-                bag.Leg = 1;
+                FarmColonyTrade.Exchange(State, Rules, journey);
+                journey.Leg = 1;
                 return true;
             }
             // Arrival is only recorded here. FinishJourneys may remove the helper from
-            // State.Helpers, and the Contains check keeps a bag from being queued twice.
-            if (!arrivedJourneys.Contains(bag)) arrivedJourneys.Add(bag);
+            // State.Helpers, and the Contains check keeps a journey from being queued twice.
+            if (!arrivedJourneys.Contains(journey)) arrivedJourneys.Add(journey);
             h.Activity = Activity.Idle;
             return true;
         }
 
         private void FinishJourneys()
         {
-            foreach (var bag in arrivedJourneys)
+            foreach (var journey in arrivedJourneys)
             {
-                var colony = State.Colonies.Find(v => v.Id == bag.Colony);
-                var h = Helper(bag.Cat);
+                var colony = State.Colonies.Find(v => v.Id == journey.Colony);
+                var h = Helper(journey.Cat);
                 // The journey is dropped even when its colony or helper is gone.
-                State.ColonyJourneys.Remove(bag);
+                State.ColonyJourneys.Remove(journey);
                 if (colony == null || h == null) continue;
-                if (bag.Kind == ColonyJourneyKind.Return)
+                if (journey.Kind == ColonyJourneyKind.Return)
                 {
                     h.Visitor = false;
                     h.Discontent = 0;
@@ -292,7 +292,7 @@ namespace ValraVik.Core
                 }
                 else
                 {
-                    foreach (var good in bag.Goods)
+                    foreach (var good in journey.Goods)
                         if (good.Value > 0)
                         {
                             // TryGetValue leaves current at 0 for goods the colony has never
@@ -308,7 +308,7 @@ namespace ValraVik.Core
                     h.Position = State.Islets[colony.Islet].Landing;
                     colony.Cats.Add(h);
                     if (h.Brain != null) colony.Wellbeing[h.Id] = h.Brain.Wellbeing;
-                    if (bag.Kind == ColonyJourneyKind.Leave)
+                    if (journey.Kind == ColonyJourneyKind.Leave)
                     {
                         FarmHomes.Reconcile(State, Rules);
                         FarmAchievementEvents.PopulationChanged(State);
