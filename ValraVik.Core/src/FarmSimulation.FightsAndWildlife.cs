@@ -476,12 +476,12 @@ namespace ValraVik.Core
             for (int i = 2; i < cats.Count; i++)
             {
                 // Cats 2 and 3 side with cat 0, and cats 4 and 5 side with cat 1.
-                var husband = cats[i < 4 ? 0 : 1];
-                var ally = cats[i < 4 ? 1 : 0];
-                FarmSocial.Add(State, Rules, cats[i].Id, husband.Id, 80 -
-                    FarmSocial.Get(State, Rules, cats[i].Id, husband.Id));
-                FarmSocial.Add(State, Rules, cats[i].Id, ally.Id,
-                    -FarmSocial.Get(State, Rules, cats[i].Id, ally.Id));
+                var chosen = cats[i < 4 ? 0 : 1];
+                var other = cats[i < 4 ? 1 : 0];
+                FarmSocial.Add(State, Rules, cats[i].Id, chosen.Id, 80 -
+                    FarmSocial.Get(State, Rules, cats[i].Id, chosen.Id));
+                FarmSocial.Add(State, Rules, cats[i].Id, other.Id,
+                    -FarmSocial.Get(State, Rules, cats[i].Id, other.Id));
             }
 
             if (!StartFight(cats[0], cats[1])) return new List<int>();
