@@ -567,10 +567,10 @@ namespace ValraVik.Core
             if (FarmWildlife.TickCrow(State, Rules, dt))
                 Emit("crow-gift", FarmText.Get("message.crow_gift"));
             var c = Rules.Wildlife.Crows;
-            var things = Rules.Wildlife.Critters;
+            var critters = Rules.Wildlife.Critters;
             // A negative timer means no visit is scheduled yet.
             if (nextCrow < 0) nextCrow = State.SimTime + FarmWildlife.Span(State, c.VisitMinSeconds, c.VisitMaxSeconds);
-            if (nextCritter < 0) nextCritter = State.SimTime + FarmWildlife.Span(State, things.TimedMinSeconds, things.TimedMaxSeconds);
+            if (nextCritter < 0) nextCritter = State.SimTime + FarmWildlife.Span(State, critters.TimedMinSeconds, critters.TimedMaxSeconds);
             if (State.SimTime >= nextCrow && State.Crow == null)
             {
                 // The next visit is scheduled even at night, so a night slot is skipped rather
@@ -601,13 +601,13 @@ namespace ValraVik.Core
                     Emit("bird-gift", FarmText.Get("message.bird_gift"));
                 // A spot is removed once its lifetime and fade have both passed; Epsilon absorbs
                 // float drift.
-                if (spot.Age + Epsilon >= things.LifetimeSeconds + things.FadeSeconds)
+                if (spot.Age + Epsilon >= critters.LifetimeSeconds + critters.FadeSeconds)
                     State.CritterSpots.RemoveAt(i);
             }
             if (State.SimTime >= nextCritter)
             {
-                nextCritter = State.SimTime + FarmWildlife.Span(State, things.TimedMinSeconds, things.TimedMaxSeconds);
-                if (WildlifeSeason && State.CritterSpots.Count < things.MaxCount)
+                nextCritter = State.SimTime + FarmWildlife.Span(State, critters.TimedMinSeconds, critters.TimedMaxSeconds);
+                if (WildlifeSeason && State.CritterSpots.Count < critters.MaxCount)
                 {
                     wildlifeHosts.Clear();
                     wildlifeHostSet.Clear();
@@ -646,9 +646,9 @@ namespace ValraVik.Core
             foreach (var spot in State.CritterSpots)
             {
                 // Fading or already noticed spots are skipped.
-                if (spot.Noticed || spot.Age >= things.LifetimeSeconds) continue;
+                if (spot.Noticed || spot.Age >= critters.LifetimeSeconds) continue;
                 HelperState noticed = null;
-                double best = things.NoticeRange;
+                double best = critters.NoticeRange;
                 foreach (var h in State.Helpers)
                 {
                     if (!CanNoticeWildlife(h)) continue;
