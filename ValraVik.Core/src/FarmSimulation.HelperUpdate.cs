@@ -454,8 +454,8 @@ namespace ValraVik.Core {
                     // Waking needs both: the sleep window is over and energy has reached the
                     // threshold. A Lazy helper waits for full energy.
                     if (!sleepWindow) {
-                        double wakeAbove = h.Energy + Epsilon;
-                        if (wakeAbove >= (h.Brain?.Drive == CatDrive.Lazy ? Rules.Helper.EnergyMax : Rules.Helper.WakeEnergyAbove)) {
+                        double energy = h.Energy + Epsilon;
+                        if (energy >= (h.Brain?.Drive == CatDrive.Lazy ? Rules.Helper.EnergyMax : Rules.Helper.WakeEnergyAbove)) {
                             bool ownBed = h.Phase == HelperPhase.Rest && FarmHomes.HasBed(State, Rules, h);
                             // Sleeping in its own bed gives the own-bed bonus, another bed a
                             // smaller bonus, and sleeping outside the stiff-back penalty.
@@ -519,7 +519,7 @@ namespace ValraVik.Core {
             CellState cell = State.Cells[task.CellIndex];
             // Read before the switch, because harvesting and uprooting clear the crop that
             // WildlifeWork must know about.
-            bool whole = cell.Crop != null;
+            bool plantedBefore = cell.Crop != null;
             if (FarmWildlife.Bed(cell)) {
                 FarmWildlife.TakeBug(State, task.CellIndex);
             }
@@ -749,7 +749,7 @@ namespace ValraVik.Core {
                     FarmBees.TakeHoney(hive, type);
                     break;
             }
-            WildlifeWork(task, whole);
+            WildlifeWork(task, plantedBefore);
             if (task.Type != TaskType.Fell) {
                 h.Energy = Math.Max(0, h.Energy - Rules.Helper.EnergyCost[ActionName(task.Type)] * BrainRhythm.EnergyMultiplier(State, Rules, h));
             }
