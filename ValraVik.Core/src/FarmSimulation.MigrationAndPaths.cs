@@ -17,19 +17,19 @@ namespace ValraVik.Core
             var fromFarm = OnFarm(h.Position);
             var toFarm = OnFarm(target);
             if (fromFarm && toFarm) return Move(h, target, dt);
-            var moving = fromFarm ? target : h.Position;
+            var offFarm = fromFarm ? target : h.Position;
             IsletState near = null;
             var best = float.MaxValue;
             foreach (var island in State.Islets)
             {
-                var distance = Vec2.Distance(moving, island.Rim);
+                var distance = Vec2.Distance(offFarm, island.Rim);
                 if (distance < best) { best = distance; near = island; }
             }
-            var far = near.Rim;
-            if (fromFarm && !Move(h, far, dt)) return false;
+            var rim = near.Rim;
+            if (fromFarm && !Move(h, rim, dt)) return false;
             if (toFarm)
             {
-                if (!BridgeStep(h, far, dt)) return false;
+                if (!BridgeStep(h, rim, dt)) return false;
                 return Move(h, target, dt);
             }
             return BridgeStep(h, target, dt);
