@@ -755,7 +755,7 @@ namespace ValraVik.Core
             if (State.ProducerNotes.Add(key))
                 Emit("first-" + key, FarmText.Get("message.first_" + key), h.Id,
                     recipe.Id, 1);
-            groupLastServed[1] = State.SimTime;
+            groupLastServed[(int)WorkGroup.Kitchen] = State.SimTime;
             ReleaseTask(h);
             return true;
         }
