@@ -271,9 +271,9 @@ namespace ValraVik.Core
                 return null;
             if (cell.Weeds)
                 return BrainCandidate(TaskType.Weed, index, null);
-            // A Kind 0 resource at stage 0 or 1 yields no task.
+            // A tree at stage 0 or 1 yields no task.
             if (cell.Crop == null && cell.Resource != null)
-                return cell.Resource.Kind == 0 && cell.Resource.Stage >= 0 && cell.Resource.Stage < 2
+                return cell.Resource.Kind == ResourceKind.Tree && cell.Resource.Stage >= 0 && cell.Resource.Stage < 2
                     ? null
                     : BrainCandidate(ForestTask(cell.Resource), index, "hay");
             if (cell.Crop == null && cell.Resource == null)
