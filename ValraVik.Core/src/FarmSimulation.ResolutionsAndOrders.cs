@@ -38,9 +38,9 @@ namespace ValraVik.Core
                     continue;
                 }
                 string key = FarmSocial.Key(callerHelper.Id, targetHelper.Id);
-                // The cooldown is per pair and in farm minutes. The 1e-8 lets a gap exactly equal
+                // The cooldown is per pair and in farm minutes. Epsilon lets a gap exactly equal
                 // to the cooldown pass despite rounding.
-                if (lastMediation.TryGetValue(key, out double last) && FarmMinutes(State.SimTime - last) + 1e-8 < rules.MediationCooldownMinutes)
+                if (lastMediation.TryGetValue(key, out double last) && FarmMinutes(State.SimTime - last) + Epsilon < rules.MediationCooldownMinutes)
                 {
                     continue;
                 }
@@ -63,8 +63,8 @@ namespace ValraVik.Core
                 double elapsed = FarmMinutes(State.SimTime - p.Since);
                 // Hurt cats hold off the resolution only until ResolveMaxMinutes; after that it
                 // proceeds even while hurt.
-                if (elapsed + 1e-8 < rules.ResolveDelayMinutes || !FarmSocial.ResolutionAvailable(a) || !FarmSocial.ResolutionAvailable(b)
-                    || elapsed + 1e-8 < rules.ResolveMaxMinutes && (a.Hurt > 0 || b.Hurt > 0))
+                if (elapsed + Epsilon < rules.ResolveDelayMinutes || !FarmSocial.ResolutionAvailable(a) || !FarmSocial.ResolutionAvailable(b)
+                    || elapsed + Epsilon < rules.ResolveMaxMinutes && (a.Hurt > 0 || b.Hurt > 0))
                 {
                     continue;
                 }
@@ -90,7 +90,7 @@ namespace ValraVik.Core
                 string key = FarmSocial.Key(p.A, p.B);
                 // Unlike the mediation cooldown, this cooldown is in sim seconds, not farm
                 // minutes.
-                if (lastSulkTurn.TryGetValue(key, out double last) && State.SimTime - last + 1e-8 < rules.SulkCooldownSeconds) continue;
+                if (lastSulkTurn.TryGetValue(key, out double last) && State.SimTime - last + Epsilon < rules.SulkCooldownSeconds) continue;
                 HelperState turner = FarmSocial.ResolutionAvailable(a) ? a : FarmSocial.ResolutionAvailable(b) ? b : null;
                 if (turner == null) continue;
                 HelperState other = turner == a ? b : a;
@@ -190,7 +190,7 @@ namespace ValraVik.Core
                 return true;
             }
             meeting.Timer += dt;
-            if (meeting.Timer + 1e-8 < (meeting.Hearts ? Rules.Social.ReconcileSeconds : Rules.Social.TalkSeconds)) return true;
+            if (meeting.Timer + Epsilon < (meeting.Hearts ? Rules.Social.ReconcileSeconds : Rules.Social.TalkSeconds)) return true;
             if (meeting.Hearts) { CancelMeeting(h); return true; }
             // Ids are stored smaller first, and Since is now, so the roll keys on this moment.
             ResolutionState resolution = meeting.Resolution ?? new ResolutionState { A = Math.Min(meeting.A.Id, meeting.B.Id), B = Math.Max(meeting.A.Id, meeting.B.Id), Since = State.SimTime };
