@@ -161,8 +161,8 @@ namespace ValraVik.Core
             // The timer restarts so the reconcile wait at the timer check below counts from the
             // hearts.
             m.Hearts = true; m.Timer = 0;
-            foreach (HelperState go in new[] { m.A, m.B })
-            { go.Phase = HelperPhase.Reaction; go.Activity = Activity.Idle; go.Reaction = "make-up"; go.PhaseTimer = Rules.Social.ReconcileSeconds; }
+            foreach (HelperState cat in new[] { m.A, m.B })
+            { cat.Phase = HelperPhase.Reaction; cat.Activity = Activity.Idle; cat.Reaction = "make-up"; cat.PhaseTimer = Rules.Social.ReconcileSeconds; }
         }
         // True while this cat is owned by a socially-driven meeting this tick.
         private bool UpdateMeeting(HelperState h, double dt)
