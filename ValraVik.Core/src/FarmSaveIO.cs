@@ -893,7 +893,7 @@ namespace ValraVik.Core
                     s.Sulks.Count, "Invalid resolutions or sulks.");
             // There are at most 12 orders. A VisitCat order has CellIndex -1 and names an existing
             // helper; every other kind names a cell on the grid.
-            FarmRules.Require(s.AvatarOrders != null && s.AvatarOrders.Count <= 12 &&
+            FarmRules.Require(s.AvatarOrders != null && s.AvatarOrders.Count <= FarmSimulation.AvatarQueueLimit &&
                 s.AvatarOrders.All(o => o != null &&
                     Enum.IsDefined(typeof(AvatarOrderKind), o.Kind) &&
                     (o.Kind == AvatarOrderKind.VisitCat
