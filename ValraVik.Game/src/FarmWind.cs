@@ -93,10 +93,10 @@ namespace ValraVik.Game
             // Calm ramps in over 2 s from calmStart, holds for calmDuration, then ramps out over 2
             // s. At 1 it silences the wind entirely.
             double calm = calmDuration == 0 ? 0 : Smooth((time - calmStart) / 2) * (1 - Smooth((time - calmStart - 2 - calmDuration) / 2));
-            // Before the first gust, gustStart is negative infinity, so floor is infinite and both
+            // Before the first gust, gustStart is negative infinity, so sinceGust is infinite and both
             // gust envelopes evaluate to zero.
-            double floor = time - gustStart;
-            double envelope = floor < 1 ? Smooth(floor) : 1 - Smooth((floor - 1) / gustFade);
+            double sinceGust = time - gustStart;
+            double envelope = sinceGust < 1 ? Smooth(sinceGust) : 1 - Smooth((sinceGust - 1) / gustFade);
             // Noise is in 0..1, so the baseline fbm stays within 0.2..0.5. The gust envelope pulls
             // it toward gustPeak.
             Strength = Clamp((fbm + (gustPeak - fbm) * envelope) * (1 - calm));
@@ -108,10 +108,10 @@ namespace ValraVik.Game
             DirectionZ = Math.Sin(angle);
 
             // The gust band fades in over its first second and out over the last 3 s of the sweep.
-            GustStrength = 0.65 * Smooth(floor) * (1 - Smooth((floor - sweepDuration + 3) / 3));
+            GustStrength = 0.65 * Smooth(sinceGust) * (1 - Smooth((sinceGust - sweepDuration + 3) / 3));
             // The band travels along the wind direction from -sweepRadius to +sweepRadius through
-            // the centre, then parks at the far edge once floor passes sweepDuration.
-            double progress = -sweepRadius + GustSpeed * Math.Min(floor, sweepDuration);
+            // the centre, then parks at the far edge once sinceGust passes sweepDuration.
+            double progress = -sweepRadius + GustSpeed * Math.Min(sinceGust, sweepDuration);
             GustX = centreX + DirectionX * progress;
             GustZ = centreZ + DirectionZ * progress;
         }
