@@ -75,11 +75,11 @@ namespace ValraVik.Game
                 pop = 0;
             }
             pop += dt;
-            float separate = Pop(pop);
-            if (effect != null) effect.transform.localScale = Vector3.one * separate;
+            float scale = Pop(pop);
+            if (effect != null) effect.transform.localScale = Vector3.one * scale;
             if (fallback != null)
             {
-                fallback.transform.localScale = Vector3.one * FallbackSize(fight.Count) * separate;
+                fallback.transform.localScale = Vector3.one * FallbackSize(fight.Count) * scale;
                 fallback.transform.localRotation = Quaternion.Euler(Time.time * 140, Time.time * 230, Time.time * 90);
                 // Lifting the sphere by half its size makes it rest on the ground instead of
                 // sinking into it.
