@@ -211,8 +211,8 @@ public sealed class ForestTreeView {
 		// non-pine leaf parts take the season's foliage material
 		foreach (var part in parts) {
 			if (part.Leaves && type != "pine") {
-				foreach (var slot in part.Transform.GetComponentsInChildren<Renderer>(true)) {
-					slot.sharedMaterial = materials.Get(EnvironmentSurface.FruitFoliage, value);
+				foreach (var renderer in part.Transform.GetComponentsInChildren<Renderer>(true)) {
+					renderer.sharedMaterial = materials.Get(EnvironmentSurface.FruitFoliage, value);
 				}
 			}
 		}
@@ -233,8 +233,8 @@ public sealed class ForestTreeView {
 	private void ApplyParts() {
 		if (quarryCard != null) {
 			// the painted stone card replaces the mesh renderers entirely
-			foreach (var renderer in bindings) {
-				renderer.Renderer.enabled = false;
+			foreach (var binding in bindings) {
+				binding.Renderer.enabled = false;
 			}
 			// A negative stage (cleared, or not yet applied) hides the card. The clamp keeps the
 			// image index within 0..2.
@@ -275,11 +275,11 @@ public sealed class ForestTreeView {
 			}
 			// If no renderer is active (e.g. no stump after clearing), bounds keep their previous
 			// value.
-			var first = false;
+			var found = false;
 			foreach (var binding in bindings.Where(b => ActiveBelowRoot(b.Renderer.transform))) {
-				if (!first) {
+				if (!found) {
 					bounds = binding.Renderer.bounds;
-					first = true;
+					found = true;
 				} else {
 					bounds.Encapsulate(binding.Renderer.bounds);
 				}
@@ -373,10 +373,10 @@ public sealed class ForestTreeView {
 		// grows with the bounds' height above the avatar times the run,
 		// plus an allowance for how far the bounds extend
 		var r = bounds.extents.magnitude * 1.5f;
-		var depth = (bounds.max.y + r - avatar.y) * run + r + 1f;
+		var reach = (bounds.max.y + r - avatar.y) * run + r + 1f;
 		var dx = bounds.center.x - avatar.x;
 		var dz = bounds.center.z - avatar.z;
-		return depth > 0 && dx * dx + dz * dz <= depth * depth;
+		return reach > 0 && dx * dx + dz * dz <= reach * reach;
 	}
 
 	public void Fade(in ScreenProjection projection, Vector3 avatarScreen, Vector3 avatar, float run) {
