@@ -1034,12 +1034,12 @@ namespace ValraVik.Game
                 for (int x = 0; x < w; x++)
                 {
                     float px = x * cs;
-                    var crossings = false;
+                    var oddCrossings = false;
                     // Even-odd over edges straddling this row, strictly so a vertex
                     // touching the scanline is not double counted.
                     for (int i = 0; i < rowCrossings.Count; i++)
-                        if (px < rowCrossings[i]) crossings = !crossings;
-                    inside[z * w + x] = crossings;
+                        if (px < rowCrossings[i]) oddCrossings = !oddCrossings;
+                    inside[z * w + x] = oddCrossings;
                 }
             }
             // Mark a one-cell band around the true boundary. A cell centre mathematically
@@ -1064,23 +1064,23 @@ namespace ValraVik.Game
         public void Draw(Camera camera)
         {
             // Culling bounds come from the island of the current view.
-            var mask = new RenderParams(blades) { camera = camera, shadowCastingMode = ShadowCastingMode.Off, receiveShadows = true, worldBounds = mode == FarmViewMode.Game ? full.Bounds : desktop.Bounds };
+            var grassParams = new RenderParams(blades) { camera = camera, shadowCastingMode = ShadowCastingMode.Off, receiveShadows = true, worldBounds = mode == FarmViewMode.Game ? full.Bounds : desktop.Bounds };
             GrassBatches batches = mode == FarmViewMode.Game ? fullGrass : desktopGrass;
-            foreach (Matrix4x4[] batch in batches.Grass) Graphics.RenderMeshInstanced(mask, clump, 0, batch);
-            mask.material = tall;
-            foreach (Matrix4x4[] batch in batches.Tall) Graphics.RenderMeshInstanced(mask, clump, 0, batch);
-            mask.material = low;
-            foreach (Matrix4x4[] batch in batches.Low) Graphics.RenderMeshInstanced(mask, clump, 0, batch);
-            mask.material = undergrowth;
-            foreach (Matrix4x4[] batch in batches.Undergrowth) Graphics.RenderMeshInstanced(mask, clump, 0, batch);
-            mask.material = bladesB;
-            foreach (Matrix4x4[] batch in batches.Second) Graphics.RenderMeshInstanced(mask, clump, 0, batch);
+            foreach (Matrix4x4[] batch in batches.Grass) Graphics.RenderMeshInstanced(grassParams, clump, 0, batch);
+            grassParams.material = tall;
+            foreach (Matrix4x4[] batch in batches.Tall) Graphics.RenderMeshInstanced(grassParams, clump, 0, batch);
+            grassParams.material = low;
+            foreach (Matrix4x4[] batch in batches.Low) Graphics.RenderMeshInstanced(grassParams, clump, 0, batch);
+            grassParams.material = undergrowth;
+            foreach (Matrix4x4[] batch in batches.Undergrowth) Graphics.RenderMeshInstanced(grassParams, clump, 0, batch);
+            grassParams.material = bladesB;
+            foreach (Matrix4x4[] batch in batches.Second) Graphics.RenderMeshInstanced(grassParams, clump, 0, batch);
             for (int colour = 0; colour < flowerColors.Length; colour++)
             {
-                mask.material = flowerColors[colour];
+                grassParams.material = flowerColors[colour];
                 // Only the current season's flower lists are drawn.
                 foreach (Matrix4x4[] batch in batches.Blooms[(int)season][colour])
-                    Graphics.RenderMeshInstanced(mask, clump, 0, batch);
+                    Graphics.RenderMeshInstanced(grassParams, clump, 0, batch);
             }
             // The rim and haze belong to the game view only.
             if (mode == FarmViewMode.Game && rimMaterials != null)
@@ -1099,16 +1099,16 @@ namespace ValraVik.Game
                     foreach (Matrix4x4[] batch in hazeBatches) Graphics.RenderMeshInstanced(forest, hazeMesh, 0, batch);
                 }
             }
-            var material = new RenderParams(vines) { camera = camera, shadowCastingMode = ShadowCastingMode.Off, receiveShadows = false };
+            var vineParams = new RenderParams(vines) { camera = camera, shadowCastingMode = ShadowCastingMode.Off, receiveShadows = false };
             // Vines and roots are drawn only in the desktop view.
             if (mode == FarmViewMode.Game)
                 return;
             Island island = mode == FarmViewMode.Game ? full : desktop;
             for (int i = 0; i < vineMeshes.Length; i++)
-                foreach (Matrix4x4[] batch in island.Vines[i]) Graphics.RenderMeshInstanced(material, vineMeshes[i], 0, batch);
-            material.material = roots;
+                foreach (Matrix4x4[] batch in island.Vines[i]) Graphics.RenderMeshInstanced(vineParams, vineMeshes[i], 0, batch);
+            vineParams.material = roots;
             for (int i = 0; i < vineMeshes.Length; i++)
-                foreach (Matrix4x4[] batch in island.Roots[i]) Graphics.RenderMeshInstanced(material, vineMeshes[i], 0, batch);
+                foreach (Matrix4x4[] batch in island.Roots[i]) Graphics.RenderMeshInstanced(vineParams, vineMeshes[i], 0, batch);
         }
 
         public IsletInfo BuildIslet(int width, int height, Vector3 eastRim, float gap,
