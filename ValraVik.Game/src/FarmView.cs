@@ -800,10 +800,10 @@ namespace ValraVik.Game
         {
             islands.CameraGround = visibleGround;
             landView.Refresh(state, rules, showLand);
-            FarmClock light = FarmClock.At(state.SimTime, rules);
+            FarmClock clock = FarmClock.At(state.SimTime, rules);
             weatherView.Refresh(state, timer);
             damageView.Refresh(state, islands);
-            sky.SetClock(light, (float)FarmWeather.At(state, rules).Light(rules), weatherView.Lightning);
+            sky.SetClock(clock, (float)FarmWeather.At(state, rules).Light(rules), weatherView.Lightning);
             FarmPerf.BeginSub(0);
             bool framesDirty = false;
             for (int i = 0; i < cells.Length; i++)
@@ -892,7 +892,7 @@ namespace ValraVik.Game
                     environment.Get(EnvironmentSurface.TilledSoil));
                 Migration.Refresh(state, dt);
             }
-            night.Refresh(state, light, islands, rules.Grid);
+            night.Refresh(state, clock, islands, rules.Grid);
             if (Buildings.Refresh(state, season, islands, timer, dt))
             {
                 islands.InvalidateFrames();
@@ -911,7 +911,7 @@ namespace ValraVik.Game
                 {
                     butterflyView.Draw(Camera.main, state, rules, dt, timer);
                 }
-                bool fireflySeason = FireflyFieldView.Active(light.Phase);
+                bool fireflySeason = FireflyFieldView.Active(clock.Phase);
                 fireflyView.SetVisible(fireflySeason);
                 if (fireflySeason)
                 {
@@ -1127,7 +1127,7 @@ namespace ValraVik.Game
             // home.
             Buildings.BeginResidents();
             if (cabinLiving != null) cabinLiving.Residents = 0;
-            bool night2 = LivingBuildingRules.Night(light, rules.Day);
+            bool isNight = LivingBuildingRules.Night(clock, rules.Day);
             foreach (HelperState helperState in state.Helpers)
             {
                 if (!helpers.TryGetValue(helperState.Id, out CatView view))
@@ -1143,7 +1143,7 @@ namespace ValraVik.Game
                         || islands.Visible(GridPresentation.AtHeight(rules.Grid.ToWorld(helperState.Position), 0f))));
                 // Home 0 always means the cabin.
                 PaintedBuildingView home = helperState.Home == 0 ? cabinLiving : Buildings.Home(helperState.Home);
-                bool wantsInside = LivingBuildingRules.WantsInside(helperState, light, rules.Day, helperState.Id != 0, home != null);
+                bool wantsInside = LivingBuildingRules.WantsInside(helperState, clock, rules.Day, helperState.Id != 0, home != null);
                 view.Refresh(helperState, dt, simulationSpeed, home, wantsInside,
                     PaintedHarvest.ProductAt(state, helperState, rules),
                     simulation?.HomeFor(helperState) ?? FarmHomes.DoorCell(state, rules, helperState),
@@ -1155,9 +1155,9 @@ namespace ValraVik.Game
                     home.Residents++;
                 }
             }
-            cabinLiving?.TickHome(dt, night2, timer);
+            cabinLiving?.TickHome(dt, isNight, timer);
             cabinLiving?.ShowPaint(state.House);
-            Buildings.TickHomes(dt, night2, timer);
+            Buildings.TickHomes(dt, isNight, timer);
             // Created on first refresh.
             if (fightCloud == null) fightCloud = new FightCloudView(rules, root.transform, materials);
             fightCloud.Refresh(state, dt);
