@@ -431,9 +431,9 @@ namespace ValraVik.Game
             // Only fruit trees built above get clearings. Trees added later are not passed to the
             // islands.
             var trunks = new System.Collections.Generic.List<Vector2>();
-            foreach (FruitTreeView published in fruitTrees)
+            foreach (FruitTreeView tree in fruitTrees)
             {
-                trunks.Add(new Vector2(published.Position.x, published.Position.z));
+                trunks.Add(new Vector2(tree.Position.x, tree.Position.z));
             }
             islands.SetClearings(trunks);
 
@@ -1305,8 +1305,8 @@ namespace ValraVik.Game
             // The yaw runs from -15 to 15 degrees per cell. For example, cell 5 gives 185 % 31 -
             // 15 = 15.
             instance.transform.localRotation = Quaternion.Euler(0f, (cell * 37 % 31) - 15, 0f);
-            float crop = CropScale(id) * rules.Grid.CellSize;
-            view = new CropModelView(instance.transform, id, rules.Crop(id).Stages, crop);
+            float scale = CropScale(id) * rules.Grid.CellSize;
+            view = new CropModelView(instance.transform, id, rules.Crop(id).Stages, scale);
             return instance;
         }
 
