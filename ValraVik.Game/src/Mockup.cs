@@ -53,7 +53,7 @@ namespace ValraVik.Game
         /// The smaller ratio wins so the whole design page fits, leaving margins on the other axis.
         /// Example: 2560×1080 gives min(1.333, 1) = 1, and OffsetFor leaves 320 on each side.
         /// </summary>
-        public static float ScaleFor(float w, float h, float designW = 1920f, float designH = 1080f) { return (float)Math.Min(w / designW, h / designH); }
+        public static float ScaleFor(float w, float h, float designW = 1920f, float designH = 1080f) { return Math.Min(w / designW, h / designH); }
         public static Vector2 OffsetFor(float w, float h, float designW = 1920f, float designH = 1080f)
         {
             float scale = ScaleFor(w, h, designW, designH);
@@ -66,7 +66,7 @@ namespace ValraVik.Game
             // Cover takes the larger ratio so the art reaches every edge and overflows the other
             // axis. Example: a 2048×1024 texture on 1920×1080 scales by 1.0547 to 2160 wide,
             // starting at x = -120.
-            float scale = (float)Math.Max(w / textureW, h / textureH);
+            float scale = Math.Max(w / textureW, h / textureH);
             return new Rect((w - textureW * scale) / 2f, (h - textureH * scale) / 2f,
                 textureW * scale, textureH * scale);
         }
