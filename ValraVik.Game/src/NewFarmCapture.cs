@@ -614,10 +614,10 @@ namespace ValraVik.Game
             yield return new WaitForSecondsRealtime(1);
             ZoneOrder sowZone = null;
             ZoneOrder plowZone = null;
-            var zoneCorner = 0f;
-            var zoneRow = 0f;
-            var zoneCornerY = 0f;
-            var zoneRowY = 0f;
+            var plowCentreX = 0f;
+            var sowCentreX = 0f;
+            var plowCentreY = 0f;
+            var sowCentreY = 0f;
             // C# forbids yield return inside a try block that has a catch. So each risky setup
             // runs inside try/catch and stores its results in locals, and the shots that depend on
             // them are taken after the block. A thrown setup sets failed and skips those shots.
@@ -634,16 +634,16 @@ namespace ValraVik.Game
                 for (var topY = yard.Y; topY <= yard.Y + yard.H - 3 && patchX < 0; topY++)
                     for (var leftX = yard.X; leftX <= yard.X + yard.W - 3 && patchX < 0; leftX++)
                     {
-                        var on = true;
-                        for (var dy = 0; dy < 3 && on; dy++)
-                            for (var dx = 0; dx < 3 && on; dx++)
+                        var clean = true;
+                        for (var dy = 0; dy < 3 && clean; dy++)
+                            for (var dx = 0; dx < 3 && clean; dx++)
                             {
                                 var cell = s.Cells[(topY + dy) * mapWidth + leftX + dx];
-                                on = cell.Land == Land.Clear && cell.BuildingId == null
+                                clean = cell.Land == Land.Clear && cell.BuildingId == null
                                     && cell.Resource == null && cell.Crop == null && !cell.Weeds
                                     && cell.Plan == null && !cell.Path;
                             }
-                        if (on)
+                        if (clean)
                         {
                             patchX = leftX;
                             patchY = topY;
@@ -659,8 +659,8 @@ namespace ValraVik.Game
                             s.OwnedCells.Add((patchY + dy) * mapWidth + patchX + dx);
                     sowZone = sim.CreateZone(ZoneKind.Sow, "carrot", patchX, patchY, 3, 3);
                     // A 3×3 patch's centre lies one cell in from its corner.
-                    zoneCorner = zoneRow = patchX + 1;
-                    zoneCornerY = zoneRowY = patchY + 1;
+                    plowCentreX = sowCentreX = patchX + 1;
+                    plowCentreY = sowCentreY = patchY + 1;
                     var plowX = int.MinValue;
                     // Picks the start-tree column holding at least two trees that lies nearest the
                     // sow patch. ya becomes the nearest tree in that column by Y and yb the second
@@ -687,8 +687,8 @@ namespace ValraVik.Game
                         // One column wide, spanning both trees inclusive. Example: ya 15 and yb 12
                         // give Y 12 and height 4.
                         plowZone = sim.CreateZone(ZoneKind.Plow, null, plowX, Math.Min(ya, yb), 1, Math.Abs(yb - ya) + 1);
-                        zoneCorner = plowX;
-                        zoneCornerY = (ya + yb) * 0.5f;
+                        plowCentreX = plowX;
+                        plowCentreY = (ya + yb) * 0.5f;
                     }
                 }
             }
@@ -701,7 +701,7 @@ namespace ValraVik.Game
             {
                 // Aims between the sow patch centre and the plow column's midpoint. With no plow
                 // zone, both points are the patch centre.
-                game.CameraRig.FocusOn(GridPresentation.AtHeight(grid.ToWorld((zoneCorner + zoneRow) * 0.5f, (zoneCornerY + zoneRowY) * 0.5f), 0));
+                game.CameraRig.FocusOn(GridPresentation.AtHeight(grid.ToWorld((plowCentreX + sowCentreX) * 0.5f, (plowCentreY + sowCentreY) * 0.5f), 0));
                 yield return new WaitForSecondsRealtime(2);
                 yield return Shot("zones", 0f);
                 if (sowZone != null)
