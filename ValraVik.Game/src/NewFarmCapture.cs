@@ -1294,8 +1294,8 @@ namespace ValraVik.Game
                                 ValraVik.Core.FarmBees.Built(s, sim.Rules, building);
                             return building;
                         }
-                        foreach (var taken1 in taken)
-                            s.Cells[taken1].Land = Land.Wild;
+                        foreach (var c in taken)
+                            s.Cells[c].Land = Land.Wild;
                     }
                 return null;
             }
