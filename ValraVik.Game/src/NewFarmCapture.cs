@@ -707,7 +707,7 @@ namespace ValraVik.Game
                 if (sowZone != null)
                 {
                     var cornerCell = PlotSignsView.ZoneSignCorner(sim.Rules, sowZone);
-                    var cornerWorld = grid.ToWorld((float)cornerCell.Item1, (float)cornerCell.Item2);
+                    var cornerWorld = grid.ToWorld(cornerCell.Item1, cornerCell.Item2);
                     var zoneZoom = game.CameraRig.Zoom;
                     game.CameraRig.FocusOn(GridPresentation.AtHeight(cornerWorld, 0));
                     game.CameraRig.Showcase(game.CameraRig.Yaw, 0);
