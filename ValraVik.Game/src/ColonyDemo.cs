@@ -59,10 +59,10 @@ namespace ValraVik.Game
                 // The score favours larger x and penalises distance from the storage row by 0.6
                 // per unit of z. A vertex 1 unit off that row needs 0.6 more x to tie one on the
                 // row.
-                float westness = v.x - Mathf.Abs(v.y - storagePoint.z) * 0.6f;
-                if (westness > best)
+                float eastness = v.x - Mathf.Abs(v.y - storagePoint.z) * 0.6f;
+                if (eastness > best)
                 {
-                    best = westness;
+                    best = eastness;
                     start = v;
                 }
             }
