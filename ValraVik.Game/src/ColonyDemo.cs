@@ -393,16 +393,16 @@ namespace ValraVik.Game
                 Vector3 at = plotPoint + new Vector3(x * cell, 0, z * cell);
                 if (soil != null)
                 {
-                    GameObject gag = GameObject.CreatePrimitive(PrimitiveType.Quad);
-                    gag.name = "Colony plot";
-                    gag.transform.SetParent(transform, false);
-                    gag.transform.position = at + Vector3.up * 0.010f;
-                    gag.transform.rotation = Quaternion.Euler(90, 0, 0);
-                    gag.transform.localScale = Vector3.one * cell;
+                    GameObject quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                    quad.name = "Colony plot";
+                    quad.transform.SetParent(transform, false);
+                    quad.transform.position = at + Vector3.up * 0.010f;
+                    quad.transform.rotation = Quaternion.Euler(90, 0, 0);
+                    quad.transform.localScale = Vector3.one * cell;
                     // CreatePrimitive adds a collider, so this decorative quad would otherwise
                     // take part in physics.
-                    Destroy(gag.GetComponent<Collider>());
-                    gag.GetComponent<Renderer>().sharedMaterial = soil;
+                    Destroy(quad.GetComponent<Collider>());
+                    quad.GetComponent<Renderer>().sharedMaterial = soil;
                 }
                 if (carrot?.Stages == null || crops == null) continue;
                 PaintedPlantCard card = PaintedPlantCard.Create(transform, "Colony carrot", crops.Material,
