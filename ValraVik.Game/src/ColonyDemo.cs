@@ -148,7 +148,7 @@ namespace ValraVik.Game
                 source.CopyTo(merged, 0);
                 islet.FramePoints.CopyTo(merged, source.Length);
                 merged[merged.Length - 2] = rimStart;
-                merged[merged.Length - 1] = rimStart + Vector3.up * 0.60480005f;
+                merged[merged.Length - 1] = rimStart + Vector3.up * CatView.FrameAllowance;
             }
             return merged;
         }
