@@ -161,23 +161,23 @@ namespace ValraVik.Game
             }
             texture.SetPixels(pixels);
             texture.Apply(false, true);
-            var sprite = Resources.Load<Material>("Materials/CatGround");
-            material = sprite != null
-                ? new Material(sprite) : new Material(Shader.Find("Universal Render Pipeline/Unlit"));
+            var source = Resources.Load<Material>("Materials/CatGround");
+            material = source != null
+                ? new Material(source) : new Material(Shader.Find("Universal Render Pipeline/Unlit"));
             CatViewAssets.ConfigureGroundMaterial(material);
             material.SetTexture("_BaseMap", texture);
             // Queued after the ground decals so smoke draws over them.
             material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent + 10;
             for (int puff = 0; puff < puffs.Length; puff++)
             {
-                var sphere = GameObject.CreatePrimitive(PrimitiveType.Quad);
-                sphere.name = "Smoke puff";
-                sphere.transform.SetParent(root.transform, false);
-                var sphereCollider = sphere.GetComponent<Collider>();
-                sphereCollider.enabled = false;
-                GreyboxMaterials.Release(sphereCollider);
-                puffs[puff] = sphere.transform;
-                renderers[puff] = sphere.GetComponent<Renderer>();
+                var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                quad.name = "Smoke puff";
+                quad.transform.SetParent(root.transform, false);
+                var quadCollider = quad.GetComponent<Collider>();
+                quadCollider.enabled = false;
+                GreyboxMaterials.Release(quadCollider);
+                puffs[puff] = quad.transform;
+                renderers[puff] = quad.GetComponent<Renderer>();
                 renderers[puff].sharedMaterial = material;
                 renderers[puff].shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 renderers[puff].receiveShadows = false;
