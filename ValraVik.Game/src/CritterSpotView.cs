@@ -53,8 +53,8 @@ namespace ValraVik.Game
                 // sideways sine, so the critter faces the way it moves. The frame flips every
                 // quarter second.
                 if (kind <= 4) {
-                    float hop = Mathf.Sin(phase * 0.6f + salt);
-                    p += new Vector3(hop * 0.22f * span, 0f, Mathf.Sin(phase * 0.37f + salt) * 0.12f * span);
+                    float sway = Mathf.Sin(phase * 0.6f + salt);
+                    p += new Vector3(sway * 0.22f * span, 0f, Mathf.Sin(phase * 0.37f + salt) * 0.12f * span);
                     mirrored = Mathf.Cos(phase * 0.6f + salt) < 0f;
                     frame = (int)(phase * 4f) % 2;
                 } else {
