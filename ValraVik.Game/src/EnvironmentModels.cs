@@ -340,7 +340,7 @@ namespace ValraVik.Game
             var result = new ModelMeasurement();
             // The first renderer seeds the bounds. With no renderers, Bounds stays default (zero
             // size at the origin).
-            bool any = true;
+            bool first = true;
             var stoneParts = new List<Bounds>();
             var transform = model.transform;
             // Renderer world matrices times the root's worldToLocal give root space. Prefixing the
@@ -354,7 +354,7 @@ namespace ValraVik.Game
                 if (objectName == "snow" || objectName.EndsWith("_snow", StringComparison.OrdinalIgnoreCase)) continue;
                 var matrix = instanceMatrix * renderer.transform.localToWorldMatrix;
                 var bounds = TransformBounds(renderer.localBounds, matrix);
-                if (any) { result.Bounds = bounds; any = false; }
+                if (first) { result.Bounds = bounds; first = false; }
                 else result.Bounds.Encapsulate(bounds);
 
                 var filter = renderer.GetComponent<MeshFilter>();
