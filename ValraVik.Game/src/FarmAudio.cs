@@ -89,12 +89,12 @@ namespace ValraVik.Game
         {
             if (silent) return 0;
             // The Farm and Interface buses both use the effects level.
-            float bus_ = bus == FarmAudioBus.Music ? music : bus == FarmAudioBus.Ambient ? ambient : effects;
+            float level = bus == FarmAudioBus.Music ? music : bus == FarmAudioBus.Ambient ? ambient : effects;
             if (bus == FarmAudioBus.Music && ((night && muteNight) || (desktop && !desktopMusic))) return 0;
-            if (bus == FarmAudioBus.Ambient && night && muteNight) bus_ /= 3f;
-            if (desktop && (bus == FarmAudioBus.Ambient || bus == FarmAudioBus.Farm)) bus_ *= .5f;
-            if (paused && bus != FarmAudioBus.Interface) bus_ *= .3f;
-            return relative * bus_;
+            if (bus == FarmAudioBus.Ambient && night && muteNight) level /= 3f;
+            if (desktop && (bus == FarmAudioBus.Ambient || bus == FarmAudioBus.Farm)) level *= .5f;
+            if (paused && bus != FarmAudioBus.Interface) level *= .3f;
+            return relative * level;
         }
 
         public static string WorkSound(Activity activity)
@@ -173,8 +173,8 @@ namespace ValraVik.Game
             // Fisher-Yates shuffle over the indices 0..n-1.
             for (int i = values.Length - 1; i > 0; i--)
             {
-                int other = random.Next(i + 1), time = values[i];
-                values[i] = values[other]; values[other] = time;
+                int other = random.Next(i + 1), swap = values[i];
+                values[i] = values[other]; values[other] = swap;
             }
             cursor[bag] = 0;
         }
@@ -387,14 +387,14 @@ namespace ValraVik.Game
             int choice = (isFarm ? farmVoices : uiVoices).Acquire(id, Time.unscaledTimeAsDouble, clip.length / pitch,
                 isFarm ? .25 : id == "ui.notification" ? 3 : .06);
             if (choice < 0) return;
-            var voice = isFarm ? farm : ui;
-            voice[choice].Entry = entry;
-            voice[choice].Gain = gain;
-            voice[choice].ClipIndex = index;
-            voice[choice].Source.clip = clip;
-            voice[choice].Source.pitch = pitch;
-            voice[choice].Source.volume = Mix(voice[choice]);
-            voice[choice].Source.Play();
+            var voices = isFarm ? farm : ui;
+            voices[choice].Entry = entry;
+            voices[choice].Gain = gain;
+            voices[choice].ClipIndex = index;
+            voices[choice].Source.clip = clip;
+            voices[choice].Source.pitch = pitch;
+            voices[choice].Source.volume = Mix(voices[choice]);
+            voices[choice].Source.Play();
         }
         public static void Interface(string id) { if (Active != null) Active.Play(id, false); }
         public static void Panel(bool open) { Interface(open ? "ui.panel_open" : "ui.panel_close"); }
