@@ -97,13 +97,13 @@ namespace ValraVik.Game
             var hutCount = Mathf.Min(HutSpots.Length, Mathf.Max(1, c.Huts));
             while (huts.Count < hutCount)
             {
-                var cell = Card("hut", huts.Count < c.Huts ? "done" : "build0", HutPoint(huts.Count), "Village hut");
+                var hut = Card("hut", huts.Count < c.Huts ? "done" : "build0", HutPoint(huts.Count), "Village hut");
                 // A null is added too, so huts, homes and HutSpots share one index.
-                huts.Add(cell);
+                huts.Add(hut);
                 // huts.Count has already grown by one here, so <= tests the same hut as the < in
                 // the Card call.
-                homes.Add(cell == null ? null : PaintedBuildingView.Create(
-                    cell, "hut", huts.Count <= c.Huts ? "done" : "build0"));
+                homes.Add(hut == null ? null : PaintedBuildingView.Create(
+                    hut, "hut", huts.Count <= c.Huts ? "done" : "build0"));
             }
             // States are re-applied every refresh, so a finished hut flips from build0 to done.
             for (var h = 0; h < huts.Count; h++)
