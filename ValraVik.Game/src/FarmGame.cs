@@ -358,7 +358,7 @@ namespace ValraVik.Game
             // instead.
             if (recorder != null && recorder.HasRamp && !recorder.WarmingUp(Simulation.State.SimTime))
                 Speed = recorder.RampSpeed;
-            var step = Pause.SimulationSeconds(Math.Min((double)dt, 0.5), FarmRelease.RunSpeed(FarmRelease.IsRelease, Isolated, recorder != null && recorder.WarmingUp(Simulation.State.SimTime) ? 16 : Speed));
+            var step = Pause.SimulationSeconds(Math.Min(dt, 0.5), FarmRelease.RunSpeed(FarmRelease.IsRelease, Isolated, recorder != null && recorder.WarmingUp(Simulation.State.SimTime) ? 16 : Speed));
             if (recorder != null && recorder.Orbit) CameraRig.Showcase(recorder.OrbitYaw, recorder.OrbitZoom);
             if (options.Tour && !tourDesktop)
             {
