@@ -610,7 +610,7 @@ namespace ValraVik.Game
             // The sway rotates only during Repaint, so other events hit-test the unrotated rects.
             // It swings ±0.6° and repeats about every 11.4 s. The saved matrix is restored at the
             // end.
-            Matrix4x4 tilt = GUI.matrix;
+            Matrix4x4 matrix = GUI.matrix;
             // A gentle sway of the avatar card.
             if (Event.current.type == EventType.Repaint)
                 FarmUiSkin.RotateAround(Mathf.Sin(Time.unscaledTime * 0.55f) * .6f, r.center);
@@ -644,7 +644,7 @@ namespace ValraVik.Game
             Ui.Icon(cancel, Ui.Texture("Kit/close"));
             // This resets to the modal-based state rather than to the value before this method.
             GUI.enabled = !game.Pause.IsOpen && !Panels.IsOpen && !TutorialModalOpen;
-            GUI.matrix = tilt;
+            GUI.matrix = matrix;
             Ui.HoverTip(cancel, "avatar.cancel_last");
         }
 
@@ -943,18 +943,18 @@ namespace ValraVik.Game
             // Extended to the objective card's bottom so toasts start below it.
             if (ObjectiveVisible) note.yMax = ObjectiveBounds(width).yMax;
             // With the Build tool the messages keep clear of the building palette.
-            float stockTop = 0;
+            float paletteRight = 0;
             if (game.Input.Tool == FarmTool.Build)
             {
                 // The mockup uses the 1920×1080 canvas fit, while the fallback uses Scale and no
                 // offset.
                 float scale = UseMockup ? MockupCanvas.ScaleFor(Screen.width, Screen.height, 1920f, 1080f) : Scale;
                 float originX = UseMockup ? MockupCanvas.OffsetFor(Screen.width, Screen.height, 1920f, 1080f).x : 0;
-                stockTop = FarmHudGeometry.BuildPaletteRight(Screen.width, Scale, scale, originX);
+                paletteRight = FarmHudGeometry.BuildPaletteRight(Screen.width, Scale, scale, originX);
             }
             // The season notice takes the first slot while it lasts.
             if (Time.unscaledTime < game.Seasons.NoticeUntil)
-                DrawMessage(FarmHudGeometry.MessageRect(width, note, row++, stockTop), game.Seasons.Notice);
+                DrawMessage(FarmHudGeometry.MessageRect(width, note, row++, paletteRight), game.Seasons.Notice);
             foreach (var message in messages)
             {
                 // Keyed messages are re-formatted once per language revision, and each key picks
@@ -970,7 +970,7 @@ namespace ValraVik.Game
                 // The fade multiplies the current alpha rather than replacing it.
                 GUI.color = new Color(previous.r, previous.g, previous.b,
                     previous.a * FarmHudGeometry.MessageAlpha(Time.unscaledTime - message.Time, 2f, .6f));
-                DrawMessage(FarmHudGeometry.MessageRect(width, note, row++, stockTop), message.Text);
+                DrawMessage(FarmHudGeometry.MessageRect(width, note, row++, paletteRight), message.Text);
                 GUI.color = previous;
             }
         }
@@ -1036,28 +1036,28 @@ namespace ValraVik.Game
             var def = FarmTutorial.Mini(activeMini);
             // A Mini id without a definition closes quietly.
             if (def == null) { activeMini = null; return; }
-            var word = TutorialCanvas;
-            word.Begin("System");
+            var canvas = TutorialCanvas;
+            canvas.Begin("System");
             try
             {
-            MockupLayout l = word.Layout;
+            MockupLayout l = canvas.Layout;
             // Returning here still ends the canvas through the finally below.
             if (l.TipDiscs == null || l.Checkbox == null) return;
 
-            word.Dim(.35f);
-            word.Piece("panel");
+            canvas.Dim(.35f);
+            canvas.Piece("panel");
             Rect panelRect = l.Piece("panel").Rect;
             float cx = panelRect.center.x;
 
             MockupText title = l.Text("title");
             string titleText = FarmText.Get(def.TitleKey);
-            word.Text(new MockupText { Cx = cx, Cy = title.Cy, Left = cx - title.MaxWidth * .5f, MaxWidth = title.MaxWidth,
+            canvas.Text(new MockupText { Cx = cx, Cy = title.Cy, Left = cx - title.MaxWidth * .5f, MaxWidth = title.MaxWidth,
                 Align = "center", Color = title.Color, Shadow = title.Shadow, Size = title.Size, MinimumSize = title.MinimumSize }, titleText);
             // Heading decoration, drawn natively around the heading.
-            Texture2D leaf = word.Texture("title_leaf");
+            Texture2D leaf = canvas.Texture("title_leaf");
             if (leaf != null && Event.current.type == EventType.Repaint)
             {
-                float halfWidth = word.TextWidth("title", titleText) * .5f, gap = 14f;
+                float halfWidth = canvas.TextWidth("title", titleText) * .5f, gap = 14f;
                 Rect right = new Rect(cx + halfWidth + gap, title.Cy - leaf.height * .5f, leaf.width, leaf.height);
                 Rect left = new Rect(cx - halfWidth - gap - leaf.width, right.y, leaf.width, leaf.height);
                 MockupCanvas.Draw(right, leaf);
@@ -1078,7 +1078,7 @@ namespace ValraVik.Game
                 // iteration. The for variable is shared across iterations, so the delegate must
                 // not be kept for later.
                 tipSize = Mathf.Min(tipSize, MockupCanvas.ShrinkToFitHeight(slot.Size, 24,
-                    slot.Size * 2.6f, s => word.WrappedHeight(captions[i], s, slot.MaxWidth)));
+                    slot.Size * 2.6f, s => canvas.WrappedHeight(captions[i], s, slot.MaxWidth)));
             }
 
             float badgeBottom = 0;
@@ -1088,18 +1088,18 @@ namespace ValraVik.Game
             float captionTop = badgeBottom + 10f;
             float captionBottom = captionTop;
             for (int i = 0; i < l.TipDiscs.Length; i++)
-                captionBottom = Mathf.Max(captionBottom, captionTop + word.WrappedHeight(captions[i], tipSize, l.Text("tip" + (i + 1)).MaxWidth));
+                captionBottom = Mathf.Max(captionBottom, captionTop + canvas.WrappedHeight(captions[i], tipSize, l.Text("tip" + (i + 1)).MaxWidth));
 
             // ---- then the badges ---------------------------------------------------------
             for (int i = 0; i < l.TipDiscs.Length; i++)
             {
                 MockupTipDisc tip = l.TipDiscs[i];
-                word.Piece(tip.Id);
+                canvas.Piece(tip.Id);
                 Texture2D glyph = Ui.Texture("Tutorial/System/icons/tip_" + def.Tips[i].IconId.ToString("00"));
                 float dim = tip.R * 1.639f;
                 Ui.Icon(new Rect(tip.Cx - dim * .5f, tip.Cy - dim * .5f, dim, dim), glyph);
                 MockupText tipStyle = l.Text("tip" + (i + 1));
-                word.TextWrapped(new Rect(tip.Cx - tipStyle.MaxWidth * .5f, captionTop,
+                canvas.TextWrapped(new Rect(tip.Cx - tipStyle.MaxWidth * .5f, captionTop,
                     tipStyle.MaxWidth, captionBottom - captionTop + 4f), captions[i], tipSize,
                     tipStyle.Color, tipStyle.Shadow, TextAnchor.UpperCenter);
             }
@@ -1110,10 +1110,10 @@ namespace ValraVik.Game
             // layout position.
             Rect ok = new Rect(cx - okPiece.W * .5f, Mathf.Max(okPiece.Y, captionBottom + 12f), okPiece.W, okPiece.H);
             Rect okFace = new Rect(ok.x + 6, ok.y + 6, ok.width - 12, ok.height - 12);
-            if (word.Button(okFace, ok, "button")) DismissActiveMini(miniNeverAgain);
+            if (canvas.Button(okFace, ok, "button")) DismissActiveMini(miniNeverAgain);
             MockupText okLabel = l.Text("button");
             // The label keeps its layout offset from the button centre when the button moves.
-            word.Text(new MockupText { Cx = cx, Cy = ok.center.y + (okLabel.Cy - okPiece.Rect.center.y), Left = ok.x, MaxWidth = okLabel.MaxWidth,
+            canvas.Text(new MockupText { Cx = cx, Cy = ok.center.y + (okLabel.Cy - okPiece.Rect.center.y), Left = ok.x, MaxWidth = okLabel.MaxWidth,
                 Align = "center", Color = okLabel.Color, Shadow = okLabel.Shadow, Size = okLabel.Size }, FarmText.Get("tutorial.mini.understood"));
 
             string caption = FarmText.Get("tutorial.mini.never_again");
@@ -1130,11 +1130,11 @@ namespace ValraVik.Game
             float captionY = ok.yMax + 6f + slotPiece.H * .5f;
             Rect checkbox = new Rect(captionLeft, captionY - slotPiece.H * .5f, slotPiece.W, slotPiece.H);
             // Toggling only stores the choice. It takes effect when OK dismisses the Mini.
-            if (word.Button(checkbox, checkbox, null)) miniNeverAgain = !miniNeverAgain;
-            MockupCanvas.Draw(checkbox, word.Texture(miniNeverAgain ? "checkbox_checked" : "checkbox_empty"));
-            word.Text(new MockupText { Cx = captionStyle.Cx, Cy = captionY, Left = checkbox.xMax + 14f, MaxWidth = captionStyle.MaxWidth,
+            if (canvas.Button(checkbox, checkbox, null)) miniNeverAgain = !miniNeverAgain;
+            MockupCanvas.Draw(checkbox, canvas.Texture(miniNeverAgain ? "checkbox_checked" : "checkbox_empty"));
+            canvas.Text(new MockupText { Cx = captionStyle.Cx, Cy = captionY, Left = checkbox.xMax + 14f, MaxWidth = captionStyle.MaxWidth,
                 Align = "left", Color = captionStyle.Color, Shadow = captionStyle.Shadow, Size = captionSize }, caption);
-            } finally { word.End(); }
+            } finally { canvas.End(); }
         }
 
         readonly GUIContent miniCaptionContent = new GUIContent();
@@ -1889,13 +1889,13 @@ namespace ValraVik.Game
             int objective = objectiveTracker.Index;
             int objectiveRowCount = 0;
             bool changed = false;
-            var rules = game.Simulation;
-            if (objective < rules.Rules.Objectives.Count)
-                foreach (var limit in rules.Rules.Objectives[objective].Require)
+            var sim = game.Simulation;
+            if (objective < sim.Rules.Objectives.Count)
+                foreach (var limit in sim.Rules.Objectives[objective].Require)
                 {
                     // Compares the raw inventory per requirement, in order. A different number of
                     // requirements also forces a rebuild.
-                    if (objectiveRowCount >= objectiveAmounts.Count || objectiveAmounts[objectiveRowCount] != rules.State.Inventory[limit.Key]) changed = true;
+                    if (objectiveRowCount >= objectiveAmounts.Count || objectiveAmounts[objectiveRowCount] != sim.State.Inventory[limit.Key]) changed = true;
                     objectiveRowCount++;
                 }
             if (objective == objectiveLabelIndex && FarmText.Revision == objectiveLabelRevision
@@ -1905,18 +1905,18 @@ namespace ValraVik.Game
             objectiveLabelCompleted = objectiveTracker.Completed;
             objectiveRows.Clear();
             objectiveAmounts.Clear();
-            objectiveHeading = objectiveTracker.AtEnd ? FarmText.Get("objective.tracker_done") : FarmText.Format("objective.tracker", objective + 1, rules.Rules.Objectives.Count);
-            trackedTitle = objectiveTracker.AtEnd ? FarmText.Get("economy.complete") : FarmText.Get("objective." + rules.Rules.Objectives[objective].Id);
+            objectiveHeading = objectiveTracker.AtEnd ? FarmText.Get("objective.tracker_done") : FarmText.Format("objective.tracker", objective + 1, sim.Rules.Objectives.Count);
+            trackedTitle = objectiveTracker.AtEnd ? FarmText.Get("economy.complete") : FarmText.Get("objective." + sim.Rules.Objectives[objective].Id);
             objectiveHint = FarmText.Get(objectiveTracker.Completed ? "objective.tracker_completed" : objectiveTracker.AtEnd ? "objective.tracker_done" : "objective.tracker_hint");
             // At the end no rows are built, so the card shows only heading, title and hint.
             if (objectiveTracker.AtEnd) return;
-            foreach (var limit in rules.Rules.Objectives[objective].Require)
+            foreach (var limit in sim.Rules.Objectives[objective].Require)
             {
                 // The shown amount is capped at the requirement, or is the full requirement once
                 // completed. objectiveAmounts keeps the uncapped inventory that the check above
                 // compares.
-                int shown = objectiveTracker.Completed ? limit.Value : Math.Min(limit.Value, rules.State.Inventory[limit.Key]);
-                objectiveAmounts.Add(rules.State.Inventory[limit.Key]);
+                int shown = objectiveTracker.Completed ? limit.Value : Math.Min(limit.Value, sim.State.Inventory[limit.Key]);
+                objectiveAmounts.Add(sim.State.Inventory[limit.Key]);
                 objectiveRows.Add(FarmText.Item(limit.Key) + "  " + shown + " / " + limit.Value);
             }
         }
@@ -1964,8 +1964,8 @@ namespace ValraVik.Game
                 int lines = objectiveTitleStyle.CalcSize(objectiveContent).x > titleArea.width ? 2 : 1;
                 Color previous = GUI.color;
                 GUI.color = ink;
-                for (int line1 = 0; line1 < lines; line1++)
-                    GUI.DrawTexture(new Rect(titleArea.x, titleArea.y + (line1 + .5f) * line, titleArea.width, 2), Texture2D.whiteTexture);
+                for (int lineIndex = 0; lineIndex < lines; lineIndex++)
+                    GUI.DrawTexture(new Rect(titleArea.x, titleArea.y + (lineIndex + .5f) * line, titleArea.width, 2), Texture2D.whiteTexture);
                 GUI.color = previous;
             }
             // At most four rows, matching the cap in ObjectiveRect.
@@ -2017,7 +2017,7 @@ namespace ValraVik.Game
             { name = "Season ring", hideFlags = HideFlags.DontSave };
             texture.wrapMode = TextureWrapMode.Clamp;
             var pixels = new Color32[256 * 256];
-            Color cream = new Color(0.36f, 0.22f, 0.1f);
+            Color brown = new Color(0.36f, 0.22f, 0.1f);
             for (int py = 0; py < 256; py++)
                 for (int px = 0; px < 256; px++)
                 {
@@ -2041,8 +2041,8 @@ namespace ValraVik.Game
                     float rimWidth = Mathf.Min(radius - inner, outer - radius);
                     float around90 = Mathf.Abs(Mathf.Repeat(around * 4, 1f) - .5f) * 2;
                     // Hairlines fall within 2.2 of either edge, or within 0.75% of a quarter from
-                    // a seam (around90 > .985). There the fill is blended 75% toward cream.
-                    if (rimWidth < 2.2f || around90 > .985f) fill = Color.Lerp(fill, cream, .75f);
+                    // a seam (around90 > .985). There the fill is blended 75% toward brown.
+                    if (rimWidth < 2.2f || around90 > .985f) fill = Color.Lerp(fill, brown, .75f);
                     fill.a = coverage;
                     pixels[py * 256 + px] = fill;
                 }
@@ -2858,8 +2858,8 @@ namespace ValraVik.Game
             Rect rect = new Rect(Mathf.Round(cx - w * .5f), Mathf.Round(topY - ZoneTagLift - h), Mathf.Round(w), Mathf.Round(h));
             DrawNineSlice(Ui.Texture("Tutorial/Zones/" + tag.Texture), rect, tag.CapLeft, tag.CapRight, TagTrimRows / TagRows);
             if (Event.current.type == EventType.Repaint) Ui.Icon(new Rect(rect.x + 10, rect.center.y - TagIcon * .5f, TagIcon, TagIcon), icon);
-            Rect text0 = new Rect(rect.x + tag.TextLeft, rect.y, rect.width - tag.TextLeft - tag.CapRight, rect.height);
-            Ui.FittedText(text0, text, 26, FarmUiSkin.Ink, TextAnchor.MiddleLeft, false, 1);
+            Rect textRect = new Rect(rect.x + tag.TextLeft, rect.y, rect.width - tag.TextLeft - tag.CapRight, rect.height);
+            Ui.FittedText(textRect, text, 26, FarmUiSkin.Ink, TextAnchor.MiddleLeft, false, 1);
         }
 
         // Horizontal three-slice over one texture, starting vMin up the source.
