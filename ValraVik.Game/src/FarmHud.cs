@@ -2850,20 +2850,20 @@ namespace ValraVik.Game
             // The compact form is sized to its own text.
             float w = width > 0 ? width : Mathf.Max(tag.W, TagTextWidth(text) + tag.TextLeft + tag.CapRight + 16);
             // The height keeps (TagRows - TagTrimRows) of every TagRows rows of the art. For a
-            // tag.H of 60 that is 60 × 53 / 60 = 53. The same ratio goes to DrawNineSlice as vMin,
+            // tag.H of 60 that is 60 × 53 / 60 = 53. The same ratio goes to DrawThreeSlice as vMin,
             // so the art keeps its proportion.
             float h = tag.H * (TagRows - TagTrimRows) / TagRows;
             // Position and size are rounded to whole units. The tag's bottom edge sits ZoneTagLift
             // above topY, which is the outline's topmost corner.
             Rect rect = new Rect(Mathf.Round(cx - w * .5f), Mathf.Round(topY - ZoneTagLift - h), Mathf.Round(w), Mathf.Round(h));
-            DrawNineSlice(Ui.Texture("Tutorial/Zones/" + tag.Texture), rect, tag.CapLeft, tag.CapRight, TagTrimRows / TagRows);
+            DrawThreeSlice(Ui.Texture("Tutorial/Zones/" + tag.Texture), rect, tag.CapLeft, tag.CapRight, TagTrimRows / TagRows);
             if (Event.current.type == EventType.Repaint) Ui.Icon(new Rect(rect.x + 10, rect.center.y - TagIcon * .5f, TagIcon, TagIcon), icon);
             Rect textRect = new Rect(rect.x + tag.TextLeft, rect.y, rect.width - tag.TextLeft - tag.CapRight, rect.height);
             Ui.FittedText(textRect, text, 26, FarmUiSkin.Ink, TextAnchor.MiddleLeft, false, 1);
         }
 
         // Horizontal three-slice over one texture, starting vMin up the source.
-        static void DrawNineSlice(Texture2D texture, Rect rect, float capLeft, float capRight, float vMin = 0)
+        static void DrawThreeSlice(Texture2D texture, Rect rect, float capLeft, float capRight, float vMin = 0)
         {
             if (texture == null || Event.current.type != EventType.Repaint || rect.width <= 0) return;
             float srcWidth = texture.width;
