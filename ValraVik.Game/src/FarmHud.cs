@@ -2370,8 +2370,7 @@ namespace ValraVik.Game
         Rect StepBubbleRect()
         {
             MockupLayout l = TutorialCanvas.Load("Step");
-            Rect selected = l.Piece("panel") != null ? FarmHudGeometry.StepBubbleRect(l, HudLayout) : TutorialNote;
-            return selected;
+            return l.Piece("panel") != null ? FarmHudGeometry.StepBubbleRect(l, HudLayout) : TutorialNote;
         }
 
         void MaybeRefocusCamera(ValraVik.Core.TutorialGuide guide)
