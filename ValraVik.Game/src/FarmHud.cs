@@ -969,7 +969,7 @@ namespace ValraVik.Game
                 Color previous = GUI.color;
                 // The fade multiplies the current alpha rather than replacing it.
                 GUI.color = new Color(previous.r, previous.g, previous.b,
-                    previous.a * FarmHudGeometry.MessageAlpha(Time.unscaledTime - message.Time, 2f, .6f));
+                    previous.a * FarmHudGeometry.MessageAlpha(Time.unscaledTime - message.Time, MessageSeconds, MessageFade));
                 DrawMessage(FarmHudGeometry.MessageRect(width, note, row++, paletteRight), message.Text);
                 GUI.color = previous;
             }
