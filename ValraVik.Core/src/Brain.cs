@@ -52,16 +52,16 @@ public static class BrainRhythm
         // Overtime never overlaps duty and needs a proactive cat above half its energy, outside
         // its sleep window.
         if (OnDuty(farm, cat, clock) || cat.Brain.Drive != CatDrive.Proactive || cat.Energy <= rules.Helper.EnergyMax * 0.5 || SleepWindow(cat.Brain, clock)) return false;
-        var minutesUntil = clock.HoursUntil(farm.WorkSchedule.StartHour);
+        var hoursUntil = clock.HoursUntil(farm.WorkSchedule.StartHour);
         // Hours since the shift ended, wrapped into one day: end 17 at hour 20 gives 20 - 17 + 24
         // = 27, then 3.
         var behind = clock.HourOfDay - farm.WorkSchedule.EndHour + 24;
-        double ahead = behind % 24;
+        double sinceEnd = behind % 24;
         var start = cat.Brain.BodyClock == CatBodyClock.EarlyBird ? 4 : cat.Brain.BodyClock == CatBodyClock.NightOwl ? 12 : 6;
-        double sincePrevious = (clock.HourOfDay - start + 24) % 24;
+        double sinceDayStart = (clock.HourOfDay - start + 24) % 24;
         // True when the shift ended no earlier than this cat's day start (start 6, end 17, hour
         // 20: 3 <= 14), or when the start hour is within half the initiative roll away.
-        return ahead <= sincePrevious || minutesUntil <= 0.5 * Initiative(farm, cat, clock);
+        return sinceEnd <= sinceDayStart || hoursUntil <= 0.5 * Initiative(farm, cat, clock);
     }
 
     /// <summary>True when working outside favoured hours.</summary>
