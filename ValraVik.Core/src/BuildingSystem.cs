@@ -74,12 +74,12 @@ if(sim.BuildingFootprintBlocked(x-.49f,y-.49f,x+w-.51f,y+h-.51f))return false;
 for(int row=y;row<y+h;row++)for(int column=x;column<x+w;column++){
 var c=State.Cells[row*State.Width+column];if(FarmPonds.Reserved(State,Rules,column,row))return false;
 // A gate may sit on a path cell, but only if that cell has no building or holds a finished path.
-var existing=At(row*State.Width+column);bool yurtGate=type=="fence_gate"&&c.Path&&(existing is null||existing.Type=="path"&&existing.Stage==BuildingStage.Done);
+var existing=At(row*State.Width+column);bool gateOnPath=type=="fence_gate"&&c.Path&&(existing is null||existing.Type=="path"&&existing.Stage==BuildingStage.Done);
 bool clearLand=c.Land==Land.Clear||player&&c.Land==Land.Claimed;
 if(!clearLand||(!rule.Surfaces.Contains("clear")&&!rule.Surfaces.Contains("cleared")))return false;
 // Fence segments skip the weed, plan, claim and pending-order checks. The player also ignores
 // weeds and plans.
-if(!yurtGate&&(c.Path||c.BuildingId is not null)||c.Resource is not null||c.GroundLogs!=0||c.Crop is not null||c.Damaged||!segment&&(!player&&(c.Weeds||c.Plan is not null)||c.ClaimedBy!=-1||sim.PendingPlotOrder(row*State.Width+column)is not null))return false;
+if(!gateOnPath&&(c.Path||c.BuildingId is not null)||c.Resource is not null||c.GroundLogs!=0||c.Crop is not null||c.Damaged||!segment&&(!player&&(c.Weeds||c.Plan is not null)||c.ClaimedBy!=-1||sim.PendingPlotOrder(row*State.Width+column)is not null))return false;
 }
 return true;
 }
