@@ -57,9 +57,9 @@ public static class FarmAnimals{
    // Only the back row is narrowed to the shed's width. Later rows span the whole pen.
    float half=row==0?ShedCells(pen.Type)*.5f:(right-left)*.5f;
    var shelves=new List<(float,float)>{(Math.Max(left,center-half),Math.Min(right,center+half))};
-   float deskNear=y-feeder.Y;
+   float fromFeeder=y-feeder.Y;
    // A row level with the feeder is split, leaving 0.6 clear on each side of the feeder.
-   if(deskNear>-.3f&&deskNear<.55f){var(s1,e1)=shelves[0];shelves.Clear();
+   if(fromFeeder>-.3f&&fromFeeder<.55f){var(s1,e1)=shelves[0];shelves.Clear();
     if(feeder.X-.6f>s1)shelves.Add((s1,Math.Min(e1,feeder.X-.6f)));
     if(feeder.X+.6f<e1)shelves.Add((Math.Max(s1,feeder.X+.6f),e1));
    }
@@ -158,22 +158,22 @@ public static class FarmAnimals{
   foreach(var b in s.Buildings){var pen=r.Animals.ForPen(b.Type)!=null;FarmRules.Require(b.Feed>=0&&b.Feed<=r.Animals.FeederCapacity&&(pen&&b.Stage==BuildingStage.Done||b.Feed==0)&&(!pen||s.Animals.Count(a=>a.PenId==b.Id&&a.Adult)<=r.Building(b.Type).Capacity&&s.Animals.Count(a=>a.PenId==b.Id)<=r.Building(b.Type).Capacity*1.5),"Invalid pen capacity or feed.");}
   var reserved=new HashSet<int>();var roundUps=new HashSet<int>();foreach(var h in s.Helpers){
    FarmRules.Require(FarmRules.Finite(h.GoodbyeSadSeconds)&&h.GoodbyeSadSeconds>=0,"Invalid goodbye reaction.");
-   var r2=h.Ranch;if(r2==null)continue;
-   var amp=s.Buildings.Find(b=>b.Id==r2.PenId);var species=r.Animals.ForPen(amp?.Type);
+   var chore=h.Ranch;if(chore==null)continue;
+   var pen=s.Buildings.Find(b=>b.Id==chore.PenId);var species=r.Animals.ForPen(pen?.Type);
    // Depends on enum order: every gate leg, from ToGate to CloseGate, is an escort.
-   bool escort=r2.Phase>=HelperPhase.ToGate&&r2.Phase<=HelperPhase.CloseGate;
-   bool roundUp=r2.RoundUp&&(r2.Phase==HelperPhase.ToLooseAnimal||r2.Phase==HelperPhase.RoundUpToGate||r2.Phase==HelperPhase.RoundUpInside);
-   bool placing=r2.AnimalId==-1&&r2.SiteId==-1&&!r2.RoundUp;
-   bool product=r2.AnimalId>0&&r2.SiteId==-1&&!r2.RoundUp;
-   bool feed=r2.SiteId>0;
-   bool phaseOk=escort||roundUp||(placing&&r2.Phase>=HelperPhase.ToFeedStore&&r2.Phase<=HelperPhase.Feeding)||(product&&(r2.Phase==HelperPhase.ToProduct||r2.Phase==HelperPhase.Collecting))||(feed&&r2.Phase>=HelperPhase.ToAnimal&&r2.Phase<=HelperPhase.LeavingAhumadero);
+   bool escort=chore.Phase>=HelperPhase.ToGate&&chore.Phase<=HelperPhase.CloseGate;
+   bool roundUp=chore.RoundUp&&(chore.Phase==HelperPhase.ToLooseAnimal||chore.Phase==HelperPhase.RoundUpToGate||chore.Phase==HelperPhase.RoundUpInside);
+   bool placing=chore.AnimalId==-1&&chore.SiteId==-1&&!chore.RoundUp;
+   bool product=chore.AnimalId>0&&chore.SiteId==-1&&!chore.RoundUp;
+   bool feed=chore.SiteId>0;
+   bool phaseOk=escort||roundUp||(placing&&chore.Phase>=HelperPhase.ToFeedStore&&chore.Phase<=HelperPhase.Feeding)||(product&&(chore.Phase==HelperPhase.ToProduct||chore.Phase==HelperPhase.Collecting))||(feed&&chore.Phase>=HelperPhase.ToAnimal&&chore.Phase<=HelperPhase.LeavingAhumadero);
    // Only pen-feeding chores may carry feed. A carried item is allowed only while leaving the
    // ahumadero or on a completed product escort.
-   FarmRules.Require(species!=null&&amp.Stage==BuildingStage.Done&&phaseOk&&FarmRules.Finite(r2.Timer)&&r2.Timer>=0&&r2.Feed!=null&&r2.Feed.All(p=>species.Eats(r,p.Key)&&p.Value>0)&&r2.Feed.Values.Sum(v=>(long)v)<=r.Animals.FeedPerTrip&&(placing||r2.Feed.Count==0)&&(r2.Feed.Count==0||r2.Phase!=HelperPhase.ToFeedStore)&&r2.Trail!=null&&r2.Trail.Count<=4096&&r2.Trail.All(Vector)&&(h.Carrying==null||r2.Phase==HelperPhase.LeavingAhumadero||product&&r2.Completed&&escort),"Invalid ranch chore.");
+   FarmRules.Require(species!=null&&pen.Stage==BuildingStage.Done&&phaseOk&&FarmRules.Finite(chore.Timer)&&chore.Timer>=0&&chore.Feed!=null&&chore.Feed.All(p=>species.Eats(r,p.Key)&&p.Value>0)&&chore.Feed.Values.Sum(v=>(long)v)<=r.Animals.FeedPerTrip&&(placing||chore.Feed.Count==0)&&(chore.Feed.Count==0||chore.Phase!=HelperPhase.ToFeedStore)&&chore.Trail!=null&&chore.Trail.Count<=4096&&chore.Trail.All(Vector)&&(h.Carrying==null||chore.Phase==HelperPhase.LeavingAhumadero||product&&chore.Completed&&escort),"Invalid ranch chore.");
    // Pen-feeding chores add their pen to roundUps, so each pen has at most one. Every other chore
    // except leaving the ahumadero reserves its animal id, so no animal is claimed twice.
-   FarmRules.Require(placing?r2.AnimalId==-1&&r2.SiteId==-1&&roundUps.Add(r2.PenId):r2.Phase==HelperPhase.LeavingAhumadero?r2.AnimalId==-1:reserved.Add(r2.AnimalId)&&s.Animals.Any(a=>a.Id==r2.AnimalId&&a.PenId==r2.PenId&&(r2.RoundUp?a.Loose||r2.Completed:product?a.ProductReady||r2.Completed:a.Queued)),"Invalid ranch reservation.");
-   FarmRules.Require(!feed||s.Buildings.Any(b=>b.Id==r2.SiteId&&Finished(b,"ahumadero")),"Missing Ahumadero.");
+   FarmRules.Require(placing?chore.AnimalId==-1&&chore.SiteId==-1&&roundUps.Add(chore.PenId):chore.Phase==HelperPhase.LeavingAhumadero?chore.AnimalId==-1:reserved.Add(chore.AnimalId)&&s.Animals.Any(a=>a.Id==chore.AnimalId&&a.PenId==chore.PenId&&(chore.RoundUp?a.Loose||chore.Completed:product?a.ProductReady||chore.Completed:a.Queued)),"Invalid ranch reservation.");
+   FarmRules.Require(!feed||s.Buildings.Any(b=>b.Id==chore.SiteId&&Finished(b,"ahumadero")),"Missing Ahumadero.");
   }
  }
 }
