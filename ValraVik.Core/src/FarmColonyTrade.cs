@@ -174,10 +174,10 @@ namespace ValraVik.Core
         public static void Exchange(FarmState s, FarmRules r, ColonyJourney trip)
         {
             ColonyState colony = s.Colonies.Find(delegate(ColonyState v) { return v.Id == trip.Colony; });
-            // islandGoods gathers everything sold on this trip and coloniesGoods everything
+            // soldGoods gathers everything sold on this trip and boughtGoods everything
             // bought. Both exist only for the event text.
-            SortedDictionary<string, int> islandGoods = new SortedDictionary<string, int>(StringComparer.Ordinal);
-            SortedDictionary<string, int> coloniesGoods = new SortedDictionary<string, int>(StringComparer.Ordinal);
+            SortedDictionary<string, int> soldGoods = new SortedDictionary<string, int>(StringComparer.Ordinal);
+            SortedDictionary<string, int> boughtGoods = new SortedDictionary<string, int>(StringComparer.Ordinal);
             // The keys are copied first because the loop writes to trip.Goods.
             foreach (string id in trip.Goods.Keys.ToArray())
             {
@@ -191,7 +191,7 @@ namespace ValraVik.Core
                     int paid = Cost(count, price);
                     other.Coins -= paid; colony.Coins += paid;
                     trip.Goods[id] -= count;
-                    Add(other.Stock, id, count); Add(islandGoods, id, count);
+                    Add(other.Stock, id, count); Add(soldGoods, id, count);
                 }
                 if (s.ColonyTrade)
                 {
@@ -208,7 +208,7 @@ namespace ValraVik.Core
                     // Goods bought from a colony are recorded in the island's stats as harvested
                     // and stored.
                     s.Stats[id].Harvested += count; s.Stats[id].Stored += count;
-                    Add(islandGoods, id, count);
+                    Add(soldGoods, id, count);
                 }
             }
             foreach (ItemRules item in r.AllItems)
@@ -235,7 +235,7 @@ namespace ValraVik.Core
                     colony.Coins -= paid; other.Coins += paid;
                     // Bought goods join the boat's cargo rather than the colony's stock.
                     other.Stock[id] -= count;
-                    Add(trip.Goods, id, count); Add(coloniesGoods, id, count);
+                    Add(trip.Goods, id, count); Add(boughtGoods, id, count);
                     need -= count;
                 }
                 if (s.ColonyTrade)
@@ -249,7 +249,7 @@ namespace ValraVik.Core
                     int paid = Cost(count, price);
                     colony.Coins -= paid; s.Coins += paid;
                     s.Inventory[id] -= count; s.Stats[id].Delivered += count;
-                    Add(trip.Goods, id, count); Add(coloniesGoods, id, count);
+                    Add(trip.Goods, id, count); Add(boughtGoods, id, count);
                 }
             }
 
@@ -284,7 +284,7 @@ namespace ValraVik.Core
             // Count carries the colony id for the event.
             s.Events.Add(new FarmEvent { Kind = "trade", HelperId = trip.Cat, Count = colony.Id,
                 Text = FarmText.Format("message.trade",
-                    FarmColonies.Name(colony), Describe(r, islandGoods), Describe(r, coloniesGoods)) });
+                    FarmColonies.Name(colony), Describe(r, soldGoods), Describe(r, boughtGoods)) });
         }
 
         private static int BuySeeds(FarmRules r, ColonyState buyer,
