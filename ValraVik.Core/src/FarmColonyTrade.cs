@@ -262,13 +262,13 @@ namespace ValraVik.Core
                 foreach (ColonyState other in s.Colonies
                     .Where(delegate(ColonyState v) { return v != colony && Connected(s, v); }).OrderBy(delegate(ColonyState v) { return v.Id; }))
                 {
-                    int want; other.Seeds.TryGetValue(colony.Crop, out want);
-                    int span, paid;
-                    span = BuySeeds(r, colony, other.Seeds, colony.Crop,
-                        Math.Max(0, want - other.Plots), rest, other.Coins, out paid);
+                    int sellerSeeds; other.Seeds.TryGetValue(colony.Crop, out sellerSeeds);
+                    int seedsBought, paid;
+                    seedsBought = BuySeeds(r, colony, other.Seeds, colony.Crop,
+                        Math.Max(0, sellerSeeds - other.Plots), rest, other.Coins, out paid);
                     // BuySeeds debits the buyer and the seed stock; the seller's coins are
                     // credited here.
-                    other.Coins += paid; rest -= span;
+                    other.Coins += paid; rest -= seedsBought;
                 }
                 // The island sells seed only when it has an entry for the crop, and only above
                 // KeepPerItem.
