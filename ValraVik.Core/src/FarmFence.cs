@@ -154,7 +154,7 @@ namespace ValraVik.Core
                         if (found.Add(b)) queue.Enqueue(b);
                 }
                 SortedDictionary<int, int> best = null;
-                int bestTen = -1;
+                int bestSeparated = -1;
                 foreach (int seed in members)
                 {
                     SortedDictionary<int, int> c = new SortedDictionary<int, int>
@@ -182,12 +182,12 @@ namespace ValraVik.Core
                             if (score > 0) { c[a] = 3 - c[a]; moved = true; }
                         }
                     } while (moved);
-                    int ten = 0;
+                    int separated = 0;
                     foreach (int a in members)
                         foreach (int b in adjacent[a])
-                            if (a < b && c[a] != c[b]) ten++;
+                            if (a < b && c[a] != c[b]) separated++;
                     // Strictly greater keeps the earliest seed on ties.
-                    if (ten > bestTen) { best = c; bestTen = ten; }
+                    if (separated > bestSeparated) { best = c; bestSeparated = separated; }
                 }
                 int before = sides.Count(delegate(KeyValuePair<int, int> p)
                     { return p.Value == 1; })
