@@ -189,18 +189,18 @@ namespace ValraVik.Core
                     // Strictly greater keeps the earliest seed on ties.
                     if (separated > bestSeparated) { best = c; bestSeparated = separated; }
                 }
-                int before = sides.Count(delegate(KeyValuePair<int, int> p)
+                int sideOneCount = sides.Count(delegate(KeyValuePair<int, int> p)
                     { return p.Value == 1; })
                     + best.Count(delegate(KeyValuePair<int, int> p)
                     { return p.Value == 1; });
-                int after = sides.Count(delegate(KeyValuePair<int, int> p)
+                int sideTwoCount = sides.Count(delegate(KeyValuePair<int, int> p)
                     { return p.Value == 2; })
                     + best.Count(delegate(KeyValuePair<int, int> p)
                     { return p.Value == 2; });
                 // If keeping the colours would leave side one larger, the component is inverted to
                 // even out the halves.
                 foreach (KeyValuePair<int, int> pair in best)
-                    sides[pair.Key] = before > after ? 3 - pair.Value
+                    sides[pair.Key] = sideOneCount > sideTwoCount ? 3 - pair.Value
                         : pair.Value;
             }
             // Grudge-free cats join in id order, and each one sees the choices made before her.
