@@ -165,7 +165,7 @@ namespace ValraVik.Core
    if(!StockBased(r))return;
    // Only the current round is cleared, however many have passed. The round advances even without
    // colonies, so missed rounds are never replayed.
-   MarketSupplyState m=Supply(s,r);long interval=RoundAt(s,r);if(interval<=m.Round)return;m.Round=interval;
+   MarketSupplyState m=Supply(s,r);long round=RoundAt(s,r);if(round<=m.Round)return;m.Round=round;
    if(!coloniesEnabled)return;
    ClearRound(s,r);
   }
@@ -207,10 +207,10 @@ namespace ValraVik.Core
      if(n>0){long value=QuoteStock(s,r,key,r.Crop(seed.Key).SeedCost,n,false);c.Seeds[seed.Key]-=n;c.Coins+=(int)value;Sold(s,r,key,n);}
     }
     // Food already carried on journeys counts against the shortfall.
-    long migrants=s.ColonyJourneys.Where(j=>j.Colony==c.Id).Sum(j=>j.Goods.Where(g=>FarmColonyTrade.Food(r,g.Key)).Sum(g=>(long)g.Value));
+    long carriedFood=s.ColonyJourneys.Where(j=>j.Colony==c.Id).Sum(j=>j.Goods.Where(g=>FarmColonyTrade.Food(r,g.Key)).Sum(g=>(long)g.Value));
     // Cheapest food is bought first. The shortfall is recomputed for each item, since each
     // purchase raises FoodStock.
-    foreach(ItemRules i in r.AllItems.Where(i=>FarmColonyTrade.Food(r,i.Id)).OrderBy(i=>GoodsPurchaseUnitPrice(s,r,i.Id)).ThenBy(i=>i.Id,StringComparer.Ordinal))ColonyBuy(s,r,c,i.Id,(int)Math.Min(int.MaxValue,Math.Max(0,foodNeed-FarmColonyTrade.FoodStock(r,c)-migrants)));
+    foreach(ItemRules i in r.AllItems.Where(i=>FarmColonyTrade.Food(r,i.Id)).OrderBy(i=>GoodsPurchaseUnitPrice(s,r,i.Id)).ThenBy(i=>i.Id,StringComparer.Ordinal))ColonyBuy(s,r,c,i.Id,(int)Math.Min(int.MaxValue,Math.Max(0,foodNeed-FarmColonyTrade.FoodStock(r,c)-carriedFood)));
     int woodHave=(int)Math.Min(int.MaxValue,s.ColonyJourneys.Where(j=>j.Colony==c.Id).Sum(j=>j.Goods.TryGetValue("wood",out int cartWood)?cartWood:0L));
     ColonyBuy(s,r,c,"wood",(int)Math.Min(int.MaxValue,Math.Max(0,woodNeed-FarmColonyTrade.Stock(c,"wood")-woodHave)));
     if(c.Crop!=null&&c.Crop!=r.Start.Crops[0])
