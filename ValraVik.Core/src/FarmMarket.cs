@@ -112,8 +112,8 @@ namespace ValraVik.Core
   /// Sale prices round down and buy prices round up. The 1e-9 stops float error from moving a whole
   /// number by one.
   /// </summary>
-  static int SaleUnit(int baseline,double factor){return baseline<=0?0:(int)Math.Max(1,Math.Min(2147483647,Math.Floor(baseline*factor+1e-9)));}
-  static int BuyUnit(long baseline,double factor){return baseline<=0?0:(int)Math.Max(1,Math.Min(2147483647,Math.Ceiling(baseline*factor-1e-9)));}
+  static int SaleUnit(int baseline,double factor){return baseline<=0?0:(int)Math.Max(1,Math.Min(int.MaxValue,Math.Floor(baseline*factor+1e-9)));}
+  static int BuyUnit(long baseline,double factor){return baseline<=0?0:(int)Math.Max(1,Math.Min(int.MaxValue,Math.Ceiling(baseline*factor-1e-9)));}
   static long QuoteStock(FarmState s,FarmRules r,string key,long baseline,int count,bool buying)
   {
    // -1 means the stock cannot cover the request, and Affordable treats it as unaffordable.
