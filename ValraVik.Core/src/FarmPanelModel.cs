@@ -35,7 +35,7 @@ namespace ValraVik.Core {
 		/// <summary>
 		/// Level 10 is treated as the cap and reports 0 XP to go.
 		/// </summary>
-		public static double XpToNextLevel(FarmRules rules,HelperState cat,CatJob job){var level=BrainSkills.Level(rules,cat.Brain,job);return level<10?BrainSkills.XpForLevel(rules,level+1)-BrainSkills.Xp(cat.Brain,job):0;}
+		public static double XpToNextLevel(FarmRules rules,HelperState cat,CatJob job){var level=BrainSkills.Level(rules,cat.Brain,job);return level<BrainSkills.MaxLevel?BrainSkills.XpForLevel(rules,level+1)-BrainSkills.Xp(cat.Brain,job):0;}
 		public static IEnumerable<CatJob> Interests(HelperState cat)=>BrainSkills.Interests(cat.Brain);
 		/// <summary>One 0–1 meter becomes width; bad data renders empty.</summary>
 		public static double BarWidth(double value,double width)=>double.IsNaN(value)?0:Math.Max(0,Math.Min(1,value))*width;
