@@ -278,13 +278,13 @@ namespace ValraVik.Core
                 if(d==g)
                 {
                     reverse.Clear();reverse.Add(goal);
-                    double goalDistance=highestSpeed==1?0:WalkingTime(Point(g),goal);
+                    double goalTime=highestSpeed==1?0:WalkingTime(Point(g),goal);
                     reverseTime[0]=0;
                     // reverse[0] is the goal, followed by the nodes from g back to s.
                     // reverseTime[k] is the grid time left from reverse[k] to the goal, including
                     // the final walk from g.
-                    for(int i=g;i>=0;i=parent[i]){reverseTime[reverse.Count]=cost[g]-cost[i]+goalDistance;reverse.Add(Point(i));}
-                    double remaining=cost[g]+goalDistance+(highestSpeed==1?0:WalkingTime(start,Point(s)));
+                    for(int i=g;i>=0;i=parent[i]){reverseTime[reverse.Count]=cost[g]-cost[i]+goalTime;reverse.Add(Point(i));}
+                    double remaining=cost[g]+goalTime+(highestSpeed==1?0:WalkingTime(start,Point(s)));
                     // With varied speeds, a straight line wins when it is at most 3% slower than
                     // the grid route.
                     if(highestSpeed!=1&&Clear(start,goal)&&WalkingTime(start,goal)<=remaining*1.03)
