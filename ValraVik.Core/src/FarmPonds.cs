@@ -138,21 +138,21 @@ namespace ValraVik.Core {
         int x = origin % s.Width, y = origin / s.Width;
         if (s.RecentlyCleared.TryGetValue(origin, out double until) && until > s.SimTime) continue;
         if (!CanPlace(bs, next, x, y, current, true)) continue;
-        var ripe = new List<int>();
+        var toClear = new List<int>();
         foreach (int lot in Lots(r, next, x, y)) {
           foreach (var cell in FarmPlan.LotCells(r, lot)) {
             int cand = cell.Item2 * s.Width + cell.Item1;
-            if (s.Cells[cand].Land == Land.Wild && !ripe.Contains(cand)) ripe.Add(cand);
+            if (s.Cells[cand].Land == Land.Wild && !toClear.Contains(cand)) toClear.Add(cand);
             // A resource covers a 2x2 block from its anchor. Wild cells of the whole block are
             // added even when they lie outside the lot.
             if (s.Cells[cand].Resource?.Anchor is int root) for (int yy = 0; yy < 2; yy++) for (int xx = 0; xx < 2; xx++) {
-                int resourceCell = root + yy * s.Width + xx; if (resourceCell >= 0 && resourceCell < s.Cells.Count && s.Cells[resourceCell].Land == Land.Wild && !ripe.Contains(resourceCell)) ripe.Add(resourceCell);
+                int resourceCell = root + yy * s.Width + xx; if (resourceCell >= 0 && resourceCell < s.Cells.Count && s.Cells[resourceCell].Land == Land.Wild && !toClear.Contains(resourceCell)) toClear.Add(resourceCell);
               }
           }
         }
         // Lane column x+3 over three rows for the large pond.
-        if (next == "pond_large") for (int yy = y; yy < y + 3; yy++) { int xx = x + 3, cand = yy * s.Width + xx; if (s.Cells[cand].Land == Land.Wild) ripe.Add(cand); }
-        if (ripe.Count > 0) return ripe;
+        if (next == "pond_large") for (int yy = y; yy < y + 3; yy++) { int xx = x + 3, cand = yy * s.Width + xx; if (s.Cells[cand].Land == Land.Wild) toClear.Add(cand); }
+        if (toClear.Count > 0) return toClear;
         // Strict recheck: resources, logs and weeds must now be gone too.
         if (!CanPlace(bs, next, x, y, current)) return null;
         bs.PlacePond(next, x, y, current); return null;
