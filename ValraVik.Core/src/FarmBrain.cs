@@ -50,8 +50,8 @@ public sealed class FarmBrain : IBuildingPlanner
         CheckPens(buildings, ref want);
         CheckAnimalPurchase(buildings);
         CheckSprinklers(buildings);
-        List<int> disc = FarmPonds.Plan(buildings);
-        if (disc != null && !want.Set) want = new LandWant(disc, "pond");
+        List<int> pondCells = FarmPonds.Plan(buildings);
+        if (pondCells != null && !want.Set) want = new LandWant(pondCells, "pond");
         // Paths may set want only after the building checks; an unset want still lets a wild path
         // cell be requested.
         CheckPaths(buildings, ref want);               // an open workshop or pen needs its paving
