@@ -338,27 +338,27 @@ public sealed class FarmBrain : IBuildingPlanner
             return;                                         // the kitchen round's next step next check
         }
         // The small producers — once the table is finished and enough helpers live here.
-        BuildingState stone = s.Buildings.Find(x => x.Type == "campfire" && x.Stage == BuildingStage.Done);
+        BuildingState campfire = s.Buildings.Find(x => x.Type == "campfire" && x.Stage == BuildingStage.Done);
         // The press and oven need both a finished campfire and a finished table, plus at least 3
         // residents who are not visitors.
-        if (stone != null && s.Buildings.Exists(x => x.Type == "table" && x.Stage == BuildingStage.Done)
+        if (campfire != null && s.Buildings.Exists(x => x.Type == "table" && x.Stage == BuildingStage.Done)
             && s.Helpers.FindAll(h => !h.Visitor).Count >= 3)
             foreach (string type in new[] { "press", "oven" })
                 if (!s.Buildings.Exists(x => x.Type == type) && r.Building(type).Autonomous && b.CanAfford(type))
                 {
-                    if (!SimpleBuildingPlanner.PlaceNear(b, type, stone.Origin))
-                        WantKitchenLand(b, type, stone.Origin, ref want);
+                    if (!SimpleBuildingPlanner.PlaceNear(b, type, campfire.Origin))
+                        WantKitchenLand(b, type, campfire.Origin, ref want);
                     // The round ends after the first producer tried, even when neither a site nor
                     // a land want was found.
                     return;                                 // one round at a time
                 }
         // The table needs a finished campfire as its anchor and at least 12 wood on hand.
-        if (stone == null || s.Buildings.Exists(x => x.Type == "table")
+        if (campfire == null || s.Buildings.Exists(x => x.Type == "table")
             || !r.Building("table").Autonomous || s.Inventory["wood"] < 12 || !b.CanAfford("table")) return;
-        if (SimpleBuildingPlanner.PlaceNear(b, "table", stone.Origin))
+        if (SimpleBuildingPlanner.PlaceNear(b, "table", campfire.Origin))
             b.Emit("brain-table", FarmText.Get("message.brain_table"));
         else
-            WantKitchenLand(b, "table", stone.Origin, ref want);
+            WantKitchenLand(b, "table", campfire.Origin, ref want);
     }
 
     /// <summary>The land a kitchen building needs — the nearest footprint on
