@@ -672,18 +672,18 @@ public sealed class FarmBrain : IBuildingPlanner
                     if (r.Plan.Hearth.Contains(x, y) || s.Cells[y * s.Width + x].BuildingId != null) { clear = false; break; }
                 if (!clear) continue;
             }
-            IEnumerable<(int x, int y)> field = wide ? CowPenCells(r, lot) : FarmPlan.LotCells(r, lot);
-            if (!CellsFullyClear(s, field))
+            IEnumerable<(int x, int y)> ground = wide ? CowPenCells(r, lot) : FarmPlan.LotCells(r, lot);
+            if (!CellsFullyClear(s, ground))
             {
-                List<int> wild = WildCells(s, field);          // grown land: clear it, then build
+                List<int> wild = WildCells(s, ground);         // grown land: clear it, then build
                 if (wild.Count > 0 && !want.Set) want = new LandWant(wild, "pen");
                 // The first unclear lot stops the search, so the brain clears one lot before
                 // looking further.
                 return false;
             }
-            bool stands = type == "coop" || type == "duck_house" || type == "quail_hutch"; // the bird houses sit one row down
+            bool birdHouse = type == "coop" || type == "duck_house" || type == "quail_hutch"; // the bird houses sit one row down
             // Bird houses stand one row below the lot corner; every other pen stands on it.
-            int ox = lot % s.Width, oy = lot / s.Width + (stands ? 1 : 0);
+            int ox = lot % s.Width, oy = lot / s.Width + (birdHouse ? 1 : 0);
             // A spot refused by the placement rules moves on to the next lot.
             if (!b.BrainCanPlace(type, ox, oy)) continue;
             LotOf(s, lot).Open = true;
