@@ -934,10 +934,10 @@ public sealed class FarmBrain : IBuildingPlanner
             // Flower plots, retiring plots and plots of 25 beds or more are left alone.
             if (p.Flower || p.Retiring || p.Beds >= 25) continue;
             // A plot with a building or a zone on it is not replaced.
-            bool clear = false;
+            bool occupied = false;
             foreach ((int x, int y) in FarmPlots.Cells(p.X, p.Y, p.W, p.H))
-                if (s.Cells[y * s.Width + x].BuildingId != null || s.Cells[y * s.Width + x].ZoneId >= 0) clear = true;
-            if (clear) continue;
+                if (s.Cells[y * s.Width + x].BuildingId != null || s.Cells[y * s.Width + x].ZoneId >= 0) occupied = true;
+            if (occupied) continue;
             HashSet<int> recoverable = RecoverablePaths(s, r, p);
             PlotCandidate next = FarmPlots.Propose(s, r, new PlotQuery {
                 Plots = s.Plots, Replacing = p, ReclaimPaths = recoverable, Gardens = s.Gardens,
