@@ -1179,18 +1179,18 @@ public sealed class FarmBrain : IBuildingPlanner
             if (!h.Visitor) people++;
         // More fields are wanted while the current objective still asks for a
         // crop, or while the meals on hand fall short.
-        bool needsRider = false;
+        bool objectiveNeedsCrop = false;
         if (s.ObjectiveIndex < r.Objectives.Count)
             foreach (var kv in r.Objectives[s.ObjectiveIndex].Require)
                 if (r.Crop(kv.Key) != null && s.Inventory[kv.Key] < kv.Value)
                 {
-                    needsRider = true;
+                    objectiveNeedsCrop = true;
                     break;
                 }
         // Meals on hand must cover the per-resident amount times at least one. For example, 3 per
         // resident and 4 residents need 12.
         bool hungry = FarmKitchen.MealsOnHand(s, r) < (long)r.Cooking.PerCat * Math.Max(1, people);
-        if (!needsRider && !hungry) return;
+        if (!objectiveNeedsCrop && !hungry) return;
         int working = 0;
         foreach (HelperState h in s.Helpers)
             if (!h.Visitor && (h.Brain == null || h.Brain.Job == CatJob.Farmer || h.Brain.Job == CatJob.None))
@@ -1209,9 +1209,9 @@ public sealed class FarmBrain : IBuildingPlanner
         if (!PrepareSite(s, site)) return;               // clearing first; the soil comes next round
         string core = FarmAutoPlan.ChooseCore(s, r, site.Y * s.Width + site.X);
         if (core == null) return;
-        PlotState farm = FarmPlotIndex.Add(s, site.X, site.Y, site.W, site.H, core);
-        farm.Paths = site.NewPaths;
-        foreach ((int x, int y) in PlotBeds(s, r, farm))
+        PlotState plot = FarmPlotIndex.Add(s, site.X, site.Y, site.W, site.H, core);
+        plot.Paths = site.NewPaths;
+        foreach ((int x, int y) in PlotBeds(s, r, plot))
         {
             CellState cell = s.Cells[y * s.Width + x];
             if (cell.ZoneId >= 0) continue;              // a zone still owns its choice
