@@ -21,7 +21,7 @@ public static class FarmAnimals{
  public static double GateHash(int catId,int penId,long slot)=>ForestStartLayout.CellSeed(catId*7919^penId*104729^4674629,unchecked((int)(slot^slot>>32)))/4294967296.0;
  public static bool ForgetsGate(AnimalRules rules,CatDrive drive,int catId,int penId,long slot)=>GateHash(catId,penId,slot)<rules.ForgetGate[drive];
  public static int LooseCount(FarmState s,FarmRules r,BuildingState pen)=>!r.AnimalsEnabled||pen==null||pen.Stage!=BuildingStage.Done||r.Animals.ForPen(pen.Type)==null?0:s.Animals.Count(a=>a.PenId==pen.Id&&a.Loose);
- public static bool OnLand(FarmState s,Vec2 p)=>Vector(p)&&p.X>=0&&p.Y>=0&&p.X<=s.Width-1&&p.Y<=s.Height-1;
+ public static bool OnLand(FarmState s,Vec2 p)=>FiniteVector(p)&&p.X>=0&&p.Y>=0&&p.X<=s.Width-1&&p.Y<=s.Height-1;
  /// <summary>
  /// Cells are centred on whole coordinates, so the pen spans Origin-0.5 to Origin+size-0.5.
  /// </summary>
@@ -136,13 +136,13 @@ public static class FarmAnimals{
  /// Pork fat and milk are carried as jars. Everything else is carried as meat.
  /// </summary>
  internal static Activity ProductCarry(HelperState h)=>h.Carrying?.CropId=="pork_fat"||h.Carrying?.CropId=="milk"?Activity.CarryJar:Activity.CarryMeat;
- internal static bool Vector(Vec2 v)=>FarmRules.Finite(v.X)&&FarmRules.Finite(v.Y);
+ internal static bool FiniteVector(Vec2 v)=>FarmRules.Finite(v.X)&&FarmRules.Finite(v.Y);
  internal static void Validate(FarmState s,FarmRules r){
   FarmRules.Require(s.Animals!=null&&s.NextAnimalId>0&&s.Animals.All(a=>a!=null)&&s.Animals.Select(a=>a.Id).Distinct().Count()==s.Animals.Count,"Invalid animals.");
   foreach(var a in s.Animals){var species=r.Animals.Find(a.Species);var pen=s.Buildings.Find(b=>b.Id==a.PenId);
    // Facing must be a unit vector. Day fields cannot be later than today. Only adults may be
    // queued or have a product ready.
-   FarmRules.Require(species!=null&&a.Species==species.Id&&Finished(pen,species.Pen)&&a.Id>0&&a.Id<s.NextAnimalId&&FarmRules.Finite(a.Born)&&a.Born>=0&&a.Born<=s.SimTime&&FarmRules.Finite(a.Hunger)&&a.Hunger>=0&&a.Hunger<=100&&Vector(a.Position)&&Vector(a.Facing)&&Math.Abs(a.Facing.Length()-1)<.001&&Vector(a.Target)&&Enum.IsDefined(typeof(AnimalActivity),a.Activity)&&FarmRules.Finite(a.ActivityUntil)&&a.ActivityUntil>=0&&a.LastProductDay>=0&&a.LastProductDay<=FarmClock.At(s.SimTime,r).DayIndex&&a.LastBreedDay>=0&&a.LastBreedDay<=FarmClock.At(s.SimTime,r).DayIndex&&(a.Carer==-1||s.Helpers.Concat(s.Colonies.SelectMany(c=>c.Cats)).Any(h=>h.Id==a.Carer))&&!(a.Queued&&!a.Adult)&&!(a.ProductReady&&species.Daily==null)&&!(a.ProductReady&&!a.Adult),"Invalid animal state.");
+   FarmRules.Require(species!=null&&a.Species==species.Id&&Finished(pen,species.Pen)&&a.Id>0&&a.Id<s.NextAnimalId&&FarmRules.Finite(a.Born)&&a.Born>=0&&a.Born<=s.SimTime&&FarmRules.Finite(a.Hunger)&&a.Hunger>=0&&a.Hunger<=100&&FiniteVector(a.Position)&&FiniteVector(a.Facing)&&Math.Abs(a.Facing.Length()-1)<.001&&FiniteVector(a.Target)&&Enum.IsDefined(typeof(AnimalActivity),a.Activity)&&FarmRules.Finite(a.ActivityUntil)&&a.ActivityUntil>=0&&a.LastProductDay>=0&&a.LastProductDay<=FarmClock.At(s.SimTime,r).DayIndex&&a.LastBreedDay>=0&&a.LastBreedDay<=FarmClock.At(s.SimTime,r).DayIndex&&(a.Carer==-1||s.Helpers.Concat(s.Colonies.SelectMany(c=>c.Cats)).Any(h=>h.Id==a.Carer))&&!(a.Queued&&!a.Adult)&&!(a.ProductReady&&species.Daily==null)&&!(a.ProductReady&&!a.Adult),"Invalid animal state.");
    // Depends on enum order: every activity from Led onward counts as held.
    bool held=a.Activity>=AnimalActivity.Led;
    var leaving=a.EscapePhase>0&&a.EscapePhase<=3&&Math.Abs(a.Position.X-GatePoint(pen).X)<.001f&&a.Position.Y>=GatePoint(pen).Y&&a.Position.Y<=pen.Origin.Y;
@@ -169,7 +169,7 @@ public static class FarmAnimals{
    bool phaseOk=escort||roundUp||(placing&&chore.Phase>=HelperPhase.ToFeedStore&&chore.Phase<=HelperPhase.Feeding)||(product&&(chore.Phase==HelperPhase.ToProduct||chore.Phase==HelperPhase.Collecting))||(feed&&chore.Phase>=HelperPhase.ToAnimal&&chore.Phase<=HelperPhase.LeavingAhumadero);
    // Only pen-feeding chores may carry feed. A carried item is allowed only while leaving the
    // ahumadero or on a completed product escort.
-   FarmRules.Require(species!=null&&pen.Stage==BuildingStage.Done&&phaseOk&&FarmRules.Finite(chore.Timer)&&chore.Timer>=0&&chore.Feed!=null&&chore.Feed.All(p=>species.Eats(r,p.Key)&&p.Value>0)&&chore.Feed.Values.Sum(v=>(long)v)<=r.Animals.FeedPerTrip&&(placing||chore.Feed.Count==0)&&(chore.Feed.Count==0||chore.Phase!=HelperPhase.ToFeedStore)&&chore.Trail!=null&&chore.Trail.Count<=4096&&chore.Trail.All(Vector)&&(h.Carrying==null||chore.Phase==HelperPhase.LeavingAhumadero||product&&chore.Completed&&escort),"Invalid ranch chore.");
+   FarmRules.Require(species!=null&&pen.Stage==BuildingStage.Done&&phaseOk&&FarmRules.Finite(chore.Timer)&&chore.Timer>=0&&chore.Feed!=null&&chore.Feed.All(p=>species.Eats(r,p.Key)&&p.Value>0)&&chore.Feed.Values.Sum(v=>(long)v)<=r.Animals.FeedPerTrip&&(placing||chore.Feed.Count==0)&&(chore.Feed.Count==0||chore.Phase!=HelperPhase.ToFeedStore)&&chore.Trail!=null&&chore.Trail.Count<=4096&&chore.Trail.All(FiniteVector)&&(h.Carrying==null||chore.Phase==HelperPhase.LeavingAhumadero||product&&chore.Completed&&escort),"Invalid ranch chore.");
    // Pen-feeding chores add their pen to roundUps, so each pen has at most one. Every other chore
    // except leaving the ahumadero reserves its animal id, so no animal is claimed twice.
    FarmRules.Require(placing?chore.AnimalId==-1&&chore.SiteId==-1&&roundUps.Add(chore.PenId):chore.Phase==HelperPhase.LeavingAhumadero?chore.AnimalId==-1:reserved.Add(chore.AnimalId)&&s.Animals.Any(a=>a.Id==chore.AnimalId&&a.PenId==chore.PenId&&(chore.RoundUp?a.Loose||chore.Completed:product?a.ProductReady||chore.Completed:a.Queued)),"Invalid ranch reservation.");

@@ -766,7 +766,7 @@ namespace ValraVik.Core
             FarmMarket.Validate(state, rules);
             var merchant = state.Merchant;
             if (merchant == null) { return; }
-            FarmRules.Require(Enum.IsDefined(typeof(MerchantPhase), merchant.Phase) && merchant.VisitDay >= 0 && FarmAnimals.Vector(merchant.Position) && FarmAnimals.Vector(merchant.Entry) && FarmAnimals.Vector(merchant.Parked), "Invalid merchant visit.");
+            FarmRules.Require(Enum.IsDefined(typeof(MerchantPhase), merchant.Phase) && merchant.VisitDay >= 0 && FarmAnimals.FiniteVector(merchant.Position) && FarmAnimals.FiniteVector(merchant.Entry) && FarmAnimals.FiniteVector(merchant.Parked), "Invalid merchant visit.");
         }
         public bool MigrationEnabled
         {
