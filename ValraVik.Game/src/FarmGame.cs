@@ -58,7 +58,7 @@ namespace ValraVik.Game
         FarmLaunchOptions options;
         FarmVideoRecorder recorder;
         FarmNavigationReview navigationReview;
-        FarmPatch391Review patch391Review;
+        FarmReleaseReview releaseReview;
         public static string SavePath => FarmSaveSlots.SavePath(FarmSaveSlots.Active);
         float tourSeconds;
         bool tourDesktop;
@@ -212,8 +212,8 @@ namespace ValraVik.Game
                     gardenCapture = true;
                     CameraRig.SnapGarden(navigationReview.Bounds);
                 }
-                if (options.PerfRun && options.Patch391Review != null && options.CaptureDirectory != null)
-                    patch391Review = new FarmPatch391Review(this, options.Patch391Review, options.CaptureDirectory);
+                if (options.PerfRun && options.ReleaseReview != null && options.CaptureDirectory != null)
+                    releaseReview = new FarmReleaseReview(this, options.ReleaseReview, options.CaptureDirectory);
                 // Update, LateUpdate, OnGUI and Save do nothing until this is set, so a failure
                 // above leaves the farm inert.
                 initialized = true;
@@ -411,7 +411,7 @@ namespace ValraVik.Game
                 FarmPerf.End(3);
             }
             Hud.ConsumeEvents();
-            patch391Review?.Step(dt);
+            releaseReview?.Step(dt);
             if (demo != null && demo.CapturePending && !capturing) StartCoroutine(CaptureFrame());
             // Autosave counts frame time and pauses while the pause menu is open. The timer resets
             // to 0 rather than subtracting 30, so any overshoot is dropped.

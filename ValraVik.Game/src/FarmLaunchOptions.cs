@@ -23,7 +23,7 @@ public sealed class FarmLaunchOptions
     public double Speed = 1.0, DemoSeconds = 3600.0, CaptureEvery = 60.0;
     public Season? Season;
     public WeatherKind? Weather;
-    public string? CaptureDirectory, Patch391Review, LoadSave;
+    public string? CaptureDirectory, ReleaseReview, LoadSave;
     public double WallpaperSelfTest;
 
     /// <summary>Parses the fixed command-line contract.</summary>
@@ -80,7 +80,7 @@ public sealed class FarmLaunchOptions
             if (args[i] == "-loadSave") { options.LoadSave = args[++i]; continue; }
             if (developmentFlags && args[i] == "-patch391Review" &&
                 args[i + 1] is "goals" or "birds" or "tutorial" or "merchant")
-            { options.Patch391Review = args[i + 1]; i++; continue; }
+            { options.ReleaseReview = args[i + 1]; i++; continue; }
             if (args[i] == "-watercolor" && args[i + 1] is "0" or "1")
             { options.Watercolor = args[i + 1] == "1"; i++; continue; }
             // An invalid or non-positive fps falls through, matches nothing below and leaves 60.
@@ -107,7 +107,7 @@ public sealed class FarmLaunchOptions
         // Applied last so it sees the parsed speed and the final Isolated state.
         options.Speed = FarmRelease.RunSpeed(release, options.Isolated, options.Speed);
         // The review option survives only in a perf run.
-        if (!options.PerfRun) options.Patch391Review = null;
+        if (!options.PerfRun) options.ReleaseReview = null;
         return options;
     }
 }

@@ -8,7 +8,7 @@ namespace ValraVik.Game
     /// Temporary visual gate for each release-critical claim. It normalizes the
     /// savegame, performs one deterministic action, writes a native screenshot and exits.
     /// </summary>
-    internal sealed class FarmPatch391Review
+    internal sealed class FarmReleaseReview
     {
         readonly FarmGame game;
         readonly string scenario;
@@ -18,7 +18,7 @@ namespace ValraVik.Game
         int warmFrames;
         readonly int seedBefore;
 
-        public FarmPatch391Review(FarmGame game, string scenario, string directory)
+        public FarmReleaseReview(FarmGame game, string scenario, string directory)
         {
             this.game = game; this.scenario = scenario; this.directory = directory;
             System.IO.Directory.CreateDirectory(directory);
