@@ -537,7 +537,7 @@ namespace ValraVik.Game
             {
                 // Five item kinds per storage row, at least one row. Twelve kinds give (12 + 4) /
                 // 5 = 3 rows.
-                int storageRows = Math.Max(1, (StoredKinds() + 4) / 5);
+                int storageRows = Math.Max(1, (StoredKinds() + StorageColumns - 1) / StorageColumns);
                 Vector2 size = kind == PlaceInfo.Pen || kind == PlaceInfo.Ahumadero ? AnimalPanelSize(kind)
                     : kind == PlaceInfo.Storage ? new Vector2(476, 128 + storageRows * 102)
                     : new Vector2(400, 170 + ResidentRows(game.Simulation.Buildings.At(cell)?.Id ?? -1) * 60);
