@@ -390,6 +390,14 @@ public class CoreJobsTests
         Assert.Equal(bridge.Group.Count, colony.Cats.Count);
         Assert.True(CoreFarm.RunUntil(sim, 1800, () => s.Events.Any(e => e.Kind == "trade")));
         Assert.True(colony.Stock.GetValueOrDefault(colony.Crop) > 0 || s.ColonyJourneys.Count > 0);
+
+        // A social cat with no stored friendship meets a later cat whose brain is not attached yet.
+        var (first, second) = (colony.Cats[0], colony.Cats[1]);
+        first.Brain.Traits[0] = CatTrait.Social;
+        s.Friendships.Remove(FarmSocial.Key(first.Id, second.Id));
+        second.Brain = null;
+        sim.ApplyTimeAway(rules.Day.Seconds);
+        Assert.NotNull(second.Brain);
     }
 
     [Fact]
